@@ -1,0 +1,56 @@
+using System;
+using Belriro.Common.Managers;
+using Belriro.Common.Managers.PieceManager;
+using ItemManager;
+using UnityEngine;
+
+namespace ItemManager
+{
+    /// <summary>
+    /// This is separate from the PieceManager Requirement of the same name, which has recover
+    /// instead of quality.
+    /// </summary>
+    internal struct Requirement
+    {
+        public string itemName;
+        public int amount;
+        public BepInEx.Configuration.ConfigEntry<int>? amountConfig;
+        [System.ComponentModel.Description("Set to a non-zero value to apply the requirement only for a specific quality")]
+        public int quality;
+    }
+
+    /// <summary>
+    /// Flags: Haldor and Hildir combine bitwise (both = 3), and None (0) means no trader.
+    /// </summary>
+    [System.Flags]
+    [JetBrains.Annotations.PublicAPI]
+    internal enum Trader
+    {
+        None = 0,
+
+        Haldor = 1 << 0,
+        Hildir = 1 << 1
+    }
+
+    /// <summary>
+    /// Off is 0, so an unset Toggle of this type reads as Off.
+    /// </summary>
+    internal enum Toggle { On = 1, Off = 0 }
+
+    internal struct DropTarget
+    {
+        public string creature;
+        public int min;
+        public int max;
+        public float chance;
+        public bool levelMultiplier;
+        public bool dontScale;
+    }
+
+    internal struct CraftingStationConfig
+    {
+        public CraftingTable Table;
+        public int level;
+        public string? custom;
+    }
+}
