@@ -47,6 +47,26 @@ namespace ItemManager
         public bool dontScale;
     }
 
+    [JetBrains.Annotations.PublicAPI]
+    public enum CraftingTable
+    {
+        /// <summary>
+        /// None and Custom carry no InternalName. Custom pairs with the custom string in the config
+        /// structs.
+        /// </summary>
+        None,
+        [InternalName("piece_workbench")]Workbench,
+        [InternalName("piece_cauldron")]Cauldron,
+        [InternalName("forge")]Forge,
+        [InternalName("piece_artisanstation")]ArtisanTable,
+        [InternalName("piece_stonecutter")]StoneCutter,
+        [InternalName("piece_magetable")]MageTable,
+        [InternalName("blackforge")]BlackForge,
+        [InternalName("piece_preptable")]FoodPreparationTable,
+        [InternalName("piece_MeadCauldron")]MeadKetill,
+        Custom
+    }
+
     internal struct CraftingStationConfig
     {
         public CraftingTable Table;

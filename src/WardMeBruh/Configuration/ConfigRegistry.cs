@@ -4,8 +4,6 @@ using BepInEx.Configuration;
 using UnityEngine;
 using WardMeBruh.Models;
 using Belriro.Common.Abstractions;
-using Belriro.Common.Enums;
-using Belriro.Common.Extensions;
 using Belriro.Common.Managers.Configuration;
 
 namespace WardMeBruh.Configuration

@@ -823,7 +823,7 @@ namespace WardMeBruh.Networking
             // Trigger celebratory flashes and fanfare in the UI for all clients
             if (!GUIManager.IsHeadless())
             {
-                WardMeBruh.UI.Tabs.TabAttunement.TriggerAttunementCeremony(effectiveZdo, rune);
+                global::WardMeBruh.UI.Tabs.TabAttunement.TriggerAttunementCeremony(effectiveZdo, rune);
             }
         }
 

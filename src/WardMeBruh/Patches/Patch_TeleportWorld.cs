@@ -8,6 +8,7 @@ using WardMeBruh.Services;
 using WardMeBruh.Configuration;
 using WardMeBruh.UI;
 using UnityEngine.InputSystem;
+using static WardMeBruh.WardMeBruh;
 
 namespace WardMeBruh.Patches
 {

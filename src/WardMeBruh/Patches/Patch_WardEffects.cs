@@ -2,6 +2,7 @@ using HarmonyLib;
 using UnityEngine;
 using WardMeBruh.Configuration;
 using WardMeBruh.Services;
+using static WardMeBruh.WardMeBruh;
 
 namespace WardMeBruh.Patches
 {

@@ -33,7 +33,7 @@ namespace WardMeBruh.Patches
                     Player owner = projectile.m_owner as Player;
                     // Players with ward access pass through; projectiles without a player owner
                     // are always stopped.
-                    if (owner != null && WardMeBruh.Models.WardPermissions.HasWardAccess(dome.Area, owner.GetPlayerID()))
+                    if (owner != null && global::WardMeBruh.Models.WardPermissions.HasWardAccess(dome.Area, owner.GetPlayerID()))
                     {
                         continue;
                     }

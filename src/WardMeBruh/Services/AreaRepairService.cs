@@ -2,6 +2,7 @@ using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 using WardMeBruh.Configuration;
+using static WardMeBruh.WardMeBruh;
 
 namespace WardMeBruh.Services
 {

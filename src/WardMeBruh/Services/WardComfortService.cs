@@ -4,6 +4,7 @@ using System.Reflection;
 using HarmonyLib;
 using UnityEngine;
 using WardMeBruh.Configuration;
+using static WardMeBruh.WardMeBruh;
 
 namespace WardMeBruh.Services
 {

@@ -4,6 +4,7 @@ using UnityEngine;
 using WardMeBruh.Configuration;
 using WardMeBruh.Components;
 using WardMeBruh.Models;
+using static WardMeBruh.WardMeBruh;
 
 namespace WardMeBruh.Services
 {

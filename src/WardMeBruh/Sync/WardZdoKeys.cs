@@ -1,9 +1,8 @@
 using System.Collections.Generic;
-using Belriro.Common.Extensions;
 using WardMeBruh.Models;
 using UnityEngine;
 
-namespace WardMeBruh.Sync
+namespace WardMeBruh.Configuration
 {
     /// <summary>
     /// Keys are stable string hashes, so the same name gives the same key on every client and

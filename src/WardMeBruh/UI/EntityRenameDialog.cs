@@ -300,7 +300,7 @@ namespace WardMeBruh.UI
             _panel.name = "EntityRenameDialog";
 
             // 1. Header text ($wmb_dialog_configure)
-            var headerGo = new GameObject("HeaderText", typeof(RectTransform), typeof(TextMeshProUGUI), typeof(WardMeBruh.UI.WardTextElement));
+            var headerGo = new GameObject("HeaderText", typeof(RectTransform), typeof(TextMeshProUGUI), typeof(global::WardMeBruh.UI.WardTextElement));
             headerGo.transform.SetParent(_panel.transform, false);
             var hRect = headerGo.GetComponent<RectTransform>();
             hRect.anchorMin = new Vector2(0.5f, 1f);
@@ -314,7 +314,7 @@ namespace WardMeBruh.UI
             _headerText.fontSize = 18f;
             _headerText.color = WardColorPalette.ValheimOrange;
             _headerText.alignment = TextAlignmentOptions.Center;
-            headerGo.GetComponent<WardMeBruh.UI.WardTextElement>().baseFontSize = 18;
+            headerGo.GetComponent<global::WardMeBruh.UI.WardTextElement>().baseFontSize = 18;
 
             // 2. Input field for the custom name ($wmb_enter_custom_name)
             var inputGo = GUIManager.Instance.CreateInputField(_panel.transform,

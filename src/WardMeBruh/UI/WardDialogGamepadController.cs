@@ -2,9 +2,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using TMPro;
 using System.Collections.Generic;
-using WardMeBruh.Core.Utilities;
 using WardMeBruh.UI.Elements;
-using WardMeBruh.Core;
 using WardMeBruh.Configuration;
 
 namespace WardMeBruh.UI

@@ -30,7 +30,7 @@ namespace WardMeBruh.UI
         private TabUpkeep _tabUpkeep;
         private TabAccess _tabAccess;
         private TabRoles _tabRoles;
-        private WardMeBruh.UI.Tabs.TabManagement _tabManagement;
+        private global::WardMeBruh.UI.Tabs.TabManagement _tabManagement;
         private bool _isInputBlocked;
         private RemoteWardSelectorModal _remoteSelector;
         private PrivateArea _activeWard;
@@ -360,7 +360,7 @@ namespace WardMeBruh.UI
             _tabRoles = new TabRoles();
             _tabRoles.Build(contentObj.transform);
 
-            _tabManagement = new WardMeBruh.UI.Tabs.TabManagement();
+            _tabManagement = new global::WardMeBruh.UI.Tabs.TabManagement();
             _tabManagement.Build(contentObj.transform);
 
             _tabAttunement = new TabAttunement();
@@ -885,7 +885,7 @@ namespace WardMeBruh.UI
 
         public bool IsAttunementViewOpen => _isAttunementViewOpen;
         public bool IsRemoteSelectorOpen => _remoteSelector != null && _remoteSelector.IsOpen;
-        public WardMeBruh.UI.Tabs.TabManagement TabManagement => _tabManagement;
+        public global::WardMeBruh.UI.Tabs.TabManagement TabManagement => _tabManagement;
         public RemoteWardSelectorModal RemoteSelector => _remoteSelector;
         public WardDialogGamepadController GamepadController => _gamepadController;
         public GameObject TabBar => _tabBar;

@@ -9,11 +9,11 @@ using UnityEngine.Events;
 using UnityEngine.UI;
 using WardMeBruh.Components;
 using WardMeBruh.Configuration;
-using WardMeBruh.Integration;
 using WardMeBruh.Items;
 using WardMeBruh.Models;
 using WardMeBruh.Networking;
 using WardMeBruh.Services;
+using static WardMeBruh.WardMeBruh;
 
 namespace WardMeBruh.UI.Tabs
 {
@@ -28,7 +28,7 @@ namespace WardMeBruh.UI.Tabs
 
         private bool _isRefreshing;
         private Coroutine? _channelCoroutine;
-        private WardMeBruh.Models.WardRune? _channelingRune;
+        private global::WardMeBruh.Models.WardRune? _channelingRune;
 
         public bool IsChanneling => _channelingRune != null;
 

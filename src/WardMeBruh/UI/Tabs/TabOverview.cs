@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
 using WardMeBruh.Configuration;
-using WardMeBruh.Localization;
 using WardMeBruh.Models;
 using WardMeBruh.Networking;
 using WardMeBruh.Services;

@@ -6,6 +6,7 @@ using Jotunn.Managers;
 using WardMeBruh.Models;
 using WardMeBruh.Services;
 using TMPro;
+using static WardMeBruh.WardMeBruh;
 
 namespace WardMeBruh.UI.Tabs
 {

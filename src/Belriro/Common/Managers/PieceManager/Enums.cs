@@ -1,6 +1,7 @@
 using System.ComponentModel;
 using JetBrains.Annotations;
 using Belriro.Common.Managers;
+using ItemManager;
 
 namespace Belriro.Common.Managers.PieceManager;
 
@@ -18,24 +19,6 @@ internal enum BuildPieceCategory
     /// </summary>
     All = 100,
     Custom = 99
-}
-
-[PublicAPI]
-internal enum CraftingTable
-{
-    /// <summary>
-    /// None and Custom carry no InternalName. Custom pairs with the custom string in the config
-    /// structs.
-    /// </summary>
-    None,
-    [InternalName("piece_workbench")]Workbench,
-    [InternalName("piece_cauldron")]Cauldron,
-    [InternalName("forge")]Forge,
-    [InternalName("piece_artisanstation")]ArtisanTable,
-    [InternalName("piece_stonecutter")]StoneCutter,
-    [InternalName("piece_magetable")]MageTable,
-    [InternalName("blackforge")]BlackForge,
-    Custom
 }
 
 // Structure to handle special properties for a piece

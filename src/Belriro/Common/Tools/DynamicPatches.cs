@@ -1,0 +1,3 @@
+namespace Belriro.Common.Tools;
+
+public static class DynamicPatches { }
