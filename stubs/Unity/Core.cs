@@ -5,7 +5,7 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public static class Time
+    public static partial class Time
     {
         public static float time;
         public static float deltaTime = 0.02f;
@@ -21,7 +21,7 @@ namespace UnityEngine
 
     public enum LogType { Error, Assert, Warning, Log, Exception }
 
-    public static class Debug
+    public static partial class Debug
     {
         /// <summary>Every line the engine would print to its log, for hosts that show it.</summary>
         public static event Action<LogType, string> Logged;
@@ -41,7 +41,7 @@ namespace UnityEngine
         public static void DrawLine(Vector3 a, Vector3 b, Color c, float d = 0f) { }
     }
 
-    public static class Input
+    public static partial class Input
     {
         public static bool GetKey(KeyCode key) => StandInEngine.Held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => StandInEngine.Down.Contains(key);
@@ -74,11 +74,12 @@ namespace UnityEngine
         Mouse0 = 323, Mouse1, Mouse2, Mouse3, Mouse4, Mouse5, Mouse6,
         JoystickButton0 = 330, JoystickButton1, JoystickButton2, JoystickButton3, JoystickButton4, JoystickButton5,
         JoystickButton6, JoystickButton7, JoystickButton8, JoystickButton9, JoystickButton10, JoystickButton11,
+        JoystickButton12, JoystickButton13, JoystickButton14, JoystickButton15,
     }
 
     public enum RuntimePlatform { WindowsPlayer = 2, LinuxPlayer = 13, WindowsServer = 45, LinuxServer = 47 }
 
-    public static class Application
+    public static partial class Application
     {
         public static bool isBatchMode;
         public static bool isPlaying = true;
@@ -94,7 +95,7 @@ namespace UnityEngine
         public static void Quit() { }
     }
 
-    public static class Screen
+    public static partial class Screen
     {
         public static int width = 1920;
         public static int height = 1080;
@@ -102,13 +103,13 @@ namespace UnityEngine
     }
 
     public enum CursorLockMode { None, Locked, Confined }
-    public static class Cursor
+    public static partial class Cursor
     {
         public static bool visible = true;
         public static CursorLockMode lockState;
     }
 
-    public struct LayerMask
+    public partial struct LayerMask
     {
         private static readonly string[] _names = { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI", "", "", "effect", "character", "piece", "terrain", "item", "ghost", "character_trigger", "static_solid", "piece_nonsolid", "character_net", "character_ghost", "hitbox", "character_noenv", "vehicle", "", "", "smoke", "WaterVolume", "weapon", "blocker", "pathblocker", "viewblock", "Hidden" };
         public int value;
@@ -119,7 +120,7 @@ namespace UnityEngine
         public static int GetMask(params string[] names) => names.Select(NameToLayer).Where(i => i >= 0).Aggregate(0, (m, i) => m | (1 << i));
     }
 
-    public static class Resources
+    public static partial class Resources
     {
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => StandInEngine.FindAll<T>(true);
     }

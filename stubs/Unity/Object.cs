@@ -14,17 +14,25 @@ namespace UnityEngine
     public enum FindObjectsInactive { Exclude, Include }
     public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
 
-    [AttributeUsage(AttributeTargets.Field)] public class SerializeField : Attribute { }
-    [AttributeUsage(AttributeTargets.Class)] public class DisallowMultipleComponent : Attribute { }
+    [AttributeUsage(AttributeTargets.Field)] public partial class SerializeField : Attribute { }
+    [AttributeUsage(AttributeTargets.Class)] public partial class DisallowMultipleComponent : Attribute { }
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-    public class RequireComponent : Attribute { public RequireComponent(Type t) { } }
+    public partial class RequireComponent : Attribute
+    {
+        public Type m_Type0;
+        public RequireComponent(Type requiredComponent) { m_Type0 = requiredComponent; }
+    }
 
-    public class Object
+    public partial class Object
     {
         private static int _nextId;
         internal bool _destroyed;
         private readonly int _id = ++_nextId;
         private string _name = "";
+
+        /// <summary>Assets (objects that are neither GameObjects nor components) are tracked so the
+        /// FindObjectsOfType family finds them, as Unity finds loaded assets.</summary>
+        public Object() { if (!(this is GameObject) && !(this is Component)) StandInEngine.RegisterAsset(this); }
 
         public virtual string name { get => _name; set => _name = value ?? ""; }
         public HideFlags hideFlags { get; set; }
@@ -74,10 +82,15 @@ namespace UnityEngine
         }
         public static Object Instantiate(Object original, Transform parent, bool worldPositionStays)
         {
-            if (original is GameObject go) return StandInEngine.Clone(go, parent, null, null);
-            if (original is Component c) return StandInEngine.Clone(c.gameObject, parent, null, null).GetComponent(c.GetType());
+            var src = original is Component c ? c.gameObject : original as GameObject;
+            if (src != null)
+            {
+                var clone = worldPositionStays ? StandInEngine.Clone(src, parent, src.transform.position, src.transform.rotation) : StandInEngine.Clone(src, parent, null, null);
+                return original is Component oc ? clone.GetComponent(oc.GetType()) : clone;
+            }
             var copy = (Object)original.MemberwiseClone();
             typeof(Object).GetField("_id", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(copy, ++_nextId);
+            StandInEngine.RegisterAsset(copy);
             return copy;
         }
 
@@ -89,13 +102,13 @@ namespace UnityEngine
         public static T[] FindObjectsByType<T>(FindObjectsInactive inactive, FindObjectsSortMode sortMode) where T : Object => StandInEngine.FindAll<T>(inactive == FindObjectsInactive.Include);
     }
 
-    public class ScriptableObject : Object
+    public partial class ScriptableObject : Object
     {
         public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
         public static ScriptableObject CreateInstance(Type type) => (ScriptableObject)Activator.CreateInstance(type, true);
     }
 
-    public sealed class GameObject : Object
+    public sealed partial class GameObject : Object
     {
         internal readonly List<Component> _components = new List<Component>();
         private bool _activeSelf = true;
@@ -164,6 +177,8 @@ namespace UnityEngine
                 AttachComponent(t);
                 return t;
             }
+            foreach (RequireComponent r in type.GetCustomAttributes(typeof(RequireComponent), true))
+                if (GetComponent(r.m_Type0) == null) AddComponent(r.m_Type0);
             var c = (Component)Activator.CreateInstance(type, true);
             AttachComponent(c);
             StandInEngine.Register(c);
@@ -219,14 +234,16 @@ namespace UnityEngine
         {
             if (_destroyed) return;
             foreach (var child in transform._children.ToArray()) child.gameObject.DestroyNow();
-            foreach (var c in _components.ToArray().Reverse()) c.DestroyNow();
-            transform.SetParent(null);
+            foreach (var c in _components.Skip(1).Reverse().ToArray()) c.DestroyNow();
+            var t = transform;
+            t.SetParent(null);
+            t._destroyed = true;
             base.DestroyNow();
             StandInEngine.Unregister(this);
         }
     }
 
-    public class Component : Object
+    public partial class Component : Object
     {
         internal GameObject _gameObject;
         public GameObject gameObject => _gameObject;
@@ -260,7 +277,7 @@ namespace UnityEngine
         }
     }
 
-    public class Behaviour : Component
+    public partial class Behaviour : Component
     {
         private bool _enabled = true;
         internal bool _awoken, _started;
@@ -291,7 +308,7 @@ namespace UnityEngine
         }
     }
 
-    public class MonoBehaviour : Behaviour
+    public partial class MonoBehaviour : Behaviour
     {
         public bool useGUILayout = true;
         public Coroutine StartCoroutine(IEnumerator routine) => StandInEngine.StartCoroutine(this, routine);
@@ -311,8 +328,8 @@ namespace UnityEngine
         public static void print(object message) => Debug.Log(message);
     }
 
-    public class YieldInstruction { }
-    public sealed class Coroutine : YieldInstruction
+    public partial class YieldInstruction { }
+    public sealed partial class Coroutine : YieldInstruction
     {
         internal MonoBehaviour Owner;
         internal Stack<IEnumerator> Stack = new Stack<IEnumerator>();
@@ -320,31 +337,32 @@ namespace UnityEngine
         internal bool Done;
         internal object Waiting;
         internal float WaitUntilTime;
+        internal int StepFrame;
         internal bool WaitRealtime;
     }
-    public sealed class WaitForSeconds : YieldInstruction { internal readonly float Seconds; public WaitForSeconds(float seconds) { Seconds = seconds; } }
-    public sealed class WaitForSecondsRealtime : CustomYieldInstruction
+    public sealed partial class WaitForSeconds : YieldInstruction { internal readonly float Seconds; public WaitForSeconds(float seconds) { Seconds = seconds; } }
+    public sealed partial class WaitForSecondsRealtime : CustomYieldInstruction
     {
         private readonly float _until;
         public WaitForSecondsRealtime(float time) { _until = Time.realtimeSinceStartup + time; }
         public override bool keepWaiting => Time.realtimeSinceStartup < _until;
     }
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
-    public abstract class CustomYieldInstruction : IEnumerator
+    public sealed partial class WaitForEndOfFrame : YieldInstruction { }
+    public sealed partial class WaitForFixedUpdate : YieldInstruction { }
+    public abstract partial class CustomYieldInstruction : IEnumerator
     {
         public abstract bool keepWaiting { get; }
         public object Current => null;
         public bool MoveNext() => keepWaiting;
         public void Reset() { }
     }
-    public sealed class WaitUntil : CustomYieldInstruction
+    public sealed partial class WaitUntil : CustomYieldInstruction
     {
         private readonly Func<bool> _predicate;
         public WaitUntil(Func<bool> predicate) { _predicate = predicate; }
         public override bool keepWaiting => !_predicate();
     }
-    public sealed class WaitWhile : CustomYieldInstruction
+    public sealed partial class WaitWhile : CustomYieldInstruction
     {
         private readonly Func<bool> _predicate;
         public WaitWhile(Func<bool> predicate) { _predicate = predicate; }

@@ -9,10 +9,11 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    public static class StandInEngine
+    public static partial class StandInEngine
     {
         private static readonly List<GameObject> _gameObjects = new List<GameObject>();
         private static readonly List<Component> _components = new List<Component>();
+        private static readonly List<WeakReference<Object>> _assets = new List<WeakReference<Object>>();
         private static readonly List<Coroutine> _coroutines = new List<Coroutine>();
         private static readonly List<(Object obj, float at)> _destroyQueue = new List<(Object, float)>();
         private static readonly List<InvokeTimer> _invokes = new List<InvokeTimer>();
@@ -24,6 +25,11 @@ namespace UnityEngine
         private static readonly HashSet<KeyCode> _pendingUp = new HashSet<KeyCode>();
 
         private class InvokeTimer { public MonoBehaviour Owner; public string Method; public float At; public float Repeat; }
+
+        /// <summary>Whether a gamepad is connected: UnityEngine.InputSystem.Gamepad.current is null while false.</summary>
+        public static bool GamepadConnected;
+        /// <summary>The gamepad's stick deflections (-1..1 on each axis), read by Gamepad.leftStick/rightStick.</summary>
+        public static Vector2 GamepadLeftStick, GamepadRightStick;
 
         /// <summary>Raised at the start of each frame, before the behaviours' Update.</summary>
         public static event Action FrameStarted;
@@ -73,12 +79,19 @@ namespace UnityEngine
             _components.Remove(c);
             if (c is MonoBehaviour mb) { StopAllCoroutines(mb); CancelInvoke(mb, null); }
         }
+        internal static void RegisterAsset(Object asset)
+        {
+            if (_assets.Count > 256 && _assets.Count % 256 == 0) _assets.RemoveAll(w => !w.TryGetTarget(out var o) || o._destroyed);
+            _assets.Add(new WeakReference<Object>(asset));
+        }
         internal static IEnumerable<GameObject> AllGameObjects() => _gameObjects.ToArray();
 
         internal static T[] FindAll<T>(bool includeInactive) where T : Object
         {
             if (typeof(GameObject).IsAssignableFrom(typeof(T)))
                 return _gameObjects.Where(g => includeInactive || g.activeInHierarchy).Cast<T>().ToArray();
+            if (typeof(T) != typeof(Object) && !typeof(Component).IsAssignableFrom(typeof(T)))
+                return _assets.Select(w => w.TryGetTarget(out var o) ? o : null).Where(o => o is T && !o._destroyed).Cast<T>().ToArray();
             return _gameObjects.Where(g => includeInactive || g.activeInHierarchy)
                 .SelectMany(g => g._components).Where(c => !c._destroyed && c is T
                     && (includeInactive || !(c is Behaviour b) || b.enabled)).Cast<T>().ToArray();
@@ -139,6 +152,7 @@ namespace UnityEngine
                 if (co.Done) continue;
                 if (!co.Owner || !co.Owner.gameObject.activeInHierarchy) { StopCoroutine(co); continue; }
                 if ((co.Waiting is WaitForEndOfFrame) != endOfFrame) continue;
+                if (!endOfFrame && co.StepFrame == Time.frameCount) continue;
                 if (!Ready(co)) continue;
                 Step(co);
                 if (co.Done) _coroutines.Remove(co);
@@ -156,6 +170,7 @@ namespace UnityEngine
 
         private static void Step(Coroutine co)
         {
+            co.StepFrame = Time.frameCount;
             while (co.Stack.Count > 0)
             {
                 var top = co.Stack.Peek();
@@ -211,12 +226,10 @@ namespace UnityEngine
         {
             var map = new Dictionary<Object, Object>();
             var clone = CloneTree(original, map, parent);
+            foreach (var pair in map)
+                if (pair.Value is Component c) CopyFields(pair.Key, c, map);
             if (position.HasValue) clone.transform.position = position.Value;
             if (rotation.HasValue) clone.transform.rotation = rotation.Value;
-            foreach (var pair in map)
-                if (pair.Value is Component c && !(c is Transform)) CopyFields(pair.Key, c, map);
-            foreach (var pair in map)
-                if (pair.Value is Transform t) { var o = (Transform)pair.Key; t.localScale = o.localScale; CopyFields(o, t, map); }
             foreach (var b in clone.CollectBehaviours().ToArray())
                 if (b.gameObject.activeInHierarchy) b.Activate();
             return clone;
@@ -224,7 +237,7 @@ namespace UnityEngine
 
         private static GameObject CloneTree(GameObject original, Dictionary<Object, Object> map, Transform parent)
         {
-            var copy = new GameObject(parent == null && map.Count == 0 ? original.name + "(Clone)" : original.name);
+            var copy = new GameObject(map.Count == 0 ? original.name + "(Clone)" : original.name);
             copy.SetActiveSilently(original.activeSelf);
             copy.layer = original.layer; copy.tag = original.tag;
             map[original] = copy;
@@ -232,7 +245,6 @@ namespace UnityEngine
             if (ot.GetType() != typeof(Transform)) copy.AttachComponent((Transform)Activator.CreateInstance(ot.GetType(), true));
             map[ot] = copy.transform;
             copy.transform.SetParent(parent, false);
-            copy.transform.localPosition = ot.localPosition; copy.transform.localRotation = ot.localRotation;
             foreach (var c in original._components.Skip(1))
             {
                 var nc = (Component)Activator.CreateInstance(c.GetType(), true);
@@ -251,26 +263,45 @@ namespace UnityEngine
                 foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
                     if (f.IsInitOnly || f.IsNotSerialized || (!f.IsPublic && f.GetCustomAttribute<SerializeField>() == null)) continue;
-                    f.SetValue(to, Remap(f.GetValue(from), map));
+                    f.SetValue(to, Remap(f.GetValue(from), map, 0));
                 }
         }
 
-        private static object Remap(object value, Dictionary<Object, Object> map)
+        /// <summary>A [Serializable] class or struct of the game or its mods (not an enum, a delegate or a .NET
+        /// library type), which Unity serializes by value.</summary>
+        internal static bool IsSerializedByValue(Type t) =>
+            (t.Attributes & TypeAttributes.Serializable) != 0 && !t.IsEnum && !typeof(Delegate).IsAssignableFrom(t)
+            && !typeof(Object).IsAssignableFrom(t) && !(t.Namespace ?? "").StartsWith("System");
+
+        /// <summary>A serialized value as the clone gets it: references into the copied hierarchy point at the
+        /// copies; arrays, lists and [Serializable] classes and structs are copied (runtime UnityEvent
+        /// listeners are not, as in Unity); any other object is shared.</summary>
+        private static object Remap(object value, Dictionary<Object, Object> map, int depth)
         {
             if (value is Object o) return map.TryGetValue(o, out var m) ? m : o;
+            if (value == null || value is string || depth > 10) return value;
             if (value is Array arr)
             {
                 var copy = (Array)arr.Clone();
-                for (int i = 0; i < copy.Length; i++) copy.SetValue(Remap(copy.GetValue(i), map), i);
+                for (int i = 0; i < copy.Length; i++) copy.SetValue(Remap(copy.GetValue(i), map, depth + 1), i);
                 return copy;
             }
-            if (value is IList list && value.GetType().IsGenericType && value.GetType().GetGenericTypeDefinition() == typeof(List<>))
+            var type = value.GetType();
+            if (value is IList list && type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>))
             {
-                var copy = (IList)Activator.CreateInstance(value.GetType());
-                foreach (var item in list) copy.Add(Remap(item, map));
+                var copy = (IList)Activator.CreateInstance(type);
+                foreach (var item in list) copy.Add(Remap(item, map, depth + 1));
                 return copy;
             }
-            return value;
+            if (!IsSerializedByValue(type)) return value;
+            // A boxed struct read by FieldInfo.GetValue is already a copy; a class gets a fresh instance.
+            var target = type.IsValueType ? value : type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null
+                ? Activator.CreateInstance(type, true) : System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(type);
+            for (var t = type; t != null && t != typeof(object); t = t.BaseType)
+                foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                    if (!f.IsInitOnly && !f.IsNotSerialized && (f.IsPublic || f.GetCustomAttribute<SerializeField>() != null))
+                        f.SetValue(target, Remap(f.GetValue(value), map, depth + 1));
+            return target;
         }
     }
 }

@@ -7,7 +7,7 @@ namespace UnityEngine
 {
     public enum Space { World, Self }
 
-    public class Transform : Component, IEnumerable
+    public partial class Transform : Component, IEnumerable
     {
         internal readonly List<Transform> _children = new List<Transform>();
         private Transform _parent;
@@ -113,7 +113,7 @@ namespace UnityEngine
 namespace UnityEngine
 {
     /// <summary>Holds its layout values; the stand-in does no layout, so rect is the size delta.</summary>
-    public class RectTransform : Transform
+    public partial class RectTransform : Transform
     {
         public enum Axis { Horizontal, Vertical }
         public enum Edge { Left, Right, Top, Bottom }
