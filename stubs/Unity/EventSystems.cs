@@ -21,7 +21,6 @@ namespace UnityEngine.EventSystems
         /// <summary>The most recently enabled EventSystem; null when none is enabled.</summary>
         public static EventSystem current => _systems.Count > 0 ? _systems[0] : null;
         public GameObject currentSelectedGameObject => _selected ? _selected : null;
-        public bool sendNavigationEvents = true;
 
         protected virtual void OnEnable() { _systems.Remove(this); _systems.Insert(0, this); }
         protected virtual void OnDisable() => _systems.Remove(this);
@@ -40,7 +39,7 @@ namespace UnityEngine.EventSystems
 
         protected virtual void Update()
         {
-            if (!_selected || !sendNavigationEvents) return;
+            if (!_selected) return;
             var data = new BaseEventData(this);
             ExecuteEvents.Execute(_selected, data, ExecuteEvents.updateSelectedHandler);
             if (!data.used && _selected && (Input.GetKeyDown(KeyCode.Return) || Input.GetKeyDown(KeyCode.KeypadEnter) || Input.GetKeyDown(KeyCode.JoystickButton0)))
@@ -54,7 +53,6 @@ namespace UnityEngine.EventSystems
         public readonly EventSystem eventSystem;
         public bool used { get; private set; }
         public void Use() => used = true;
-        public GameObject selectedObject => eventSystem?.currentSelectedGameObject;
     }
 
     public partial class PointerEventData : BaseEventData
@@ -65,7 +63,6 @@ namespace UnityEngine.EventSystems
         public Vector2 delta;
         public InputButton button;
         public Camera pressEventCamera;
-        public GameObject pointerEnter;
     }
 
     public partial interface IEventSystemHandler { }

@@ -12,14 +12,12 @@ namespace UnityEngine.Events
     public abstract partial class UnityEventBase
     {
         internal readonly List<Delegate> _calls = new List<Delegate>();
-        public void RemoveAllListeners() => _calls.Clear();
     }
 
     [Serializable]
     public partial class UnityEvent : UnityEventBase
     {
         public void AddListener(UnityAction call) => _calls.Add(call);
-        public void RemoveListener(UnityAction call) => _calls.Remove(call);
         public void Invoke() { foreach (UnityAction c in _calls.ToArray()) c(); }
     }
 
@@ -27,7 +25,6 @@ namespace UnityEngine.Events
     public partial class UnityEvent<T0> : UnityEventBase
     {
         public void AddListener(UnityAction<T0> call) => _calls.Add(call);
-        public void RemoveListener(UnityAction<T0> call) => _calls.Remove(call);
         public void Invoke(T0 arg0) { foreach (UnityAction<T0> c in _calls.ToArray()) c(arg0); }
     }
 }

@@ -45,7 +45,6 @@ namespace UnityEngine.InputSystem.Controls
         internal ButtonControl(KeyCode key) { _key = key; }
         public bool isPressed => Input.GetKey(_key);
         public bool wasPressedThisFrame => Input.GetKeyDown(_key);
-        public bool wasReleasedThisFrame => Input.GetKeyUp(_key);
         public float ReadValue() => isPressed ? 1f : 0f;
     }
 

@@ -71,7 +71,7 @@ namespace UnityEngine
                     ti.Properties.Add(p);
                 }
             });
-            var options = new JsonSerializerOptions { TypeInfoResolver = resolver, WriteIndented = indented, NumberHandling = JsonNumberHandling.AllowNamedFloatingPointLiterals };
+            var options = new JsonSerializerOptions { TypeInfoResolver = resolver, WriteIndented = indented, NumberHandling = JsonNumberHandling.AllowNamedFloatingPointLiterals, ReferenceHandler = ReferenceHandler.IgnoreCycles };
             options.Converters.Add(new ObjectReferenceConverter());
             return options;
         }
@@ -90,7 +90,7 @@ namespace UnityEngine
             t.IsPrimitive || t.IsEnum || t == typeof(string) || typeof(Object).IsAssignableFrom(t)
             || (t.IsArray && t.GetArrayRank() == 1 && Serializable(t.GetElementType()))
             || (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>) && Serializable(t.GetGenericArguments()[0]))
-            || (t.IsValueType && !t.IsGenericType) || StandInEngine.IsSerializedByValue(t);
+            || (t.IsValueType && !t.IsGenericType) || (StandInEngine.IsSerializedByValue(t) && !t.IsAbstract);
 
         private sealed class ObjectReferenceConverter : JsonConverterFactory
         {

@@ -9,12 +9,12 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public enum TextureFormat { RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
+    public enum TextureFormat { RGB24 = 3, RGBA32 = 4 }
     public enum RenderTextureFormat { ARGB32 = 0, Default = 7 }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
+    public enum TextureWrapMode { Repeat, Clamp }
     public enum FilterMode { Point, Bilinear, Trilinear }
     public enum LightType { Spot, Directional, Point, Area }
-    public enum ComputeBufferType { Default = 0, Raw = 1, Append = 2, Counter = 4, Constant = 8, Structured = 16 }
+    public enum ComputeBufferType { Default = 0, Structured = 16 }
 
     public partial class Texture : Object
     {
@@ -42,8 +42,7 @@ namespace UnityEngine
     public partial class Texture2D : Texture
     {
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
-        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) { Resize(width, height); format = textureFormat; }
-        public TextureFormat format { get; private set; }
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) { Resize(width, height); }
 
         public void SetPixel(int x, int y, Color color) { if (x >= 0 && y >= 0 && x < _width && y < _height) _pixels[y * _width + x] = color; }
         public Color GetPixel(int x, int y)
@@ -221,15 +220,11 @@ namespace UnityEngine
 
         private T Get<T>(int id, T fallback) => _values.TryGetValue(id, out var v) && v is T t ? t : fallback;
         public bool HasProperty(string name) => _values.ContainsKey(Shader.PropertyToID(name));
-        public void SetFloat(string name, float value) => _values[Shader.PropertyToID(name)] = value;
         public void SetFloat(int id, float value) => _values[id] = value;
         public float GetFloat(string name) => Get(Shader.PropertyToID(name), 0f);
-        public void SetInt(string name, int value) => _values[Shader.PropertyToID(name)] = (float)value;
         public void SetInt(int id, int value) => _values[id] = (float)value;
         public void SetColor(string name, Color value) => _values[Shader.PropertyToID(name)] = value;
-        public void SetColor(int id, Color value) => _values[id] = value;
         public Color GetColor(string name) => Get(Shader.PropertyToID(name), Color.clear);
-        public void SetVector(string name, Vector4 value) => _values[Shader.PropertyToID(name)] = value;
         public void SetVector(int id, Vector4 value) => _values[id] = value;
         public void SetTexture(string name, Texture value) => _values[Shader.PropertyToID(name)] = value;
         public void SetTexture(int id, Texture value) => _values[id] = value;
@@ -244,9 +239,8 @@ namespace UnityEngine
     public partial class ComputeBuffer
     {
         private Array _data;
-        public ComputeBuffer(int count, int stride, ComputeBufferType type = ComputeBufferType.Default) { this.count = count; this.stride = stride; }
+        public ComputeBuffer(int count, int stride, ComputeBufferType type = ComputeBufferType.Default) { this.count = count; }
         public int count { get; }
-        public int stride { get; }
         public void SetData(Array data) => _data = (Array)data.Clone();
         public void GetData(Array data) { if (_data != null) Array.Copy(_data, data, Math.Min(_data.Length, data.Length)); }
         public void Release() => _data = null;
@@ -258,14 +252,12 @@ namespace UnityEngine
         private Vector3 _direction;
         public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; _direction = direction.normalized; }
         public Vector3 direction { get => _direction; set => _direction = value.normalized; }
-        public Vector3 GetPoint(float distance) => origin + _direction * distance;
     }
 
     public partial class Camera : Behaviour
     {
         public float fieldOfView = 60f;
         public float nearClipPlane = 0.3f;
-        public float farClipPlane = 1000f;
         public float aspect => (float)Screen.width / Screen.height;
         /// <summary>The first enabled camera tagged "MainCamera".</summary>
         public static Camera main => StandInEngine.FindAll<Camera>(false).FirstOrDefault(c => c.CompareTag("MainCamera"));
@@ -305,36 +297,32 @@ namespace UnityEngine
     }
     public partial class ParticleSystemRenderer : Renderer { }
 
-    /// <summary>The stand-in cannot read Unity asset bundle files: none is ever loaded.</summary>
+    /// <summary>The stand-in reads no Unity asset bundle files, so no bundle is ever loaded.</summary>
     public partial class AssetBundle : Object
     {
-        private static readonly List<AssetBundle> _loaded = new List<AssetBundle>();
-        private readonly Dictionary<string, Object> _assets = new Dictionary<string, Object>();
-        public static IEnumerable<AssetBundle> GetAllLoadedAssetBundles() => _loaded.ToArray();
+        public static IEnumerable<AssetBundle> GetAllLoadedAssetBundles() => Array.Empty<AssetBundle>();
         public static AssetBundle LoadFromFile(string path)
         {
-            Debug.LogError($"Unable to read header from archive file: {path} (the stand-in does not read asset bundles)");
+            Debug.LogError($"Unable to read header from archive file: {path} (the stand-in reads no asset bundles)");
             return null;
         }
-        public bool Contains(string name) => _assets.ContainsKey(name);
-        public T LoadAsset<T>(string name) where T : Object => _assets.TryGetValue(name, out var o) ? o as T : null;
+        public bool Contains(string name) => false;
+        public T LoadAsset<T>(string name) where T : Object => null;
     }
 
+    [RequireComponent(typeof(RectTransform))]
     public partial class Canvas : Behaviour
     {
-        public RenderMode renderMode;
         public bool overrideSorting;
         public int sortingOrder;
         public Canvas rootCanvas { get { var c = this; for (var t = transform.parent; t != null; t = t.parent) { var p = t.GetComponent<Canvas>(); if (p != null) c = p; } return c; } }
         public static void ForceUpdateCanvases() { }
     }
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
 
     public partial class CanvasGroup : Component
     {
         public float alpha = 1f;
         public bool interactable = true;
         public bool blocksRaycasts = true;
-        public bool ignoreParentGroups;
     }
 }

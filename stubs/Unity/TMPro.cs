@@ -56,27 +56,28 @@ namespace TMPro
 
     public partial class TextMeshProUGUI : TMP_Text { }
 
-    /// <summary>Selecting it (EventSystem) or ActivateInputField focuses it; Return while focused raises onSubmit
-    /// and ends the edit; ending the edit (also by losing the selection) raises onEndEdit.</summary>
+    /// <summary>Selecting it (EventSystem) or ActivateInputField focuses it; Return while focused, or losing
+    /// the selection, ends the edit and raises onEndEdit.</summary>
     public partial class TMP_InputField : Selectable, IUpdateSelectedHandler, ISubmitHandler
     {
         [Serializable] public partial class SubmitEvent : UnityEvent<string> { }
         [Serializable] public partial class OnChangeEvent : UnityEvent<string> { }
         public SubmitEvent onEndEdit = new SubmitEvent();
-        public SubmitEvent onSubmit = new SubmitEvent();
         public OnChangeEvent onValueChanged = new OnChangeEvent();
         public TMP_Text textComponent;
         public Graphic placeholder;
         [SerializeField] private string _text = "";
-        public string text { get => _text; set => SetText(value, true); }
-        public void SetTextWithoutNotify(string value) => SetText(value, false);
-        private void SetText(string value, bool notify)
+        public string text
         {
-            value ??= "";
-            if (_text == value) return;
-            _text = value;
-            if (textComponent != null) textComponent.text = value;
-            if (notify) onValueChanged.Invoke(value);
+            get => _text;
+            set
+            {
+                value ??= "";
+                if (_text == value) return;
+                _text = value;
+                if (textComponent != null) textComponent.text = value;
+                onValueChanged.Invoke(value);
+            }
         }
         public bool isFocused { get; private set; }
         public void ActivateInputField() { if (IsActive() && IsInteractable()) isFocused = true; }
@@ -87,7 +88,7 @@ namespace TMPro
         public virtual void OnUpdateSelected(BaseEventData eventData)
         {
             if (!isFocused) return;
-            if (Input.GetKeyDown(KeyCode.Return) || Input.GetKeyDown(KeyCode.KeypadEnter)) { onSubmit.Invoke(_text); DeactivateInputField(); }
+            if (Input.GetKeyDown(KeyCode.Return) || Input.GetKeyDown(KeyCode.KeypadEnter)) DeactivateInputField();
             eventData.Use();
         }
     }

@@ -101,7 +101,6 @@ namespace UnityEngine.UI
                 foreach (var g in t.GetComponents<CanvasGroup>())
                 {
                     if (!g.interactable) return false;
-                    if (g.ignoreParentGroups) return true;
                 }
             return true;
         }
@@ -123,7 +122,6 @@ namespace UnityEngine.UI
     {
         [Serializable] public partial class ToggleEvent : UnityEvent<bool> { }
         public ToggleEvent onValueChanged = new ToggleEvent();
-        public Graphic graphic;
         [SerializeField] private bool _isOn;
         public bool isOn { get => _isOn; set => Set(value, true); }
         public void SetIsOnWithoutNotify(bool value) => Set(value, false);
@@ -143,7 +141,6 @@ namespace UnityEngine.UI
     {
         [Serializable] public partial class SliderEvent : UnityEvent<float> { }
         public SliderEvent onValueChanged = new SliderEvent();
-        public RectTransform fillRect, handleRect;
         [SerializeField] private float _minValue, _maxValue = 1f, _value;
         [SerializeField] private bool _wholeNumbers;
         public float minValue { get => _minValue; set { if (_minValue == value) return; _minValue = value; Set(_value, true); } }
@@ -181,15 +178,17 @@ namespace UnityEngine.UI
         public Text textComponent;
         public Graphic placeholder;
         [SerializeField] private string _text = "";
-        public string text { get => _text; set => SetText(value, true); }
-        public void SetTextWithoutNotify(string value) => SetText(value, false);
-        private void SetText(string value, bool notify)
+        public string text
         {
-            value ??= "";
-            if (_text == value) return;
-            _text = value;
-            if (textComponent != null) textComponent.text = value;
-            if (notify) onValueChanged.Invoke(value);
+            get => _text;
+            set
+            {
+                value ??= "";
+                if (_text == value) return;
+                _text = value;
+                if (textComponent != null) textComponent.text = value;
+                onValueChanged.Invoke(value);
+            }
         }
         public bool isFocused { get; private set; }
         public void ActivateInputField() { if (IsActive() && IsInteractable()) isFocused = true; }
@@ -292,6 +291,7 @@ namespace UnityEngine.UI
     }
 
     /// <summary>No layout runs: the normalized position is the value last set (clamped to 0..1 when Clamped).</summary>
+    [RequireComponent(typeof(RectTransform))]
     public partial class ScrollRect : UIBehaviour
     {
         public enum MovementType { Unrestricted, Elastic, Clamped }
@@ -318,6 +318,7 @@ namespace UnityEngine.UI
         }
     }
 
+    [RequireComponent(typeof(RectTransform))]
     public partial class LayoutElement : UIBehaviour
     {
         public float minWidth = -1, minHeight = -1, preferredWidth = -1, preferredHeight = -1, flexibleWidth = -1, flexibleHeight = -1;
@@ -336,6 +337,7 @@ namespace UnityEngine.UI
     public partial class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
     public partial class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
     public partial class GridLayoutGroup : LayoutGroup { }
+    [RequireComponent(typeof(RectTransform))]
     public partial class ContentSizeFitter : UIBehaviour
     {
         public enum FitMode { Unconstrained, MinSize, PreferredSize }
@@ -374,15 +376,11 @@ namespace UnityEngine.UI
             var root = Element("Slider", null, new Vector2(160, 20), typeof(Slider));
             Element("Background", root.transform, Vector2.zero, typeof(Image)).GetComponent<Image>().sprite = resources.background;
             var fillArea = Element("Fill Area", root.transform, Vector2.zero);
-            var fill = Element("Fill", fillArea.transform, Vector2.zero, typeof(Image));
-            fill.GetComponent<Image>().sprite = resources.standard;
+            Element("Fill", fillArea.transform, Vector2.zero, typeof(Image)).GetComponent<Image>().sprite = resources.standard;
             var handleArea = Element("Handle Slide Area", root.transform, Vector2.zero);
             var handle = Element("Handle", handleArea.transform, new Vector2(20, 0), typeof(Image));
             handle.GetComponent<Image>().sprite = resources.knob;
-            var slider = root.GetComponent<Slider>();
-            slider.fillRect = (RectTransform)fill.transform;
-            slider.handleRect = (RectTransform)handle.transform;
-            slider.targetGraphic = handle.GetComponent<Image>();
+            root.GetComponent<Slider>().targetGraphic = handle.GetComponent<Image>();
             return root;
         }
 
@@ -404,7 +402,6 @@ namespace UnityEngine.UI
 
             var toggle = item.GetComponent<Toggle>();
             toggle.targetGraphic = itemBackground.GetComponent<Image>();
-            toggle.graphic = itemCheckmark.GetComponent<Image>();
             toggle.isOn = true;
             var sb = scrollbar.GetComponent<Scrollbar>();
             sb.handleRect = (RectTransform)handle.transform;
