@@ -49,8 +49,7 @@ namespace UnityEngine.EventSystems
 
     public partial class BaseEventData
     {
-        public BaseEventData(EventSystem eventSystem) { this.eventSystem = eventSystem; }
-        public readonly EventSystem eventSystem;
+        public BaseEventData(EventSystem eventSystem) { }
         public bool used { get; private set; }
         public void Use() => used = true;
     }
