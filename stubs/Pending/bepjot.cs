@@ -45,24 +45,3 @@ public partial class Localization
 }
 public partial class Humanoid { public ItemDrop.ItemData m_shoulderItem; }
 public partial class Inventory { public Inventory(string name, Sprite bkg, int w, int h) { } }
-
-namespace UnityEngine
-{
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-    public partial class Font : Object { }
-    public partial class Texture2D { public Texture2D(int width, int height) { } }
-    public static partial class ImageConversion { public static bool LoadImage(this Texture2D tex, byte[] data) => false; }
-}
-namespace UnityEngine.UI
-{
-    public partial class Text { public string text { get; set; } public Font font { get; set; } public int fontSize { get; set; } public TextAnchor alignment { get; set; } }
-    public partial class InputField
-    {
-        public enum ContentType { Standard, Autocorrected, IntegerNumber, DecimalNumber, Alphanumeric, Name, EmailAddress, Password, Pin, Custom }
-        public Text textComponent { get; set; }
-        public Graphic placeholder { get; set; }
-        public ContentType contentType { get; set; }
-    }
-    public static partial class DefaultControls { public partial struct Resources { } }
-}
-namespace UnityEngine.EventSystems { public partial class PointerEventData { public Vector2 delta { get; set; } } }
