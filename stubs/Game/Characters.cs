@@ -134,9 +134,17 @@ public partial class Humanoid : Character
 {
     public Inventory m_inventory = new Inventory("Inventory", null, 8, 4);
     public ItemDrop.ItemData m_rightItem;
+    public ItemDrop.ItemData m_shoulderItem;
     public Inventory GetInventory() => m_inventory;
     public ItemDrop.ItemData GetRightItem() => m_rightItem;
-    public bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true) { m_rightItem = item; return item != null; }
+
+    /// <summary>Shoulder items (capes, backpacks) go to the shoulder slot, anything else to the right hand.</summary>
+    public bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
+    {
+        if (item == null) return false;
+        if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Shoulder) m_shoulderItem = item; else m_rightItem = item;
+        return true;
+    }
 }
 
 public partial class Player : Humanoid
@@ -249,6 +257,22 @@ public partial class Player : Humanoid
     {
         var interactable = go != null ? go.GetComponentInParent<Interactable>() : null;
         interactable?.Interact(this, hold, alt);
+    }
+
+    /// <summary>Builds a piece where the player may: its creator is this player; a ward is set up in their name.</summary>
+    public bool PlacePiece(Piece piece, Vector3 pos, Quaternion rot, bool doAttack = true)
+    {
+        if (!PrivateArea.CheckAccess(pos, 0f, true, piece.GetComponent<PrivateArea>() != null))
+        {
+            Message(MessageHud.MessageType.Center, "$msg_privatezone");
+            return false;
+        }
+        var placed = Instantiate(piece.gameObject, pos, rot).GetComponent<Piece>();
+        placed.SetCreator(GetPlayerID());
+        var ward = placed.GetComponent<PrivateArea>();
+        if (ward != null) ward.Setup(Game.instance != null && Game.instance.GetPlayerProfile() != null ? Game.instance.GetPlayerProfile().GetName() : GetPlayerName());
+        placed.m_placeEffect.Create(pos, rot, placed.transform);
+        return true;
     }
 
     public void SetControls(Vector3 movedir, bool attack, bool attackHold, bool secondaryAttack, bool secondaryAttackHold, bool block, bool blockHold, bool jump, bool crouch, bool run, bool autoRun, bool dodge)

@@ -10,11 +10,13 @@ public partial class ItemDrop : MonoBehaviour
 {
     public partial class ItemData
     {
+        public enum ItemType { None = 0, Material = 1, Consumable = 2, OneHandedWeapon = 3, Trophy = 13, Shoulder = 17, Utility = 18, Tool = 19 }
         [Serializable]
         public partial class SharedData
         {
             public string m_name = "";
             public string m_description = "";
+            public ItemType m_itemType = ItemType.Material;
             public Sprite[] m_icons = new Sprite[0];
             public int m_maxStackSize = 1;
             public float m_weight = 1f;

@@ -578,8 +578,8 @@ public partial class ZNetView : MonoBehaviour
 }
 
 /// <summary>The prefabs by name and hash, the instance of each loaded ZDO, and networked destroy. Each frame
-/// it loads the ZDOs within the active area of the reference position (and of each peer, on a server)
-/// and unloads instances outside it, as the game does.</summary>
+/// the owned instances' places go into their ZDOs, and the ZDOs within the active area of the reference
+/// position (and of each peer, on a server) are loaded and instances outside it unloaded, as the game does.</summary>
 public partial class ZNetScene : MonoBehaviour
 {
     public static ZNetScene instance;
@@ -590,7 +590,15 @@ public partial class ZNetScene : MonoBehaviour
     public int m_activeArea = 2;
 
     private void Awake() => instance = this;
-    private void OnDestroy() { if (instance == this) instance = null; }
+
+    /// <summary>Leaving the world: every loaded networked object goes with the scene.</summary>
+    private void OnDestroy()
+    {
+        foreach (var view in m_instances.Values.ToArray())
+            if (view) { view.ResetZDO(); DestroyImmediate(view.gameObject); }
+        m_instances.Clear();
+        if (instance == this) instance = null;
+    }
 
     public GameObject GetPrefab(string name) => GetPrefab(name.GetStableHashCode());
     public GameObject GetPrefab(int hash)
@@ -652,8 +660,10 @@ public partial class ZNetScene : MonoBehaviour
         if (ZNet.instance.IsServer()) refs.AddRange(ZNet.instance.m_peers.Select(p => p.m_refPos));
         foreach (var zdo in ZDOMan.instance.m_objectsByID.Values.ToArray())
         {
+            var loaded = FindInstance(zdo);
+            if (loaded != null && zdo.IsOwner()) { zdo.SetPosition(loaded.transform.position); zdo.SetRotation(loaded.transform.rotation); }
             bool near = refs.Any(r => InActiveArea(zdo.GetPosition(), r));
-            var view = FindInstance(zdo);
+            var view = loaded;
             if (near && view == null) CreateObject(zdo);
             else if (!near && view != null && view.gameObject != (Player.m_localPlayer ? Player.m_localPlayer.gameObject : null))
             {

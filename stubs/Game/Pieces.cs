@@ -733,7 +733,7 @@ public partial class Projectile : MonoBehaviour
         Vector3 from = transform.position, to = from + m_vel * dt;
         transform.position = to;
         ShieldGenerator.CheckProjectile(this);
-        if (this == null || !gameObject.activeInHierarchy) return;
+        if (m_nview != null && !m_nview.IsValid()) return;
         var hit = FindObjectsByType<Collider>(FindObjectsSortMode.None).Where(c => c.enabled && !c.transform.IsChildOf(transform) && (m_owner == null || !c.transform.IsChildOf(m_owner.transform)))
             .FirstOrDefault(c => SegmentMeets(from, to, c));
         m_ttl -= dt;
