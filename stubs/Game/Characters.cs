@@ -50,7 +50,6 @@ public partial class Character : MonoBehaviour
     public enum Faction { Players, AnimalsVeg, ForestMonsters, Undead, Demon, MountainMonsters, SeaMonsters, PlainsMonsters, Boss, MistlandsMonsters, Dverger, PlayerSpawned }
     public static readonly List<Character> s_characters = new List<Character>();
     public string m_name = "";
-    public Faction m_faction = Faction.ForestMonsters;
     public float m_health = 100f;
     public ZNetView m_nview;
     public SEMan m_seman;
@@ -173,7 +172,6 @@ public partial class Player : Humanoid
 
     protected override void Awake()
     {
-        m_faction = Faction.Players;
         base.Awake();
         s_players.Add(this);
         m_skills = GetComponent<Skills>() ?? gameObject.AddComponent<Skills>();
@@ -424,7 +422,6 @@ public partial class SEMan
     public static readonly int s_statusEffectResting = "Resting".GetStableHashCode();
     public static readonly int s_statusEffectShelter = "Shelter".GetStableHashCode();
     public static readonly int s_statusEffectWet = "Wet".GetStableHashCode();
-    public static readonly int s_statusEffectRested = "Rested".GetStableHashCode();
 
     public Character m_character;
     public ZNetView m_nview;

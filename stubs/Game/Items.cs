@@ -115,7 +115,6 @@ public partial class Inventory
         }
     }
 
-    public bool RemoveItem(ItemDrop.ItemData item) => m_inventory.Remove(item);
     public bool RemoveOneItem(ItemDrop.ItemData item)
     {
         if (!m_inventory.Contains(item)) return false;

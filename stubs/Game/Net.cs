@@ -59,7 +59,6 @@ public partial class ZDO
     public readonly Dictionary<int, float> m_floats = new Dictionary<int, float>();
     public readonly Dictionary<int, long> m_longs = new Dictionary<int, long>();
     public readonly Dictionary<int, string> m_strings = new Dictionary<int, string>();
-    public readonly Dictionary<int, Vector3> m_vec3 = new Dictionary<int, Vector3>();
     public readonly Dictionary<ZDOExtraData.ConnectionType, ZDOID> m_connections = new Dictionary<ZDOExtraData.ConnectionType, ZDOID>();
 
     public ZDO(ZDOID id, Vector3 position) { m_uid = id; m_position = position; }
@@ -67,7 +66,6 @@ public partial class ZDO
     public bool IsValid() => !m_uid.IsNone();
     public long GetOwner() => m_owner;
     public void SetOwner(long uid) => m_owner = uid;
-    public bool HasOwner() => m_owner != 0L;
     public bool IsOwner() => m_owner == ZDOMan.GetSessionID();
     public int GetPrefab() => m_prefab;
     public void SetPrefab(int prefab) => m_prefab = prefab;
@@ -81,7 +79,6 @@ public partial class ZDO
     public void Set(int hash, float value) => m_floats[hash] = value;
     public void Set(int hash, long value) => m_longs[hash] = value;
     public void Set(int hash, string value) => m_strings[hash] = value;
-    public void Set(int hash, Vector3 value) => m_vec3[hash] = value;
     public void Set(KeyValuePair<int, int> hashPair, ZDOID id) { Set(hashPair.Key, id.UserID); Set(hashPair.Value, (long)id.ID); }
     public void Set(string name, int value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, bool value) => Set(name.GetStableHashCode(), value);
@@ -94,7 +91,6 @@ public partial class ZDO
     public float GetFloat(int hash, float defaultValue = 0f) => m_floats.TryGetValue(hash, out var v) ? v : defaultValue;
     public long GetLong(int hash, long defaultValue = 0L) => m_longs.TryGetValue(hash, out var v) ? v : defaultValue;
     public string GetString(int hash, string defaultValue = "") => m_strings.TryGetValue(hash, out var v) ? v : defaultValue;
-    public Vector3 GetVec3(int hash, Vector3 defaultValue) => m_vec3.TryGetValue(hash, out var v) ? v : defaultValue;
     public ZDOID GetZDOID(KeyValuePair<int, int> hashPair)
     {
         long user = GetLong(hashPair.Key), id = GetLong(hashPair.Value);
@@ -185,36 +181,29 @@ public partial class ZPackage
 
     public ZPackage() { m_writer = new BinaryWriter(m_stream); m_reader = new BinaryReader(m_stream); }
     public ZPackage(byte[] data) : this() { m_stream.Write(data, 0, data.Length); m_stream.Position = 0; }
-    public ZPackage(string base64) : this(Convert.FromBase64String(base64 ?? "")) { }
 
     public void Write(int data) => m_writer.Write(data);
-    public void Write(uint data) => m_writer.Write(data);
     public void Write(long data) => m_writer.Write(data);
     public void Write(float data) => m_writer.Write(data);
-    public void Write(double data) => m_writer.Write(data);
     public void Write(bool data) => m_writer.Write(data);
     public void Write(string data) => m_writer.Write(data ?? "");
     public void Write(byte[] array) { m_writer.Write(array.Length); m_writer.Write(array); }
     public void Write(ZPackage pkg) => Write(pkg.GetArray());
     public void Write(Vector3 v) { m_writer.Write(v.x); m_writer.Write(v.y); m_writer.Write(v.z); }
-    public void Write(Quaternion q) { m_writer.Write(q.x); m_writer.Write(q.y); m_writer.Write(q.z); m_writer.Write(q.w); }
     public void Write(ZDOID id) { m_writer.Write(id.UserID); m_writer.Write(id.ID); }
 
     public int ReadInt() => m_reader.ReadInt32();
     public uint ReadUInt() => m_reader.ReadUInt32();
     public long ReadLong() => m_reader.ReadInt64();
     public float ReadSingle() => m_reader.ReadSingle();
-    public double ReadDouble() => m_reader.ReadDouble();
     public bool ReadBool() => m_reader.ReadBoolean();
     public string ReadString() => m_reader.ReadString();
     public byte[] ReadByteArray() => m_reader.ReadBytes(m_reader.ReadInt32());
     public ZPackage ReadPackage() => new ZPackage(ReadByteArray());
     public Vector3 ReadVector3() => new Vector3(ReadSingle(), ReadSingle(), ReadSingle());
-    public Quaternion ReadQuaternion() => new Quaternion(ReadSingle(), ReadSingle(), ReadSingle(), ReadSingle());
     public ZDOID ReadZDOID() => new ZDOID(ReadLong(), ReadUInt());
 
     public byte[] GetArray() { m_writer.Flush(); return m_stream.ToArray(); }
-    public string GetBase64() => Convert.ToBase64String(GetArray());
     public int GetPos() => (int)m_stream.Position;
     public void SetPos(int pos) => m_stream.Position = pos;
     public int Size() { m_writer.Flush(); return (int)m_stream.Length; }
@@ -228,7 +217,6 @@ public partial class ZRpc
     public ZRpc(ISocket socket) { m_socket = socket; }
     public ISocket GetSocket() => m_socket;
 
-    public void Register(string name, Action<ZRpc> f) => m_functions[name.GetStableHashCode()] = f;
     public void Register<T>(string name, Action<ZRpc, T> f) => m_functions[name.GetStableHashCode()] = f;
 
     public void Invoke(string method, params object[] parameters)
@@ -259,16 +247,13 @@ public partial class ZRpc
             switch (p)
             {
                 case int v: pkg.Write(v); break;
-                case uint v: pkg.Write(v); break;
                 case long v: pkg.Write(v); break;
                 case float v: pkg.Write(v); break;
-                case double v: pkg.Write(v); break;
                 case bool v: pkg.Write(v); break;
                 case string v: pkg.Write(v); break;
                 case byte[] v: pkg.Write(v); break;
                 case ZPackage v: pkg.Write(v); break;
                 case Vector3 v: pkg.Write(v); break;
-                case Quaternion v: pkg.Write(v); break;
                 case ZDOID v: pkg.Write(v); break;
                 case HitData v: v.Serialize(pkg); break;
                 default: throw new ArgumentException("ZRpc can't send a " + p?.GetType().Name);
@@ -276,10 +261,10 @@ public partial class ZRpc
     }
 
     public static object[] Deserialize(Type[] types, ZPackage pkg) => types.Select(object (t) =>
-        t == typeof(int) ? pkg.ReadInt() : t == typeof(uint) ? pkg.ReadUInt() : t == typeof(long) ? pkg.ReadLong()
-        : t == typeof(float) ? pkg.ReadSingle() : t == typeof(double) ? pkg.ReadDouble() : t == typeof(bool) ? pkg.ReadBool()
+        t == typeof(int) ? pkg.ReadInt() : t == typeof(long) ? pkg.ReadLong()
+        : t == typeof(float) ? pkg.ReadSingle() : t == typeof(bool) ? pkg.ReadBool()
         : t == typeof(string) ? pkg.ReadString() : t == typeof(byte[]) ? pkg.ReadByteArray() : t == typeof(ZPackage) ? pkg.ReadPackage()
-        : t == typeof(Vector3) ? pkg.ReadVector3() : t == typeof(Quaternion) ? pkg.ReadQuaternion() : t == typeof(ZDOID) ? pkg.ReadZDOID()
+        : t == typeof(Vector3) ? pkg.ReadVector3() : t == typeof(ZDOID) ? pkg.ReadZDOID()
         : t == typeof(HitData) ? HitData.Deserialize(pkg) : throw new ArgumentException("ZRpc can't read a " + t.Name)).ToArray();
 }
 
@@ -307,9 +292,7 @@ public partial class SyncedList
 {
     public readonly List<string> m_list = new List<string>();
     public void Add(string id) { if (!m_list.Contains(id)) m_list.Add(id); }
-    public void Remove(string id) => m_list.Remove(id);
     public bool Contains(string id) => m_list.Contains(id);
-    public List<string> GetList() => new List<string>(m_list);
 }
 
 public partial class World
@@ -371,8 +354,6 @@ public partial class ZNet : MonoBehaviour
     {
         public string m_name;
         public ZDOID m_characterID;
-        public UserInfo m_userInfo;
-        public Vector3 m_position;
     }
 
     /// <summary>The players in the session: this process's player and each connected peer's.</summary>
@@ -380,9 +361,9 @@ public partial class ZNet : MonoBehaviour
     {
         var list = new List<PlayerInfo>();
         if (Player.m_localPlayer != null)
-            list.Add(new PlayerInfo { m_name = Player.m_localPlayer.GetPlayerName(), m_characterID = m_characterID, m_userInfo = UserInfo.GetLocalUser(), m_position = Player.m_localPlayer.transform.position });
+            list.Add(new PlayerInfo { m_name = Player.m_localPlayer.GetPlayerName(), m_characterID = m_characterID });
         foreach (var p in m_peers)
-            if (!p.m_server) list.Add(new PlayerInfo { m_name = p.m_playerName, m_characterID = p.m_characterID, m_position = p.m_refPos });
+            if (!p.m_server) list.Add(new PlayerInfo { m_name = p.m_playerName, m_characterID = p.m_characterID });
         return list;
     }
 
@@ -448,9 +429,6 @@ public partial class ZRoutedRpc
 
     public void Register(string name, Action<long> f) => m_functions[name.GetStableHashCode()] = f;
     public void Register<T>(string name, Action<long, T> f) => m_functions[name.GetStableHashCode()] = f;
-    public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name.GetStableHashCode()] = f;
-    public void Register<T, U, V>(string name, Action<long, T, U, V> f) => m_functions[name.GetStableHashCode()] = f;
-    public void Unregister(string name) => m_functions.Remove(name.GetStableHashCode());
 
     public void InvokeRoutedRPC(string methodName, params object[] parameters) => InvokeRoutedRPC(GetServerPeerID(), methodName, parameters);
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters) => InvokeRoutedRPC(targetPeerID, ZDOID.None, methodName, parameters);
@@ -527,7 +505,6 @@ public partial class ZNetView : MonoBehaviour
     public const long Everybody = 0L;
     public static ZDO m_initZDO;
     public static bool m_useInitZDO;
-    public bool m_persistent = true;
     public ZDO m_zdo;
     public readonly Dictionary<int, Delegate> m_functions = new Dictionary<int, Delegate>();
 
@@ -552,14 +529,12 @@ public partial class ZNetView : MonoBehaviour
     public void ResetZDO() => m_zdo = null;
     public bool IsValid() => m_zdo != null && m_zdo.IsValid();
     public bool IsOwner() => IsValid() && m_zdo.IsOwner();
-    public bool HasOwner() => IsValid() && m_zdo.HasOwner();
     public void ClaimOwnership() { if (IsValid() && !IsOwner()) m_zdo.SetOwner(ZDOMan.GetSessionID()); }
 
     public void Register(string name, Action<long> f) => m_functions[name.GetStableHashCode()] = f;
     public void Register<T>(string name, Action<long, T> f) => m_functions[name.GetStableHashCode()] = f;
     public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name.GetStableHashCode()] = f;
     public void Register<T, U, V>(string name, Action<long, T, U, V> f) => m_functions[name.GetStableHashCode()] = f;
-    public void Unregister(string name) => m_functions.Remove(name.GetStableHashCode());
 
     /// <summary>Calls the object's function on its owner.</summary>
     public void InvokeRPC(string method, params object[] parameters)
@@ -584,7 +559,6 @@ public partial class ZNetScene : MonoBehaviour
 {
     public static ZNetScene instance;
     public List<GameObject> m_prefabs = new List<GameObject>();
-    public List<GameObject> m_nonNetViewPrefabs = new List<GameObject>();
     public readonly Dictionary<int, GameObject> m_namedPrefabs = new Dictionary<int, GameObject>();
     public readonly Dictionary<ZDO, ZNetView> m_instances = new Dictionary<ZDO, ZNetView>();
     public int m_activeArea = 2;
@@ -604,7 +578,7 @@ public partial class ZNetScene : MonoBehaviour
     public GameObject GetPrefab(int hash)
     {
         if (m_namedPrefabs.TryGetValue(hash, out var prefab) && prefab) return prefab;
-        prefab = m_prefabs.Concat(m_nonNetViewPrefabs).FirstOrDefault(p => p && p.name.GetStableHashCode() == hash);
+        prefab = m_prefabs.FirstOrDefault(p => p && p.name.GetStableHashCode() == hash);
         if (prefab) m_namedPrefabs[hash] = prefab;
         return prefab;
     }

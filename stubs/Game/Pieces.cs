@@ -35,7 +35,6 @@ public partial class EffectList
 public partial class StaticTarget : MonoBehaviour
 {
     public bool m_primaryTarget;
-    public bool m_randomTarget = true;
     public Vector3 GetCenter() => transform.position;
 }
 
@@ -419,12 +418,16 @@ public partial class Container : MonoBehaviour, Interactable, Hoverable
         return true;
     }
 
-    public void RPC_RequestOpen(long uid, long playerID) { if (m_nview.IsOwner()) m_nview.InvokeRPC(uid, "OpenRespons", true); }
+    /// <summary>The owner hands the chest (its ownership) to the asker.</summary>
+    public void RPC_RequestOpen(long uid, long playerID)
+    {
+        if (!m_nview.IsOwner()) return;
+        m_nview.GetZDO().SetOwner(uid);
+        m_nview.InvokeRPC(uid, "OpenRespons", true);
+    }
     public void RPC_OpenRespons(long uid, bool granted)
     {
-        if (!granted || Player.m_localPlayer == null) return;
-        m_nview.ClaimOwnership();
-        InventoryGui.instance?.Show(this);
+        if (granted && Player.m_localPlayer != null) InventoryGui.instance?.Show(this);
     }
 
     public string GetHoverText()

@@ -127,10 +127,9 @@ public partial class Localization
 
 public partial class UserInfo
 {
-    public string Name = "";
     public string UserId = "";
     /// <summary>The platform user running this game; the host may set its id (e.g. to an admin-listed one).</summary>
-    public static UserInfo s_localUser = new UserInfo { Name = "Player", UserId = "Steam_0" };
+    public static UserInfo s_localUser = new UserInfo { UserId = "Steam_0" };
     public static UserInfo GetLocalUser() => s_localUser;
 }
 

@@ -59,7 +59,6 @@ public partial class SpawnSystem : MonoBehaviour
 {
     public partial class SpawnData
     {
-        public string m_name = "";
         public bool m_enabled = true;
         public GameObject m_prefab;
         public float m_spawnInterval = 100f;
@@ -167,7 +166,6 @@ public partial class RandomEvent
     public string m_name = "";
     public bool m_enabled = true;
     public bool m_nearBaseOnly = true;
-    public float m_duration = 60f;
     public Vector3 m_pos;
     public float m_time;
     public RandomEvent Clone() => (RandomEvent)MemberwiseClone();
@@ -281,7 +279,6 @@ public partial class EnvMan : MonoBehaviour
     public EnvSetup m_currentEnv = new EnvSetup { m_name = "Clear" };
     private void Awake() => instance = this;
     private void OnDestroy() { if (instance == this) instance = null; }
-    public EnvSetup GetCurrentEnvironment() => m_currentEnv;
     public static bool IsWet() => instance != null && instance.m_currentEnv.m_isWet;
     public static bool IsFreezing() => instance != null && instance.m_currentEnv.m_isFreezing;
 }
