@@ -77,8 +77,8 @@ namespace WardMeBruh.Items
             // Build initial requirement list from loaded file values
             var reqs = ParseToRequirementConfigs(def.RecipeConfig.Value);
 
-            // Active initial state: enable if progression system is enabled AND mode is not Vanilla
-            bool isActive = ConfigRegistry.EnableProgressionSystem.Value && ConfigRegistry.ActiveProgressionMode.Value != ProgressionMode.Vanilla;
+            // Active initial state: enable if progression system is enabled AND mode uses keystones (not WorldBossKeys)
+            bool isActive = ConfigRegistry.EnableProgressionSystem.Value && ConfigRegistry.ActiveProgressionMode.Value != ProgressionMode.WorldBossKeys;
 
             // A station value that maps to no prefab becomes "none", meaning no station is
             // required.
@@ -474,7 +474,7 @@ namespace WardMeBruh.Items
             }
 
             // Unlike registration, this also disables the recipe when the station is None.
-            bool isActive = ConfigRegistry.EnableProgressionSystem.Value && ConfigRegistry.ActiveProgressionMode.Value != ProgressionMode.Vanilla && def.StationConfig.Value != ItemManager.CraftingTable.None;
+            bool isActive = ConfigRegistry.EnableProgressionSystem.Value && ConfigRegistry.ActiveProgressionMode.Value != ProgressionMode.WorldBossKeys && def.StationConfig.Value != ItemManager.CraftingTable.None;
 
             if (customItem.Recipe != null && customItem.Recipe.Recipe != null)
             {

@@ -984,7 +984,7 @@ namespace WardMeBruh.Networking
 
                 if (playerId != 0 && !string.IsNullOrEmpty(playerName))
                 {
-                    PlayerRegistryService.RegisterAndPersistPlayer(playerId, playerName, save: false);
+                    PlayerRegistryService.RegisterAndPersistPlayer(playerId, playerName, broadcast: false);
                 }
             }
 
@@ -1000,7 +1000,7 @@ namespace WardMeBruh.Networking
 
             if (playerId != 0 && !string.IsNullOrEmpty(playerName))
             {
-                PlayerRegistryService.RegisterAndPersistPlayer(playerId, playerName, save: false);
+                PlayerRegistryService.RegisterAndPersistPlayer(playerId, playerName, broadcast: false);
                 WardMeBruh.Log.Info($"[Network] Received player update from server: '{playerName}' (ID: {playerId})");
             }
         }

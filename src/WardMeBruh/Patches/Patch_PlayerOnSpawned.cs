@@ -23,7 +23,7 @@ namespace WardMeBruh.Patches
                 if (playerId != 0 && !string.IsNullOrEmpty(playerName))
                 {
                     // The name is overwritten so a renamed character replaces its stored name.
-                    PlayerRegistryService.RegisterAndPersistPlayer(playerId, playerName, overwriteName: true);
+                    PlayerRegistryService.RegisterAndPersistPlayer(playerId, playerName, true);
                     WardNetworkRouter.RegisterPlayerWithServer(playerId, playerName);
                     // Requests a registry sync right after registering.
                     WardNetworkRouter.RequestRegistrySync();

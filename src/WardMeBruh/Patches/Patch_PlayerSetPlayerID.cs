@@ -17,7 +17,7 @@ namespace WardMeBruh.Patches
             // repeats it and also requests a sync.
             if (playerID != 0 && !string.IsNullOrEmpty(name))
             {
-                PlayerRegistryService.RegisterAndPersistPlayer(playerID, name, overwriteName: true);
+                PlayerRegistryService.RegisterAndPersistPlayer(playerID, name, true);
                 WardNetworkRouter.RegisterPlayerWithServer(playerID, name);
             }
         }

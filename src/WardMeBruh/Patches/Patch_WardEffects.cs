@@ -1,6 +1,7 @@
 using HarmonyLib;
 using UnityEngine;
 using WardMeBruh.Configuration;
+using WardMeBruh.Models;
 using WardMeBruh.Services;
 using static WardMeBruh.WardMeBruh;
 

@@ -177,7 +177,7 @@ namespace WardMeBruh.Services
                 return false;
             }
 
-            if (mode == ProgressionMode.Bosses)
+            if (mode == ProgressionMode.WorldBossKeys)
             {
                 return IsBossDefeated(config.BossKeyConfig.Value, player);
             }
@@ -532,7 +532,7 @@ namespace WardMeBruh.Services
                 return false;
             }
 
-            if (ConfigRegistry.ActiveProgressionMode.Value == ProgressionMode.Hybrid || ConfigRegistry.ActiveProgressionMode.Value == ProgressionMode.Bosses)
+            if (ConfigRegistry.ActiveProgressionMode.Value == ProgressionMode.Hybrid || ConfigRegistry.ActiveProgressionMode.Value == ProgressionMode.WorldBossKeys)
             {
                 if (!IsBossDefeated(config.BossKeyConfig.Value, player))
                 {
@@ -641,8 +641,8 @@ namespace WardMeBruh.Services
                 return refundItems;
             }
 
-            // Physical extension wards (ExtraWard) drop zero runes.
-            if (wardZdo.GetInt(WardZdoKeys.WardType, (int)WardType.Primary) == (int)WardType.ExtraWard)
+            // Physical extension wards (Extension) drop zero runes.
+            if (wardZdo.GetInt(WardZdoKeys.WardType, (int)WardType.Main) == (int)WardType.Extension)
             {
                 return refundItems;
             }

@@ -28,7 +28,7 @@ namespace WardMeBruh.Services
         public static ZDO GetEffectiveWardZdo(ZDO zdo)
         {
             if (zdo == null || !zdo.IsValid()) return null;
-            int currentType = zdo.GetInt(WardZdoKeys.WardType, (int)WardType.MainWard);
+            int currentType = zdo.GetInt(WardZdoKeys.WardType, (int)WardType.Main);
             if (currentType == (int)WardType.SubWard) return zdo;
 
             ZDO effective = zdo;
@@ -60,7 +60,7 @@ namespace WardMeBruh.Services
                         ZDO pZdo = area.m_nview.GetZDO();
                         // Links only to main wards, so an extension never parents to another
                         // extension or to a sub-ward.
-                        if (pZdo.m_uid == effective.m_uid || pZdo.GetInt(WardZdoKeys.WardType, (int)WardType.MainWard) != (int)WardType.MainWard) continue;
+                        if (pZdo.m_uid == effective.m_uid || pZdo.GetInt(WardZdoKeys.WardType, (int)WardType.Main) != (int)WardType.Main) continue;
 
                         float pRadius = WardQueryService.GetWardRadius(area);
                         if (Utils.DistanceXZ(area.transform.position, extPos) <= pRadius + extRadius)
@@ -222,7 +222,7 @@ namespace WardMeBruh.Services
                 PrivateArea effectiveWard = GetEffectiveWard(area);
                 if (effectiveWard == null || effectiveWard.m_nview == null || !effectiveWard.m_nview.IsValid()) continue;
 
-                int type = effectiveWard.m_nview.GetZDO().GetInt(WardZdoKeys.WardType, (int)WardType.MainWard);
+                int type = effectiveWard.m_nview.GetZDO().GetInt(WardZdoKeys.WardType, (int)WardType.Main);
                 float areaRadius = WardQueryService.GetWardRadius(effectiveWard);
 
                 if (type == (int)WardType.SubWard)
@@ -262,7 +262,7 @@ namespace WardMeBruh.Services
                 PrivateArea area = PrivateArea.m_allAreas[i];
                 if (area == null || area.m_nview == null || !area.m_nview.IsValid() || !area.IsEnabled()) continue;
 
-                if (area.m_nview.GetZDO().GetInt(WardZdoKeys.WardType, (int)WardType.MainWard) != (int)WardType.SubWard) continue;
+                if (area.m_nview.GetZDO().GetInt(WardZdoKeys.WardType, (int)WardType.Main) != (int)WardType.SubWard) continue;
                 if (!WardQueryService.IsInsideWard(area, pos)) continue;
 
                 float d = Utils.DistanceXZ(area.transform.position, pos);

@@ -756,7 +756,7 @@ namespace WardMeBruh.Services
 
             // Parent authority override
             int type = wardZdo.GetInt(WardZdoKeys.WardType, 0);
-            if (type == (int)WardType.Regional)
+            if (type == (int)WardType.Extension)
             {
                 ZDOID parentId = wardZdo.GetZDOID(WardZdoKeys.ParentWard);
                 if (parentId != ZDOID.None)
@@ -891,7 +891,7 @@ namespace WardMeBruh.Services
             if (!ownerAuthority)
             {
                 int type = wardZdo.GetInt(WardZdoKeys.WardType, 0);
-                if (type == (int)WardType.Regional)
+                if (type == (int)WardType.Extension)
                 {
                     ZDOID parentId = wardZdo.GetZDOID(WardZdoKeys.ParentWard);
                     if (parentId != ZDOID.None)
@@ -1140,13 +1140,13 @@ namespace WardMeBruh.Services
             RegisterPermission(new FeaturePermission("core.dome_access", "$wmb_perm_core_dome_access_name",
                 WardCapabilityCategory.Core, "$wmb_perm_core_dome_access_desc", WardRole.Guest, sortOrder: 0));
             RegisterPermission(new FeaturePermission("core.benefits", "$wmb_perm_core_benefits_name",
-                WardCapabilityCategory.Core, "$wmb_perm_core_benefits_desc", WardRole.Resident, sortOrder: 1, slotRune: WardRune.Isa));
+                WardCapabilityCategory.Core, "$wmb_perm_core_benefits_desc", WardRole.Resident, sortOrder: 1, requiredRune: WardRune.Isa));
             RegisterPermission(new FeaturePermission("core.building", "$wmb_perm_core_building_name",
                 WardCapabilityCategory.Core, "$wmb_perm_core_building_desc", WardRole.Resident, sortOrder: 2));
             RegisterPermission(new FeaturePermission("core.farming", "$wmb_perm_core_farming_name",
-                WardCapabilityCategory.Core, "$wmb_perm_core_farming_desc", WardRole.Resident, sortOrder: 3, slotRune: WardRune.Uruz));
+                WardCapabilityCategory.Core, "$wmb_perm_core_farming_desc", WardRole.Resident, sortOrder: 3, requiredRune: WardRune.Uruz));
             RegisterPermission(new FeaturePermission("core.harvest", "$wmb_perm_core_harvest_name",
-                WardCapabilityCategory.Core, "$wmb_perm_core_harvest_desc", WardRole.Resident, sortOrder: 4, slotRune: WardRune.Uruz));
+                WardCapabilityCategory.Core, "$wmb_perm_core_harvest_desc", WardRole.Resident, sortOrder: 4, requiredRune: WardRune.Uruz));
             RegisterPermission(new FeaturePermission("core.view_gui", "$wmb_perm_core_view_gui_name",
                 WardCapabilityCategory.Core, "$wmb_perm_core_view_gui_desc", WardRole.Resident, sortOrder: 5));
             RegisterPermission(new FeaturePermission("core.power", "$wmb_perm_core_power_name",
@@ -1166,33 +1166,33 @@ namespace WardMeBruh.Services
             RegisterPermission(new FeaturePermission("access.chests", "$wmb_perm_access_chests_name",
                 WardCapabilityCategory.Access, "$wmb_perm_access_chests_desc", WardRole.Manager, sortOrder: 11));
             RegisterPermission(new FeaturePermission("access.portals", "$wmb_perm_access_portals_name",
-                WardCapabilityCategory.Access, "$wmb_perm_access_portals_desc", WardRole.Manager, sortOrder: 12, slotRune: WardRune.Uruz));
+                WardCapabilityCategory.Access, "$wmb_perm_access_portals_desc", WardRole.Manager, sortOrder: 12, requiredRune: WardRune.Uruz));
 
             // Defenses
             RegisterPermission(new FeaturePermission("defenses.dome_size", "$wmb_perm_defenses_dome_size_name",
                 WardCapabilityCategory.Defenses, "$wmb_perm_defenses_dome_size_desc", WardRole.Owner, sortOrder: 19));
             RegisterPermission(new FeaturePermission("defenses.combat", "$wmb_perm_defenses_combat_name",
-                WardCapabilityCategory.Defenses, "$wmb_perm_defenses_combat_desc", WardRole.Manager, sortOrder: 20, slotRune: WardRune.Thurisaz));
+                WardCapabilityCategory.Defenses, "$wmb_perm_defenses_combat_desc", WardRole.Manager, sortOrder: 20, requiredRune: WardRune.Thurisaz));
             RegisterPermission(new FeaturePermission("defenses.camouflage", "$wmb_perm_defenses_camouflage_name",
-                WardCapabilityCategory.Defenses, "$wmb_perm_defenses_camouflage_desc", WardRole.Manager, sortOrder: 21, slotRune: WardRune.Sowilo));
+                WardCapabilityCategory.Defenses, "$wmb_perm_defenses_camouflage_desc", WardRole.Manager, sortOrder: 21, requiredRune: WardRune.Sowilo));
             RegisterPermission(new FeaturePermission("defenses.biome", "$wmb_perm_defenses_biome_name",
-                WardCapabilityCategory.Defenses, "$wmb_perm_defenses_biome_desc", WardRole.Manager, sortOrder: 22, slotRune: WardRune.Uruz));
+                WardCapabilityCategory.Defenses, "$wmb_perm_defenses_biome_desc", WardRole.Manager, sortOrder: 22, requiredRune: WardRune.Uruz));
             RegisterPermission(new FeaturePermission("defenses.tames", "$wmb_perm_defenses_tames_name",
-                WardCapabilityCategory.Defenses, "$wmb_perm_defenses_tames_desc", WardRole.Manager, sortOrder: 23, slotRune: WardRune.Fehu));
+                WardCapabilityCategory.Defenses, "$wmb_perm_defenses_tames_desc", WardRole.Manager, sortOrder: 23, requiredRune: WardRune.Fehu));
 
             // Upkeep
             RegisterPermission(new FeaturePermission("upkeep.repair", "$wmb_perm_upkeep_repair_name",
-                WardCapabilityCategory.Upkeep, "$wmb_perm_upkeep_repair_desc", WardRole.Manager, sortOrder: 30, slotRune: WardRune.Thurisaz));
+                WardCapabilityCategory.Upkeep, "$wmb_perm_upkeep_repair_desc", WardRole.Manager, sortOrder: 30, requiredRune: WardRune.Thurisaz));
             RegisterPermission(new FeaturePermission("upkeep.autofuel", "$wmb_perm_upkeep_autofuel_name",
-                WardCapabilityCategory.Upkeep, "$wmb_perm_upkeep_autofuel_desc", WardRole.Manager, sortOrder: 31, slotRune: WardRune.Uruz));
+                WardCapabilityCategory.Upkeep, "$wmb_perm_upkeep_autofuel_desc", WardRole.Manager, sortOrder: 31, requiredRune: WardRune.Uruz));
             RegisterPermission(new FeaturePermission("upkeep.autodoors", "$wmb_perm_upkeep_autodoors_name",
-                WardCapabilityCategory.Upkeep, "$wmb_perm_upkeep_autodoors_desc", WardRole.Manager, sortOrder: 32, slotRune: WardRune.Fehu));
+                WardCapabilityCategory.Upkeep, "$wmb_perm_upkeep_autodoors_desc", WardRole.Manager, sortOrder: 32, requiredRune: WardRune.Fehu));
             RegisterPermission(new FeaturePermission("upkeep.perks", "$wmb_perm_upkeep_perks_name",
-                WardCapabilityCategory.Upkeep, "$wmb_perm_upkeep_perks_desc", WardRole.Manager, sortOrder: 33, slotRune: WardRune.Isa));
+                WardCapabilityCategory.Upkeep, "$wmb_perm_upkeep_perks_desc", WardRole.Manager, sortOrder: 33, requiredRune: WardRune.Isa));
             RegisterPermission(new FeaturePermission("upkeep.waterdrain", "$wmb_perm_upkeep_waterdrain_name",
-                WardCapabilityCategory.Upkeep, "$wmb_perm_upkeep_waterdrain_desc", WardRole.Manager, sortOrder: 34, slotRune: WardRune.Laguz));
+                WardCapabilityCategory.Upkeep, "$wmb_perm_upkeep_waterdrain_desc", WardRole.Manager, sortOrder: 34, requiredRune: WardRune.Laguz));
             RegisterPermission(new FeaturePermission("upkeep.security", "$wmb_perm_upkeep_security_name",
-                WardCapabilityCategory.Upkeep, "$wmb_perm_upkeep_security_desc", WardRole.Manager, sortOrder: 35, slotRune: WardRune.Hagalaz));
+                WardCapabilityCategory.Upkeep, "$wmb_perm_upkeep_security_desc", WardRole.Manager, sortOrder: 35, requiredRune: WardRune.Hagalaz));
 
             // Personnel
             RegisterPermission(new FeaturePermission("personnel.roster", "$wmb_perm_personnel_roster_name",

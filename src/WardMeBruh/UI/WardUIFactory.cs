@@ -154,7 +154,7 @@ namespace WardMeBruh.UI
             headerObj.transform.SetParent(inner.transform, false);
             Image headerBg = headerObj.GetComponent<Image>();
             headerBg.color = WardColorPalette.CardHeader;
-            headerObj.SetLayoutDimensions(preferredHeight: 28f);
+            headerObj.SetLayoutDimensions(preferredWidth: -1f, preferredHeight: 28f);
 
             // Header text
             GameObject titleObj = new GameObject("HeaderText", typeof(RectTransform), typeof(TextMeshProUGUI), typeof(WardTextElement));
@@ -199,7 +199,7 @@ namespace WardMeBruh.UI
         {
             GameObject row = new GameObject($"Row_{labelText}", typeof(RectTransform), typeof(Image), typeof(HorizontalLayoutGroup), typeof(LayoutElement));
             row.transform.SetParent(parent, false);
-            row.SetLayoutDimensions(preferredHeight: rowHeight);
+            row.SetLayoutDimensions(preferredWidth: -1f, preferredHeight: rowHeight);
 
             Image bg = row.GetComponent<Image>();
             // The new row is already parented, so childCount counts it too. The first row gets
@@ -255,7 +255,7 @@ namespace WardMeBruh.UI
         /// <summary>
         /// Replaces legacy Text child with an anchor-filled TextMeshPro child for crisp premium text with auto dynamic button width.
         /// </summary>
-        public static TextMeshProUGUI SetupButtonText(GameObject btnObj, string text, float fontSize = 13f, Color? color = null, TextAlignmentOptions alignment = TextAlignmentOptions.Center, bool autoResizeWidth = true)
+        public static TextMeshProUGUI SetupButtonText(GameObject btnObj, string text, float fontSize = 13f, Color? color = null, TextAlignmentOptions alignment = TextAlignmentOptions.Center, bool autoResizeWidth = true, bool removeOverlay = false, bool bold = false)
         {
             // Returns null for a missing button so callers can chain without a null check of their
             // own.
@@ -289,6 +289,7 @@ namespace WardMeBruh.UI
                     {
                         AttachOrUpdateAutoResizer(btnObj, existing);
                     }
+                    ApplyTextOptions(btnObj, existing, removeOverlay, bold);
                     return existing;
                 }
                 textObj = new GameObject("Text", typeof(RectTransform));
@@ -321,7 +322,22 @@ namespace WardMeBruh.UI
                 AttachOrUpdateAutoResizer(btnObj, tmp);
             }
 
+            ApplyTextOptions(btnObj, tmp, removeOverlay, bold);
             return tmp;
+        }
+
+        /// <summary>
+        /// Bold sets the label bold. Remove overlay hides the child images drawn over the label;
+        /// the button's own background stays.
+        /// </summary>
+        private static void ApplyTextOptions(GameObject btnObj, TextMeshProUGUI tmp, bool removeOverlay, bool bold)
+        {
+            if (bold) tmp.fontStyle |= FontStyles.Bold;
+            if (!removeOverlay) return;
+            foreach (Image overlay in btnObj.GetComponentsInChildren<Image>(true))
+            {
+                if (overlay.gameObject != btnObj) overlay.enabled = false;
+            }
         }
 
         private static void AttachOrUpdateAutoResizer(GameObject btnObj, TextMeshProUGUI tmp)

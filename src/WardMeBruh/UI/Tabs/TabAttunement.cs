@@ -456,7 +456,7 @@ namespace WardMeBruh.UI.Tabs
             {
                 WardFeature.ProtectCrops                  => "$wmb_feature_protect_crops".Localize(),
                 WardFeature.PickableHarvestProtection     => "$wmb_perm_core_harvest_name".Localize(),
-                WardFeature.TameProtection                => "$wmb_perm_defenses_tames_name".Localize(),
+                WardFeature.ProtectTames                => "$wmb_perm_defenses_tames_name".Localize(),
                 WardFeature.PortalAccess                  => "$wmb_perm_access_portals_name".Localize(),
                 WardFeature.PushbackForce                 => "$wmb_defenses_pushback".Localize(),
                 WardFeature.CreatureShock                 => "$wmb_defenses_shock_creatures".Localize(),
@@ -465,7 +465,7 @@ namespace WardMeBruh.UI.Tabs
                 WardFeature.WaterDrain                    => "$wmb_perm_upkeep_waterdrain_name".Localize(),
                 WardFeature.AreaRepair                    => "$wmb_perm_upkeep_repair_name".Localize(),
                 WardFeature.FoodFreeze                    => "$wmb_defenses_food_freeze".Localize(),
-                WardFeature.AutoDoors                     => "$wmb_perm_upkeep_autodoors_name".Localize(),
+                WardFeature.AutoCloseDoors                     => "$wmb_perm_upkeep_autodoors_name".Localize(),
                 WardFeature.SnowShield                    => "$wmb_feature_snow_shield".Localize(),
                 WardFeature.PassiveBubble                 => "$wmb_feature_passive_bubble".Localize(),
                 WardFeature.WeatherRoof                   => "$wmb_feature_weather_roof".Localize(),
@@ -518,7 +518,7 @@ namespace WardMeBruh.UI.Tabs
                 long localPlayerId = Player.m_localPlayer != null ? Player.m_localPlayer.GetPlayerID() : 0L;
 
                 // A ward with no stored type is treated as a Core ward.
-                WardType type = (WardType)zdo.GetInt(WardZdoKeys.WardType, (int)WardType.Core);
+                WardType type = (WardType)zdo.GetInt(WardZdoKeys.WardType, (int)WardType.Main);
                 // Attunement state is read from the effective ZDO, so an extension shows the ranks
                 // of the ward it resolves to.
                 var effectiveZdo = WardQueryService.GetEffectiveWardZdo(zdo);
@@ -586,7 +586,7 @@ namespace WardMeBruh.UI.Tabs
                         cardUi.SetStatusBadge?.Invoke(attunedText, badgeColor);
 
                         var unlockMode = ConfigRegistry.ActiveProgressionMode.Value;
-                        bool showBoss = unlockMode == ProgressionMode.BossTrophies || unlockMode == ProgressionMode.Hybrid;
+                        bool showBoss = unlockMode == ProgressionMode.WorldBossKeys || unlockMode == ProgressionMode.Hybrid;
                         bool showKeystone = unlockMode == ProgressionMode.RunicKeystones || unlockMode == ProgressionMode.Hybrid;
 
                         string colorGreen = ColorUtility.ToHtmlStringRGB(WardColorPalette.ValheimGreen);
@@ -979,7 +979,7 @@ namespace WardMeBruh.UI.Tabs
                         continue;
                     }
 
-                    int type = zdo.GetInt(WardZdoKeys.WardType, (int)WardType.Core);
+                    int type = zdo.GetInt(WardZdoKeys.WardType, (int)WardType.Main);
                     var parentId = zdo.GetZDOID(WardZdoKeys.ParentWard);
                     // Only loaded areas whose ZDO marks them as an extension of this ward get
                     // their stones updated.

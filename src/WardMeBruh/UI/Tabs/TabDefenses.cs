@@ -611,8 +611,8 @@ namespace WardMeBruh.UI.Tabs
 
                 // Area of the circle, rounded to whole m² with thousands separators: a 40 m radius
                 // gives ~5,027 m².
-                float area = Mathf.PI * currentRadius * currentRadius;
-                _setAreaBadge?.Invoke($"~{Mathf.RoundToInt(area):N0} m²", WardColorPalette.ValheimBeige);
+                float areaSize = Mathf.PI * currentRadius * currentRadius;
+                _setAreaBadge?.Invoke($"~{Mathf.RoundToInt(areaSize):N0} m²", WardColorPalette.ValheimBeige);
 
                 float currentPush = zdo.GetFloat(WardZdoKeys.PushbackForce, 0f);
                 _setPushbackSlider?.Invoke(currentPush);

@@ -138,7 +138,7 @@ namespace WardMeBruh.UI.Tabs
             string ownerName = zdo.GetString(ZDOVars.s_creatorName, ownerNamePlaceholder);
             
             // A missing ward type reads as a main ward, which gets no suffix.
-            WardType type = (WardType)zdo.GetInt(WardZdoKeys.WardType, (int)WardType.MainWard);
+            WardType type = (WardType)zdo.GetInt(WardZdoKeys.WardType, (int)WardType.Main);
             string ownerDisplay = ownerName;
             if (type == WardType.SubWard)
             {
@@ -152,9 +152,9 @@ namespace WardMeBruh.UI.Tabs
             _setOwnerBadge?.Invoke(ownerDisplay, WardColorPalette.ValheimBeige);
 
             bool isAdmin = WardPermissions.IsAdmin(playerId);
-            // Architect and every role ranked above it are shown in amber. Lower roles are shown
+            // Manager and every role ranked above it are shown in amber. Lower roles are shown
             // in ice blue. This relies on the enum order of WardRole.
-            Color clearanceColor = role >= WardRole.Architect 
+            Color clearanceColor = role >= WardRole.Manager 
                 ? WardColorPalette.GoldAmber 
                 : WardColorPalette.IceBlue;
 
