@@ -1,5 +1,6 @@
 using HarmonyLib;
 using UnityEngine;
+using WardMeBruh.Configuration;
 using WardMeBruh.Models;
 using WardMeBruh.Services;
 

@@ -326,7 +326,7 @@ namespace WardMeBruh.UI
             if (_subwardBtn != null && pendingWard != null && pendingWard.m_nview != null && pendingWard.m_nview.IsValid())
             {
                 var coveringZdo = coveringWard != null && coveringWard.m_nview != null && coveringWard.m_nview.IsValid() ? coveringWard.m_nview.GetZDO() : null;
-                float maxAllowed = WardMeBruh.Services.WardQueryService.GetMaxAllowedSubWardRadius(pendingWard.m_nview.GetZDO(), pendingWard.transform.position, coveringZdo);
+                float maxAllowed = global::WardMeBruh.Services.WardQueryService.GetMaxAllowedSubWardRadius(pendingWard.m_nview.GetZDO(), pendingWard.transform.position, coveringZdo);
                 // A sub-ward needs at least 1 unit of radius; otherwise only extend stays
                 // available. If the pending ward is invalid, the previous interactable state is
                 // kept.
@@ -405,7 +405,7 @@ namespace WardMeBruh.UI
 
             // Links to the effective ward rather than the covering one, so placing inside an
             // extension attaches to the same base instead of chaining.
-            var effectiveParent = WardMeBruh.Services.WardQueryService.GetEffectiveWardZdo(parentZdo);
+            var effectiveParent = global::WardMeBruh.Services.WardQueryService.GetEffectiveWardZdo(parentZdo);
             if (effectiveParent == null) effectiveParent = parentZdo;
 
             zdo.Set(WardZdoKeys.ParentWard, effectiveParent.m_uid);
@@ -441,7 +441,7 @@ namespace WardMeBruh.UI
                 stones.UpdateStones(runes);
             }
 
-            WardMeBruh.Services.WardRegistryManager.Instance.RegisterOrUpdate(zdo);
+            global::WardMeBruh.Services.WardRegistryManager.Instance.RegisterOrUpdate(zdo);
 
             WardMeBruh.Log.Info($"[Extension Ward] Linked Ward {zdo.m_uid} to Base {effectiveParent.m_uid} ('{parentName}')");
 
@@ -449,7 +449,7 @@ namespace WardMeBruh.UI
             // update is enough.
             if (ZNet.instance != null && !ZNet.instance.IsServer())
             {
-                WardMeBruh.Networking.WardNetworkRouter.SendRegisterWard(zdo.m_uid);
+                global::WardMeBruh.Networking.WardNetworkRouter.SendRegisterWard(zdo.m_uid);
             }
         }
 
@@ -463,7 +463,7 @@ namespace WardMeBruh.UI
             var zdo = pendingWard.m_nview.GetZDO();
             var parentZdo = coveringWard.m_nview.GetZDO();
 
-            var effectiveParent = WardMeBruh.Services.WardQueryService.GetEffectiveWardZdo(parentZdo);
+            var effectiveParent = global::WardMeBruh.Services.WardQueryService.GetEffectiveWardZdo(parentZdo);
             if (effectiveParent == null) effectiveParent = parentZdo;
 
             zdo.Set(WardZdoKeys.ParentWard, effectiveParent.m_uid);
@@ -471,7 +471,7 @@ namespace WardMeBruh.UI
             // a sub-ward of that parent.
             zdo.Set(WardZdoKeys.WardType, (int)WardType.SubWard, false);
 
-            float maxAllowed = WardMeBruh.Services.WardQueryService.GetMaxAllowedSubWardRadius(zdo, pendingWard.transform.position, effectiveParent);
+            float maxAllowed = global::WardMeBruh.Services.WardQueryService.GetMaxAllowedSubWardRadius(zdo, pendingWard.transform.position, effectiveParent);
             // Floors the allowed radius to whole units and never goes below 1, so a sub-ward
             // always gets at least 1 even if the query returns less.
             float availableRadius = Mathf.Max(1f, Mathf.Floor(maxAllowed));
@@ -493,13 +493,13 @@ namespace WardMeBruh.UI
                 pendingWard.m_areaMarker.m_radius = subWardRadius;
             }
 
-            WardMeBruh.Services.WardRegistryManager.Instance.RegisterOrUpdate(zdo);
+            global::WardMeBruh.Services.WardRegistryManager.Instance.RegisterOrUpdate(zdo);
 
             WardMeBruh.Log.Info($"[Sub-Ward] Created Sub-Ward {zdo.m_uid} inside Base {effectiveParent.m_uid} with radius {subWardRadius}m");
 
             if (ZNet.instance != null && !ZNet.instance.IsServer())
             {
-                WardMeBruh.Networking.WardNetworkRouter.SendRegisterWard(zdo.m_uid);
+                global::WardMeBruh.Networking.WardNetworkRouter.SendRegisterWard(zdo.m_uid);
             }
         }
     }
