@@ -19,6 +19,13 @@ namespace Jotunn
 
 namespace Jotunn.Managers
 {
+    /// <summary>Jotunn's admin flag for the local player, which a server sends to its clients; the host sets it.</summary>
+    public partial class SynchronizationManager
+    {
+        public static SynchronizationManager Instance { get; } = new SynchronizationManager();
+        public bool PlayerIsAdmin { get; set; }
+    }
+
     public partial class LocalizationManager
     {
         private static LocalizationManager _instance;
