@@ -1,0 +1,43 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace WardMeBruh.Tests
+{
+    /// <summary>Loads the plugin once through the host boot, as BepInEx and the game do, and keeps
+    /// what it logs.</summary>
+    public static class Boot
+    {
+        public static readonly List<string> Log = new List<string>();
+        public static readonly List<string> Exceptions = new List<string>();
+        public static readonly string Root = Path.Combine(Path.GetTempPath(), "WardMeBruhTests-" + Environment.ProcessId);
+        public static readonly global::WardMeBruh.WardMeBruh Plugin;
+
+        static Boot()
+        {
+            BepInEx.Logging.Logger.Listeners.Add(new BepInEx.Logging.StandInLogListener(Log.Add));
+            Debug.Logged += (type, text) => { if (type == LogType.Exception || type == LogType.Error) Exceptions.Add(text); };
+            Plugin = HostBoot.LoadPlugin<global::WardMeBruh.WardMeBruh>(Root);
+            HostBoot.MainMenu();
+        }
+    }
+
+    /// <summary>A test in its own world, with a local player; leaving it runs Game.OnDestroy.</summary>
+    public abstract class WorldTest : IDisposable
+    {
+        protected readonly Player Player;
+
+        protected WorldTest(bool server = true)
+        {
+            _ = Boot.Plugin;
+            HostBoot.StartWorld(GetType().Name, "Tester", 1001, server);
+            Player = HostBoot.SpawnLocalPlayer(Vector3.zero);
+        }
+
+        public void Dispose() => HostBoot.LeaveWorld();
+    }
+}
