@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using UnityEngine;
 using Xunit;
 
@@ -39,5 +40,26 @@ namespace WardMeBruh.Tests
         }
 
         public void Dispose() => HostBoot.LeaveWorld();
+
+        /// <summary>The local player places a piece of a vanilla prefab, as building does; the new
+        /// instance's component, or null when the placement was refused.</summary>
+        protected T Place<T>(string prefab, Vector3 position) where T : Component
+        {
+            var before = UnityEngine.Object.FindObjectsByType<T>(FindObjectsSortMode.None);
+            bool placed = Player.PlacePiece(ZNetScene.instance.GetPrefab(prefab).GetComponent<Piece>(), position, Quaternion.identity);
+            StandInEngine.RunFrame();
+            return placed ? UnityEngine.Object.FindObjectsByType<T>(FindObjectsSortMode.None).Except(before).FirstOrDefault() : null;
+        }
+
+        protected PrivateArea PlaceWard(Vector3 position) => Place<PrivateArea>("guard_stone", position);
+
+        /// <summary>Presses a key for one frame, then releases it.</summary>
+        protected static void Press(KeyCode key)
+        {
+            StandInEngine.PressKey(key);
+            StandInEngine.RunFrame();
+            StandInEngine.ReleaseKey(key);
+            StandInEngine.RunFrame();
+        }
     }
 }

@@ -58,6 +58,7 @@ public class WardMeBruh : BaseUnityPlugin, IPluginInfo
         // Settings finish only once the localizer reports ready, because until then the game is
         // not awake enough for configuration to complete.
         Belriro.Common.Managers.LocalizationManager.Localizer.Waiter.StatusChanged += InitializeModule;
+        Waiter.StatusChanged += InitializeModule;
 
         _harmony = new Harmony(Info.Metadata.GUID);
         // Patches every Harmony-annotated class in this assembly under the plugin GUID, so they

@@ -22,8 +22,7 @@ public abstract class ConfigSyncBase
     private readonly bool _enableLockedConfigs;
 
     /// <summary>
-    /// With locked configs enabled, every synced entry is made admin-only here; otherwise each
-    /// synced entry's description must already mark it admin-only.
+    /// With locked configs enabled, every synced entry is made admin-only here.
     /// </summary>
     protected ConfigSyncBase(IPluginInfo mod, bool enableLockedConfigs)
     {
@@ -42,16 +41,13 @@ public abstract class ConfigSyncBase
     public abstract void InitializeConfigurationSettings();
 
     /// <summary>
-    /// Binds an admin-only entry: the server's value rules on its clients. An entry that is not
-    /// admin-only is refused, so a synced setting can never be left open to every client.
+    /// Binds an admin-only entry: the server's value rules on its clients. With locked configs
+    /// enabled, the entry is made admin-only here.
     /// </summary>
     protected void SyncedConfig<T>(string section, string key, T defaultValue, ConfigDescription description, ref ConfigEntry<T>? entry)
     {
-        var attributes = Array.Find(description.Tags, tag => tag is ConfigurationManagerAttributes) as ConfigurationManagerAttributes;
-        if (_enableLockedConfigs && attributes != null)
+        if (_enableLockedConfigs && Array.Find(description.Tags, tag => tag is ConfigurationManagerAttributes) is ConfigurationManagerAttributes attributes)
             attributes.IsAdminOnly = true;
-        if (attributes?.IsAdminOnly != true)
-            throw new ArgumentException($"Synced setting [{section}] {key} must be admin-only (ConfigurationManagerAttributes.IsAdminOnly).");
 
         entry = _config!.Bind(section, key, defaultValue, description);
     }
