@@ -950,12 +950,12 @@ namespace WardMeBruh.UI.Tabs
         {
             if (_ward == null || _ward.m_nview == null || !_ward.m_nview.IsValid()) return;
             ZDO zdo = _ward.m_nview.GetZDO();
-            // The local ZDO is written first, then the same list is serialized and sent by the ZDO
-            // id for other players to apply.
+            // The local ZDO is written first, then the same list is serialized and sent by the id
+            // of the ward it was saved on (the effective ward) for other players to apply.
             WardRoleManager.SaveRoleDefinitions(zdo, roles);
 
             string serial = WardRoleManager.SerializeRoles(roles);
-            Networking.WardNetworkRouter.SendRoleDefinitions(zdo.m_uid, serial);
+            Networking.WardNetworkRouter.SendRoleDefinitions((WardQueryService.GetEffectiveWardZdo(zdo) ?? zdo).m_uid, serial);
         }
 
         private void ClearLeft()
