@@ -183,9 +183,9 @@ namespace WardMeBruh.Patches
                             if (nview != null)
                             {
                                 WearNTear wnt = nview.GetComponent<WearNTear>();
-                                if (wnt != null && !toDestroy.Contains(wnt))
+                                if (wnt != null)
                                 {
-                                    toDestroy.Add(wnt);
+                                    if (!toDestroy.Contains(wnt)) toDestroy.Add(wnt);
                                     continue; // WearNTear.Remove handles drops and deletion
                                 }
                             }
@@ -216,13 +216,13 @@ namespace WardMeBruh.Patches
         }
 
         /// <summary>
-        /// Drops the recipe cost of the vanilla "piece_protect" prefab, since an unloaded extension
+        /// Drops the recipe cost of the vanilla "guard_stone" prefab, since an unloaded extension
         /// has no instance to do it.
         /// </summary>
         private static void DropExtensionVanillaResources(Vector3 position)
         {
             GameObject prefab = ZNetScene.instance != null
-                ? ZNetScene.instance.GetPrefab("piece_protect")
+                ? ZNetScene.instance.GetPrefab("guard_stone")
                 : null;
             if (prefab == null)
             {

@@ -33,7 +33,7 @@ namespace WardMeBruh.Services
             Vector3 pos = zdo.GetPosition();
             long creatorId = zdo.GetLong(ZDOVars.s_creator, 0L);
             string creatorName = zdo.GetString(ZDOVars.s_creatorName, "Unknown");
-            float radius = Mathf.Clamp(zdo.GetFloat(WardZdoKeys.Radius, 30f), 1f, 100f);
+            float radius = Mathf.Clamp(zdo.GetFloat(WardZdoKeys.Radius, ConfigRegistry.EnableProgressionSystem != null && ConfigRegistry.EnableProgressionSystem.Value ? 15f : 30f), 1f, 100f);
             bool isEnabled = zdo.GetBool(ZDOVars.s_enabled, true);
             ZDOID parentId = zdo.GetZDOID(WardZdoKeys.ParentWard);
             WardType type = (WardType)zdo.GetInt(WardZdoKeys.WardType, 0);
