@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
@@ -26,14 +25,26 @@ namespace WardMeBruh.Tests
         private static int Drops(string item, Vector3 near) => UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None)
             .Where(d => d.m_itemData.m_shared.m_name == item && Utils.DistanceXZ(d.transform.position, near) < 2f).Sum(d => d.m_itemData.m_stack);
 
+        private static void SetRole(PrivateArea ward, long playerID, WardRole role)
+        {
+            var assignments = WardRoleManager.GetRoleAssignments(Zdo(ward));
+            assignments.SetRole(playerID, "Player" + playerID, (int)role);
+            WardRoleManager.SaveRoleAssignments(Zdo(ward), assignments);
+        }
+
         /// <summary>The creator hands the ward to another player (staying on as a Manager), then the
         /// local player's rank there is set to <paramref name="role"/>.</summary>
-        private static void HandOver(PrivateArea ward, int role)
+        private static void HandOver(PrivateArea ward, WardRole role)
         {
             WardNetworkRouter.SendTransferOwnership(Zdo(ward).m_uid, Other, "Other");
-            var assignments = WardRoleManager.GetRoleAssignments(Zdo(ward));
-            assignments.SetRole(Me, "Tester", role);
-            WardRoleManager.SaveRoleAssignments(Zdo(ward), assignments);
+            SetRole(ward, Me, role);
+        }
+
+        private static void Grant(PrivateArea ward, WardRole role, string permission)
+        {
+            var roles = WardRoleManager.GetRoleDefinitions(Zdo(ward));
+            roles.First(r => r.Id == (int)role).AddPermission(permission);
+            WardRoleManager.SaveRoleDefinitions(Zdo(ward), roles);
         }
 
         /// <summary>Presses Use (E), with a modifier held if given, looking at what is closest.</summary>
@@ -102,15 +113,19 @@ namespace WardMeBruh.Tests
         public void WithOnePermissionTheChildIsSetUpAtOnceWithNoneOrInASubWardItIsRefused()
         {
             var main = PlaceWard(new Vector3(3, 0, 0));
-            HandOver(main, (int)WardRole.Manager);
+            HandOver(main, WardRole.Manager);
             var sub = PlaceWard(new Vector3(-3, 0, 0));
             Assert.False(WardPlacementChoiceModal.Instance.IsOpen);
             Assert.Equal((int)WardType.SubWard, Zdo(sub).GetInt(WardZdoKeys.WardType));
             Assert.Null(PlaceWard(new Vector3(-4, 0, 1)));
 
-            HandOver(main, (int)WardRole.Resident);
+            SetRole(main, Me, WardRole.Resident);
             Assert.Null(PlaceWard(new Vector3(12, 0, 0)));
             Assert.Equal(2, Messages.Count(m => m == "$msg_privatezone"));
+            Grant(main, WardRole.Resident, "core.extend_ward");
+            var ext = PlaceWard(new Vector3(12, 0, 0));
+            Assert.False(WardPlacementChoiceModal.Instance.IsOpen);
+            Assert.Equal((int)WardType.Extension, Zdo(ext).GetInt(WardZdoKeys.WardType));
         }
 
         [Fact]
@@ -118,7 +133,7 @@ namespace WardMeBruh.Tests
         {
             // What PlacePiece does once the placement check passed: the piece, its creator, Setup.
             var main = PlaceWard(new Vector3(3, 0, 0));
-            HandOver(main, (int)WardRole.Resident);
+            HandOver(main, WardRole.Resident);
             var spot = new Vector3(-3, 0, 0);
             var ward = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("guard_stone"), spot, Quaternion.identity).GetComponent<PrivateArea>();
             ward.GetComponent<Piece>().SetCreator(Me);
@@ -136,13 +151,13 @@ namespace WardMeBruh.Tests
         {
             var peer = StandInNetwork.ConnectClient(77, "Peer", 3003, new Vector3(0, 0, 10));
             var ward = PlaceWard(new Vector3(3, 0, 0));
-            HandOver(ward, (int)WardRole.Guest);
+            HandOver(ward, WardRole.Guest);
             Assert.Null(Place<Door>("wood_door", new Vector3(5, 0, 0)));
             Assert.Contains("$msg_privatezone", Messages);
             Assert.Contains(peer.ReceivedOf("FlashShield"), p => p.TargetZDO == Zdo(ward).m_uid);
             Assert.NotNull(Place<Door>("wood_door", new Vector3(40, 0, 0)));
 
-            HandOver(ward, (int)WardRole.Resident);
+            SetRole(ward, Me, WardRole.Resident);
             Assert.NotNull(Place<Door>("wood_door", new Vector3(5, 0, 0)));
         }
 
@@ -164,10 +179,8 @@ namespace WardMeBruh.Tests
             try
             {
                 var ward = PlaceWard(new Vector3(3, 0, 0));
-                HandOver(ward, (int)WardRole.Guest);
-                var roles = WardRoleManager.GetRoleDefinitions(Zdo(ward));
-                roles.First(r => r.Id == (int)WardRole.Guest).AddPermission("core.harvest");
-                WardRoleManager.SaveRoleDefinitions(Zdo(ward), roles);
+                HandOver(ward, WardRole.Guest);
+                Grant(ward, WardRole.Guest, "core.harvest");
                 Assert.Null(Place<Door>("wood_door", new Vector3(5, 0, 0)));
 
                 var cultivator = new ItemDrop.ItemData();
@@ -208,25 +221,22 @@ namespace WardMeBruh.Tests
         public void ThePowerHandlerChecksTheSenderNeedsAManagerAndCarriesTheStateToChildren()
         {
             var main = PlaceWard(new Vector3(3, 0, 0));
-            var sub = PlaceChild(new Vector3(-3, 0, 0), 1);
+            var sub = PlaceChild(new Vector3(-4, 0, 0), 1);
             var peer = StandInNetwork.ConnectClient(77, "Peer", 3003, new Vector3(0, 0, 10));
             StandInEngine.RunFrame();
             void Toggle(long playerID) => peer.InvokeRoutedRPC(ZNet.GetUID(), Zdo(main).m_uid, "ToggleEnabled", playerID);
 
             Toggle(Me);
             Assert.True(main.IsEnabled());
-            var assignments = WardRoleManager.GetRoleAssignments(Zdo(main));
-            assignments.SetRole(3003, "Peer", (int)WardRole.Resident);
-            WardRoleManager.SaveRoleAssignments(Zdo(main), assignments);
+            SetRole(main, 3003, WardRole.Resident);
             Toggle(3003);
             Assert.True(main.IsEnabled());
-            assignments.SetRole(3003, "Peer", (int)WardRole.Manager);
-            WardRoleManager.SaveRoleAssignments(Zdo(main), assignments);
+            SetRole(main, 3003, WardRole.Manager);
             Toggle(3003);
             Assert.False(main.IsEnabled());
             Assert.False(Zdo(sub).GetBool(ZDOVars.s_enabled));
 
-            HandOver(main, (int)WardRole.Resident);
+            HandOver(main, WardRole.Resident);
             Use(KeyCode.LeftShift);
             Assert.False(main.IsEnabled());
             Assert.Contains("$piece_noaccess", Messages);
@@ -249,7 +259,7 @@ namespace WardMeBruh.Tests
             var main = PlaceWard(new Vector3(9, 0, 0));
             WardNetworkRouter.SendRenameWard(Zdo(main).m_uid, "Home");
             PlaceChild(new Vector3(2, 0, 0), 0);
-            HandOver(main, (int)WardRole.Guest);
+            HandOver(main, WardRole.Guest);
             StandInEngine.RunFrame();
             Assert.Equal("Home " + Localization.instance.Localize("$wmb_base_extension") + " ( $piece_guardstone_active )\n$piece_guardstone_owner: Other"
                 + "\nClearance: <color=#" + ColorUtility.ToHtmlStringRGB(WardColorPalette.TextMuted) + "><b>[Guest]</b></color>", Hud.instance.m_hoverName.text);
@@ -267,7 +277,7 @@ namespace WardMeBruh.Tests
             Press(KeyCode.Escape);
             Assert.False(WardMainWindow.Instance.IsOpen);
 
-            HandOver(ward, (int)WardRole.Guest);
+            HandOver(ward, WardRole.Guest);
             Use();
             Assert.False(WardMainWindow.Instance.IsOpen);
             Assert.Contains("$piece_noaccess", Messages);
@@ -405,12 +415,12 @@ namespace WardMeBruh.Tests
             Assert.Equal(10f, Zdo(ward).GetFloat(WardZdoKeys.Radius));
             Assert.Equal(10f, WardRegistryManager.Instance.GetKnownWard(id).Radius);
             Assert.Contains(id, Synced(peer));
-            Send("WMB_SetDoorRole", Zdo(door).m_uid, (int)WardRole.Manager);
-            Send("WMB_SetContainerRole", Zdo(chest).m_uid, (int)WardRole.Owner);
-            Send("WMB_SetPortalRole", Zdo(portal).m_uid, (int)WardRole.Resident);
-            Assert.Equal((int)WardRole.Manager, Zdo(door).GetInt(WardZdoKeys.DoorMinRole));
-            Assert.Equal((int)WardRole.Owner, Zdo(chest).GetInt(WardZdoKeys.ContainerMinRole));
-            Assert.Equal((int)WardRole.Resident, Zdo(portal).GetInt(WardZdoKeys.PortalMinRole));
+            Send("WMB_SetDoorRole", Zdo(door).m_uid, 2);
+            Send("WMB_SetContainerRole", Zdo(chest).m_uid, 3);
+            Send("WMB_SetPortalRole", Zdo(portal).m_uid, 1);
+            Assert.Equal(2, Zdo(door).GetInt(WardZdoKeys.DoorMinRole));
+            Assert.Equal(3, Zdo(chest).GetInt(WardZdoKeys.ContainerMinRole));
+            Assert.Equal(1, Zdo(portal).GetInt(WardZdoKeys.PortalMinRole));
         }
 
         // ---- Public API ----
