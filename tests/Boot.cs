@@ -24,6 +24,7 @@ namespace WardMeBruh.Tests
             Debug.Logged += (type, text) => { if (type == LogType.Exception || type == LogType.Error) Exceptions.Add(text); };
             Plugin = HostBoot.LoadPlugin<global::WardMeBruh.WardMeBruh>(Root);
             HostBoot.MainMenu();
+            StandInEngine.RunSeconds(1f); // the player looks at the main menu for a moment, as the example does
         }
     }
 

@@ -8,6 +8,7 @@ using UnityEngine;
 /// <summary>An item lying in the world; its item data names the shared data all such items have.</summary>
 public partial class ItemDrop : MonoBehaviour
 {
+    [Serializable]
     public partial class ItemData
     {
         public enum ItemType { None = 0, Material = 1, Consumable = 2, OneHandedWeapon = 3, Trophy = 13, Shoulder = 17, Utility = 18, Tool = 19 }

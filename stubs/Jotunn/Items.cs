@@ -3,6 +3,7 @@
 // game's ObjectDB. Not Jotunn itself.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 using Jotunn.Configs;
 using Jotunn.Entities;
@@ -25,13 +26,15 @@ namespace Jotunn.Managers
         /// menu, once the game's prefabs (ObjectDB/ZNetScene) exist.</summary>
         public static void StandInVanillaPrefabsAvailable() => OnVanillaPrefabsAvailable?.Invoke();
 
-        /// <summary>A prefab by name: the ones added here first, then the game's ZNetScene, then ObjectDB.</summary>
+        /// <summary>A prefab by name: the ones added here first, then the game's ZNetScene, then ObjectDB,
+        /// then any loaded object of that name (Jotunn's cache of loaded assets, there without a world).</summary>
         public GameObject GetPrefab(string name)
         {
             if (_prefabs.TryGetValue(name, out var prefab) && prefab) return prefab;
             var scenePrefab = ZNetScene.instance ? ZNetScene.instance.GetPrefab(name) : null;
             if (scenePrefab) return scenePrefab;
-            return ObjectDB.instance ? ObjectDB.instance.GetItemPrefab(name) : null;
+            var item = ObjectDB.instance ? ObjectDB.instance.GetItemPrefab(name) : null;
+            return item ? item : Resources.FindObjectsOfTypeAll<GameObject>().FirstOrDefault(g => g.name == name);
         }
 
         /// <summary>A copy of the prefab <paramref name="baseName"/> named <paramref name="name"/>, kept

@@ -54,6 +54,8 @@ namespace WardMeBruh.Items
 
         private static void RegisterKeystoneItems()
         {
+            // The event fires at every main menu; the items are registered at the first only.
+            PrefabManager.OnVanillaPrefabsAvailable -= RegisterKeystoneItems;
             // Register a custom keystone item for each standard dimensional rune
             for (int i = 0; i <= 7; i++)
             {
