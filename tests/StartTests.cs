@@ -36,7 +36,8 @@ namespace WardMeBruh.Tests
             var plugin = Boot.Plugin;
             Assert.Empty(Boot.Exceptions);
             Assert.Contains(Harmony.GetAllPatchedMethods(), m => Harmony.GetPatchInfo(m).Owners.Contains(plugin.PluginId));
-            // Its log: the plugin's own BepInEx source, repeated debug lines collapsed.
+            // Its log: the plugin's own BepInEx source, a debug line repeated within 50 ms collapsed.
+            System.Threading.Thread.Sleep(60);
             Plugin.Log.Debug("start check");
             Plugin.Log.Debug("start check");
             Assert.Single(Boot.Log, l => l == "[Debug  :belriro.mods.wardmebruh] start check");
