@@ -118,11 +118,17 @@ public static class HostBoot
 
     private static T PiecePrefab<T>(string name, string displayName) where T : Component
     {
-        var go = Prefab(name, typeof(ZNetView), typeof(Piece), typeof(WearNTear), typeof(T));
+        var go = Prefab(name, new[] { typeof(ZNetView), typeof(Piece), typeof(WearNTear), typeof(T) }.Distinct().ToArray());
         var piece = go.GetComponent<Piece>();
         piece.m_name = displayName;
         piece.m_resources = new[] { new Piece.Requirement { m_resItem = Item("Wood"), m_amount = 5 } };
         return go.GetComponent<T>();
+    }
+
+    private static void ComfortPiece(Piece piece, Piece.ComfortGroup group, int comfort)
+    {
+        piece.m_comfortGroup = group;
+        piece.m_comfort = comfort;
     }
 
     private static ItemDrop Item(string name) => Prefabs.transform.Find(name).GetComponent<ItemDrop>();
@@ -151,7 +157,11 @@ public static class HostBoot
         PiecePrefab<Door>("wood_door", "$piece_wooddoor").m_name = "$piece_wooddoor";
         PiecePrefab<Container>("piece_chest_wood", "$piece_chestwood").m_name = "$piece_chestwood";
         PiecePrefab<TeleportWorld>("portal_wood", "$piece_portal");
-        PiecePrefab<Fireplace>("fire_pit", "$piece_firepit").m_fuelItem = Item("Wood");
+        var firePit = PiecePrefab<Fireplace>("fire_pit", "$piece_firepit");
+        firePit.m_fuelItem = Item("Wood");
+        ComfortPiece(firePit.GetComponent<Piece>(), Piece.ComfortGroup.Fire, 1);
+        ComfortPiece(PiecePrefab<Piece>("bed", "$piece_bed"), Piece.ComfortGroup.Bed, 1);
+        ComfortPiece(PiecePrefab<Piece>("piece_bed02", "$piece_bed02"), Piece.ComfortGroup.Bed, 2);
         PiecePrefab<Smelter>("smelter", "$piece_smelter").m_fuelItem = Item("Coal");
         var cooking = PiecePrefab<CookingStation>("piece_cookingstation_iron", "$piece_cookingstation_iron");
         cooking.m_useFuel = true;

@@ -226,9 +226,9 @@ namespace WardMeBruh.Services
                         }
 
                         float currentFuel = fire.m_nview.GetZDO().GetFloat(ZDOVars.s_fuel, 0f);
-                        // Topping up stops within one unit of the maximum; with a max of 10, a
-                        // level of 9.2 is left alone.
-                        if (currentFuel >= fire.m_maxFuel - 1f)
+                        // Topping up stops once another unit would pass the maximum; with a max of
+                        // 10, a level of 9.2 is left alone while 9 takes one more.
+                        if (currentFuel > fire.m_maxFuel - 1f)
                         {
                             continue;
                         }
@@ -300,7 +300,7 @@ namespace WardMeBruh.Services
                         // Smelter fuel is read through the component's own getter, while
                         // fireplaces and stations read the ZDO value directly.
                         float currentFuel = smelter.GetFuel();
-                        if (currentFuel >= smelter.m_maxFuel - 1f)
+                        if (currentFuel > smelter.m_maxFuel - 1f)
                         {
                             continue;
                         }
@@ -365,7 +365,7 @@ namespace WardMeBruh.Services
                         }
 
                         float currentFuel = cs.m_nview.GetZDO().GetFloat(ZDOVars.s_fuel, 0f);
-                        if (currentFuel >= cs.m_maxFuel - 1f)
+                        if (currentFuel > cs.m_maxFuel - 1f)
                         {
                             continue;
                         }
