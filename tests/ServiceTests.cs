@@ -114,6 +114,30 @@ namespace WardMeBruh.Tests
         }
 
         [Fact]
+        public void SubWardTakesItsParentsRepairThresholdAndDoorDelay()
+        {
+            PlaceWard(new Vector3(2, 0, 0));
+            Hub("$wmb_tab_upkeep");
+            Toggle("$wmb_upkeep_repair");
+            Slide("$wmb_upkeep_repair_threshold", 50);
+            Toggle("$wmb_upkeep_auto_close_doors");
+            Slide("$wmb_upkeep_auto_close_delay", 10);
+            CloseHub();
+            PlaceWard(new Vector3(10, 0, 0));
+            Click(WardPlacementChoiceModal.Instance, L("$wmb_placement_btn_subward"));
+            var piece = Place<WearNTear>("wood_door", new Vector3(14, 0, 3));
+            piece.ApplyDamage(40f);
+            var door = Place<Door>("wood_door", new Vector3(-1.5f, 0, 0));
+            Press(KeyCode.E);
+            Player.transform.position = new Vector3(-12, 0, 0);
+            StandInEngine.RunSeconds(6f);
+            Assert.Equal(60f, piece.GetHealth());
+            Assert.NotEqual(0, DoorState(door));
+            StandInEngine.RunSeconds(5f);
+            Assert.Equal(0, DoorState(door));
+        }
+
+        [Fact]
         public void AutoFuelFeedsAppliancesFromDepotChest()
         {
             PlaceWard(new Vector3(2, 0, 0));

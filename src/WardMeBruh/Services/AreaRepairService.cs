@@ -103,7 +103,8 @@ namespace WardMeBruh.Services
                     if (eff == null || !WardQueryService.HasFeatureEnabled(eff, WardZdoKeys.RepairEnabled, 0L)) continue;
 
                     float radius = WardQueryService.GetWardRadius(ward);
-                    float threshold = eff.GetFloat(WardZdoKeys.RepairThreshold, ConfigRegistry.AutoRepairThresholdDefault.Value);
+                    // Read from the same anchor as the switch: a sub-ward's upkeep is its parent's.
+                    float threshold = WardQueryService.GetEffectiveDefenseWardZdo(eff).GetFloat(WardZdoKeys.RepairThreshold, ConfigRegistry.AutoRepairThresholdDefault.Value);
                     // Same percent-or-fraction handling as the upkeep tab, so 80 and 0.8 both mean
                     // 80 %.
                     if (threshold > 1f) threshold /= 100f;

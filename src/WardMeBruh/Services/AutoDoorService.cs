@@ -64,9 +64,9 @@ namespace WardMeBruh.Services
                 return;
             }
 
-            // The delay is read per ward from its ZDO, falling back to the configured default;
-            // zero or negative values become 5 seconds.
-            float delaySeconds = coveringWard.m_nview.GetZDO().GetFloat(WardZdoKeys.AutoCloseDelay, (float)ConfigRegistry.AutoCloseDelayDefault.Value);
+            // The delay is read from the ward whose upkeep governs this one (a sub-ward's parent),
+            // falling back to the configured default; zero or negative values become 5 seconds.
+            float delaySeconds = WardQueryService.GetEffectiveDefenseWardZdo(coveringWard.m_nview.GetZDO()).GetFloat(WardZdoKeys.AutoCloseDelay, (float)ConfigRegistry.AutoCloseDelayDefault.Value);
             if (delaySeconds <= 0f)
             {
                 delaySeconds = 5.0f;
