@@ -188,6 +188,27 @@ namespace WardMeBruh.Tests
         }
 
         [Fact]
+        public void FuelAndShockRunOnlyOnTheWardsOwner()
+        {
+            var ward = PlaceWard(new Vector3(2, 0, 0));
+            Hub("$wmb_tab_upkeep");
+            Toggle("$wmb_upkeep_fuel");
+            Hub("$wmb_tab_defenses");
+            Slide("$wmb_defenses_shock_creatures", 5);
+            CloseHub();
+            var chest = Place<Container>("piece_chest_wood", new Vector3(8, 0, 0));
+            chest.m_nview.GetZDO().Set(WardZdoKeys.ContainerIsFuel, true);
+            chest.GetInventory().AddItem(Prefab("Wood"), 5);
+            var fire = Place<Fireplace>("fire_pit", new Vector3(8, 0, 3));
+            var greydwarf = Object.Instantiate(Prefab("Greydwarf"), new Vector3(10, 0, 0), Quaternion.identity).GetComponent<Character>();
+            StandInNetwork.ConnectClient(77, "Astrid", 7100, new Vector3(20, 0, 0));
+            ward.m_nview.GetZDO().SetOwner(77);
+            StandInEngine.RunSeconds(10.1f);
+            Assert.Equal(3f, Fuel(fire));
+            Assert.Equal(100f, greydwarf.GetHealth());
+        }
+
+        [Fact]
         public void AutoCloseShutsOpenedDoorAfterTheDelay()
         {
             PlaceWard(new Vector3(2, 0, 0));
