@@ -7,7 +7,6 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
-using WardMeBruh.API;
 using WardMeBruh.Configuration;
 using WardMeBruh.Models;
 using WardMeBruh.Networking;
@@ -30,7 +29,7 @@ namespace WardMeBruh.Tests
         /// <summary>The hub outlives a world here, so each test starts and ends with it closed.</summary>
         private static void CloseHub() { if (WardMainWindow.HasInstanceAndOpen) WardMainWindow.Instance.Close(); }
 
-        internal static string L(string token) => Localization.instance.Localize(token);
+        private static string L(string token) => Localization.instance.Localize(token);
         private static Transform Named(string name) => Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).First(t => t.name == name && t.gameObject.activeInHierarchy);
         private static void Click(Component root, string label) => root.GetComponentsInChildren<Button>().First(b => b.GetComponentInChildren<TextMeshProUGUI>()?.text == label).onClick.Invoke();
         private static void Toggle(string row) => Named("Row_" + row).GetComponentInChildren<Button>().onClick.Invoke();
