@@ -8,6 +8,7 @@ using UnityEngine;
 /// <summary>An item lying in the world; its item data names the shared data all such items have.</summary>
 public partial class ItemDrop : MonoBehaviour
 {
+    [Serializable]
     public partial class ItemData
     {
         public enum ItemType { None = 0, Material = 1, Consumable = 2, OneHandedWeapon = 3, Trophy = 13, Shoulder = 17, Utility = 18, Tool = 19 }
@@ -27,7 +28,7 @@ public partial class ItemDrop : MonoBehaviour
         public int m_stack = 1;
         public int m_quality = 1;
         public int m_variant;
-        public GameObject m_dropPrefab;
+        [NonSerialized] public GameObject m_dropPrefab;
 
         public ItemData Clone() => (ItemData)MemberwiseClone();
         public Sprite GetIcon() => m_shared.m_icons.Length > 0 ? m_shared.m_icons[Mathf.Clamp(m_variant, 0, m_shared.m_icons.Length - 1)] : null;

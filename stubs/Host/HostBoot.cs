@@ -166,5 +166,6 @@ public static class HostBoot
         helm.AddComponent<ShipControlls>();
         Prefab("Boar", typeof(ZNetView), typeof(Character), typeof(BaseAI), typeof(Tameable));
         Prefab("Greydwarf", typeof(ZNetView), typeof(Humanoid), typeof(BaseAI));
+        Prefab("lightningAOE");
     }
 }

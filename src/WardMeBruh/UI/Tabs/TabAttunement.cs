@@ -891,8 +891,13 @@ namespace WardMeBruh.UI.Tabs
             _channelingRune = null;
             _channelCoroutine = null;
 
-            // Apply the attunement
-            WardProgressionService.AttuneRune(effectiveZdo, rune, Player.m_localPlayer);
+            // Apply the attunement; without the keystone (or boss key) at the channel's end nothing
+            // is attuned or sent.
+            if (!WardProgressionService.AttuneRune(effectiveZdo, rune, Player.m_localPlayer))
+            {
+                Refresh();
+                yield break;
+            }
 
             // Trigger network update via router
             WardNetworkRouter.SendAttuneKeystone(effectiveZdo.m_uid, rune);
