@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BepInEx.Configuration;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -14,11 +13,13 @@ using WardMeBruh.UI;
 
 namespace WardMeBruh.Tests
 {
-    /// <summary>Rune progression: attunement in the hub, unlock modes, radius limits, footer,
-    /// keystone refunds and the public API.</summary>
-    public class ProgressionTests : WorldTest, IDisposable
+    /// <summary>A world for the rune progression tests, with their helpers; settings a test
+    /// changes are restored when it ends.</summary>
+    public abstract class ProgressionWorld : WorldTest, IDisposable
     {
         private readonly List<Action> _restore = new List<Action>();
+
+        protected ProgressionWorld(bool server = true) : base(server) { }
 
         public new void Dispose()
         {
@@ -27,7 +28,7 @@ namespace WardMeBruh.Tests
         }
 
         /// <summary>Sets a plugin setting for this test only, as the config manager would.</summary>
-        private void Set<T>(string section, string key, T value)
+        protected void Set<T>(string section, string key, T value)
         {
             var entry = Boot.Plugin.Config.Bind(section, key, value);
             T old = entry.Value;
@@ -35,34 +36,34 @@ namespace WardMeBruh.Tests
             entry.Value = value;
         }
 
-        private void Mode(ProgressionMode mode) => Set("Progression System", "Progression Mode", mode);
-        private void Progression(bool on) => Set("Progression System", "Enable Runic Attunement Progression", on);
+        protected void Mode(ProgressionMode mode) => Set("Progression System", "Progression Mode", mode);
+        protected void Progression(bool on) => Set("Progression System", "Enable Runic Attunement Progression", on);
 
-        private static void GiveKeystone(WardRune rune, Inventory inventory) =>
+        protected static void GiveKeystone(WardRune rune, Inventory inventory) =>
             inventory.AddItem(ObjectDB.instance.GetItemPrefab("WMB_Keystone_" + rune), 1);
 
-        private static int Keystones(Inventory inventory, WardRune rune) =>
+        protected static int Keystones(Inventory inventory, WardRune rune) =>
             inventory.GetAllItems().Where(i => i.m_dropPrefab != null && i.m_dropPrefab.name == "WMB_Keystone_" + rune).Sum(i => i.m_stack);
 
-        private static int Mask(PrivateArea ward) => ward.m_nview.GetZDO().GetInt(WardZdoKeys.AttunedRunes);
-        private static int Level(PrivateArea ward) => ward.m_nview.GetZDO().GetInt(WardZdoKeys.ProgressionLevel);
+        protected static int Mask(PrivateArea ward) => ward.m_nview.GetZDO().GetInt(WardZdoKeys.AttunedRunes);
+        protected static int Level(PrivateArea ward) => ward.m_nview.GetZDO().GetInt(WardZdoKeys.ProgressionLevel);
 
-        private static Transform Hub => WardMainWindow.Instance.transform;
-        private static Transform Tab(string name) => Hub.GetComponentsInChildren<Transform>(true).First(t => t.name == name);
+        protected static Transform Hub => WardMainWindow.Instance.transform;
+        protected static Transform Tab(string name) => Hub.GetComponentsInChildren<Transform>(true).First(t => t.name == name);
 
-        private static string Label(Component button) => button.GetComponentInChildren<TextMeshProUGUI>(true)?.text;
-        private static Button ButtonLabelled(string label) => Hub.GetComponentsInChildren<Button>(true).First(b => Label(b) == label);
-        private static Button FooterButton => ButtonLabelled("Ward Attunement");
-        private static TextMeshProUGUI FooterStatus => Hub.GetComponentsInChildren<TextMeshProUGUI>(true).First(t => t.name == "FooterStatusText");
+        protected static string Label(Component button) => button.GetComponentInChildren<TextMeshProUGUI>(true)?.text;
+        protected static Button ButtonLabelled(string label) => Hub.GetComponentsInChildren<Button>(true).First(b => Label(b) == label);
+        protected static Button FooterButton => ButtonLabelled("Ward Attunement");
+        protected static TextMeshProUGUI FooterStatus => Hub.GetComponentsInChildren<TextMeshProUGUI>(true).First(t => t.name == "FooterStatusText");
 
         /// <summary>A rune card's channel bar; the card's Attune button is the last button before it.</summary>
-        private static Transform Bar(WardRune rune) => Tab("Tab_Attunement").GetComponentsInChildren<Transform>(true).Where(t => t.name == "ChannelBar").ElementAt((int)rune);
-        private static Button Attune(WardRune rune) => Bar(rune).parent.GetComponentsInChildren<Button>(true).Last();
+        protected static Transform Bar(WardRune rune) => Tab("Tab_Attunement").GetComponentsInChildren<Transform>(true).Where(t => t.name == "ChannelBar").ElementAt((int)rune);
+        protected static Button Attune(WardRune rune) => Bar(rune).parent.GetComponentsInChildren<Button>(true).Last();
 
-        private static string LastMessage => MessageHud.instance.m_messageLog.LastOrDefault().Value;
+        protected static string LastMessage => MessageHud.instance.m_messageLog.LastOrDefault().Value;
 
         /// <summary>The player stands next to the ward and presses E.</summary>
-        private void OpenHub(PrivateArea ward)
+        protected void OpenHub(PrivateArea ward)
         {
             if (WardMainWindow.HasInstanceAndOpen) ButtonLabelled("X").onClick.Invoke();
             Player.transform.position = ward.transform.position + new Vector3(-1, 0, 0);
@@ -71,24 +72,24 @@ namespace WardMeBruh.Tests
         }
 
         /// <summary>Opens the hub's attunement view through the footer button.</summary>
-        private void OpenAttunement(PrivateArea ward)
+        protected void OpenAttunement(PrivateArea ward)
         {
             OpenHub(ward);
             FooterButton.onClick.Invoke();
         }
 
         /// <summary>A second ward placed inside the first, chosen as an extension in the placement dialog.</summary>
-        private PrivateArea PlaceExtension(Vector3 position)
+        protected PrivateArea PlaceExtension(Vector3 position)
         {
             var ext = PlaceWard(position);
             UnityEngine.Object.FindObjectsByType<Button>(FindObjectsSortMode.None).First(b => Label(b) == "Extend ward").onClick.Invoke();
             return ext;
         }
 
-        private const string Fehu = "defeated_eikthyr";
+        protected const string Fehu = "defeated_eikthyr";
 
         /// <summary>Attunes the rune at the ward through the hub with a keystone in the inventory.</summary>
-        private void AttuneViaHub(PrivateArea ward, WardRune rune)
+        protected void AttuneViaHub(PrivateArea ward, WardRune rune)
         {
             GiveKeystone(rune, Player.GetInventory());
             OpenAttunement(ward);
@@ -98,7 +99,7 @@ namespace WardMeBruh.Tests
         }
 
         /// <summary>The hub's Defenses tab radius slider, on a freshly opened hub.</summary>
-        private Slider RadiusSlider(PrivateArea ward)
+        protected Slider RadiusSlider(PrivateArea ward)
         {
             OpenHub(ward);
             ButtonLabelled("Defenses").onClick.Invoke();
@@ -106,7 +107,7 @@ namespace WardMeBruh.Tests
         }
 
         /// <summary>Another player (a remote client) builds a ward and has the server register it.</summary>
-        private static PrivateArea OthersWard(StandInNetwork.RemotePeer remote, Vector3 position, float radius)
+        protected static PrivateArea OthersWard(StandInNetwork.RemotePeer remote, Vector3 position, float radius)
         {
             var zdo = ZDOMan.instance.CreateNewZDO(new ZDOID(remote.Uid, 50u), position, "guard_stone".GetStableHashCode());
             zdo.Set(ZDOVars.s_creator, remote.PlayerID);
@@ -120,7 +121,12 @@ namespace WardMeBruh.Tests
             StandInEngine.RunFrame();
             return ward;
         }
+    }
 
+    /// <summary>Rune progression: attunement in the hub, unlock modes, radius limits, footer,
+    /// keystone refunds and the public API.</summary>
+    public class ProgressionTests : ProgressionWorld
+    {
         [Fact]
         public void AttuningFehuTakesTheKeystoneAndWritesTheRuneToTheWardAndItsExtension()
         {
@@ -134,6 +140,7 @@ namespace WardMeBruh.Tests
             StandInEngine.RunSeconds(2f);
             Assert.True(Bar(WardRune.Fehu).gameObject.activeInHierarchy);
             Assert.Contains("3.0s", Bar(WardRune.Fehu).GetComponentInChildren<TextMeshProUGUI>().text);
+            Assert.Equal(0.4f, Bar(WardRune.Fehu).GetComponentsInChildren<RectTransform>().First(t => t.name == "Fill").anchorMax.x, 1);
             Assert.Equal(0, Mask(ward));
 
             StandInEngine.RunSeconds(3.5f);
@@ -164,8 +171,7 @@ namespace WardMeBruh.Tests
             Assert.False(Attune(WardRune.Fehu).interactable);
             Assert.False(Bar(WardRune.Fehu).gameObject.activeSelf);
 
-            // RunicKeystones needs no boss key; WorldBossKeys needs no keystone.
-            ButtonLabelled("X").onClick.Invoke();
+            // WorldBossKeys needs no keystone and takes none.
             Mode(ProgressionMode.WorldBossKeys);
             OpenAttunement(ward);
             Attune(WardRune.Fehu).onClick.Invoke();
@@ -260,7 +266,6 @@ namespace WardMeBruh.Tests
             var ward = PlaceWard(new Vector3(2, 0, 0));
             var zdo = ward.m_nview.GetZDO();
             Assert.Equal(15f, RadiusSlider(ward).maxValue);
-            ButtonLabelled("X").onClick.Invoke();
             AttuneViaHub(ward, WardRune.Fehu);
             bool Unlocked(WardFeature f) => WardMeBruhAPI.IsFeatureUnlocked(zdo, f);
 
@@ -381,6 +386,23 @@ namespace WardMeBruh.Tests
             Progression(false);
             Assert.False(WardMeBruhAPI.IsProgressionEnabled());
             Assert.True(WardMeBruhAPI.IsFeatureUnlocked(inside, WardFeature.PortalAccess));
+        }
+    }
+
+    public class ProgressionClientTests : ProgressionWorld
+    {
+        public ProgressionClientTests() : base(server: false) { }
+
+        [Fact]
+        public void AClientSendsItsAttunementToTheServer()
+        {
+            Mode(ProgressionMode.RunicKeystones);
+            var server = StandInNetwork.Peers.Single(p => p.IsServer);
+            var ward = PlaceWard(new Vector3(2, 0, 0));
+            AttuneViaHub(ward, WardRune.Fehu);
+
+            var sent = server.ReceivedOf("WMB_AttuneKeystone").Single().Parameters.ReadPackage();
+            Assert.Equal((ward.m_nview.GetZDO().m_uid, (int)WardRune.Fehu), (sent.ReadZDOID(), sent.ReadInt()));
         }
     }
 }
