@@ -28,7 +28,7 @@ public partial class ItemDrop : MonoBehaviour
         public int m_stack = 1;
         public int m_quality = 1;
         public int m_variant;
-        public GameObject m_dropPrefab;
+        [NonSerialized] public GameObject m_dropPrefab;
 
         public ItemData Clone() => (ItemData)MemberwiseClone();
         public Sprite GetIcon() => m_shared.m_icons.Length > 0 ? m_shared.m_icons[Mathf.Clamp(m_variant, 0, m_shared.m_icons.Length - 1)] : null;
