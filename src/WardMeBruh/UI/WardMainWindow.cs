@@ -432,6 +432,9 @@ namespace WardMeBruh.UI
         public void Open(PrivateArea ward)
         {
             if (ward == null || ward.m_nview == null || !ward.m_nview.IsValid()) return;
+            // The hub key that closed the window this frame must not reopen it through the
+            // player's interact or hub-key handling later in the same frame.
+            if (LastClosedFrame == Time.frameCount) return;
 
             ZDO zdo = ward.m_nview.GetZDO();
             // With no local player, permissions are checked for player id 0.
