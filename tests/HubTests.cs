@@ -67,20 +67,6 @@ namespace WardMeBruh.Tests
         private static string LastMessage => MessageHud.instance.m_messageLog.LastOrDefault().Value;
 
         [Fact]
-        public void Explore()
-        {
-            var ward = OpenHub();
-            foreach (var t in Hub.GetActiveTabRoot().GetComponentsInChildren<TextMeshProUGUI>()) _out.WriteLine(t.gameObject.name + ": [" + t.text+"]");
-            var field = Row("Designation").GetComponentInChildren<InputField>();
-            field.text = "Hall";
-            Btn("Save", Row("Designation")).onClick.Invoke();
-            StandInEngine.RunFrame();
-            Hub.Close();
-            Press(KeyCode.E);
-            _out.WriteLine("open " + Hub.IsOpen + " " + ward.m_nview.GetZDO().GetString(WardZdoKeys.CustomName));
-        }
-
-        [Fact]
         public void HubOpensTitledWithTheWardsNameAndItsTabsSwitch()
         {
             var ward = OpenHub();
@@ -206,6 +192,171 @@ namespace WardMeBruh.Tests
             Btn("Activate").onClick.Invoke();
             StandInEngine.RunSeconds(0.3f);
             Assert.True(ward.IsEnabled());
+        }
+    
+        private static ZDO Zdo(PrivateArea ward) => ward.m_nview.GetZDO();
+        private static Slider SliderOf(string label) => Row(label).GetComponentInChildren<Slider>();
+        private static Button ToggleOf(string label) => Row(label).GetComponentInChildren<Button>();
+
+        /// <summary>Progression switched off for the body (all features unlocked), restored after.</summary>
+        private static void Unlocked(System.Action act)
+        {
+            Progression.Value = false;
+            try { act(); } finally { Progression.Value = true; }
+        }
+
+        [Fact]
+        public void OverviewCardsListGrantedPermissionsAndUnlockedProtections()
+        {
+            var ward = OpenHub();
+            StandInEngine.RunFrame();
+            Assert.Equal("✔  Personnel", Badge("Governance"));
+            Assert.Equal("-", Badge("No attunements yet"));
+            Unlocked(() =>
+            {
+                StandInEngine.RunFrame();
+                Assert.Equal("✖  Disabled", Badge("Weather roof"));
+                Assert.False(Hub.GetActiveTabRoot().GetComponentsInChildren<TextMeshProUGUI>().Any(t => t.text == "No attunements yet"));
+                Tab("Defenses");
+                ToggleOf("Weather roof").onClick.Invoke();
+                Tab("Overview");
+                StandInEngine.RunFrame();
+                Assert.Equal("✔  Active", Badge("Weather roof"));
+            });
+            Hub.Close();
+            GiveRole(ward, WardRole.Resident);
+            Press(KeyCode.E);
+            StandInEngine.RunFrame();
+            var labels = Hub.GetActiveTabRoot().GetComponentsInChildren<TextMeshProUGUI>().Where(t => t.name == "Label").Select(t => t.text).ToList();
+            Assert.Contains("View Ward Hub", labels);
+            Assert.DoesNotContain("Governance", labels);
+            Assert.Equal("[ Resident ]", Badge("Clearance"));
+            Assert.False(Row("Designation").GetComponentInChildren<InputField>(true).gameObject.activeSelf);
+        }
+
+        [Fact]
+        public void DefensesRadiusSliderSendsTheRadiusAndUpdatesMarkerAndArea()
+        {
+            var ward = OpenHub();
+            Tab("Defenses");
+            var slider = SliderOf("Ward radius");
+            Assert.Equal(15f, slider.maxValue); // no rune attuned yet
+            slider.value = 10f;
+            StandInEngine.RunFrame();
+            Assert.Equal(10f, Zdo(ward).GetFloat(WardZdoKeys.Radius));
+            Assert.Equal(10f, ward.m_areaMarker.m_radius);
+            Assert.Equal("~314 m²", Badge("Land coverage"));
+            slider.value = 40f;
+            Assert.Equal(15f, Zdo(ward).GetFloat(WardZdoKeys.Radius));
+        }
+
+        [Fact]
+        public void DefensesSlidersAndTogglesSendTheirValues()
+        {
+            var ward = OpenHub();
+            Unlocked(() =>
+            {
+                Tab("Defenses");
+                StandInEngine.RunFrame();
+                SliderOf("Pushback force").value = 20f;
+                SliderOf("Shock creatures").value = 30f;
+                foreach (var label in new[] { "Ghost base", "Weather roof", "Water drain", "Max comfort", "Show shield dome", "Show perimeter ring" })
+                    ToggleOf(label).onClick.Invoke();
+                StandInEngine.RunFrame();
+            });
+            var zdo = Zdo(ward);
+            Assert.Equal(20f, zdo.GetFloat(WardZdoKeys.PushbackForce));
+            Assert.Equal(30f, zdo.GetFloat(WardZdoKeys.ShockCreatureDmg));
+            Assert.True(zdo.GetBool(WardZdoKeys.GhostBase) && zdo.GetBool(WardZdoKeys.WeatherRoof) && zdo.GetBool(WardZdoKeys.WaterDrain) && zdo.GetBool(WardZdoKeys.MaxComfort));
+            Assert.False(zdo.GetBool(WardZdoKeys.ShowShieldDome, true) || zdo.GetBool(WardZdoKeys.ShowPerimeterRing, true));
+        }
+
+        [Fact]
+        public void DefensesRefuseAChangeWithoutPermissionOrUnlockAndSnapBack()
+        {
+            var ward = OpenHub();
+            var mode = Boot.Plugin.Config.Bind("Progression System", "Progression Mode", ProgressionMode.Hybrid);
+            mode.Value = ProgressionMode.RunicKeystones;
+            try
+            {
+                Zdo(ward).Set(WardZdoKeys.AttunedRunes, (1 << (int)WardRune.Uruz) | (1 << (int)WardRune.Isa));
+                Tab("Defenses");
+                var snow = ToggleOf("Snow shield");
+                Zdo(ward).Set(WardZdoKeys.AttunedRunes, 1 << (int)WardRune.Uruz); // Isa is lost while the tab is drawn
+                snow.onClick.Invoke();
+                Assert.False(Zdo(ward).GetBool(WardZdoKeys.SnowShield));
+                Assert.False(snow.gameObject.activeInHierarchy);
+                Assert.Equal("✖  Disabled", Text(snow));
+                Assert.Equal("This feature is locked until its rune is attuned", LastMessage);
+            }
+            finally { mode.Value = ProgressionMode.Hybrid; Zdo(ward).Set(WardZdoKeys.AttunedRunes, 0); }
+            Button ghost = null;
+            Unlocked(() => { Tab("Defenses"); ghost = ToggleOf("Ghost base"); });
+
+            Hub.Close();
+            GiveRole(ward, WardRole.Manager);
+            Unlocked(() =>
+            {
+                Press(KeyCode.E);
+                Tab("Defenses");
+                var roles = WardRoleManager.GetRoleDefinitions(Zdo(ward));
+                roles.First(r => r.Id == (int)WardRole.Manager).RemovePermission("defenses.camouflage");
+                WardRoleManager.SaveRoleDefinitions(Zdo(ward), roles);
+                Assert.False(SliderOf("Ward radius").interactable);
+                ghost.onClick.Invoke();
+                ToggleOf("Weather roof").onClick.Invoke();
+            });
+            Assert.False(Zdo(ward).GetBool(WardZdoKeys.GhostBase));
+            Assert.Equal("✖  Disabled", Text(ghost));
+            Assert.True(Zdo(ward).GetBool(WardZdoKeys.WeatherRoof));
+        }
+
+        [Fact]
+        public void SubWardDomeColourFollowsWheelBrightnessPresetsAndReset()
+        {
+            Unlocked(() =>
+            {
+                PlaceWard(new Vector3(5, 0, 0));
+                var sub = PlaceWard(new Vector3(1, 0, 0));
+                Btn("Place sub-ward", WardPlacementChoiceModal.Instance.gameObject).onClick.Invoke();
+                StandInEngine.RunFrame();
+                Press(KeyCode.E);
+                Tab("Defenses");
+                Btn("▼").onClick.Invoke();
+                string Hex() => Zdo(sub).GetString(WardZdoKeys.DomeColor);
+                var wheel = Hub.GetActiveTabRoot().GetComponentInChildren<global::WardMeBruh.UI.Elements.WardColorWheelPicker>();
+                wheel.transform.parent.GetComponentInChildren<Slider>().value = 0.5f;
+                Assert.Equal("#255680", Hex()); // the stored #47A6F5 at half brightness
+                var press = new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current) { position = wheel.transform.position + new Vector3(75f, 0f, 0f) };
+                UnityEngine.EventSystems.ExecuteEvents.Execute(wheel.gameObject, press, UnityEngine.EventSystems.ExecuteEvents.pointerDownHandler);
+                Assert.Equal("#008080", Hex());
+                Hub.GetActiveTabRoot().GetComponentsInChildren<Button>().First(b => b.name == "Preset_2").onClick.Invoke();
+                Assert.Equal("#" + ColorUtility.ToHtmlStringRGB(new Color(0.95f, 0.25f, 0.25f)), Hex());
+                Btn("Reset color").onClick.Invoke();
+                Assert.Equal("#" + ColorUtility.ToHtmlStringRGB(WardColorPalette.AetherIce), Hex());
+            });
+        }
+
+        [Fact]
+        public void UpkeepSwitchesAndSlidersSendTheirValues()
+        {
+            var ward = OpenHub();
+            Unlocked(() =>
+            {
+                Tab("Upkeep");
+                foreach (var label in new[] { "Area repair", "Auto-fuel", "Auto-close doors" }) ToggleOf(label).onClick.Invoke();
+                SliderOf("Repair threshold").value = 50f;
+                SliderOf("Auto-close delay").value = 12f;
+                Hub.Close();
+                Press(KeyCode.E);
+                Tab("Upkeep");
+                Assert.Equal("✔  Enabled", Text(ToggleOf("Auto-fuel")));
+                Assert.Equal("50%", Row("Repair threshold").GetComponentsInChildren<TMP_Text>().First(t => t.name == "Readout").text);
+            });
+            var zdo = Zdo(ward);
+            Assert.True(zdo.GetBool(WardZdoKeys.RepairEnabled) && zdo.GetBool(WardZdoKeys.AutoFuelEnabled) && zdo.GetBool(WardZdoKeys.AutoCloseDoors));
+            Assert.Equal(0.5f, zdo.GetFloat(WardZdoKeys.RepairThreshold));
+            Assert.Equal(12f, zdo.GetFloat(WardZdoKeys.AutoCloseDelay));
         }
     }
 }
