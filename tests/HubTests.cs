@@ -358,5 +358,86 @@ namespace WardMeBruh.Tests
             Assert.Equal(0.5f, zdo.GetFloat(WardZdoKeys.RepairThreshold));
             Assert.Equal(12f, zdo.GetFloat(WardZdoKeys.AutoCloseDelay));
         }
+    
+        private static TMP_Text[] Texts() => Hub.GetActiveTabRoot().GetComponentsInChildren<TMP_Text>();
+        /// <summary>The buttons of the setting row labelled so, in order.</summary>
+        private static Button[] RowButtons(string label) => Row(label).GetComponentsInChildren<Button>();
+
+        [Fact]
+        public void AccessCountsChestsDoorsAndCyclesTheirRolesAndDepot()
+        {
+            var chest = Place<Container>("piece_chest_wood", new Vector3(3, 0, 2));
+            var door = Place<Door>("wood_door", new Vector3(3, 0, -2));
+            var ward = OpenHub();
+            Tab("Access");
+            StandInEngine.RunFrame();
+            Assert.Equal("1 chests", Badge("Containers detected"));
+            Assert.Equal("1 doors", Badge("Doors detected"));
+            Assert.DoesNotContain(Texts(), t => t.text == "Portals detected");
+            var chestButtons = RowButtons("$piece_chestwood");
+            Assert.Equal("Resident", Text(chestButtons[0]));
+            chestButtons[0].onClick.Invoke();
+            chestButtons[1].onClick.Invoke();
+            RowButtons("$piece_wooddoor")[0].onClick.Invoke();
+            StandInEngine.RunFrame();
+            Assert.Equal((int)WardRole.Manager, chest.m_nview.GetZDO().GetInt(WardZdoKeys.ContainerMinRole));
+            Assert.True(chest.m_nview.GetZDO().GetBool(WardZdoKeys.ContainerIsFuel));
+            Assert.Equal((int)WardRole.Resident, door.m_nview.GetZDO().GetInt(WardZdoKeys.DoorMinRole));
+            Assert.Equal(new[] { "Manager", "✔ Fuel depot" }, RowButtons("$piece_chestwood").Select(Text));
+            Assert.Equal("Resident", Text(RowButtons("$piece_wooddoor")[0]));
+        }
+
+        [Fact]
+        public void AccessPortalEnforcementAndRolesNeedPortalAccessUnlocked()
+        {
+            var portal = Place<TeleportWorld>("portal_wood", new Vector3(3, 0, 2));
+            var ward = OpenHub();
+            Unlocked(() =>
+            {
+                Tab("Access");
+                StandInEngine.RunFrame();
+                Assert.Equal("1 portals", Badge("Portals detected"));
+                ToggleOf("Enforce portal access").onClick.Invoke();
+                StandInEngine.RunFrame();
+                Assert.True(Zdo(ward).GetBool(WardZdoKeys.PortalAccess));
+                var role = Row(Texts().First(t => t.name == "Label" && t.text.StartsWith("portals")).text).GetComponentInChildren<Button>();
+                Assert.Equal("Resident", Text(role));
+                role.onClick.Invoke();
+                StandInEngine.RunFrame();
+            });
+            Assert.Equal((int)WardRole.Manager, portal.m_nview.GetZDO().GetInt(WardZdoKeys.PortalMinRole));
+        }
+
+        [Fact]
+        public void OtherWardsListsOwnedWardsWithExtensionsAndManagesLoadedOnes()
+        {
+            var far = PlaceWard(new Vector3(120, 0, 0));
+            Player.PlacePiece(ZNetScene.instance.GetPrefab("guard_stone").GetComponent<Piece>(), new Vector3(400, 0, 0), Quaternion.identity);
+            var gone = PrivateArea.m_allAreas.Last(); // beyond the loaded area: unloaded on the next frame
+            global::WardMeBruh.Networking.WardNetworkRouter.SendRenameWard(Zdo(gone).m_uid, "Gone");
+            var home = PlaceWard(new Vector3(5, 0, 0));
+            PlaceWard(new Vector3(1, 0, 0));
+            Btn("Extend ward", WardPlacementChoiceModal.Instance.gameObject).onClick.Invoke();
+            StandInEngine.RunFrame();
+            global::WardMeBruh.Networking.WardNetworkRouter.SendRenameWard(Zdo(far).m_uid, "Far");
+            Assert.True(gone == null);
+            Press(KeyCode.E);
+            Btn("Other wards").onClick.Invoke();
+            var modal = Hub.Panel.transform.Find("RemoteWardSelectorModal").gameObject;
+            var rows = modal.GetComponentsInChildren<TMP_Text>().Where(t => t.name == "Label").Select(t => t.text).ToList();
+            Assert.Equal(4, rows.Count);
+            Assert.StartsWith("<b>Ward</b>", rows[0]); // the ward the hub is on, then its extension
+            Assert.StartsWith("<color=#fcd34d><b>[Extension]</b></color>", rows[1]);
+            Assert.Contains("400m away", rows[3]);
+            Button Manage(string name) => modal.GetComponentsInChildren<Button>().FirstOrDefault(b => Text(b) == "Manage" && Text(b.transform.parent.parent).Contains(name));
+            Assert.Null(Manage("[Extension]")); // the hub shows it already
+            Manage("Gone").onClick.Invoke();
+            Assert.False(modal.activeSelf);
+            Assert.Equal("The ward is out of range", LastMessage);
+            Btn("Other wards").onClick.Invoke();
+            Manage("Far").onClick.Invoke();
+            Assert.Equal(Zdo(far).m_uid, Hub.ActiveWardId);
+            Assert.Equal("FAR", Text(Hub.Panel.transform.Find("TitleText")));
+        }
     }
 }
