@@ -439,5 +439,172 @@ namespace WardMeBruh.Tests
             Assert.Equal(Zdo(far).m_uid, Hub.ActiveWardId);
             Assert.Equal("FAR", Text(Hub.Panel.transform.Find("TitleText")));
         }
+    
+        [Fact]
+        public void OtherWardsClosesOnXBOrEscapeAndLeavesTheHubOpen()
+        {
+            OpenHub();
+            foreach (var key in new[] { KeyCode.JoystickButton2, KeyCode.JoystickButton1, KeyCode.Escape })
+            {
+                WithGamepad(() => Press(KeyCode.JoystickButton2)); // X opens it
+                Assert.True(Hub.IsRemoteSelectorOpen);
+                StandInEngine.GamepadConnected = key != KeyCode.Escape;
+                Press(key);
+                StandInEngine.GamepadConnected = false;
+                Assert.False(Hub.IsRemoteSelectorOpen, key.ToString());
+                Assert.True(Hub.IsOpen, key.ToString());
+                Assert.False(Menu.IsVisible());
+            }
+        }
+
+        private static EntityRenameDialog Dialog => EntityRenameDialog.Instance;
+        private static InputField NameField => Dialog.GetComponentInChildren<InputField>(true);
+
+        /// <summary>Use with a modifier (Shift) on the hovered object.</summary>
+        private static void ConfigureHovered()
+        {
+            StandInEngine.PressKey(KeyCode.LeftShift);
+            StandInEngine.RunFrame();
+            Press(KeyCode.E);
+            StandInEngine.ReleaseKey(KeyCode.LeftShift);
+            StandInEngine.RunFrame();
+        }
+
+        [Fact]
+        public void EntityDialogRenamesAChestAndSetsItsRoleAndDepot()
+        {
+            PlaceWard(new Vector3(4, 0, 0));
+            var chest = Place<Container>("piece_chest_wood", new Vector3(1, 0, 0));
+            var zdo = chest.m_nview.GetZDO();
+            ConfigureHovered();
+            Assert.True(Dialog.IsOpen);
+            Assert.Equal("CONFIGURE CHEST", Dialog.GetComponentsInChildren<TMP_Text>().First(t => t.name == "HeaderText").text);
+            Btn("Resident", Dialog.gameObject).onClick.Invoke();
+            StandInEngine.RunFrame();
+            Btn("Not a fuel depot", Dialog.gameObject).onClick.Invoke();
+            StandInEngine.RunFrame();
+            Assert.Equal((int)WardRole.Manager, zdo.GetInt(WardZdoKeys.ContainerMinRole));
+            Assert.True(zdo.GetBool(WardZdoKeys.ContainerIsFuel));
+            Assert.Equal("Fuel depot", Text(Btn("Fuel depot", Dialog.gameObject)));
+            NameField.text = "Ore box";
+            Btn("Save", Dialog.gameObject).onClick.Invoke();
+            StandInEngine.RunFrame();
+            Assert.False(Dialog.IsOpen);
+            Assert.Equal("Ore box", zdo.GetString(WardZdoKeys.ContainerName));
+
+            ConfigureHovered();
+            Assert.Equal("Ore box", NameField.text);
+            NameField.text = "Wood box";
+            WithGamepad(() => Press(KeyCode.JoystickButton2)); // X saves
+            Assert.False(Dialog.IsOpen);
+            Assert.Equal("Wood box", zdo.GetString(WardZdoKeys.ContainerName));
+
+            StandInEngine.RunSeconds(0.5f);
+            ConfigureHovered(); // the name field has the focus: Enter saves
+            NameField.text = "Coal box";
+            Press(KeyCode.Return);
+            Assert.False(Dialog.IsOpen);
+            Assert.Equal("Coal box", zdo.GetString(WardZdoKeys.ContainerName));
+        }
+
+        [Fact]
+        public void EntityDialogSetsDoorAndPortalRolesAndCancelEscapeBClose()
+        {
+            PlaceWard(new Vector3(4, 0, 0));
+            var door = Place<Door>("wood_door", new Vector3(1, 0, 0));
+            ConfigureHovered();
+            Assert.Equal("CONFIGURE DOOR", Dialog.GetComponentsInChildren<TMP_Text>().First(t => t.name == "HeaderText").text);
+            Dialog.GetComponentsInChildren<Button>()[0].onClick.Invoke();
+            StandInEngine.RunFrame();
+            Assert.NotEqual(0, door.m_nview.GetZDO().GetInt(WardZdoKeys.DoorMinRole));
+            NameField.text = "Gate";
+            Btn("Cancel", Dialog.gameObject).onClick.Invoke();
+            StandInEngine.RunFrame();
+            Assert.False(Dialog.IsOpen);
+            Assert.Equal("", door.m_nview.GetZDO().GetString(WardZdoKeys.DoorName));
+            StandInEngine.RunSeconds(0.5f);
+            Assert.True(Player.TakeInput());
+
+            ZNetScene.instance.Destroy(door.gameObject);
+            var portal = Place<TeleportWorld>("portal_wood", new Vector3(1, 0, 0));
+            foreach (var key in new[] { KeyCode.Escape, KeyCode.JoystickButton1 })
+            {
+                StandInEngine.RunSeconds(0.5f);
+                ConfigureHovered();
+                Assert.True(Dialog.IsOpen, key.ToString());
+                Assert.False(NameField.gameObject.activeInHierarchy);
+                StandInEngine.GamepadConnected = key != KeyCode.Escape;
+                Press(key);
+                StandInEngine.GamepadConnected = false;
+                Assert.False(Dialog.IsOpen, key.ToString());
+                Assert.False(Menu.IsVisible());
+            }
+            StandInEngine.RunSeconds(0.5f);
+            ConfigureHovered();
+            Btn("Resident", Dialog.gameObject).onClick.Invoke();
+            Assert.Equal((int)WardRole.Manager, portal.m_nview.GetZDO().GetInt(WardZdoKeys.PortalMinRole));
+        }
+    
+        private static string Focused => UnityEngine.EventSystems.EventSystem.current.currentSelectedGameObject is GameObject g && g ? Text(g.transform) : null;
+
+        [Fact]
+        public void EntityDialogGamepadMovesFocusAndAPressesTheFocusedButton()
+        {
+            PlaceWard(new Vector3(4, 0, 0));
+            var chest = Place<Container>("piece_chest_wood", new Vector3(1, 0, 0));
+            var zdo = chest.m_nview.GetZDO();
+            WithGamepad(() =>
+            {
+                ConfigureHovered();
+                Assert.Equal("Resident", Focused);
+                Press(KeyCode.JoystickButton0); // A
+                Assert.Equal((int)WardRole.Manager, zdo.GetInt(WardZdoKeys.ContainerMinRole));
+                Press(KeyCode.JoystickButton15); // right
+                Assert.Equal("Not a fuel depot", Focused);
+                Press(KeyCode.JoystickButton0);
+                Assert.True(zdo.GetBool(WardZdoKeys.ContainerIsFuel));
+                Press(KeyCode.JoystickButton13); // down
+                Assert.Contains("Cancel", Focused);
+                Press(KeyCode.JoystickButton14); // left
+                Assert.Contains("Save", Focused);
+                Press(KeyCode.JoystickButton12); // up
+                Assert.Equal("Manager", Focused);
+                Press(KeyCode.JoystickButton12); // up to the name field
+                Assert.NotNull(UnityEngine.EventSystems.EventSystem.current.currentSelectedGameObject.GetComponent<InputField>());
+                Press(KeyCode.JoystickButton1); // B
+                Assert.False(Dialog.IsOpen);
+            });
+        }
+
+        [Fact]
+        public void HubGamepadMovesTheReticleThroughControlsSubmitsWithAAndYOpensAttunement()
+        {
+            var ward = OpenHub();
+            Hub.Close();
+            WithGamepad(() =>
+            {
+                Press(KeyCode.E);
+                Assert.Equal("Save", Focused); // the field is skipped for first focus
+                var reticle = Hub.Panel.transform.Find("FocusReticle").gameObject;
+                Assert.True(reticle.activeSelf);
+                Press(KeyCode.JoystickButton13); // d-pad down
+                Assert.Contains("Deactivate", Focused);
+                Press(KeyCode.JoystickButton0); // A
+                StandInEngine.RunSeconds(0.3f);
+                Assert.False(ward.IsEnabled());
+                Press(KeyCode.JoystickButton12); // d-pad up
+                Assert.Equal("Save", Focused);
+                StandInEngine.GamepadLeftStick = new Vector2(0f, -1f); // the stick moves it too
+                StandInEngine.RunFrame();
+                StandInEngine.GamepadLeftStick = Vector2.zero;
+                StandInEngine.RunFrame();
+                Assert.Contains("Activate", Focused);
+                Press(KeyCode.JoystickButton3); // Y
+                Assert.True(Hub.IsAttunementViewOpen);
+                Assert.False(Hub.TabBar.activeSelf);
+                Press(KeyCode.JoystickButton3);
+                Assert.False(Hub.IsAttunementViewOpen);
+            });
+        }
     }
 }

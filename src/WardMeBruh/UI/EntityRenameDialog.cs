@@ -176,13 +176,12 @@ namespace WardMeBruh.UI
 
         private void HandleGamepadNavigation()
         {
-            // The frame check stops one A press from firing twice: this method and the button's
-            // own onClick handlers all stamp _lastSubmitFrame, so a click dispatched here cannot
-            // be re-run by OnRoleClicked, OnDepotClicked or OnSaveClicked later in the same frame.
+            // The frame check stops one A press from firing twice: the button's own onClick
+            // handlers stamp _lastSubmitFrame, so a click already dispatched this frame (by the
+            // event system's submit) is not dispatched again here, and one dispatched here is not
+            // re-run by a later submit. Stamping here too would make those handlers refuse it.
             if (WardGamepadNavHelper.IsButtonDownA() && Time.frameCount != _lastSubmitFrame)
             {
-                _lastSubmitFrame = Time.frameCount;
-
                 // If focused on Input Field, pressing A activates text editing
                 if (_focusedSelectable is InputField field && field == _nameInput && _nameInput.interactable)
                 {

@@ -125,6 +125,9 @@ namespace WardMeBruh.UI
                 _remoteSelector.Close();
                 return true;
             }
+            // The press that closed the selector earlier this frame (its own B/X handling) must
+            // not close the hub as well.
+            if (RemoteWardSelectorModal.LastClosedFrame == Time.frameCount) return true;
             Close();
             return true;
         }
