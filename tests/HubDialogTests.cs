@@ -2,10 +2,12 @@ using System.Linq;
 using BepInEx.Configuration;
 using TMPro;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
 using WardMeBruh.Configuration;
 using WardMeBruh.Models;
+using WardMeBruh.Networking;
 using WardMeBruh.Services;
 using WardMeBruh.UI;
 
@@ -64,12 +66,12 @@ namespace WardMeBruh.Tests
             var far = PlaceWard(new Vector3(120, 0, 0));
             Player.PlacePiece(ZNetScene.instance.GetPrefab("guard_stone").GetComponent<Piece>(), new Vector3(400, 0, 0), Quaternion.identity);
             var gone = PrivateArea.m_allAreas.Last(); // beyond the loaded area: unloaded on the next frame
-            global::WardMeBruh.Networking.WardNetworkRouter.SendRenameWard(Zdo(gone).m_uid, "Gone");
+            WardNetworkRouter.SendRenameWard(Zdo(gone).m_uid, "Gone");
             var home = PlaceWard(new Vector3(5, 0, 0));
             PlaceWard(new Vector3(1, 0, 0));
             Btn("Extend ward", WardPlacementChoiceModal.Instance.gameObject).onClick.Invoke();
             StandInEngine.RunFrame();
-            global::WardMeBruh.Networking.WardNetworkRouter.SendRenameWard(Zdo(far).m_uid, "Far");
+            WardNetworkRouter.SendRenameWard(Zdo(far).m_uid, "Far");
             Assert.True(gone == null);
             Press(KeyCode.E);
             Btn("Other wards").onClick.Invoke();
@@ -205,7 +207,7 @@ namespace WardMeBruh.Tests
                 Press(KeyCode.JoystickButton12); // up
                 Assert.Equal("Manager", Focused);
                 Press(KeyCode.JoystickButton12); // up to the name field
-                Assert.NotNull(UnityEngine.EventSystems.EventSystem.current.currentSelectedGameObject.GetComponent<InputField>());
+                Assert.NotNull(EventSystem.current.currentSelectedGameObject.GetComponent<InputField>());
                 Press(KeyCode.JoystickButton1); // B
                 Assert.False(Dialog.IsOpen);
             });

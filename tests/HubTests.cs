@@ -2,6 +2,7 @@ using System.Linq;
 using BepInEx.Configuration;
 using TMPro;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
 using WardMeBruh.Configuration;
@@ -92,7 +93,7 @@ namespace WardMeBruh.Tests
             StandInEngine.RunFrame();
         }
 
-        protected static string Focused => UnityEngine.EventSystems.EventSystem.current.currentSelectedGameObject is GameObject g && g ? Text(g.transform) : null;
+        protected static string Focused => EventSystem.current.currentSelectedGameObject is GameObject g && g ? Text(g.transform) : null;
 
     }
 
@@ -108,16 +109,14 @@ namespace WardMeBruh.Tests
             Assert.Equal(3, Hub.CurrentTabIndex);
             Assert.Equal("Tab_Access", Hub.GetActiveTabRoot().name);
 
-            StandInEngine.GamepadConnected = true;
-            try
+            WithGamepad(() =>
             {
                 Press(KeyCode.JoystickButton5); // RB: Roster
                 Assert.Equal(4, Hub.CurrentTabIndex);
                 Press(KeyCode.JoystickButton4); // LB
                 Press(KeyCode.JoystickButton4); // LB: Upkeep is hidden, so Defenses
                 Assert.Equal(1, Hub.CurrentTabIndex);
-            }
-            finally { StandInEngine.GamepadConnected = false; }
+            });
         }
 
         [Fact]
@@ -152,9 +151,7 @@ namespace WardMeBruh.Tests
             Btn("Small").onClick.Invoke();
             Assert.Equal(WardFontSizeMode.Medium, FontSize.Value);
             Assert.Equal(small + 2, label.fontSize);
-            StandInEngine.GamepadConnected = true;
-            try { Press(KeyCode.JoystickButton8); }
-            finally { StandInEngine.GamepadConnected = false; }
+            WithGamepad(() => Press(KeyCode.JoystickButton8)); // LS
             Assert.Equal(WardFontSizeMode.Large, FontSize.Value);
             Assert.Equal(small + 4, label.fontSize);
             Btn("Large").onClick.Invoke();
@@ -167,10 +164,10 @@ namespace WardMeBruh.Tests
         {
             var ward = OpenHub();
             var controller = Player.GetComponent<PlayerController>();
-            var hubKey = Boot.Plugin.Config.Bind("Local Config", "Open Ward Hub Keybind", new BepInEx.Configuration.KeyboardShortcut(KeyCode.E));
+            var hubKey = Boot.Plugin.Config.Bind("Local Config", "Open Ward Hub Keybind", new KeyboardShortcut(KeyCode.E));
             foreach (var key in new[] { KeyCode.Escape, KeyCode.JoystickButton1, KeyCode.JoystickButton7, KeyCode.E, KeyCode.F })
             {
-                hubKey.Value = new BepInEx.Configuration.KeyboardShortcut(key == KeyCode.F ? KeyCode.F : KeyCode.E);
+                hubKey.Value = new KeyboardShortcut(key == KeyCode.F ? KeyCode.F : KeyCode.E);
                 if (!Hub.IsOpen) Press(hubKey.Value.MainKey); // E opens through Use, another key through the player's update
                 Assert.True(Hub.IsOpen);
                 Assert.False(Player.TakeInput());
@@ -190,7 +187,7 @@ namespace WardMeBruh.Tests
                 Assert.True(controller.TakeInput());
                 Assert.False(Jotunn.Managers.GUIManager.InputBlocked);
             }
-            hubKey.Value = new BepInEx.Configuration.KeyboardShortcut(KeyCode.E);
+            hubKey.Value = new KeyboardShortcut(KeyCode.E);
         }
 
         [Fact]
@@ -208,7 +205,7 @@ namespace WardMeBruh.Tests
             Assert.Equal("KEEP", Text(Hub.Panel.transform.Find("TitleText")));
 
             field = Row("Designation").GetComponentInChildren<InputField>();
-            UnityEngine.EventSystems.EventSystem.current.SetSelectedGameObject(field.gameObject);
+            EventSystem.current.SetSelectedGameObject(field.gameObject);
             field.text = "Hall";
             Press(KeyCode.Return);
             Assert.Equal("Hall", ward.m_nview.GetZDO().GetString(WardZdoKeys.CustomName));
@@ -352,8 +349,8 @@ namespace WardMeBruh.Tests
                 var wheel = Hub.GetActiveTabRoot().GetComponentInChildren<global::WardMeBruh.UI.Elements.WardColorWheelPicker>();
                 wheel.transform.parent.GetComponentInChildren<Slider>().value = 0.5f;
                 Assert.Equal("#255680", Hex()); // the stored #47A6F5 at half brightness
-                var press = new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current) { position = wheel.transform.position + new Vector3(75f, 0f, 0f) };
-                UnityEngine.EventSystems.ExecuteEvents.Execute(wheel.gameObject, press, UnityEngine.EventSystems.ExecuteEvents.pointerDownHandler);
+                var press = new PointerEventData(EventSystem.current) { position = wheel.transform.position + new Vector3(75f, 0f, 0f) };
+                ExecuteEvents.Execute(wheel.gameObject, press, ExecuteEvents.pointerDownHandler);
                 Assert.Equal("#008080", Hex());
                 Hub.GetActiveTabRoot().GetComponentsInChildren<Button>().First(b => b.name == "Preset_2").onClick.Invoke();
                 Assert.Equal("#" + ColorUtility.ToHtmlStringRGB(new Color(0.95f, 0.25f, 0.25f)), Hex());
