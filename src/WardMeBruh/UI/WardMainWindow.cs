@@ -125,6 +125,9 @@ namespace WardMeBruh.UI
                 _remoteSelector.Close();
                 return true;
             }
+            // The press that closed the selector earlier this frame (its own B/X handling) must
+            // not close the hub as well.
+            if (RemoteWardSelectorModal.LastClosedFrame == Time.frameCount) return true;
             Close();
             return true;
         }
@@ -432,6 +435,9 @@ namespace WardMeBruh.UI
         public void Open(PrivateArea ward)
         {
             if (ward == null || ward.m_nview == null || !ward.m_nview.IsValid()) return;
+            // The hub key that closed the window this frame must not reopen it through the
+            // player's interact or hub-key handling later in the same frame.
+            if (LastClosedFrame == Time.frameCount) return;
 
             ZDO zdo = ward.m_nview.GetZDO();
             // With no local player, permissions are checked for player id 0.
