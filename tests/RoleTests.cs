@@ -53,10 +53,10 @@ namespace WardMeBruh.Tests
 
         private static void Click(Transform root, string label) => Click(Button(root, label));
 
-        /// <summary>Uses (E) the hovered ward, then clicks a tab's button; the tab's root.</summary>
+        /// <summary>Uses (E) the hovered ward unless the hub is open, then clicks a tab's button; the tab's root.</summary>
         private Transform OpenTab(string tab, string root)
         {
-            Press(KeyCode.E);
+            if (WardMainWindow.Instance == null || !WardMainWindow.Instance.IsOpen) Press(KeyCode.E);
             var window = WardMainWindow.Instance;
             Assert.True(window.IsOpen);
             Click(Find(window.transform, "TabBar"), tab);

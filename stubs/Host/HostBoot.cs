@@ -57,8 +57,7 @@ public static class HostBoot
     /// the game's GUI singletons, then Game, whose Start runs on the next frame.</summary>
     public static StandInNetwork.RemotePeer StartWorld(string worldName, string playerName, long playerID, bool server = true, bool dedicatedServer = false)
     {
-        if (_menu != null) UnityEngine.Object.Destroy(_menu);
-        StandInEngine.RunFrame();
+        UnloadScene(_menu);
         _world = new GameObject("_GameMain");
         var db = NewObjectDB(_world.transform, registerCustomItems: true);
         ZNet.SetServer(server, false, false, worldName, "", new World(worldName));
@@ -85,9 +84,16 @@ public static class HostBoot
     /// <summary>Leaves the world (Game.OnDestroy runs) and returns to the main menu.</summary>
     public static void LeaveWorld()
     {
-        if (_world != null) UnityEngine.Object.Destroy(_world);
-        StandInEngine.RunFrame();
+        UnloadScene(_world);
         MainMenu();
+    }
+
+    /// <summary>A scene change: the scene's objects go, the GUI canvas with them.</summary>
+    private static void UnloadScene(GameObject root)
+    {
+        if (root != null) UnityEngine.Object.Destroy(root);
+        UnityEngine.Object.Destroy(Jotunn.Managers.GUIManager.CustomGUIFront);
+        StandInEngine.RunFrame();
     }
 
     private static ObjectDB NewObjectDB(Transform parent, bool registerCustomItems = false)

@@ -18,17 +18,15 @@ namespace Jotunn.Managers
 
         public static bool IsHeadless() => Application.isBatchMode;
 
-        /// <summary>The canvas custom GUI goes in front of the game's; made on first use, none when headless.</summary>
+        /// <summary>The scene's canvas custom GUI goes in front of the game's; made on first use (again
+        /// after the scene that held it is unloaded), none when headless.</summary>
         public static GameObject CustomGUIFront
         {
             get
             {
                 if (IsHeadless()) return null;
                 if (!_customGUIFront)
-                {
                     _customGUIFront = new GameObject("CustomGUIFront", typeof(RectTransform), typeof(Canvas), typeof(CanvasScaler), typeof(GraphicRaycaster));
-                    UnityEngine.Object.DontDestroyOnLoad(_customGUIFront);
-                }
                 return _customGUIFront;
             }
         }
