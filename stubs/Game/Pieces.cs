@@ -453,6 +453,13 @@ public partial class TeleportWorld : MonoBehaviour, Interactable, Hoverable, Tex
         if (m_nview.IsOwner() && !m_nview.GetZDO().m_strings.ContainsKey(ZDOVars.s_tag)) m_nview.GetZDO().Set(ZDOVars.s_tag, "");
     }
 
+    /// <summary>Stands for the portal's trigger: the local player standing in it is teleported.</summary>
+    private void Update()
+    {
+        var player = Player.m_localPlayer;
+        if (player != null && m_nview.IsValid() && Vector3.Distance(player.transform.position, transform.position) < 1f) Teleport(player);
+    }
+
     public string GetText() => m_nview.IsValid() ? m_nview.GetZDO().GetString(ZDOVars.s_tag) : "";
     public void SetText(string text) { if (m_nview.IsValid()) m_nview.InvokeRPC("SetTag", text); }
     public void RPC_SetTag(long sender, string tag)
