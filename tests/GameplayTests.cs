@@ -54,6 +54,15 @@ namespace WardMeBruh.Tests
         private static T Spawn<T>(string prefab, Vector3 position) where T : Component =>
             Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), position, Quaternion.identity).GetComponentInChildren<T>();
 
+        /// <summary>A networked object built here (it goes with the world), carrying the given component.</summary>
+        private static T Build<T>(Vector3 position) where T : Component
+        {
+            var go = new GameObject(typeof(T).Name);
+            go.transform.position = position;
+            go.AddComponent<ZNetView>();
+            return go.AddComponent<T>();
+        }
+
         /// <summary>The local player walks up to the object and presses E (with Shift held for the modifier).</summary>
         private void Use(Component target, bool modifier = false)
         {
@@ -154,8 +163,8 @@ namespace WardMeBruh.Tests
             Player.transform.position = away.transform.position;
             StandInEngine.RunFrame();
             Assert.Equal(Loc("$wmb_msg_portal_blocked_dest"), LastMessage);
+            Player.transform.position = home.transform.position + new Vector3(1.5f, 0, 0);
             StandInEngine.RunSeconds(2f);
-            Use(home);
             Assert.Contains("<color=#f87171>[", Hud.instance.m_hoverName.text);
             Player.transform.position = home.transform.position;
             StandInEngine.RunSeconds(1f);
@@ -230,6 +239,153 @@ namespace WardMeBruh.Tests
             SetRole(ward, Player.GetPlayerID(), WardRole.Resident);
             Hit(tame, Player);
             Assert.Equal(90f, tame.GetHealth());
+        }
+        [Fact]
+        public void NothingSpawnsInsideAWardWithSpawnSuppression()
+        {
+            var ward = PlaceWard(WardPos);
+            Attune(ward, WardRune.Sowilo);
+            SetFeature(ward, WardZdoKeys.SpawnSuppress, true);
+            Player.transform.position = new Vector3(-40, 0, 0);
+            var greydwarf = ZNetScene.instance.GetPrefab("Greydwarf");
+            Build<SpawnSystem>(WardPos).m_spawners.Add(new SpawnSystem.SpawnData { m_prefab = greydwarf, m_spawnInterval = 1f, m_spawnRadiusMax = 3f });
+            var nest = Build<SpawnArea>(WardPos + new Vector3(0, 0, 3));
+            nest.m_prefabs.Add(new SpawnArea.SpawnData { m_prefab = greydwarf });
+            nest.m_spawnIntervalSec = 1f;
+            var spawner = Build<CreatureSpawner>(WardPos + new Vector3(0, 0, -3));
+            spawner.m_creaturePrefab = greydwarf;
+            spawner.m_respawnTimeMinuts = 0.01f;
+            int Greydwarfs() => Object.FindObjectsByType<Humanoid>(FindObjectsSortMode.None).Count(h => h.name.StartsWith("Greydwarf"));
+
+            StandInEngine.RunSeconds(3f);
+            Assert.Equal(0, Greydwarfs());
+            SetFeature(ward, WardZdoKeys.SpawnSuppress, false);
+            StandInEngine.RunSeconds(3f);
+            Assert.True(Greydwarfs() >= 3);
+        }
+
+        [Fact]
+        public void RaidSuppressionAndGhostBaseKeepRaidsAndMonstersAway()
+        {
+            var ward = PlaceWard(WardPos);
+            Attune(ward, WardRune.Sowilo);
+            var target = Place<Door>("wood_door", WardPos + new Vector3(0, 0, 3)).GetComponent<Piece>();
+            Place<Door>("wood_door", WardPos + new Vector3(0, 0, -3));
+            target.m_primaryTarget = true;
+            var monster = Spawn<BaseAI>("Greydwarf", WardPos + new Vector3(0, 0, 30));
+            Player.transform.position = WardPos + new Vector3(2, 0, 0);
+            var raids = RandEventSystem.instance;
+            raids.m_eventIntervalMin = 0.01f;
+            raids.m_eventChance = 100f;
+            raids.m_events.Add(new RandomEvent { m_name = "army_eikthyr", m_nearBaseOnly = false });
+
+            SetFeature(ward, WardZdoKeys.RaidSuppress, true);
+            StandInEngine.RunSeconds(2f);
+            Assert.Null(raids.m_randomEvent);
+
+            SetFeature(ward, WardZdoKeys.RaidSuppress, false);
+            SetFeature(ward, WardZdoKeys.GhostBase, true);
+            raids.m_events[0].m_nearBaseOnly = true;
+            StandInEngine.RunSeconds(2f);
+            Assert.Null(raids.m_randomEvent);
+            Assert.Null(monster.FindClosestStaticPriorityTarget());
+
+            SetFeature(ward, WardZdoKeys.GhostBase, false);
+            StandInEngine.RunSeconds(2f);
+            Assert.Equal("army_eikthyr", raids.m_randomEvent?.m_name);
+            Assert.Same(target, monster.FindClosestStaticPriorityTarget());
+        }
+
+        [Fact]
+        public void WardRoofAndShieldsShelterPlayersAndKeepPiecesFromWear()
+        {
+            var ward = PlaceWard(WardPos);
+            foreach (var rune in new[] { WardRune.Uruz, WardRune.Isa, WardRune.Dagaz }) Attune(ward, rune);
+            var inside = Place<WearNTear>("wood_door", WardPos + new Vector3(0, 0, 3));
+            var outside = Place<WearNTear>("wood_door", new Vector3(60, 0, 0));
+            var land = Build<Heightmap>(Vector3.zero);
+            land.m_width = 1000f;
+            Player.transform.position = WardPos + new Vector3(2, 0, 0);
+            var cases = new (int key, bool wet, bool freezing, Heightmap.Biome biome, bool lava)[]
+            {
+                (WardZdoKeys.WeatherRoof, true, false, Heightmap.Biome.Meadows, false),
+                (WardZdoKeys.SnowShield, false, true, Heightmap.Biome.Meadows, false),
+                (WardZdoKeys.LavaShield, false, false, Heightmap.Biome.Meadows, true),
+                (WardZdoKeys.AshShield, false, false, Heightmap.Biome.AshLands, false),
+            };
+            foreach (var c in cases)
+            {
+                foreach (var other in cases) SetFeature(ward, other.key, other.key == c.key);
+                EnvMan.instance.m_currentEnv = new EnvSetup { m_isWet = c.wet, m_isFreezing = c.freezing };
+                land.m_biome = c.biome;
+                land.m_isLava = c.lava;
+                foreach (var piece in new[] { inside, outside }) piece.RPC_Repair(0L);
+                StandInEngine.RunSeconds(2f);
+                Assert.Equal(100f, inside.GetHealth());
+                Assert.True(outside.GetHealth() < 100f, "outside piece wears under " + c.biome + (c.lava ? " lava" : ""));
+            }
+
+            SetFeature(ward, WardZdoKeys.WeatherRoof, true);
+            StandInEngine.RunFrame();
+            Assert.True(Cover.IsUnderRoof(WardPos));
+            Assert.True(Player.InShelter());
+            Assert.True(Player.GetSEMan().HaveStatusEffect(SEMan.s_statusEffectShelter));
+            Player.transform.position = new Vector3(60, 0, 5);
+            StandInEngine.RunFrame();
+            Assert.False(Player.GetSEMan().HaveStatusEffect(SEMan.s_statusEffectShelter));
+        }
+
+        [Fact]
+        public void WardPerksFreezeFoodBoostRegenAndShieldSkills()
+        {
+            var ward = PlaceWard(WardPos);
+            Attune(ward, WardRune.Isa);
+            Attune(ward, WardRune.Laguz);
+            var food = new Player.Food { m_name = "Raspberry", m_time = 100f };
+            Player.m_foods.Add(food);
+            foreach (var at in new[] { WardPos, new Vector3(60, 0, 0) })
+            {
+                Player.transform.position = at;
+                Player.m_stamina = 0f;
+                StandInEngine.RunSeconds(1f);
+                Assert.Equal(at == WardPos ? 9f : 6f, Player.m_stamina, 2);
+            }
+            Assert.Equal(99f, food.m_time);
+
+            Player.transform.position = WardPos;
+            Player.m_skills.CheatRaiseSkill("Swords", 40f, false);
+            Player.Damage(new HitData { m_damage = new HitData.DamageTypes { m_damage = 1000f } });
+            Assert.Equal(40f, Player.m_skills.GetSkillLevel(Skills.SkillType.Swords));
+            Assert.Equal(Loc("$wmb_msg_death_skill_shield"), LastMessage);
+        }
+
+        [Fact]
+        public void WaterDrainsInsideTheWard()
+        {
+            var ward = PlaceWard(WardPos);
+            Attune(ward, WardRune.Laguz);
+            var lake = Build<WaterVolume>(new Vector3(0, 5, 0));
+            SetFeature(ward, WardZdoKeys.WaterDrain, true);
+            StandInEngine.RunSeconds(1.1f);
+            Assert.Equal(-1000f, lake.GetWaterSurface(WardPos));
+            Assert.Equal(5f, lake.GetWaterSurface(new Vector3(60, 0, 0)));
+        }
+
+        [Fact]
+        public void TheTerritoryEffectShowsTheWardWhileThePlayerIsInside()
+        {
+            var ward = PlaceWard(WardPos);
+            WardNetworkRouter.SendRenameWard(Zdo(ward).m_uid, "Holdfast");
+            Player.transform.position = WardPos + new Vector3(2, 0, 0);
+            StandInEngine.RunSeconds(1f);
+            var effect = Player.GetSEMan().GetStatusEffect(SE_WardTerritory.EffectHash);
+            Assert.Equal("Holdfast", effect.m_name);
+            Assert.Equal(Loc("$wmb_role_owner"), effect.GetIconText());
+            Assert.Contains("Holdfast", effect.GetTooltipString());
+
+            Player.transform.position = new Vector3(60, 0, 0);
+            StandInEngine.RunFrame();
+            Assert.False(Player.GetSEMan().HaveStatusEffect(SE_WardTerritory.EffectHash));
         }
     }
 }
