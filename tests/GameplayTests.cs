@@ -1,5 +1,6 @@
 using System.Linq;
 using UnityEngine;
+using WardMeBruh.Components;
 using WardMeBruh.Configuration;
 using WardMeBruh.Models;
 using WardMeBruh.Networking;
@@ -9,17 +10,17 @@ using Xunit;
 
 namespace WardMeBruh.Tests
 {
-    /// <summary>Gameplay patches: doors, chests, portals, protections, perks, map pins, dome, stones.</summary>
-    public class GameplayTests : WorldTest
+    /// <summary>Helpers shared by the gameplay tests: a ward's roles, runes and settings set the way the hub sets them.</summary>
+    public abstract class GameplayTest : WorldTest
     {
-        private static readonly Vector3 WardPos = new Vector3(8, 0, 0);
+        protected static readonly Vector3 WardPos = new Vector3(8, 0, 0);
 
-        private static ZDO Zdo(Component c) => c.GetComponent<ZNetView>().GetZDO();
-        private static string Loc(string s) => Localization.instance.Localize(s);
-        private string LastMessage => MessageHud.instance.m_messageLog.Select(m => m.Value).LastOrDefault();
+        protected static ZDO Zdo(Component c) => c.GetComponent<ZNetView>().GetZDO();
+        protected static string Loc(string s) => Localization.instance.Localize(s);
+        protected string LastMessage => MessageHud.instance.m_messageLog.Select(m => m.Value).LastOrDefault();
 
         /// <summary>Gives a player a role in the ward, as the hub's roster does.</summary>
-        private static void SetRole(PrivateArea ward, long playerId, WardRole role)
+        protected static void SetRole(PrivateArea ward, long playerId, WardRole role)
         {
             var assignments = WardRoleManager.GetRoleAssignments(Zdo(ward));
             assignments.SetRole(playerId, "P" + playerId, (int)role);
@@ -27,15 +28,16 @@ namespace WardMeBruh.Tests
         }
 
         /// <summary>The local player hands the ward to player 2002 and keeps the given role.</summary>
-        private void GiveAway(PrivateArea ward, WardRole keep)
+        protected void GiveAway(PrivateArea ward, WardRole keep)
         {
             WardNetworkRouter.SendTransferOwnership(Zdo(ward).m_uid, 2002, "Other");
             StandInEngine.RunFrame();
             SetRole(ward, Player.GetPlayerID(), keep);
+            StandInEngine.RunFrame();
         }
 
         /// <summary>Attunes a rune's keystone to the ward (the hub's RPC) in a world whose boss for it has fallen.</summary>
-        private static void Attune(PrivateArea ward, WardRune rune)
+        protected static void Attune(PrivateArea ward, WardRune rune)
         {
             WardNetworkRouter.SendAttuneKeystone(Zdo(ward).m_uid, rune);
             ZoneSystem.instance.SetGlobalKey(ConfigRegistry.RuneConfigurations[rune].BossKeyConfig.Value);
@@ -43,19 +45,19 @@ namespace WardMeBruh.Tests
         }
 
         /// <summary>Switches a ward setting, as the hub's toggles do.</summary>
-        private static void SetFeature(PrivateArea ward, int key, bool on)
+        protected static void SetFeature(PrivateArea ward, int key, bool on)
         {
             WardNetworkRouter.SendWardBool(Zdo(ward).m_uid, key, on);
             StandInEngine.RunFrame();
         }
 
-        private static BepInEx.Configuration.ConfigEntry<T> Setting<T>(string section, string key) => Boot.Plugin.Config.Bind(section, key, default(T));
+        protected static BepInEx.Configuration.ConfigEntry<T> Setting<T>(string section, string key) => Boot.Plugin.Config.Bind(section, key, default(T));
 
-        private static T Spawn<T>(string prefab, Vector3 position) where T : Component =>
+        protected static T Spawn<T>(string prefab, Vector3 position) where T : Component =>
             Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), position, Quaternion.identity).GetComponentInChildren<T>();
 
         /// <summary>A networked object built here (it goes with the world), carrying the given component.</summary>
-        private static T Build<T>(Vector3 position) where T : Component
+        protected static T Build<T>(Vector3 position) where T : Component
         {
             var go = new GameObject(typeof(T).Name);
             go.transform.position = position;
@@ -64,14 +66,18 @@ namespace WardMeBruh.Tests
         }
 
         /// <summary>The local player walks up to the object and presses E (with Shift held for the modifier).</summary>
-        private void Use(Component target, bool modifier = false)
+        protected void Use(Component target, bool modifier = false)
         {
             Player.transform.position = target.transform.position + new Vector3(1.5f, 0, 0);
             if (modifier) StandInEngine.PressKey(KeyCode.LeftShift);
             Press(KeyCode.E);
             if (modifier) { StandInEngine.ReleaseKey(KeyCode.LeftShift); StandInEngine.RunFrame(); }
         }
+    }
 
+    /// <summary>Gameplay patches: doors, chests, portals, protections, perks, map pins, dome, stones.</summary>
+    public class GameplayTests : GameplayTest
+    {
         [Fact]
         public void DoorsAndChestsFollowTheirMinimumRole()
         {
@@ -159,6 +165,7 @@ namespace WardMeBruh.Tests
             home.SetText("home");
             away.SetText("home");
             GiveAway(ward, WardRole.Guest);
+            StandInEngine.RunSeconds(2f);
 
             Player.transform.position = away.transform.position;
             StandInEngine.RunFrame();
@@ -386,6 +393,104 @@ namespace WardMeBruh.Tests
             Player.transform.position = new Vector3(60, 0, 0);
             StandInEngine.RunFrame();
             Assert.False(Player.GetSEMan().HaveStatusEffect(SE_WardTerritory.EffectHash));
+        }
+        [Fact]
+        public void EachWardThePlayerBelongsToHasOnePinThatFollowsIt()
+        {
+            var own = PlaceWard(WardPos);
+            var other = PlaceWard(new Vector3(80, 0, 0));
+            GiveAway(other, WardRole.Guest);
+            Minimap.PinData[] WardPins() => Minimap.instance.m_pins.Where(p => p.m_type == Minimap.PinType.Icon3).ToArray();
+            Assert.Equal(new[] { WardPos }, WardPins().Select(p => p.m_pos));
+
+            SetRole(other, Player.GetPlayerID(), WardRole.Resident);
+            WardNetworkRouter.SendRenameWard(Zdo(own).m_uid, "Holdfast");
+            StandInEngine.RunFrame();
+            Assert.Equal(2, WardPins().Length);
+            Assert.Equal("Holdfast", WardPins().Single(p => p.m_pos == WardPos).m_name);
+
+            own.GetComponent<WearNTear>().Remove();
+            StandInEngine.RunFrame();
+            Assert.Equal(new[] { other.transform.position }, WardPins().Select(p => p.m_pos));
+        }
+
+        [Fact]
+        public void ClickingAWardPinOnTheOpenMapFastTravelsThereWithHagalaz()
+        {
+            var ward = PlaceWard(new Vector3(80, 0, 0));
+            Press(KeyCode.M);
+            Input.mousePosition = new Vector3(Screen.width / 2f + 80f, Screen.height / 2f, 0);
+            Press(KeyCode.Mouse0);
+            Assert.Equal(Vector3.zero, Player.transform.position);
+
+            Attune(ward, WardRune.Hagalaz);
+            Press(KeyCode.Mouse0);
+            Assert.Equal(new Vector3(80, 1, 0), Player.transform.position);
+        }
+
+        [Fact]
+        public void TheWardDomeIsSubmittedAndStopsProjectilesFromOutside()
+        {
+            var ward = PlaceWard(WardPos);
+            var greydwarf = Spawn<Character>("Greydwarf", new Vector3(8, 0, -40));
+            StandInEngine.RunSeconds(2.1f);
+            var effect = Object.FindFirstObjectByType<ShieldDomeImageEffect>();
+            var generator = ward.GetComponent<ShieldGenerator>();
+            Assert.False(generator.enabled);
+            Assert.Equal(WardPos, effect.m_shieldDomeData[generator].position);
+            Assert.Equal(WardQueryService.GetWardRadius(ward), effect.m_shieldDomeData[generator].radius);
+
+            // Whether the shot is still in the world (its network object) a second later.
+            bool Flies(Character owner, Vector3 from, Vector3 velocity)
+            {
+                var projectile = Build<Projectile>(from);
+                var id = Zdo(projectile).m_uid;
+                projectile.Setup(owner, velocity, 0f, new HitData { m_damage = new HitData.DamageTypes { m_pierce = 10f } }, null, null);
+                StandInEngine.RunSeconds(1f);
+                return ZDOMan.instance.GetZDO(id) != null;
+            }
+            Assert.False(Flies(greydwarf, new Vector3(8, 0, -30), new Vector3(0, 0, 20)));
+            GiveAway(ward, WardRole.Guest);
+            Assert.True(Flies(Player, new Vector3(8, 0, -30), new Vector3(0, 0, 20)));
+            var roles = WardRoleManager.GetRoleDefinitions(Zdo(ward));
+            roles.Single(r => r.Id == (int)WardRole.Guest).RemovePermission("core.dome_access");
+            WardRoleManager.SaveRoleDefinitions(Zdo(ward), roles);
+            Assert.False(Flies(Player, new Vector3(8, 0, -30), new Vector3(0, 0, 20)));
+            Assert.True(effect.m_shieldDomeData[generator].lastHitTime > 0f);
+
+            // Fired inside the dome at the ward stone itself: the ward's own hit handler stops it.
+            ward.gameObject.AddComponent<SphereCollider>();
+            Assert.False(Flies(greydwarf, WardPos + new Vector3(0, 0, 5), new Vector3(0, 0, -20)));
+            Assert.Equal(100f, ward.GetComponent<WearNTear>().GetHealth());
+        }
+
+        [Fact]
+        public void AttunedRunesRaiseGlowingStonesWhileTheSettingIsOn()
+        {
+            var ward = PlaceWard(WardPos);
+            var show = Setting<bool>("Local Config", "Show Physical Attunement Stones");
+            Attune(ward, WardRune.Fehu);
+            StandInEngine.RunSeconds(0.6f);
+            var stone = ward.transform.Find("AttunementStone_0");
+            Assert.Equal(WardAttunementStones.GetRuneColor(WardRune.Fehu), stone.GetComponent<Light>().color);
+            var rune = stone.Find("FloatingRune_Fehu");
+            Assert.NotNull(rune.GetComponent<FloatingRune>());
+            var glyph = (Texture2D)rune.GetComponent<Renderer>().material.mainTexture;
+            Assert.Equal(1f, glyph.GetPixel(90, 128).a);
+            Assert.Equal(0f, glyph.GetPixel(2, 2).a);
+
+            try
+            {
+                show.Value = false;
+                StandInEngine.RunFrame();
+                Assert.Null(ward.transform.Find("AttunementStone_0"));
+            }
+            finally { show.Value = true; }
+            StandInEngine.RunFrame();
+            Assert.NotNull(ward.transform.Find("AttunementStone_0"));
+            Zdo(ward).Set(WardZdoKeys.AttunedRunes, 0);
+            StandInEngine.RunSeconds(0.6f);
+            Assert.Null(ward.transform.Find("AttunementStone_0"));
         }
     }
 }

@@ -131,7 +131,7 @@ public partial class Character : MonoBehaviour
 
 public partial class Humanoid : Character
 {
-    public Inventory m_inventory = new Inventory("Inventory", null, 8, 4);
+    [System.NonSerialized] public Inventory m_inventory = new Inventory("Inventory", null, 8, 4);
     public ItemDrop.ItemData m_rightItem;
     public ItemDrop.ItemData m_shoulderItem;
     public Inventory GetInventory() => m_inventory;

@@ -22,6 +22,8 @@ public static class HostBoot
         "TrophySeekerQueen", "TrophyFader",
     };
 
+    private static readonly string[] UnteleportableMetals = { "Bronze", "Iron", "Silver", "BlackMetal", "FlametalNew" };
+
     private static readonly string[] VanillaStatusEffects = { "Shelter", "CampFire", "Resting", "Wet", "Burning" };
 
     private static readonly string[] CraftingStations =
@@ -138,6 +140,7 @@ public static class HostBoot
             shared.m_name = "$item_" + name.ToLowerInvariant();
             shared.m_itemType = name.StartsWith("Trophy") ? ItemDrop.ItemData.ItemType.Trophy : ItemDrop.ItemData.ItemType.Material;
             shared.m_maxStackSize = name.StartsWith("Trophy") ? 20 : 50;
+            shared.m_teleportable = !UnteleportableMetals.Contains(name);
             shared.m_icons = new[] { Sprite.Create(new Texture2D(8, 8), new Rect(0, 0, 8, 8), new Vector2(0.5f, 0.5f)) };
             drop.m_itemData.m_dropPrefab = drop.gameObject;
         }

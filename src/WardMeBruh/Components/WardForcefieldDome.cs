@@ -451,8 +451,9 @@ namespace WardMeBruh.Components
             // Destroy the projectile so it doesn't hit wards/walls
             if (projectile != null && projectile.gameObject != null)
             {
-                // Destroyed here so the projectile can't go on to hit pieces inside the ward.
-                Destroy(projectile.gameObject);
+                // Destroyed here so the projectile can't go on to hit pieces inside the ward; through
+                // ZNetScene, as the game destroys projectiles, so its network object goes too.
+                ZNetScene.instance.Destroy(projectile.gameObject);
             }
 
             return false; // Blocks default Valheim hits

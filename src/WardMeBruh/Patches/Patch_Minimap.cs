@@ -91,6 +91,26 @@ namespace WardMeBruh.Patches
         }
 
         /// <summary>
+        /// A left click on one of this patch's ward pins on the open map fast-travels there when
+        /// the ward has the FastTravel feature (Hagalaz); any other click stays vanilla.
+        /// </summary>
+        [HarmonyPatch("OnMapLeftClick")]
+        [HarmonyPrefix]
+        private static bool Prefix_OnMapLeftClick(Minimap __instance)
+        {
+            Minimap.PinData pin = __instance.GetClosestPin(__instance.ScreenToWorldPoint(Input.mousePosition), __instance.m_removeRadius * __instance.m_largeZoom);
+            foreach (KeyValuePair<ZDOID, Minimap.PinData> kvp in s_wardPins)
+            {
+                if (pin != null && kvp.Value == pin && Player.m_localPlayer != null &&
+                    WardProgressionService.IsFeatureUnlocked(ZDOMan.instance?.GetZDO(kvp.Key), WardFeature.FastTravel, Player.m_localPlayer.GetPlayerID()))
+                {
+                    return !TryFastTravel(WardRegistryManager.Instance.GetKnownWard(kvp.Key));
+                }
+            }
+            return true;
+        }
+
+        /// <summary>
         /// Returns false without moving the player when the add-on is off, there is no local player
         /// or ward, or carried items block teleporting.
         /// </summary>
