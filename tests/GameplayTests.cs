@@ -165,7 +165,7 @@ namespace WardMeBruh.Tests
             home.SetText("home");
             away.SetText("home");
             GiveAway(ward, WardRole.Guest);
-            StandInEngine.RunSeconds(2f);
+            StandInEngine.RunSeconds(2f); // the blocked-message throttle counts from time 0
 
             Player.transform.position = away.transform.position;
             StandInEngine.RunFrame();

@@ -101,7 +101,7 @@ namespace WardMeBruh.Patches
             Minimap.PinData pin = __instance.GetClosestPin(__instance.ScreenToWorldPoint(Input.mousePosition), __instance.m_removeRadius * __instance.m_largeZoom);
             foreach (KeyValuePair<ZDOID, Minimap.PinData> kvp in s_wardPins)
             {
-                if (pin != null && kvp.Value == pin && Player.m_localPlayer != null &&
+                if (kvp.Value == pin && Player.m_localPlayer != null &&
                     WardProgressionService.IsFeatureUnlocked(ZDOMan.instance?.GetZDO(kvp.Key), WardFeature.FastTravel, Player.m_localPlayer.GetPlayerID()))
                 {
                     return !TryFastTravel(WardRegistryManager.Instance.GetKnownWard(kvp.Key));
