@@ -326,7 +326,6 @@ public partial class Player : Humanoid
 
     public bool IsSensed() => s_characters.Any(c => c != this && !c.IsPlayer() && !c.IsDead() && !c.IsTamed()
         && c.GetComponent<BaseAI>() != null && Vector3.Distance(c.transform.position, transform.position) < 20f);
-    public void AddUniqueKey(string name) => m_uniques.Add(name);
     public bool HaveUniqueKey(string name) => m_uniques.Contains(name);
 
     /// <summary>Whether the inventory may go through a portal (unteleportable items, e.g. ores, forbid it unless ignored).</summary>
@@ -429,7 +428,6 @@ public partial class SEMan
 
     public SEMan(Character character, ZNetView nview) { m_character = character; m_nview = nview; }
 
-    public List<StatusEffect> GetStatusEffects() => m_statusEffects;
     public StatusEffect GetStatusEffect(int nameHash) => m_statusEffects.Find(s => s.NameHash() == nameHash);
     public bool HaveStatusEffect(int nameHash) => GetStatusEffect(nameHash) != null;
 

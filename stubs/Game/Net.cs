@@ -68,7 +68,6 @@ public partial class ZDO
     public void SetOwner(long uid) => m_owner = uid;
     public bool IsOwner() => m_owner == ZDOMan.GetSessionID();
     public int GetPrefab() => m_prefab;
-    public void SetPrefab(int prefab) => m_prefab = prefab;
     public Vector3 GetPosition() => m_position;
     public void SetPosition(Vector3 pos) => m_position = pos;
     public Quaternion GetRotation() => m_rotation;
@@ -215,7 +214,6 @@ public partial class ZRpc
     public ISocket m_socket;
     private readonly Dictionary<int, Delegate> m_functions = new Dictionary<int, Delegate>();
     public ZRpc(ISocket socket) { m_socket = socket; }
-    public ISocket GetSocket() => m_socket;
 
     public void Register<T>(string name, Action<ZRpc, T> f) => m_functions[name.GetStableHashCode()] = f;
 

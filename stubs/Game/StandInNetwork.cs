@@ -59,16 +59,6 @@ public static class StandInNetwork
             Peer.m_rpc.HandlePackage(new ZPackage(pkg.GetArray()));
         }
 
-        /// <summary>This peer's player walks to a place (its character's ZDO and instance follow).</summary>
-        public void MoveTo(Vector3 position)
-        {
-            Peer.m_refPos = position;
-            var zdo = ZDOMan.instance?.GetZDO(CharacterID);
-            if (zdo == null) return;
-            zdo.SetPosition(position);
-            var view = ZNetScene.instance?.FindInstance(zdo);
-            if (view != null) view.transform.position = position;
-        }
 
         void ISocket.Send(ZPackage pkg)
         {

@@ -77,7 +77,6 @@ public partial class ZInput
         !IsReset(name) && (m_buttons.TryGetValue(name, out var k) ? Input.GetKey(k) : StickDir(name, s_stick));
     public static bool GetButtonDown(string name) =>
         !IsReset(name) && (m_buttons.TryGetValue(name, out var k) ? Input.GetKeyDown(k) : StickDir(name, s_stick) && !StickDir(name, s_prevStick));
-    public static bool GetButtonUp(string name) => m_buttons.TryGetValue(name, out var k) && Input.GetKeyUp(k);
     public static bool GetKeyDown(KeyCode key, bool logWarning = true) => Input.GetKeyDown(key);
     public static void ResetButtonStatus(string name) => s_reset[name] = Time.frameCount;
     public static bool IsGamepadActive() => Gamepad.current != null;

@@ -27,7 +27,6 @@ namespace UnityEngine
     public partial class Collider : Component
     {
         public bool enabled = true;
-        public bool isTrigger;
     }
     public partial class SphereCollider : Collider { public float radius = 0.5f; public Vector3 center; }
     public partial class BoxCollider : Collider { public Vector3 size = Vector3.one; public Vector3 center; }

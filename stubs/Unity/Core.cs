@@ -11,12 +11,9 @@ namespace UnityEngine
         public static float deltaTime = 0.02f;
         public static float unscaledTime;
         public static float unscaledDeltaTime = 0.02f;
-        public static float fixedDeltaTime = 0.02f;
         public static float timeScale = 1f;
         public static int frameCount;
         public static float realtimeSinceStartup;
-        public static double timeAsDouble => time;
-        public static float fixedTime => time;
     }
 
     public enum LogType { Error, Assert, Warning, Log, Exception }
@@ -37,24 +34,14 @@ namespace UnityEngine
         public static void LogError(object message) => Write(LogType.Error, message);
         public static void LogError(object message, Object context) => Write(LogType.Error, message);
         public static void LogException(Exception ex) => Write(LogType.Exception, ex);
-        public static void LogFormat(string format, params object[] args) => Write(LogType.Log, string.Format(format, args));
-        public static void DrawLine(Vector3 a, Vector3 b, Color c, float d = 0f) { }
     }
 
     public static partial class Input
     {
         public static bool GetKey(KeyCode key) => StandInEngine.Held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => StandInEngine.Down.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => StandInEngine.Up.Contains(key);
-        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
-        public static bool anyKey => StandInEngine.Held.Count > 0;
-        public static bool anyKeyDown => StandInEngine.Down.Count > 0;
         public static Vector3 mousePosition;
-        public static Vector2 mouseScrollDelta;
-        public static float GetAxis(string axis) => 0f;
-        public static float GetAxisRaw(string axis) => 0f;
     }
 
     public enum KeyCode
@@ -82,32 +69,18 @@ namespace UnityEngine
     public static partial class Application
     {
         public static bool isBatchMode;
-        public static bool isPlaying = true;
-        public static bool isEditor => false;
         public static bool isFocused = true;
         public static string version = "0.0.0";
-        public static string productName = "Game";
         public static string streamingAssetsPath = AppContext.BaseDirectory;
-        public static string persistentDataPath = AppContext.BaseDirectory;
-        public static string dataPath = AppContext.BaseDirectory;
         public static RuntimePlatform platform = RuntimePlatform.LinuxPlayer;
-        public static int targetFrameRate = -1;
-        public static void Quit() { }
     }
 
     public static partial class Screen
     {
         public static int width = 1920;
         public static int height = 1080;
-        public static float dpi = 96f;
     }
 
-    public enum CursorLockMode { None, Locked, Confined }
-    public static partial class Cursor
-    {
-        public static bool visible = true;
-        public static CursorLockMode lockState;
-    }
 
     public partial struct LayerMask
     {
@@ -116,8 +89,6 @@ namespace UnityEngine
         public static implicit operator int(LayerMask m) => m.value;
         public static implicit operator LayerMask(int v) => new LayerMask { value = v };
         public static int NameToLayer(string name) { var i = Array.IndexOf(_names, name); return name == "" ? -1 : i; }
-        public static string LayerToName(int layer) => layer >= 0 && layer < _names.Length ? _names[layer] : "";
-        public static int GetMask(params string[] names) => names.Select(NameToLayer).Where(i => i >= 0).Aggregate(0, (m, i) => m | (1 << i));
     }
 
     public static partial class Resources

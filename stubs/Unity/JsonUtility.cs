@@ -43,14 +43,6 @@ namespace UnityEngine
             return JsonSerializer.Deserialize(json, type, _options);
         }
 
-        /// <summary>Sets the fields named in the JSON; the others keep their values.</summary>
-        public static void FromJsonOverwrite(string json, object objectToOverwrite)
-        {
-            if (string.IsNullOrEmpty(json)) return;
-            using var doc = JsonDocument.Parse(json);
-            foreach (var f in SerializedFields(objectToOverwrite.GetType()))
-                if (doc.RootElement.TryGetProperty(f.Name, out var v)) f.SetValue(objectToOverwrite, v.Deserialize(f.FieldType, _options));
-        }
 
         private static JsonSerializerOptions CreateOptions(bool indented)
         {

@@ -9,13 +9,11 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, HideInHierarchy = 1, DontSave = 52, HideAndDontSave = 61 }
     public enum FindObjectsSortMode { None, InstanceID }
     public enum FindObjectsInactive { Exclude, Include }
     public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
 
     [AttributeUsage(AttributeTargets.Field)] public partial class SerializeField : Attribute { }
-    [AttributeUsage(AttributeTargets.Class)] public partial class DisallowMultipleComponent : Attribute { }
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public partial class RequireComponent : Attribute
     {
@@ -35,7 +33,6 @@ namespace UnityEngine
         public Object() { if (!(this is GameObject) && !(this is Component)) StandInEngine.RegisterAsset(this); }
 
         public virtual string name { get => _name; set => _name = value ?? ""; }
-        public HideFlags hideFlags { get; set; }
         public int GetInstanceID() => _id;
         public override string ToString() => name;
 
@@ -131,7 +128,6 @@ namespace UnityEngine
         public GameObject gameObject => this;
         public bool activeSelf => _activeSelf;
         public bool activeInHierarchy => !_destroyed && _activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
-        public bool isStatic { get; set; }
         public bool CompareTag(string t) => tag == t;
 
         public void SetActive(bool value)
@@ -311,7 +307,6 @@ namespace UnityEngine
 
     public partial class MonoBehaviour : Behaviour
     {
-        public bool useGUILayout = true;
         public Coroutine StartCoroutine(IEnumerator routine) => StandInEngine.StartCoroutine(this, routine);
         public Coroutine StartCoroutine(string methodName)
         {
@@ -322,7 +317,6 @@ namespace UnityEngine
         public void StopCoroutine(IEnumerator routine) => StandInEngine.StopCoroutine(this, routine);
         public void StopAllCoroutines() => StandInEngine.StopAllCoroutines(this);
         public void Invoke(string methodName, float time) => StandInEngine.Invoke(this, methodName, time, -1f);
-        public void InvokeRepeating(string methodName, float time, float repeatRate) => StandInEngine.Invoke(this, methodName, time, repeatRate);
         public void CancelInvoke() => StandInEngine.CancelInvoke(this, null);
         public void CancelInvoke(string methodName) => StandInEngine.CancelInvoke(this, methodName);
         public bool IsInvoking(string methodName) => StandInEngine.IsInvoking(this, methodName);
@@ -339,7 +333,6 @@ namespace UnityEngine
         internal object Waiting;
         internal float WaitUntilTime;
         internal int StepFrame;
-        internal bool WaitRealtime;
     }
     public sealed partial class WaitForSeconds : YieldInstruction { internal readonly float Seconds; public WaitForSeconds(float seconds) { Seconds = seconds; } }
     public sealed partial class WaitForSecondsRealtime : CustomYieldInstruction
@@ -349,7 +342,6 @@ namespace UnityEngine
         public override bool keepWaiting => Time.realtimeSinceStartup < _until;
     }
     public sealed partial class WaitForEndOfFrame : YieldInstruction { }
-    public sealed partial class WaitForFixedUpdate : YieldInstruction { }
     public abstract partial class CustomYieldInstruction : IEnumerator
     {
         public abstract bool keepWaiting { get; }

@@ -231,7 +231,6 @@ namespace UnityEngine
         public Texture GetTexture(string name) => Get<Texture>(Shader.PropertyToID(name), null);
         public void SetBuffer(int id, ComputeBuffer value) => _values[id] = value;
         public void EnableKeyword(string keyword) => _keywords.Add(keyword);
-        public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
         public Color color { get => Get(Shader.PropertyToID("_Color"), Color.white); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
     }
@@ -242,7 +241,6 @@ namespace UnityEngine
         public ComputeBuffer(int count, int stride, ComputeBufferType type = ComputeBufferType.Default) { this.count = count; }
         public int count { get; }
         public void SetData(Array data) => _data = (Array)data.Clone();
-        public void GetData(Array data) { if (_data != null) Array.Copy(_data, data, Math.Min(_data.Length, data.Length)); }
         public void Release() => _data = null;
     }
 

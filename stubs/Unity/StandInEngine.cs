@@ -20,7 +20,6 @@ namespace UnityEngine
         private static readonly Dictionary<(Type, string), MethodInfo> _methods = new Dictionary<(Type, string), MethodInfo>();
         internal static readonly HashSet<KeyCode> Held = new HashSet<KeyCode>();
         internal static readonly HashSet<KeyCode> Down = new HashSet<KeyCode>();
-        internal static readonly HashSet<KeyCode> Up = new HashSet<KeyCode>();
         private static readonly HashSet<KeyCode> _pendingDown = new HashSet<KeyCode>();
         private static readonly HashSet<KeyCode> _pendingUp = new HashSet<KeyCode>();
 
@@ -43,9 +42,9 @@ namespace UnityEngine
             Time.time += Time.deltaTime;
             Time.unscaledTime += step;
             Time.realtimeSinceStartup += step;
-            Down.Clear(); Up.Clear();
+            Down.Clear();
             foreach (var k in _pendingDown) { Down.Add(k); Held.Add(k); }
-            foreach (var k in _pendingUp) { Up.Add(k); Held.Remove(k); }
+            foreach (var k in _pendingUp) Held.Remove(k);
             _pendingDown.Clear(); _pendingUp.Clear();
             FrameStarted?.Invoke();
 

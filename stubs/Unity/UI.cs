@@ -336,15 +336,12 @@ namespace UnityEngine.UI
     }
     public partial class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
     public partial class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
-    public partial class GridLayoutGroup : LayoutGroup { }
     [RequireComponent(typeof(RectTransform))]
     public partial class ContentSizeFitter : UIBehaviour
     {
         public enum FitMode { Unconstrained, MinSize, PreferredSize }
         public FitMode horizontalFit, verticalFit;
     }
-    public partial class Outline : UIBehaviour { }
-    public partial class Shadow : UIBehaviour { }
     public partial class Mask : UIBehaviour { }
     public partial class RectMask2D : UIBehaviour { }
     public partial class CanvasScaler : UIBehaviour { }
