@@ -56,40 +56,9 @@ namespace TMPro
 
     public partial class TextMeshProUGUI : TMP_Text { }
 
-    /// <summary>Selecting it (EventSystem) or ActivateInputField focuses it; Return while focused, or losing
-    /// the selection, ends the edit and raises onEndEdit.</summary>
-    public partial class TMP_InputField : Selectable, IUpdateSelectedHandler, ISubmitHandler
+    public partial class TMP_InputField : StandInInputField
     {
-        [Serializable] public partial class SubmitEvent : UnityEvent<string> { }
-        [Serializable] public partial class OnChangeEvent : UnityEvent<string> { }
-        public SubmitEvent onEndEdit = new SubmitEvent();
-        public OnChangeEvent onValueChanged = new OnChangeEvent();
         public TMP_Text textComponent;
-        public Graphic placeholder;
-        [SerializeField] private string _text = "";
-        public string text
-        {
-            get => _text;
-            set
-            {
-                value ??= "";
-                if (_text == value) return;
-                _text = value;
-                if (textComponent != null) textComponent.text = value;
-                onValueChanged.Invoke(value);
-            }
-        }
-        public bool isFocused { get; private set; }
-        public void ActivateInputField() { if (IsActive() && IsInteractable()) isFocused = true; }
-        public void DeactivateInputField() { if (!isFocused) return; isFocused = false; onEndEdit.Invoke(_text); }
-        public override void OnSelect(BaseEventData eventData) => ActivateInputField();
-        public override void OnDeselect(BaseEventData eventData) => DeactivateInputField();
-        public virtual void OnSubmit(BaseEventData eventData) { if (!isFocused) ActivateInputField(); }
-        public virtual void OnUpdateSelected(BaseEventData eventData)
-        {
-            if (!isFocused) return;
-            if (Input.GetKeyDown(KeyCode.Return) || Input.GetKeyDown(KeyCode.KeypadEnter)) DeactivateInputField();
-            eventData.Use();
-        }
+        protected override void ShowText(string value) { if (textComponent != null) textComponent.text = value; }
     }
 }

@@ -165,19 +165,18 @@ namespace UnityEngine.UI
         public RectTransform handleRect;
     }
 
-    /// <summary>Selecting it (EventSystem) or ActivateInputField focuses it; Return while focused, or losing
-    /// the selection, ends the edit and raises onEndEdit.</summary>
-    public partial class InputField : Selectable, IUpdateSelectedHandler, ISubmitHandler
+    /// <summary>What the uGUI and TMP input fields share (a stand-in base, not Unity API): selecting it
+    /// (EventSystem) or ActivateInputField focuses it; Return while focused, or losing the selection,
+    /// ends the edit and raises onEndEdit.</summary>
+    public abstract partial class StandInInputField : Selectable, IUpdateSelectedHandler, ISubmitHandler
     {
-        public enum ContentType { Standard, Autocorrected, IntegerNumber, DecimalNumber, Alphanumeric, Name, EmailAddress, Password, Pin, Custom }
         [Serializable] public partial class SubmitEvent : UnityEvent<string> { }
         [Serializable] public partial class OnChangeEvent : UnityEvent<string> { }
         public SubmitEvent onEndEdit = new SubmitEvent();
         public OnChangeEvent onValueChanged = new OnChangeEvent();
-        public ContentType contentType;
-        public Text textComponent;
         public Graphic placeholder;
         [SerializeField] private string _text = "";
+        protected abstract void ShowText(string value);
         public string text
         {
             get => _text;
@@ -186,7 +185,7 @@ namespace UnityEngine.UI
                 value ??= "";
                 if (_text == value) return;
                 _text = value;
-                if (textComponent != null) textComponent.text = value;
+                ShowText(value);
                 onValueChanged.Invoke(value);
             }
         }
@@ -202,6 +201,14 @@ namespace UnityEngine.UI
             if (Input.GetKeyDown(KeyCode.Return) || Input.GetKeyDown(KeyCode.KeypadEnter)) DeactivateInputField();
             eventData.Use();
         }
+    }
+
+    public partial class InputField : StandInInputField
+    {
+        public enum ContentType { Standard, Autocorrected, IntegerNumber, DecimalNumber, Alphanumeric, Name, EmailAddress, Password, Pin, Custom }
+        public ContentType contentType;
+        public Text textComponent;
+        protected override void ShowText(string value) { if (textComponent != null) textComponent.text = value; }
     }
 
     /// <summary>Show() builds the "Dropdown List" from the template under the root canvas, one Toggle item
