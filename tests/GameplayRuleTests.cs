@@ -37,10 +37,7 @@ namespace WardMeBruh.Tests
         public void PortalAccessBindsOnlyWhenUnlockedSwitchedOnAndAboveTheMinimum()
         {
             var ward = PlaceWard(WardPos);
-            var home = Place<TeleportWorld>("portal_wood", new Vector3(0, 0, 3));
-            var away = Place<TeleportWorld>("portal_wood", new Vector3(60, 0, 0));
-            home.SetText("home");
-            away.SetText("home");
+            var (home, away) = PlacePortals();
             GiveAway(ward, WardRole.Guest);
             bool Teleports()
             {
@@ -85,9 +82,7 @@ namespace WardMeBruh.Tests
             Assert.False(ward.IsEnabled());
             StandInEngine.RunSeconds(1f);
             Assert.Equal(98f, food.m_time);
-            var hit = new HitData { m_damage = new HitData.DamageTypes { m_slash = 10f } };
-            hit.SetAttacker(greydwarf);
-            tame.Damage(hit);
+            Hit(tame, greydwarf);
             Assert.Equal(90f, tame.GetHealth());
         }
 
@@ -100,9 +95,7 @@ namespace WardMeBruh.Tests
             {
                 var boar = Spawn<Character>("Boar", WardPos + new Vector3(2, 0, 0));
                 Zdo(boar).Set(ZDOVars.s_tameTimeLeft, left);
-                var hit = new HitData { m_damage = new HitData.DamageTypes { m_slash = 10f } };
-                hit.SetAttacker(greydwarf);
-                boar.Damage(hit);
+                Hit(boar, greydwarf);
                 Assert.Equal(protectedFromHit ? 100f : 90f, boar.GetHealth());
             }
         }
@@ -135,9 +128,7 @@ namespace WardMeBruh.Tests
             var ward = PlaceWard(new Vector3(80, 0, 0));
             Attune(ward, WardRune.Hagalaz);
             Player.GetInventory().AddItem(ZNetScene.instance.GetPrefab("Iron"), 1);
-            Press(KeyCode.M);
-            Input.mousePosition = new Vector3(Screen.width / 2f + 80f, Screen.height / 2f, 0);
-            Press(KeyCode.Mouse0);
+            ClickTheMapAt80East();
             Assert.Equal(Vector3.zero, Player.transform.position);
             Assert.Equal(Loc("$msg_noteleport"), LastMessage);
 

@@ -10,31 +10,10 @@ using Xunit;
 
 namespace WardMeBruh.Tests
 {
-    /// <summary>Helpers shared by the gameplay tests: a ward's roles, runes and settings set the way the hub sets them.</summary>
+    /// <summary>Helpers shared by the gameplay tests: a ward's runes and settings set the way the hub sets them.</summary>
     public abstract class GameplayTest : WorldTest
     {
         protected static readonly Vector3 WardPos = new Vector3(8, 0, 0);
-
-        protected static ZDO Zdo(Component c) => c.GetComponent<ZNetView>().GetZDO();
-        protected static string Loc(string s) => Localization.instance.Localize(s);
-        protected string LastMessage => MessageHud.instance.m_messageLog.Select(m => m.Value).LastOrDefault();
-
-        /// <summary>Gives a player a role in the ward, as the hub's roster does.</summary>
-        protected static void SetRole(PrivateArea ward, long playerId, WardRole role)
-        {
-            var assignments = WardRoleManager.GetRoleAssignments(Zdo(ward));
-            assignments.SetRole(playerId, "P" + playerId, (int)role);
-            WardRoleManager.SaveRoleAssignments(Zdo(ward), assignments);
-        }
-
-        /// <summary>The local player hands the ward to player 2002 and keeps the given role.</summary>
-        protected void GiveAway(PrivateArea ward, WardRole keep)
-        {
-            WardNetworkRouter.SendTransferOwnership(Zdo(ward).m_uid, 2002, "Other");
-            StandInEngine.RunFrame();
-            SetRole(ward, Player.GetPlayerID(), keep);
-            StandInEngine.RunFrame();
-        }
 
         /// <summary>Attunes a rune's keystone to the ward (the hub's RPC) in a world whose boss for it has fallen.</summary>
         protected static void Attune(PrivateArea ward, WardRune rune)
@@ -51,11 +30,6 @@ namespace WardMeBruh.Tests
             StandInEngine.RunFrame();
         }
 
-        protected static BepInEx.Configuration.ConfigEntry<T> Setting<T>(string section, string key) => Boot.Plugin.Config.Bind(section, key, default(T));
-
-        protected static T Spawn<T>(string prefab, Vector3 position) where T : Component =>
-            Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), position, Quaternion.identity).GetComponentInChildren<T>();
-
         /// <summary>A networked object built here (it goes with the world), carrying the given component.</summary>
         protected static T Build<T>(Vector3 position) where T : Component
         {
@@ -65,13 +39,37 @@ namespace WardMeBruh.Tests
             return go.AddComponent<T>();
         }
 
+        /// <summary>Two portals tagged alike, so connected: one by the ward, one far outside it.</summary>
+        protected (TeleportWorld home, TeleportWorld away) PlacePortals()
+        {
+            var home = Place<TeleportWorld>("portal_wood", new Vector3(0, 0, 3));
+            var away = Place<TeleportWorld>("portal_wood", new Vector3(60, 0, 0));
+            home.SetText("home");
+            away.SetText("home");
+            return (home, away);
+        }
+
+        /// <summary>A slash of 10 from the attacker.</summary>
+        protected static void Hit(Character target, Character attacker)
+        {
+            var hit = new HitData { m_damage = new HitData.DamageTypes { m_slash = 10f } };
+            hit.SetAttacker(attacker);
+            target.Damage(hit);
+        }
+
+        /// <summary>Opens the map (M) and left-clicks 80 m east of its centre, on the pin of a ward at (80, 0, 0).</summary>
+        protected static void ClickTheMapAt80East()
+        {
+            Press(KeyCode.M);
+            Input.mousePosition = new Vector3(Screen.width / 2f + 80f, Screen.height / 2f, 0);
+            Press(KeyCode.Mouse0);
+        }
+
         /// <summary>The local player walks up to the object and presses E (with Shift held for the modifier).</summary>
         protected void Use(Component target, bool modifier = false)
         {
             Player.transform.position = target.transform.position + new Vector3(1.5f, 0, 0);
-            if (modifier) StandInEngine.PressKey(KeyCode.LeftShift);
-            Press(KeyCode.E);
-            if (modifier) { StandInEngine.ReleaseKey(KeyCode.LeftShift); StandInEngine.RunFrame(); }
+            Use(modifier ? KeyCode.LeftShift : KeyCode.None);
         }
     }
 
@@ -160,10 +158,7 @@ namespace WardMeBruh.Tests
             var ward = PlaceWard(WardPos);
             Attune(ward, WardRune.Uruz);
             SetFeature(ward, WardZdoKeys.PortalAccess, true);
-            var home = Place<TeleportWorld>("portal_wood", new Vector3(0, 0, 3));
-            var away = Place<TeleportWorld>("portal_wood", new Vector3(60, 0, 0));
-            home.SetText("home");
-            away.SetText("home");
+            var (home, away) = PlacePortals();
             GiveAway(ward, WardRole.Guest);
             StandInEngine.RunSeconds(2f); // the blocked-message throttle counts from time 0
 
@@ -228,12 +223,6 @@ namespace WardMeBruh.Tests
             var greydwarf = Spawn<Character>("Greydwarf", WardPos + new Vector3(0, 0, 2));
             tame.SetTamed(true);
             outside.SetTamed(true);
-            void Hit(Character target, Character attacker)
-            {
-                var hit = new HitData { m_damage = new HitData.DamageTypes { m_slash = 10f } };
-                hit.SetAttacker(attacker);
-                target.Damage(hit);
-            }
             GiveAway(ward, WardRole.Guest);
             Hit(tame, Player);
             Hit(tame, greydwarf);
@@ -418,9 +407,7 @@ namespace WardMeBruh.Tests
         public void ClickingAWardPinOnTheOpenMapFastTravelsThereWithHagalaz()
         {
             var ward = PlaceWard(new Vector3(80, 0, 0));
-            Press(KeyCode.M);
-            Input.mousePosition = new Vector3(Screen.width / 2f + 80f, Screen.height / 2f, 0);
-            Press(KeyCode.Mouse0);
+            ClickTheMapAt80East();
             Assert.Equal(Vector3.zero, Player.transform.position);
 
             Attune(ward, WardRune.Hagalaz);

@@ -27,7 +27,7 @@ namespace WardMeBruh.Tests
             Assert.Equal("1 doors", Badge("Doors detected"));
             Assert.DoesNotContain(Texts(), t => t.text == "Portals detected");
             var chestButtons = RowButtons("$piece_chestwood");
-            Assert.Equal("Resident", Text(chestButtons[0]));
+            Assert.Equal("Resident", Label(chestButtons[0]));
             chestButtons[0].onClick.Invoke();
             chestButtons[1].onClick.Invoke();
             RowButtons("$piece_wooddoor")[0].onClick.Invoke();
@@ -35,8 +35,8 @@ namespace WardMeBruh.Tests
             Assert.Equal((int)WardRole.Manager, chest.m_nview.GetZDO().GetInt(WardZdoKeys.ContainerMinRole));
             Assert.True(chest.m_nview.GetZDO().GetBool(WardZdoKeys.ContainerIsFuel));
             Assert.Equal((int)WardRole.Resident, door.m_nview.GetZDO().GetInt(WardZdoKeys.DoorMinRole));
-            Assert.Equal(new[] { "Manager", "✔ Fuel depot" }, RowButtons("$piece_chestwood").Select(Text));
-            Assert.Equal("Resident", Text(RowButtons("$piece_wooddoor")[0]));
+            Assert.Equal(new[] { "Manager", "✔ Fuel depot" }, RowButtons("$piece_chestwood").Select(Label));
+            Assert.Equal("Resident", Label(RowButtons("$piece_wooddoor")[0]));
         }
 
         [Fact]
@@ -53,7 +53,7 @@ namespace WardMeBruh.Tests
                 StandInEngine.RunFrame();
                 Assert.True(Zdo(ward).GetBool(WardZdoKeys.PortalAccess));
                 var role = Row(Texts().First(t => t.name == "Label" && t.text.StartsWith("portals")).text).GetComponentInChildren<Button>();
-                Assert.Equal("Resident", Text(role));
+                Assert.Equal("Resident", Label(role));
                 role.onClick.Invoke();
                 StandInEngine.RunFrame();
             });
@@ -68,8 +68,7 @@ namespace WardMeBruh.Tests
             var gone = PrivateArea.m_allAreas.Last(); // beyond the loaded area: unloaded on the next frame
             WardNetworkRouter.SendRenameWard(Zdo(gone).m_uid, "Gone");
             var home = PlaceWard(new Vector3(5, 0, 0));
-            PlaceWard(new Vector3(1, 0, 0));
-            Btn("Extend ward", WardPlacementChoiceModal.Instance.gameObject).onClick.Invoke();
+            PlaceChild(new Vector3(1, 0, 0), extension: true);
             StandInEngine.RunFrame();
             WardNetworkRouter.SendRenameWard(Zdo(far).m_uid, "Far");
             Assert.True(gone == null);
@@ -81,7 +80,7 @@ namespace WardMeBruh.Tests
             Assert.StartsWith("<b>Ward</b>", rows[0]); // the ward the hub is on, then its extension
             Assert.StartsWith("<color=#fcd34d><b>[Extension]</b></color>", rows[1]);
             Assert.Contains("400m away", rows[3]);
-            Button Manage(string name) => modal.GetComponentsInChildren<Button>().FirstOrDefault(b => Text(b) == "Manage" && Text(b.transform.parent.parent).Contains(name));
+            Button Manage(string name) => modal.GetComponentsInChildren<Button>().FirstOrDefault(b => Label(b) == "Manage" && Label(b.transform.parent.parent).Contains(name));
             Assert.Null(Manage("[Extension]")); // the hub shows it already
             Manage("Gone").onClick.Invoke();
             Assert.False(modal.activeSelf);
@@ -89,7 +88,7 @@ namespace WardMeBruh.Tests
             Btn("Other wards").onClick.Invoke();
             Manage("Far").onClick.Invoke();
             Assert.Equal(Zdo(far).m_uid, Hub.ActiveWardId);
-            Assert.Equal("FAR", Text(Hub.Panel.transform.Find("TitleText")));
+            Assert.Equal("FAR", Label(Hub.Panel.transform.Find("TitleText")));
         }
     
         [Fact]
@@ -115,7 +114,7 @@ namespace WardMeBruh.Tests
             PlaceWard(new Vector3(4, 0, 0));
             var chest = Place<Container>("piece_chest_wood", new Vector3(1, 0, 0));
             var zdo = chest.m_nview.GetZDO();
-            ConfigureHovered();
+            Use(KeyCode.LeftShift);
             Assert.True(Dialog.IsOpen);
             Assert.Equal("CONFIGURE CHEST", Dialog.GetComponentsInChildren<TMP_Text>().First(t => t.name == "HeaderText").text);
             Btn("Resident", Dialog.gameObject).onClick.Invoke();
@@ -124,14 +123,14 @@ namespace WardMeBruh.Tests
             StandInEngine.RunFrame();
             Assert.Equal((int)WardRole.Manager, zdo.GetInt(WardZdoKeys.ContainerMinRole));
             Assert.True(zdo.GetBool(WardZdoKeys.ContainerIsFuel));
-            Assert.Equal("Fuel depot", Text(Btn("Fuel depot", Dialog.gameObject)));
+            Assert.Equal("Fuel depot", Label(Btn("Fuel depot", Dialog.gameObject)));
             NameField.text = "Ore box";
             Btn("Save", Dialog.gameObject).onClick.Invoke();
             StandInEngine.RunFrame();
             Assert.False(Dialog.IsOpen);
             Assert.Equal("Ore box", zdo.GetString(WardZdoKeys.ContainerName));
 
-            ConfigureHovered();
+            Use(KeyCode.LeftShift);
             Assert.Equal("Ore box", NameField.text);
             NameField.text = "Wood box";
             WithGamepad(() => Press(KeyCode.JoystickButton2)); // X saves
@@ -139,7 +138,7 @@ namespace WardMeBruh.Tests
             Assert.Equal("Wood box", zdo.GetString(WardZdoKeys.ContainerName));
 
             StandInEngine.RunSeconds(0.5f);
-            ConfigureHovered(); // the name field has the focus: Enter saves
+            Use(KeyCode.LeftShift); // the name field has the focus: Enter saves
             NameField.text = "Coal box";
             Press(KeyCode.Return);
             Assert.False(Dialog.IsOpen);
@@ -151,7 +150,7 @@ namespace WardMeBruh.Tests
         {
             PlaceWard(new Vector3(4, 0, 0));
             var door = Place<Door>("wood_door", new Vector3(1, 0, 0));
-            ConfigureHovered();
+            Use(KeyCode.LeftShift);
             Assert.Equal("CONFIGURE DOOR", Dialog.GetComponentsInChildren<TMP_Text>().First(t => t.name == "HeaderText").text);
             Dialog.GetComponentsInChildren<Button>()[0].onClick.Invoke();
             StandInEngine.RunFrame();
@@ -169,7 +168,7 @@ namespace WardMeBruh.Tests
             foreach (var key in new[] { KeyCode.Escape, KeyCode.JoystickButton1 })
             {
                 StandInEngine.RunSeconds(0.5f);
-                ConfigureHovered();
+                Use(KeyCode.LeftShift);
                 Assert.True(Dialog.IsOpen, key.ToString());
                 Assert.False(NameField.gameObject.activeInHierarchy);
                 StandInEngine.GamepadConnected = key != KeyCode.Escape;
@@ -179,7 +178,7 @@ namespace WardMeBruh.Tests
                 Assert.False(Menu.IsVisible());
             }
             StandInEngine.RunSeconds(0.5f);
-            ConfigureHovered();
+            Use(KeyCode.LeftShift);
             Btn("Resident", Dialog.gameObject).onClick.Invoke();
             Assert.Equal((int)WardRole.Manager, portal.m_nview.GetZDO().GetInt(WardZdoKeys.PortalMinRole));
         }
@@ -192,7 +191,7 @@ namespace WardMeBruh.Tests
             var zdo = chest.m_nview.GetZDO();
             WithGamepad(() =>
             {
-                ConfigureHovered();
+                Use(KeyCode.LeftShift);
                 Assert.Equal("Resident", Focused);
                 Press(KeyCode.JoystickButton0); // A
                 Assert.Equal((int)WardRole.Manager, zdo.GetInt(WardZdoKeys.ContainerMinRole));

@@ -20,14 +20,13 @@ namespace WardMeBruh.Tests
         public new void Dispose()
         {
             StandInEngine.GamepadConnected = false;
-            if (WardMainWindow.HasInstanceAndOpen) Hub.Close();
+            CloseHub();
             if (EntityRenameDialog.HasInstanceAndOpen) EntityRenameDialog.Instance.Close();
             base.Dispose();
         }
 
         protected static WardMainWindow Hub => WardMainWindow.Instance;
-        protected static ConfigEntry<bool> Progression => Boot.Plugin.Config.Bind("Progression System", "Enable Runic Attunement Progression", true);
-        protected static ConfigEntry<WardFontSizeMode> FontSize => Boot.Plugin.Config.Bind("Local Config", "UI Font Size", WardFontSizeMode.Small);
+        protected static ConfigEntry<WardFontSizeMode> FontSize => Setting("Local Config", "UI Font Size", WardFontSizeMode.Small);
 
         protected PrivateArea OpenHub()
         {
@@ -37,44 +36,26 @@ namespace WardMeBruh.Tests
             return ward;
         }
 
-        protected static void Tab(string name) => Hub.TabButtons.First(b => Text(b) == name).onClick.Invoke();
+        protected static void Tab(string name) => Hub.TabButtons.First(b => Label(b) == name).onClick.Invoke();
 
         /// <summary>The ward is another player's; the local player holds the role there.</summary>
         protected void GiveRole(PrivateArea ward, WardRole role)
         {
             var zdo = ward.m_nview.GetZDO();
             zdo.Set(ZDOVars.s_creator, 555L);
-            var assignments = WardRoleManager.GetRoleAssignments(zdo);
-            assignments.SetRole(Player.GetPlayerID(), "Tester", (int)role);
-            WardRoleManager.SaveRoleAssignments(zdo, assignments);
+            SetRole(zdo, Player.GetPlayerID(), "Tester", (int)role);
         }
 
-        protected static void WithGamepad(System.Action act)
-        {
-            StandInEngine.GamepadConnected = true;
-            try { act(); } finally { StandInEngine.GamepadConnected = false; }
-        }
-
-        protected static string Text(Component c) => c.GetComponentInChildren<TMP_Text>(true)?.text ?? "";
         /// <summary>A visible button in the hub whose label contains the text.</summary>
         protected static Button Btn(string label, GameObject root = null) =>
-            (root ?? Hub.Panel).GetComponentsInChildren<Button>().First(b => Text(b).Contains(label));
+            (root ?? Hub.Panel).GetComponentsInChildren<Button>().First(b => Label(b).Contains(label));
         /// <summary>The visible setting row labelled so.</summary>
         protected static GameObject Row(string label) =>
             Hub.GetActiveTabRoot().GetComponentsInChildren<TextMeshProUGUI>().First(t => t.name == "Label" && t.text == label).transform.parent.gameObject;
         protected static string Badge(string label) => Row(label).transform.Find("Controls").GetComponentsInChildren<TMP_Text>().First().text;
-        protected static string LastMessage => MessageHud.instance.m_messageLog.LastOrDefault().Value;
 
-        protected static ZDO Zdo(PrivateArea ward) => ward.m_nview.GetZDO();
         protected static Slider SliderOf(string label) => Row(label).GetComponentInChildren<Slider>();
         protected static Button ToggleOf(string label) => Row(label).GetComponentInChildren<Button>();
-
-        /// <summary>Progression switched off for the body (all features unlocked), restored after.</summary>
-        protected static void Unlocked(System.Action act)
-        {
-            Progression.Value = false;
-            try { act(); } finally { Progression.Value = true; }
-        }
 
         protected static TMP_Text[] Texts() => Hub.GetActiveTabRoot().GetComponentsInChildren<TMP_Text>();
         /// <summary>The buttons of the setting row labelled so, in order.</summary>
@@ -83,17 +64,7 @@ namespace WardMeBruh.Tests
         protected static EntityRenameDialog Dialog => EntityRenameDialog.Instance;
         protected static InputField NameField => Dialog.GetComponentInChildren<InputField>(true);
 
-        /// <summary>Use with a modifier (Shift) on the hovered object.</summary>
-        protected static void ConfigureHovered()
-        {
-            StandInEngine.PressKey(KeyCode.LeftShift);
-            StandInEngine.RunFrame();
-            Press(KeyCode.E);
-            StandInEngine.ReleaseKey(KeyCode.LeftShift);
-            StandInEngine.RunFrame();
-        }
-
-        protected static string Focused => EventSystem.current.currentSelectedGameObject is GameObject g && g ? Text(g.transform) : null;
+        protected static string Focused => EventSystem.current.currentSelectedGameObject is GameObject g && g ? Label(g.transform) : null;
 
     }
 
@@ -104,7 +75,7 @@ namespace WardMeBruh.Tests
         {
             var ward = OpenHub();
             Assert.True(Hub.IsOpen);
-            Assert.Equal("MY WARD", Text(Hub.Panel.transform.Find("TitleText")));
+            Assert.Equal("MY WARD", Label(Hub.Panel.transform.Find("TitleText")));
             Btn("Access").onClick.Invoke();
             Assert.Equal(3, Hub.CurrentTabIndex);
             Assert.Equal("Tab_Access", Hub.GetActiveTabRoot().name);
@@ -123,7 +94,7 @@ namespace WardMeBruh.Tests
         public void TabsShowOnlyToAPlayerHoldingOneOfTheirPermissions()
         {
             var ward = PlaceWard(new Vector3(2, 0, 0));
-            string Shown() => string.Join(",", Hub.TabButtons.Where(b => b.gameObject.activeSelf).Select(Text));
+            string Shown() => string.Join(",", Hub.TabButtons.Where(b => b.gameObject.activeSelf).Select(Label));
             Press(KeyCode.E);
             Assert.Equal("Overview,Defenses,Access,Roster,Management", Shown());
             Progression.Value = false;
@@ -164,7 +135,7 @@ namespace WardMeBruh.Tests
         {
             var ward = OpenHub();
             var controller = Player.GetComponent<PlayerController>();
-            var hubKey = Boot.Plugin.Config.Bind("Local Config", "Open Ward Hub Keybind", new KeyboardShortcut(KeyCode.E));
+            var hubKey = Setting("Local Config", "Open Ward Hub Keybind", new KeyboardShortcut(KeyCode.E));
             foreach (var key in new[] { KeyCode.Escape, KeyCode.JoystickButton1, KeyCode.JoystickButton7, KeyCode.E, KeyCode.F })
             {
                 hubKey.Value = new KeyboardShortcut(key == KeyCode.F ? KeyCode.F : KeyCode.E);
@@ -202,7 +173,7 @@ namespace WardMeBruh.Tests
 
             Hub.Close();
             Press(KeyCode.E);
-            Assert.Equal("KEEP", Text(Hub.Panel.transform.Find("TitleText")));
+            Assert.Equal("KEEP", Label(Hub.Panel.transform.Find("TitleText")));
 
             field = Row("Designation").GetComponentInChildren<InputField>();
             EventSystem.current.SetSelectedGameObject(field.gameObject);
@@ -297,7 +268,7 @@ namespace WardMeBruh.Tests
         public void DefensesRefuseAChangeWithoutPermissionOrUnlockAndSnapBack()
         {
             var ward = OpenHub();
-            var mode = Boot.Plugin.Config.Bind("Progression System", "Progression Mode", ProgressionMode.Hybrid);
+            var mode = Setting("Progression System", "Progression Mode", ProgressionMode.Hybrid);
             mode.Value = ProgressionMode.RunicKeystones;
             try
             {
@@ -308,7 +279,7 @@ namespace WardMeBruh.Tests
                 snow.onClick.Invoke();
                 Assert.False(Zdo(ward).GetBool(WardZdoKeys.SnowShield));
                 Assert.False(snow.gameObject.activeInHierarchy);
-                Assert.Equal("✖  Disabled", Text(snow));
+                Assert.Equal("✖  Disabled", Label(snow));
                 Assert.Equal("This feature is locked until its rune is attuned", LastMessage);
             }
             finally { mode.Value = ProgressionMode.Hybrid; Zdo(ward).Set(WardZdoKeys.AttunedRunes, 0); }
@@ -329,7 +300,7 @@ namespace WardMeBruh.Tests
                 ToggleOf("Weather roof").onClick.Invoke();
             });
             Assert.False(Zdo(ward).GetBool(WardZdoKeys.GhostBase));
-            Assert.Equal("✖  Disabled", Text(ghost));
+            Assert.Equal("✖  Disabled", Label(ghost));
             Assert.True(Zdo(ward).GetBool(WardZdoKeys.WeatherRoof));
         }
 
@@ -339,8 +310,7 @@ namespace WardMeBruh.Tests
             Unlocked(() =>
             {
                 PlaceWard(new Vector3(5, 0, 0));
-                var sub = PlaceWard(new Vector3(1, 0, 0));
-                Btn("Place sub-ward", WardPlacementChoiceModal.Instance.gameObject).onClick.Invoke();
+                var sub = PlaceChild(new Vector3(1, 0, 0), extension: false);
                 StandInEngine.RunFrame();
                 Press(KeyCode.E);
                 Tab("Defenses");
@@ -372,7 +342,7 @@ namespace WardMeBruh.Tests
                 Hub.Close();
                 Press(KeyCode.E);
                 Tab("Upkeep");
-                Assert.Equal("✔  Enabled", Text(ToggleOf("Auto-fuel")));
+                Assert.Equal("✔  Enabled", Label(ToggleOf("Auto-fuel")));
                 Assert.Equal("50%", Row("Repair threshold").GetComponentsInChildren<TMP_Text>().First(t => t.name == "Readout").text);
             });
             var zdo = Zdo(ward);

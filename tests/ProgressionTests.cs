@@ -30,14 +30,14 @@ namespace WardMeBruh.Tests
         /// <summary>Sets a plugin setting for this test only, as the config manager would.</summary>
         protected void Set<T>(string section, string key, T value)
         {
-            var entry = Boot.Plugin.Config.Bind(section, key, value);
+            var entry = Setting(section, key, value);
             T old = entry.Value;
             _restore.Add(() => entry.Value = old);
             entry.Value = value;
         }
 
         protected void Mode(ProgressionMode mode) => Set("Progression System", "Progression Mode", mode);
-        protected void Progression(bool on) => Set("Progression System", "Enable Runic Attunement Progression", on);
+        protected new void Progression(bool on) => Set("Progression System", "Enable Runic Attunement Progression", on);
 
         protected static void GiveKeystone(WardRune rune, Inventory inventory) =>
             inventory.AddItem(ObjectDB.instance.GetItemPrefab("WMB_Keystone_" + rune), 1);
@@ -49,18 +49,13 @@ namespace WardMeBruh.Tests
         protected static int Level(PrivateArea ward) => ward.m_nview.GetZDO().GetInt(WardZdoKeys.ProgressionLevel);
 
         protected static Transform Hub => WardMainWindow.Instance.transform;
-        protected static Transform Tab(string name) => Hub.GetComponentsInChildren<Transform>(true).First(t => t.name == name);
-
-        protected static string Label(Component button) => button.GetComponentInChildren<TextMeshProUGUI>(true)?.text;
         protected static Button ButtonLabelled(string label) => Hub.GetComponentsInChildren<Button>(true).First(b => Label(b) == label);
         protected static Button FooterButton => ButtonLabelled("Ward Attunement");
         protected static TextMeshProUGUI FooterStatus => Hub.GetComponentsInChildren<TextMeshProUGUI>(true).First(t => t.name == "FooterStatusText");
 
         /// <summary>A rune card's channel bar; the card's Attune button is the last button before it.</summary>
-        protected static Transform Bar(WardRune rune) => Tab("Tab_Attunement").GetComponentsInChildren<Transform>(true).Where(t => t.name == "ChannelBar").ElementAt((int)rune);
+        protected static Transform Bar(WardRune rune) => Find(Hub, "Tab_Attunement").GetComponentsInChildren<Transform>(true).Where(t => t.name == "ChannelBar").ElementAt((int)rune);
         protected static Button Attune(WardRune rune) => Bar(rune).parent.GetComponentsInChildren<Button>(true).Last();
-
-        protected static string LastMessage => MessageHud.instance.m_messageLog.LastOrDefault().Value;
 
         /// <summary>The player stands next to the ward and presses E.</summary>
         protected void OpenHub(PrivateArea ward)
@@ -76,14 +71,6 @@ namespace WardMeBruh.Tests
         {
             OpenHub(ward);
             FooterButton.onClick.Invoke();
-        }
-
-        /// <summary>A second ward placed inside the first, chosen as an extension in the placement dialog.</summary>
-        protected PrivateArea PlaceExtension(Vector3 position)
-        {
-            var ext = PlaceWard(position);
-            UnityEngine.Object.FindObjectsByType<Button>(FindObjectsSortMode.None).First(b => Label(b) == "Extend ward").onClick.Invoke();
-            return ext;
         }
 
         protected const string Fehu = "defeated_eikthyr";
@@ -103,7 +90,7 @@ namespace WardMeBruh.Tests
         {
             OpenHub(ward);
             ButtonLabelled("Defenses").onClick.Invoke();
-            return Tab("Tab_Defenses").GetComponentsInChildren<Slider>(true).First();
+            return Find(Hub, "Tab_Defenses").GetComponentsInChildren<Slider>(true).First();
         }
 
         /// <summary>Another player (a remote client) builds a ward and has the server register it.</summary>
@@ -131,7 +118,7 @@ namespace WardMeBruh.Tests
         public void AttuningFehuTakesTheKeystoneAndWritesTheRuneToTheWardAndItsExtension()
         {
             var ward = PlaceWard(new Vector3(2, 0, 0));
-            var ext = PlaceExtension(new Vector3(2, 0, 12));
+            var ext = PlaceChild(new Vector3(2, 0, 12), extension: true);
             GiveKeystone(WardRune.Fehu, Player.GetInventory());
             ZoneSystem.instance.SetGlobalKey(Fehu);
             OpenAttunement(ward);
@@ -227,9 +214,7 @@ namespace WardMeBruh.Tests
         {
             var remote = StandInNetwork.ConnectClient(2, "Other", 2002, new Vector3(40, 0, 0));
             var ward = OthersWard(remote, new Vector3(2, 0, 0), 20f);
-            var roles = WardRoleManager.GetRoleAssignments(ward.m_nview.GetZDO());
-            roles.SetRole(Player.GetPlayerID(), "Tester", (int)WardRole.Resident);
-            WardRoleManager.SaveRoleAssignments(ward.m_nview.GetZDO(), roles);
+            SetRole(ward.m_nview.GetZDO(), Player.GetPlayerID(), "Tester", (int)WardRole.Resident);
             GiveKeystone(WardRune.Fehu, Player.GetInventory());
             ZoneSystem.instance.SetGlobalKey(Fehu);
             OpenAttunement(ward);
@@ -244,7 +229,7 @@ namespace WardMeBruh.Tests
         public void TheServerAppliesAClientsAttunementAndPassesItOn()
         {
             var ward = PlaceWard(new Vector3(2, 0, 0));
-            var ext = PlaceExtension(new Vector3(2, 0, 12));
+            var ext = PlaceChild(new Vector3(2, 0, 12), extension: true);
             var a = StandInNetwork.ConnectClient(2, "A", 2002, new Vector3(5, 0, 0));
             var b = StandInNetwork.ConnectClient(3, "B", 3003, new Vector3(6, 0, 0));
             var pkg = new ZPackage();
@@ -315,7 +300,7 @@ namespace WardMeBruh.Tests
         {
             Mode(ProgressionMode.RunicKeystones);
             var ward = PlaceWard(new Vector3(2, 0, 0));
-            var ext = PlaceExtension(new Vector3(2, 0, 12));
+            var ext = PlaceChild(new Vector3(2, 0, 12), extension: true);
             OpenHub(ward);
             Assert.Contains("None", FooterStatus.text);
             var footerText = FooterButton.GetComponentInChildren<TextMeshProUGUI>();
@@ -357,7 +342,7 @@ namespace WardMeBruh.Tests
         {
             Mode(ProgressionMode.RunicKeystones);
             var ward = PlaceWard(new Vector3(2, 0, 0));
-            var ext = PlaceExtension(new Vector3(2, 0, 12));
+            var ext = PlaceChild(new Vector3(2, 0, 12), extension: true);
             AttuneViaHub(ward, WardRune.Fehu);
             ext.GetComponent<WearNTear>().Remove();
             StandInEngine.RunFrame();

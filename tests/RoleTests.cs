@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
-using TMPro;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using WardMeBruh.API;
 using WardMeBruh.Models;
@@ -34,33 +32,11 @@ namespace WardMeBruh.Tests
 
         // ── helpers ──────────────────────────────────────────────────────────
 
-        private static string Label(Component c) =>
-            c.GetComponentsInChildren<TMP_Text>(true).Select(t => t.text).Concat(c.GetComponentsInChildren<Text>(true).Select(t => t.text)).FirstOrDefault();
-
-        private static Transform Find(Transform root, string name) =>
-            root.GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == name);
-
-        private static Button Button(Transform root, string label) =>
-            root.GetComponentsInChildren<Button>().FirstOrDefault(b => Label(b) == label);
-
-        /// <summary>A left click on a button, as the pointer gives it; then the frame ends.</summary>
-        private static void Click(Button button)
+        /// <summary>Opens one of the hub's tabs (see <see cref="WorldTest.OpenTab(string)"/>); the tab's root.</summary>
+        private static Transform OpenTab(string tab, string root)
         {
-            Assert.NotNull(button);
-            button.OnPointerClick(new PointerEventData(EventSystem.current));
-            StandInEngine.RunFrame();
-        }
-
-        private static void Click(Transform root, string label) => Click(Button(root, label));
-
-        /// <summary>Uses (E) the hovered ward unless the hub is open, then clicks a tab's button; the tab's root.</summary>
-        private Transform OpenTab(string tab, string root)
-        {
-            if (WardMainWindow.Instance == null || !WardMainWindow.Instance.IsOpen) Press(KeyCode.E);
-            var window = WardMainWindow.Instance;
-            Assert.True(window.IsOpen);
-            Click(Find(window.transform, "TabBar"), tab);
-            return Find(window.transform, root);
+            OpenTab(tab);
+            return Find(WardMainWindow.Instance.transform, root);
         }
 
         private string Assignments(ZDO zdo = null) => (zdo ?? _zdo).GetString(WardZdoKeys.RoleAssignments);
@@ -74,12 +50,7 @@ namespace WardMeBruh.Tests
             return (pkg.ReadZDOID(), pkg.ReadString());
         }
 
-        private void Assign(long id, string name, int role, ZDO zdo = null)
-        {
-            var roster = WardRoleManager.GetRoleAssignments(zdo ?? _zdo);
-            roster.SetRole(id, name, role);
-            WardRoleManager.SaveRoleAssignments(zdo ?? _zdo, roster);
-        }
+        private void Assign(long id, string name, int role, ZDO zdo = null) => SetRole(zdo ?? _zdo, id, name, role);
 
         private bool Can(long player, string permission, ZDO zdo = null) => WardRoleManager.CanPerform(zdo ?? _zdo, player, permission);
 
@@ -331,17 +302,14 @@ namespace WardMeBruh.Tests
         public void DefaultGrantsFollowTheUnlockedFeatures()
         {
             Assign(BobId, "Bob", 2);
-            var progression = Boot.Plugin.Config.Bind("Progression System", "Enable Runic Attunement Progression", true);
-            Assert.True(progression.Value);
+            Assert.True(Progression.Value);
             Assert.False(Can(BobId, "upkeep.repair"));
             Assert.False(Can(Me, "upkeep.repair"));
-            try
+            Unlocked(() =>
             {
-                progression.Value = false;
                 Assert.True(Can(BobId, "upkeep.repair"));
                 Assert.Contains("upkeep.repair", Ranks().Single(r => r.Id == 2).ExplicitPermissions);
-            }
-            finally { progression.Value = true; }
+            });
             Assert.False(Can(BobId, "upkeep.repair"));
             Assert.DoesNotContain("upkeep.repair", WardRoleManager.GetRoleDefinitions(_zdo).Single(r => r.Id == 2).ExplicitPermissions);
         }
@@ -409,18 +377,7 @@ namespace WardMeBruh.Tests
                 Assign(BobId, "Bob", 1, zdo);
                 Assert.True(Can(BobId, "smith.forge", zdo));
             }
-            finally { Unregister("Blacksmith", "smith.forge"); }
-        }
-
-        /// <summary>Takes what the test registered out of the plugin's registries again, so the
-        /// other tests see the built-in ranks and permissions only.</summary>
-        private static void Unregister(string template, string permission)
-        {
-            var t = typeof(WardRoleManager);
-            const System.Reflection.BindingFlags flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static;
-            ((List<WardRoleDefinition>)t.GetField("_registeredRoleTemplates", flags).GetValue(null)).RemoveAll(r => r.Name == template);
-            ((Dictionary<string, FeaturePermission>)t.GetField("_registeredPermissions", flags).GetValue(null)).Remove(permission);
-            ((List<string>)t.GetField("_orderedPermissionIds", flags).GetValue(null)).Remove(permission);
+            finally { StartTests.Unregister("Blacksmith", "smith.forge"); }
         }
     }
 }

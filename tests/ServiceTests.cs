@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using BepInEx.Configuration;
-using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
@@ -20,36 +18,35 @@ namespace WardMeBruh.Tests
     /// by frames passing after the owner sets them in the hub. Runes are off unless a test turns them on.</summary>
     public class ServiceTests : WorldTest, IDisposable
     {
-        private static readonly ConfigEntry<bool> Progression = Boot.Plugin.Config.Bind("Progression System", "Enable Runic Attunement Progression", true);
         private readonly bool _progression = Progression.Value;
 
         public ServiceTests() { Progression.Value = false; CloseHub(); }
         public new void Dispose() { Progression.Value = _progression; CloseHub(); base.Dispose(); }
 
-        /// <summary>The hub outlives a world here, so each test starts and ends with it closed.</summary>
-        private static void CloseHub() { if (WardMainWindow.HasInstanceAndOpen) WardMainWindow.Instance.Close(); }
-
-        private static string L(string token) => Localization.instance.Localize(token);
         private static Transform Named(string name) => Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).First(t => t.name == name && t.gameObject.activeInHierarchy);
-        private static void Click(Component root, string label) => root.GetComponentsInChildren<Button>().First(b => b.GetComponentInChildren<TextMeshProUGUI>()?.text == label).onClick.Invoke();
         private static void Toggle(string row) => Named("Row_" + row).GetComponentInChildren<Button>().onClick.Invoke();
         private static void Slide(string row, float value) => Named("Row_" + row).GetComponentInChildren<Slider>().value = value;
-        private static float Fuel(Component c) => c.GetComponent<ZNetView>().GetZDO().GetFloat(ZDOVars.s_fuel);
+        private static float Fuel(Component c) => Zdo(c).GetFloat(ZDOVars.s_fuel);
         private static int DoorState(Door d) => d.m_nview.GetZDO().GetInt(ZDOVars.s_state);
         private static GameObject Prefab(string name) => ZNetScene.instance.GetPrefab(name);
 
-        /// <summary>The (id, name) pairs of a WMB_SyncAllPlayers packet.</summary>
-        private static List<(long, string)> SyncedPlayers(StandInNetwork.Packet packet)
+        /// <summary>Opens one of the hovered ward's hub tabs by its token.</summary>
+        private static void Hub(string tab) => OpenTab(Loc(tab));
+
+        /// <summary>Switches area repair on in the Upkeep tab, mending below the threshold (percent).</summary>
+        private static void RepairBelow(float threshold)
         {
-            var pkg = new ZPackage(packet.Parameters.GetArray()).ReadPackage();
-            return Enumerable.Range(0, pkg.ReadInt()).Select(_ => (pkg.ReadLong(), pkg.ReadString())).ToList();
+            Hub("$wmb_tab_upkeep");
+            Toggle("$wmb_upkeep_repair");
+            Slide("$wmb_upkeep_repair_threshold", threshold);
         }
 
-        /// <summary>Opens the hovered ward's hub (E) if it is not open, then one of its tabs.</summary>
-        private static void Hub(string tab)
+        /// <summary>Switches auto-close on in the Upkeep tab, closing doors after the delay (seconds).</summary>
+        private static void AutoCloseAfter(float delay)
         {
-            if (!WardMainWindow.HasInstanceAndOpen) Press(KeyCode.E);
-            Click(WardMainWindow.Instance, L(tab));
+            Hub("$wmb_tab_upkeep");
+            Toggle("$wmb_upkeep_auto_close_doors");
+            Slide("$wmb_upkeep_auto_close_delay", delay);
         }
 
         [Fact]
@@ -58,9 +55,7 @@ namespace WardMeBruh.Tests
             PlaceWard(new Vector3(2, 0, 0));
             var piece = Place<WearNTear>("wood_door", new Vector3(8, 0, 0));
             piece.ApplyDamage(50f);
-            Hub("$wmb_tab_upkeep");
-            Toggle("$wmb_upkeep_repair");
-            Slide("$wmb_upkeep_repair_threshold", 80);
+            RepairBelow(80);
             StandInEngine.RunSeconds(3.1f);
             Assert.Equal(100f, piece.GetHealth());
         }
@@ -69,9 +64,7 @@ namespace WardMeBruh.Tests
         public void AreaRepairKeepsThresholdRadiusAndTenPerPass()
         {
             PlaceWard(new Vector3(2, 0, 0));
-            Hub("$wmb_tab_upkeep");
-            Toggle("$wmb_upkeep_repair");
-            Slide("$wmb_upkeep_repair_threshold", 50);
+            RepairBelow(50);
             WardMainWindow.Instance.Close();
             var fx = new GameObject("vfx_place");
             var damaged = Enumerable.Range(0, 12).Select(i => Place<WearNTear>("wood_door", new Vector3(6 + i, 0, 6))).ToList();
@@ -116,14 +109,11 @@ namespace WardMeBruh.Tests
         public void SubWardTakesItsParentsRepairThresholdAndDoorDelay()
         {
             PlaceWard(new Vector3(2, 0, 0));
-            Hub("$wmb_tab_upkeep");
-            Toggle("$wmb_upkeep_repair");
-            Slide("$wmb_upkeep_repair_threshold", 50);
-            Toggle("$wmb_upkeep_auto_close_doors");
-            Slide("$wmb_upkeep_auto_close_delay", 10);
+            RepairBelow(50);
+            AutoCloseAfter(10);
             CloseHub();
             PlaceWard(new Vector3(10, 0, 0));
-            Click(WardPlacementChoiceModal.Instance, L("$wmb_placement_btn_subward"));
+            Click(WardPlacementChoiceModal.Instance, Loc("$wmb_placement_btn_subward"));
             var piece = Place<WearNTear>("wood_door", new Vector3(14, 0, 3));
             piece.ApplyDamage(40f);
             var door = Place<Door>("wood_door", new Vector3(-1.5f, 0, 0));
@@ -147,7 +137,7 @@ namespace WardMeBruh.Tests
             chest.GetInventory().AddItem(Prefab("Wood"), 5);
             chest.GetInventory().AddItem(Prefab("Coal"), 5);
             Hub("$wmb_tab_access");
-            Click(WardMainWindow.Instance, "✖ " + L("$wmb_access_no_depot"));
+            Click(WardMainWindow.Instance, "✖ " + Loc("$wmb_access_no_depot"));
             Hub("$wmb_tab_upkeep");
             Toggle("$wmb_upkeep_fuel");
             StandInEngine.RunSeconds(10.1f);
@@ -174,10 +164,8 @@ namespace WardMeBruh.Tests
             Assert.Equal(2f, Fuel(smelter));
 
             // Shift+E on the chest opens its dialog, whose depot button marks it.
-            StandInEngine.PressKey(KeyCode.LeftShift);
-            Press(KeyCode.E);
-            StandInEngine.ReleaseKey(KeyCode.LeftShift);
-            Click(EntityRenameDialog.Instance, L("$wmb_depot_no"));
+            Use(KeyCode.LeftShift);
+            Click(EntityRenameDialog.Instance, Loc("$wmb_depot_no"));
             EntityRenameDialog.Instance.Close();
             StandInEngine.RunSeconds(20.1f);
             Assert.Equal(3f, Fuel(smelter));
@@ -199,7 +187,7 @@ namespace WardMeBruh.Tests
             chest.m_nview.GetZDO().Set(WardZdoKeys.ContainerIsFuel, true);
             chest.GetInventory().AddItem(Prefab("Wood"), 5);
             var fire = Place<Fireplace>("fire_pit", new Vector3(8, 0, 3));
-            var greydwarf = Object.Instantiate(Prefab("Greydwarf"), new Vector3(10, 0, 0), Quaternion.identity).GetComponent<Character>();
+            var greydwarf = Spawn<Character>("Greydwarf", new Vector3(10, 0, 0));
             StandInNetwork.ConnectClient(77, "Astrid", 7100, new Vector3(20, 0, 0));
             ward.m_nview.GetZDO().SetOwner(77);
             StandInEngine.RunSeconds(10.1f);
@@ -211,9 +199,7 @@ namespace WardMeBruh.Tests
         public void AutoCloseShutsOpenedDoorAfterTheDelay()
         {
             PlaceWard(new Vector3(2, 0, 0));
-            Hub("$wmb_tab_upkeep");
-            Toggle("$wmb_upkeep_auto_close_doors");
-            Slide("$wmb_upkeep_auto_close_delay", 8);
+            AutoCloseAfter(8);
             WardMainWindow.Instance.Close();
             var door = Place<Door>("wood_door", new Vector3(-3, 0, 0));
             Player.transform.position = new Vector3(-7, 0, 0);
@@ -230,9 +216,7 @@ namespace WardMeBruh.Tests
         public void AutoCloseWaitsWhileALivePlayerStandsNear()
         {
             PlaceWard(new Vector3(2, 0, 0));
-            Hub("$wmb_tab_upkeep");
-            Toggle("$wmb_upkeep_auto_close_doors");
-            Slide("$wmb_upkeep_auto_close_delay", 5);
+            AutoCloseAfter(5);
             WardMainWindow.Instance.Close();
             var door = Place<Door>("wood_door", new Vector3(-1.5f, 0, 0));
             Press(KeyCode.E);
@@ -252,8 +236,8 @@ namespace WardMeBruh.Tests
             Slide("$wmb_defenses_shock_creatures", 5);
             WardMainWindow.Instance.Close();
             float start = Time.time;
-            var greydwarf = Object.Instantiate(Prefab("Greydwarf"), new Vector3(10, 0, 0), Quaternion.identity).GetComponent<Character>();
-            var boar = Object.Instantiate(Prefab("Boar"), new Vector3(10, 0, 4), Quaternion.identity).GetComponent<Character>();
+            var greydwarf = Spawn<Character>("Greydwarf", new Vector3(10, 0, 0));
+            var boar = Spawn<Character>("Boar", new Vector3(10, 0, 4));
             boar.SetTamed(true);
             StandInEngine.RunSeconds(2.5f);
             Assert.True(greydwarf.transform.position.x > 12f);
@@ -275,8 +259,7 @@ namespace WardMeBruh.Tests
 
             // Guests lose dome access in the Management tab.
             Hub("$wmb_tab_management");
-            Click(WardMainWindow.Instance, L("$wmb_role_guest"));
-            StandInEngine.RunFrame();
+            Click(WardMainWindow.Instance, Loc("$wmb_role_guest"));
             Named("Perm_core.dome_access").GetComponentInChildren<Button>().onClick.Invoke();
             StandInEngine.RunSeconds(0.5f);
             var hit = HitData.Deserialize(new ZPackage(intruder.ReceivedOf("RPC_Damage").First().Parameters.GetArray()));

@@ -152,16 +152,19 @@ namespace WardMeBruh.Tests
                 var template = WardRoleManager.CreateDefaultRoleDefinitions().Single(r => r.Name == "Blacksmith");
                 Assert.True(template.HasExplicitPermission("othermod.forge"));
             }
-            finally
-            {
-                // The catalogue is process-wide: take the other mod's entries out again.
-                Field<IDictionary>(typeof(WardRoleManager), "_registeredPermissions").Remove("othermod.forge");
-                Field<List<string>>(typeof(WardRoleManager), "_orderedPermissionIds").Remove("othermod.forge");
-                Field<List<WardRoleDefinition>>(typeof(WardRoleManager), "_registeredRoleTemplates").RemoveAll(r => r.Name == "Blacksmith");
-            }
+            finally { Unregister("Blacksmith", "othermod.forge"); }
         }
 
         internal static T Field<T>(Type type, string name) => (T)type.GetField(name, BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+
+        /// <summary>Takes what a test registered out of the plugin's registries again: the catalogue
+        /// is process-wide, and the other tests see the built-in ranks and permissions only.</summary>
+        internal static void Unregister(string template, string permission)
+        {
+            Field<List<WardRoleDefinition>>(typeof(WardRoleManager), "_registeredRoleTemplates").RemoveAll(r => r.Name == template);
+            Field<IDictionary>(typeof(WardRoleManager), "_registeredPermissions").Remove(permission);
+            Field<List<string>>(typeof(WardRoleManager), "_orderedPermissionIds").Remove(permission);
+        }
 
         /// <summary>Every setting of the plugin: the registry's entries and the eight runes' six each.</summary>
         internal static IEnumerable<ConfigEntryBase> Entries() =>

@@ -17,49 +17,16 @@ namespace WardMeBruh.Tests
     {
         private const long Me = 1001, Other = 2002;
 
-        internal static ZDO Zdo(Component c) => c.GetComponent<ZNetView>().GetZDO();
         internal static List<string> Messages => MessageHud.instance.m_messageLog.Select(m => m.Value).ToList();
-        internal static BepInEx.Configuration.ConfigEntry<T> Setting<T>(string section, string key, T value) => Boot.Plugin.Config.Bind(section, key, value);
-        private static BepInEx.Configuration.ConfigEntry<bool> Progression => Setting("Progression System", "Enable Runic Attunement Progression", true);
         private static Button[] ModalButtons => WardPlacementChoiceModal.Instance.GetComponentsInChildren<Button>();
         private static int Drops(string item, Vector3 near) => UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None)
             .Where(d => d.m_itemData.m_shared.m_name == item && Utils.DistanceXZ(d.transform.position, near) < 2f).Sum(d => d.m_itemData.m_stack);
-
-        private static void SetRole(PrivateArea ward, long playerID, WardRole role)
-        {
-            var assignments = WardRoleManager.GetRoleAssignments(Zdo(ward));
-            assignments.SetRole(playerID, "Player" + playerID, (int)role);
-            WardRoleManager.SaveRoleAssignments(Zdo(ward), assignments);
-        }
-
-        /// <summary>The creator hands the ward to another player (staying on as a Manager), then the
-        /// local player's rank there is set to <paramref name="role"/>.</summary>
-        private static void HandOver(PrivateArea ward, WardRole role)
-        {
-            WardNetworkRouter.SendTransferOwnership(Zdo(ward).m_uid, Other, "Other");
-            SetRole(ward, Me, role);
-        }
 
         private static void Grant(PrivateArea ward, WardRole role, string permission)
         {
             var roles = WardRoleManager.GetRoleDefinitions(Zdo(ward));
             roles.First(r => r.Id == (int)role).AddPermission(permission);
             WardRoleManager.SaveRoleDefinitions(Zdo(ward), roles);
-        }
-
-        /// <summary>Presses Use (E), with a modifier held if given, looking at what is closest.</summary>
-        private static void Use(KeyCode modifier = KeyCode.None)
-        {
-            if (modifier != KeyCode.None) { StandInEngine.PressKey(modifier); StandInEngine.RunFrame(); }
-            Press(KeyCode.E);
-            if (modifier != KeyCode.None) { StandInEngine.ReleaseKey(modifier); StandInEngine.RunFrame(); }
-        }
-
-        private PrivateArea PlaceChild(Vector3 at, int button)
-        {
-            var ward = PlaceWard(at);
-            ModalButtons[button].onClick.Invoke();
-            return ward;
         }
 
         // ---- Place a ward ----
@@ -85,7 +52,7 @@ namespace WardMeBruh.Tests
             Assert.Equal((int)WardType.Extension, Zdo(ext).GetInt(WardZdoKeys.WardType));
             Assert.Equal(Zdo(main).m_uid, Zdo(ext).GetZDOID(WardZdoKeys.ParentWard));
 
-            var sub = PlaceChild(new Vector3(3, 0, 3), 1);
+            var sub = PlaceChild(new Vector3(3, 0, 3), extension: false);
             Assert.Equal((int)WardType.SubWard, Zdo(sub).GetInt(WardZdoKeys.WardType));
             Assert.Equal(Zdo(main).m_uid, Zdo(sub).GetZDOID(WardZdoKeys.ParentWard));
         }
@@ -93,8 +60,7 @@ namespace WardMeBruh.Tests
         [Fact]
         public void ThePlacementModalAnswersAGamepad()
         {
-            StandInEngine.GamepadConnected = true;
-            try
+            WithGamepad(() =>
             {
                 var answers = new[] { (KeyCode.JoystickButton0, WardType.Extension), (KeyCode.JoystickButton3, WardType.SubWard), (KeyCode.JoystickButton1, WardType.SubWard) };
                 for (int i = 0; i < answers.Length; i++)
@@ -105,15 +71,14 @@ namespace WardMeBruh.Tests
                     Assert.False(WardPlacementChoiceModal.Instance.IsOpen);
                     Assert.Equal((int)answers[i].Item2, Zdo(child).GetInt(WardZdoKeys.WardType));
                 }
-            }
-            finally { StandInEngine.GamepadConnected = false; }
+            });
         }
 
         [Fact]
         public void WithOnePermissionTheChildIsSetUpAtOnceWithNoneOrInASubWardItIsRefused()
         {
             var main = PlaceWard(new Vector3(3, 0, 0));
-            HandOver(main, WardRole.Manager);
+            GiveAway(main, WardRole.Manager);
             var sub = PlaceWard(new Vector3(-3, 0, 0));
             Assert.False(WardPlacementChoiceModal.Instance.IsOpen);
             Assert.Equal((int)WardType.SubWard, Zdo(sub).GetInt(WardZdoKeys.WardType));
@@ -133,7 +98,7 @@ namespace WardMeBruh.Tests
         {
             // What PlacePiece does once the placement check passed: the piece, its creator, Setup.
             var main = PlaceWard(new Vector3(3, 0, 0));
-            HandOver(main, WardRole.Resident);
+            GiveAway(main, WardRole.Resident);
             var spot = new Vector3(-3, 0, 0);
             var ward = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("guard_stone"), spot, Quaternion.identity).GetComponent<PrivateArea>();
             ward.GetComponent<Piece>().SetCreator(Me);
@@ -141,7 +106,7 @@ namespace WardMeBruh.Tests
             StandInEngine.RunFrame();
             Assert.True(ward == null);
             Assert.Equal(5, Drops("$item_wood", spot));
-            Assert.Contains(Localization.instance.Localize("$wmb_msg_subward_placement_denied"), Messages);
+            Assert.Contains(Loc("$wmb_msg_subward_placement_denied"), Messages);
         }
 
         // ---- Access ----
@@ -151,7 +116,7 @@ namespace WardMeBruh.Tests
         {
             var peer = StandInNetwork.ConnectClient(77, "Peer", 3003, new Vector3(0, 0, 10));
             var ward = PlaceWard(new Vector3(3, 0, 0));
-            HandOver(ward, WardRole.Guest);
+            GiveAway(ward, WardRole.Guest);
             Assert.Null(Place<Door>("wood_door", new Vector3(5, 0, 0)));
             Assert.Contains("$msg_privatezone", Messages);
             Assert.Contains(peer.ReceivedOf("FlashShield"), p => p.TargetZDO == Zdo(ward).m_uid);
@@ -175,11 +140,10 @@ namespace WardMeBruh.Tests
         [Fact]
         public void FarmingWithACultivatorNeedsCanFarmOrCanHarvestInsteadOfBuilding()
         {
-            Progression.Value = false;
-            try
+            Unlocked(() =>
             {
                 var ward = PlaceWard(new Vector3(3, 0, 0));
-                HandOver(ward, WardRole.Guest);
+                GiveAway(ward, WardRole.Guest);
                 Grant(ward, WardRole.Guest, "core.harvest");
                 Assert.Null(Place<Door>("wood_door", new Vector3(5, 0, 0)));
 
@@ -188,15 +152,14 @@ namespace WardMeBruh.Tests
                 Player.EquipItem(cultivator);
                 StandInEngine.RunFrame();
                 Assert.NotNull(Place<Door>("wood_door", new Vector3(5, 0, 0)));
-            }
-            finally { Progression.Value = true; }
+            });
         }
 
         [Fact]
         public void ASubWardIsOnOnlyWhileItsParentIsOn()
         {
             var main = PlaceWard(new Vector3(3, 0, 0));
-            var sub = PlaceChild(new Vector3(-3, 0, 0), 1);
+            var sub = PlaceChild(new Vector3(-3, 0, 0), extension: false);
             WardNetworkRouter.SendWardBool(Zdo(main).m_uid, ZDOVars.s_enabled, false);
             Assert.True(Zdo(sub).GetBool(ZDOVars.s_enabled));
             Assert.False(sub.IsEnabled());
@@ -221,7 +184,7 @@ namespace WardMeBruh.Tests
         public void ThePowerHandlerChecksTheSenderNeedsAManagerAndCarriesTheStateToChildren()
         {
             var main = PlaceWard(new Vector3(3, 0, 0));
-            var sub = PlaceChild(new Vector3(-4, 0, 0), 1);
+            var sub = PlaceChild(new Vector3(-4, 0, 0), extension: false);
             var peer = StandInNetwork.ConnectClient(77, "Peer", 3003, new Vector3(0, 0, 10));
             StandInEngine.RunFrame();
             void Toggle(long playerID) => peer.InvokeRoutedRPC(ZNet.GetUID(), Zdo(main).m_uid, "ToggleEnabled", playerID);
@@ -236,7 +199,7 @@ namespace WardMeBruh.Tests
             Assert.False(main.IsEnabled());
             Assert.False(Zdo(sub).GetBool(ZDOVars.s_enabled));
 
-            HandOver(main, WardRole.Resident);
+            GiveAway(main, WardRole.Resident);
             Use(KeyCode.LeftShift);
             Assert.False(main.IsEnabled());
             Assert.Contains("$piece_noaccess", Messages);
@@ -258,10 +221,10 @@ namespace WardMeBruh.Tests
         {
             var main = PlaceWard(new Vector3(9, 0, 0));
             WardNetworkRouter.SendRenameWard(Zdo(main).m_uid, "Home");
-            PlaceChild(new Vector3(2, 0, 0), 0);
-            HandOver(main, WardRole.Guest);
+            PlaceChild(new Vector3(2, 0, 0), extension: true);
+            GiveAway(main, WardRole.Guest);
             StandInEngine.RunFrame();
-            Assert.Equal("Home " + Localization.instance.Localize("$wmb_base_extension") + " ( $piece_guardstone_active )\n$piece_guardstone_owner: Other"
+            Assert.Equal("Home " + Loc("$wmb_base_extension") + " ( $piece_guardstone_active )\n$piece_guardstone_owner: Other"
                 + "\nClearance: <color=#" + ColorUtility.ToHtmlStringRGB(WardColorPalette.TextMuted) + "><b>[Guest]</b></color>", Hud.instance.m_hoverName.text);
         }
 
@@ -277,7 +240,7 @@ namespace WardMeBruh.Tests
             Press(KeyCode.Escape);
             Assert.False(WardMainWindow.Instance.IsOpen);
 
-            HandOver(ward, WardRole.Guest);
+            GiveAway(ward, WardRole.Guest);
             Use();
             Assert.False(WardMainWindow.Instance.IsOpen);
             Assert.Contains("$piece_noaccess", Messages);
@@ -310,7 +273,7 @@ namespace WardMeBruh.Tests
         public void DestroyingAMainWardTakesItsExtensionsWithIt()
         {
             var main = PlaceWard(new Vector3(3, 0, 0));
-            var ext = PlaceChild(new Vector3(-3, 0, 0), 0);
+            var ext = PlaceChild(new Vector3(-3, 0, 0), extension: true);
             ZDOID mainId = Zdo(main).m_uid, extId = Zdo(ext).m_uid;
             main.GetComponent<WearNTear>().Damage(new HitData { m_damage = { m_blunt = 1000f } });
             StandInEngine.RunFrame();
@@ -324,12 +287,11 @@ namespace WardMeBruh.Tests
         [Fact]
         public void AnUnloadedExtensionGoesWithItsMainWardAndAPeersDestroyUnregisters()
         {
-            Progression.Value = false;
-            try
+            Unlocked(() =>
             {
                 var main = PlaceWard(new Vector3(0, 0, 0));
                 WardNetworkRouter.SendWardFloat(Zdo(main).m_uid, WardZdoKeys.Radius, 100f);
-                var ext = PlaceChild(new Vector3(95, 0, 0), 0);
+                var ext = PlaceChild(new Vector3(95, 0, 0), extension: true);
                 ZDOID mainId = Zdo(main).m_uid, extId = Zdo(ext).m_uid;
                 Player.transform.position = new Vector3(-130, 0, 0);
                 StandInEngine.RunFrame();
@@ -344,8 +306,7 @@ namespace WardMeBruh.Tests
                 ZDOMan.instance.HandleDestroyedZDO(Zdo(other).m_uid);
                 StandInEngine.RunFrame();
                 Assert.False(WardMeBruhAPI.IsInsideWard(new Vector3(-130, 0, 5)));
-            }
-            finally { Progression.Value = true; }
+            });
         }
 
         // ---- Registry sync ----
@@ -360,8 +321,7 @@ namespace WardMeBruh.Tests
             var registry = peer.ReceivedOf("WMB_SyncRegistry").Single().Parameters.ReadPackage();
             Assert.Equal(1, registry.ReadInt());
             Assert.Equal(Zdo(ward).m_uid, registry.ReadZDOID());
-            var players = peer.ReceivedOf("WMB_SyncAllPlayers").Single().Parameters.ReadPackage();
-            var names = Enumerable.Range(0, players.ReadInt()).Select(_ => (players.ReadLong(), players.ReadString())).ToList();
+            var names = SyncedPlayers(peer.ReceivedOf("WMB_SyncAllPlayers").Single());
             Assert.Contains((Me, "Tester"), names);
             Assert.Contains((3003L, "Peer"), names);
         }
@@ -435,7 +395,7 @@ namespace WardMeBruh.Tests
             Assert.Equal("Ward Stone", WardMeBruhAPI.GetWardName(at));
             Assert.Same(ward, WardMeBruhAPI.GetCoveringWard(at));
             Assert.Equal(WardRole.Owner, WardMeBruhAPI.GetPlayerRole(at));
-            Assert.Equal("Owner", Localization.instance.Localize(WardMeBruhAPI.GetPlayerRoleName(at)));
+            Assert.Equal("Owner", Loc(WardMeBruhAPI.GetPlayerRoleName(at)));
             Assert.True(WardMeBruhAPI.HasFeatureAccess(at, "core.building"));
             Assert.False(WardMeBruhAPI.HasFeatureAccess(at, "core.building", Other));
             Assert.True(WardMeBruhAPI.IsWardShieldActive(at));
@@ -465,7 +425,7 @@ namespace WardMeBruh.Tests
             var server = StandInNetwork.Peers.Single();
             Assert.NotEmpty(server.ReceivedOf("WMB_RequestSync"));
             var ward = PlaceWard(new Vector3(3, 0, 0));
-            Assert.Contains(server.ReceivedOf("WMB_RegisterWard"), p => p.Parameters.ReadPackage().ReadZDOID() == WardCoreTests.Zdo(ward).m_uid);
+            Assert.Contains(server.ReceivedOf("WMB_RegisterWard"), p => p.Parameters.ReadPackage().ReadZDOID() == Zdo(ward).m_uid);
         }
 
         [Fact]
