@@ -44,7 +44,15 @@ namespace WardMeBruh.Tests
         protected WorldTest(bool server = true)
         {
             _ = Boot.Plugin;
-            HostBoot.StartWorld(GetType().Name, "Tester", 1001, server);
+            var remoteServer = HostBoot.StartWorld(GetType().Name, "Tester", 1001, server);
+            if (remoteServer != null)
+            {
+                // The server answers the client's registry request as a new world's server does: no wards.
+                var noWards = new ZPackage();
+                noWards.Write(0);
+                noWards.Write(0);
+                remoteServer.InvokeRoutedRPC(ZRoutedRpc.instance.m_id, "WMB_SyncRegistry", noWards);
+            }
             Player = HostBoot.SpawnLocalPlayer(Vector3.zero);
         }
 

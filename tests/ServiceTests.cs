@@ -183,13 +183,13 @@ namespace WardMeBruh.Tests
             Hub("$wmb_tab_defenses");
             Slide("$wmb_defenses_shock_creatures", 5);
             CloseHub();
+            StandInNetwork.ConnectClient(77, "Astrid", 7100, new Vector3(20, 0, 0));
+            ward.m_nview.GetZDO().SetOwner(77);
             var chest = Place<Container>("piece_chest_wood", new Vector3(8, 0, 0));
             chest.m_nview.GetZDO().Set(WardZdoKeys.ContainerIsFuel, true);
             chest.GetInventory().AddItem(Prefab("Wood"), 5);
             var fire = Place<Fireplace>("fire_pit", new Vector3(8, 0, 3));
             var greydwarf = Spawn<Character>("Greydwarf", new Vector3(10, 0, 0));
-            StandInNetwork.ConnectClient(77, "Astrid", 7100, new Vector3(20, 0, 0));
-            ward.m_nview.GetZDO().SetOwner(77);
             StandInEngine.RunSeconds(10.1f);
             Assert.Equal(3f, Fuel(fire));
             Assert.Equal(100f, greydwarf.GetHealth());
