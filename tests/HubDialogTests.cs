@@ -152,6 +152,7 @@ namespace WardMeBruh.Tests
             var door = Place<Door>("wood_door", new Vector3(1, 0, 0));
             Use(KeyCode.LeftShift);
             Assert.Equal("CONFIGURE DOOR", Dialog.GetComponentsInChildren<TMP_Text>().First(t => t.name == "HeaderText").text);
+            Assert.Equal(Loc(WardRoleManager.GetRoleDisplayName(null, 0)), Loc(Label(Dialog.GetComponentsInChildren<Button>()[0])));
             Dialog.GetComponentsInChildren<Button>()[0].onClick.Invoke();
             StandInEngine.RunFrame();
             Assert.NotEqual(0, door.m_nview.GetZDO().GetInt(WardZdoKeys.DoorMinRole));

@@ -454,7 +454,7 @@ namespace WardMeBruh.UI
             roleRect.anchoredPosition = new Vector2(0f, -18f);
             roleRect.sizeDelta = new Vector2(160f, 34f);
 
-            int currentRoleId = doorZdo.GetInt(WardZdoKeys.DoorMinRole, 1);
+            int currentRoleId = doorZdo.GetInt(WardZdoKeys.DoorMinRole, 0);
             UpdateRoleButton(currentRoleId);
 
             ApplyCurrentFontSize();
@@ -650,9 +650,6 @@ namespace WardMeBruh.UI
             var ward = _coveringWard != null && _coveringWard.m_nview != null && _coveringWard.m_nview.IsValid()
                         ? _coveringWard.m_nview.GetZDO() : null;
 
-            // The door fallback here is 0 while OpenForDoor displays a fallback of 1, so on a door
-            // with no stored role the first click cycles from 0 rather than from the role that was
-            // shown.
             int currentRoleId = _entityType switch
             {
                 ConfigEntityType.Door => zdo.GetInt(WardZdoKeys.DoorMinRole, 0),
