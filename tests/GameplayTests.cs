@@ -82,12 +82,23 @@ namespace WardMeBruh.Tests
             var ward = PlaceWard(WardPos);
             var door = Place<Door>("wood_door", new Vector3(0, 0, 3));
             var chest = Place<Container>("piece_chest_wood", new Vector3(0, 0, -3));
+            var guestDoor = Place<Door>("wood_door", new Vector3(0, 0, 8));
+            var guestChest = Place<Container>("piece_chest_wood", new Vector3(0, 0, -8));
             WardNetworkRouter.SendSetRoleLock(Zdo(door).m_uid, WardRole.Manager, true);
+            WardNetworkRouter.SendSetRoleLock(Zdo(guestChest).m_uid, WardRole.Guest, false);
             GiveAway(ward, WardRole.Guest);
 
             Use(chest);
             Assert.Equal(Loc("$msg_privatezone"), LastMessage);
             Assert.False(InventoryGui.IsVisible());
+
+            // A Guest may use a door with no stored role and a chest set to Guest, though not build.
+            Assert.DoesNotContain(Loc("$piece_noaccess"), guestDoor.GetHoverText() + guestChest.GetHoverText());
+            Use(guestDoor);
+            Assert.NotEqual(0, Zdo(guestDoor).GetInt(ZDOVars.s_state));
+            Use(guestChest);
+            Assert.True(InventoryGui.IsVisible());
+            InventoryGui.instance.Hide();
 
             SetRole(ward, Player.GetPlayerID(), WardRole.Resident);
             MessageHud.instance.m_messageLog.Clear();

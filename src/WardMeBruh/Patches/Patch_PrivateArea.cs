@@ -23,6 +23,23 @@ namespace WardMeBruh.Patches
         private static bool _lastFarmingResult;
 
         /// <summary>
+        /// Set while the game's guard-stone check runs for a door or chest that its own minimum
+        /// role grants inside an enabled ward, so that role decides instead of build rights.
+        /// </summary>
+        internal static bool s_pieceAccessGranted;
+
+        /// <summary>
+        /// Whether the piece's own rule (piece ZDO, ward ZDO, player id) grants the local player
+        /// inside the enabled ward that covers the piece.
+        /// </summary>
+        internal static bool LocalPlayerGrantedInEnabledWard(Component piece, ZNetView nview, Func<ZDO, ZDO, long, bool> rule)
+        {
+            PrivateArea ward = WardQueryService.GetCoveringWard(piece.transform.position, 0f);
+            return ward != null && ward.IsEnabled() && nview != null && nview.IsValid() &&
+                rule(nview.GetZDO(), ward.m_nview.GetZDO(), Player.m_localPlayer != null ? Player.m_localPlayer.GetPlayerID() : 0);
+        }
+
+        /// <summary>
         /// Triggered when the client requests the Ward GUI to be opened (e.g. pressing Open Key).
         /// </summary>
         public static event Action<PrivateArea> OnOpenWardGuiRequested;
@@ -509,6 +526,12 @@ namespace WardMeBruh.Patches
                 !global::WardMeBruh.Configuration.ConfigRegistry.Enabled.Value)
             {
                 return true;
+            }
+
+            if (s_pieceAccessGranted)
+            {
+                __result = true;
+                return false;
             }
 
             // This replaces the game's CheckAccess entirely. Every path below sets __result and

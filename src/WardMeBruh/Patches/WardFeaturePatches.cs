@@ -235,6 +235,7 @@ namespace WardMeBruh.Patches
                 }
                 else
                 {
+                    Patch_PrivateArea.s_pieceAccessGranted = ward.IsEnabled();
                     WardMeBruh.Log.Debug($"[Access GRANTED] Player '{player.GetPlayerName()}' ({playerId}, Role: {playerRole}) opened Container '{customName}' ({containerZdo.m_uid}) in Ward '{wardName}' ({wardZdo.m_uid}). Required Role: {minRole}");
                 }
             }
@@ -242,10 +243,24 @@ namespace WardMeBruh.Patches
             return true;
         }
 
+        [HarmonyPatch("Interact")]
+        [HarmonyPostfix]
+        private static void InteractPostfix() => Patch_PrivateArea.s_pieceAccessGranted = false;
+
+        /// <summary>
+        /// Inside an enabled ward, the chest's own minimum role answers the game's guard-stone
+        /// check in its hover text.
+        /// </summary>
+        [HarmonyPatch("GetHoverText")]
+        [HarmonyPrefix]
+        private static void GetHoverTextPrefix(Container __instance) =>
+            Patch_PrivateArea.s_pieceAccessGranted = Patch_PrivateArea.LocalPlayerGrantedInEnabledWard(__instance, __instance.m_nview, WardPermissions.CanAccessContainer);
+
         [HarmonyPatch("GetHoverText")]
         [HarmonyPostfix]
         private static void GetHoverTextPostfix(Container __instance, ref string __result)
         {
+            Patch_PrivateArea.s_pieceAccessGranted = false;
             if (__instance == null || __instance.m_nview == null || !__instance.m_nview.IsValid())
             {
                 return;
@@ -560,6 +575,7 @@ namespace WardMeBruh.Patches
                 }
                 else
                 {
+                    Patch_PrivateArea.s_pieceAccessGranted = ward.IsEnabled();
                     WardMeBruh.Log.Debug($"[Access GRANTED] Player '{player.GetPlayerName()}' ({playerId}, Role: {playerRole}) opened Door '{customName}' ({doorZdo.m_uid}) in Ward '{wardName}' ({wardZdo.m_uid}). Required Role: {minRole}");
                 }
             }
@@ -571,6 +587,7 @@ namespace WardMeBruh.Patches
         [HarmonyPostfix]
         private static void InteractPostfix(Door __instance)
         {
+            Patch_PrivateArea.s_pieceAccessGranted = false;
             if (__instance == null || __instance.m_nview == null || !__instance.m_nview.IsValid())
             {
                 return;
@@ -666,10 +683,20 @@ namespace WardMeBruh.Patches
             }
         }
 
+        /// <summary>
+        /// Inside an enabled ward, the door's own minimum role answers the game's guard-stone
+        /// check in its hover text.
+        /// </summary>
+        [HarmonyPatch("GetHoverText")]
+        [HarmonyPrefix]
+        private static void GetHoverTextPrefix(Door __instance) =>
+            Patch_PrivateArea.s_pieceAccessGranted = Patch_PrivateArea.LocalPlayerGrantedInEnabledWard(__instance, __instance.m_nview, WardPermissions.CanOpenDoor);
+
         [HarmonyPatch("GetHoverText")]
         [HarmonyPostfix]
         private static void GetHoverTextPostfix(Door __instance, ref string __result)
         {
+            Patch_PrivateArea.s_pieceAccessGranted = false;
             if (__instance == null || __instance.m_nview == null || !__instance.m_nview.IsValid())
             {
                 return;
