@@ -51,6 +51,8 @@ namespace WardMeBruh.Tests
             Assert.False(WardPlacementChoiceModal.Instance.IsOpen);
             Assert.Equal((int)WardType.Extension, Zdo(ext).GetInt(WardZdoKeys.WardType));
             Assert.Equal(Zdo(main).m_uid, Zdo(ext).GetZDOID(WardZdoKeys.ParentWard));
+            Assert.Equal(15f, ext.m_areaMarker.m_radius);
+            Assert.False(WardMeBruhAPI.IsInsideWard(new Vector3(-28, 0, 0)));
 
             var sub = PlaceChild(new Vector3(3, 0, 3), extension: false);
             Assert.Equal((int)WardType.SubWard, Zdo(sub).GetInt(WardZdoKeys.WardType));
@@ -282,6 +284,16 @@ namespace WardMeBruh.Tests
             Assert.Null(WardRegistryManager.Instance.GetKnownWard(mainId));
             Assert.Empty(WardRegistryManager.Instance.GetExtensionsForParent(mainId));
             Assert.Equal(5, Drops("$item_wood", new Vector3(-3, 0, 0)));
+
+            // The hammer's removal goes through the same destroy.
+            main = PlaceWard(new Vector3(3, 0, 40));
+            ext = PlaceChild(new Vector3(-3, 0, 40), extension: true);
+            (mainId, extId) = (Zdo(main).m_uid, Zdo(ext).m_uid);
+            main.GetComponent<WearNTear>().Remove();
+            StandInEngine.RunFrame();
+            Assert.Null(ZDOMan.instance.GetZDO(extId));
+            Assert.Null(WardRegistryManager.Instance.GetKnownWard(mainId));
+            Assert.Null(WardRegistryManager.Instance.GetKnownWard(extId));
         }
 
         [Fact]

@@ -181,14 +181,11 @@ public partial class WearNTear : MonoBehaviour
     }
     public void RPC_Repair(long sender) { if (m_nview.IsOwner()) m_nview.GetZDO().Set(ZDOVars.s_health, m_health); }
 
-    /// <summary>Deconstructed (hammer): its owner drops the resources and removes it.</summary>
+    /// <summary>Deconstructed (hammer): its owner destroys it, which drops the resources.</summary>
     public void Remove(bool repairMode = false) { if (m_nview != null && m_nview.IsValid()) m_nview.InvokeRPC("RPC_Remove"); }
     public void RPC_Remove(long sender)
     {
-        if (!m_nview.IsValid() || !m_nview.IsOwner()) return;
-        m_destroyedEffect.Create(transform.position, transform.rotation);
-        m_piece?.DropResources();
-        ZNetScene.instance.Destroy(gameObject);
+        if (m_nview.IsValid() && m_nview.IsOwner()) Destroy();
     }
 
     /// <summary>Broken: effects, resources dropped, object destroyed for everybody.</summary>

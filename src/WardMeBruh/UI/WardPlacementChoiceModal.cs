@@ -417,8 +417,8 @@ namespace WardMeBruh.UI
             string extName = parentName + " " + "$wmb_ward_type_extension".Localize();
             zdo.Set(WardZdoKeys.CustomName, extName);
 
-            // Defaults to 32 when the parent has no stored radius.
-            float parentRadius = effectiveParent.GetFloat(WardZdoKeys.Radius, 32f);
+            // The parent's effective radius, the one its own marker and the access checks use.
+            float parentRadius = global::WardMeBruh.Services.WardQueryService.GetWardRadius(global::WardMeBruh.Services.WardQueryService.GetEffectiveWard(coveringWard));
             zdo.Set(WardZdoKeys.Radius, parentRadius);
             if (pendingWard.m_areaMarker != null)
             {
