@@ -234,13 +234,26 @@ namespace WardMeBruh.Tests
             Hub("$wmb_tab_defenses");
             Slide("$wmb_defenses_pushback", 20);
             Slide("$wmb_defenses_shock_creatures", 5);
+            Hub("$wmb_tab_management");
+            Click(WardMainWindow.Instance, Loc("$wmb_role_guest"));
+            Named("Perm_core.dome_access").GetComponentInChildren<Button>().onClick.Invoke();
             WardMainWindow.Instance.Close();
             float start = Time.time;
             var greydwarf = Spawn<Character>("Greydwarf", new Vector3(10, 0, 0));
             var boar = Spawn<Character>("Boar", new Vector3(10, 0, 4));
             boar.SetTamed(true);
+            // A client's player and a creature that client owns are pushed by their owner, through the hit.
+            var intruder = StandInNetwork.ConnectClient(77, "Intruder", 7007, new Vector3(10, 0, -4));
+            var remoteGreydwarf = Spawn<Character>("Greydwarf", new Vector3(10, 0, -8));
+            Zdo(remoteGreydwarf).SetOwner(77);
             StandInEngine.RunSeconds(2.5f);
             Assert.True(greydwarf.transform.position.x > 12f);
+            var hits = intruder.ReceivedOf("RPC_Damage").Select(p => (p.TargetZDO, HitData.Deserialize(new ZPackage(p.Parameters.GetArray())))).ToList();
+            var playerHit = hits.First(h => h.TargetZDO == intruder.CharacterID).Item2;
+            Assert.Equal((20f, 0f), (playerHit.m_pushForce, playerHit.m_damage.m_lightning));
+            Assert.True(playerHit.m_dir.x > 0f);
+            var creatureHit = hits.First(h => h.TargetZDO == Zdo(remoteGreydwarf).m_uid).Item2;
+            Assert.Equal((20f, 5f), (creatureHit.m_pushForce, creatureHit.m_damage.m_lightning));
             Assert.InRange(greydwarf.GetHealth(), 1f, 95f);
             Assert.Equal(new Vector3(10, 0, 4), boar.transform.position);
             Assert.Equal(100f, boar.GetHealth());

@@ -175,6 +175,7 @@ namespace WardMeBruh.Services
                                 _lastDefenseLogTimes[charId] = currentTime;
                             }
 
+                            HitData hit = new HitData();
                             // Apply Pushback
                             if (pushbackForce > 0f)
                             {
@@ -186,13 +187,15 @@ namespace WardMeBruh.Services
                                 // position is pushed straight up.
                                 pushDir.y = 0.2f;
                                 pushDir.Normalize();
-                                player.ApplyPushback(pushDir, pushbackForce);
+                                // Only a character's owner moves it, so one that another machine
+                                // owns gets the push in the hit, which its owner applies.
+                                if (player.m_nview.IsOwner()) player.ApplyPushback(pushDir, pushbackForce);
+                                else { hit.m_pushForce = pushbackForce; hit.m_dir = pushDir; }
                             }
 
                             // Apply Shock
-                            if (shockPlayDmg > 0f)
+                            if (shockPlayDmg > 0f || hit.m_pushForce > 0f)
                             {
-                                HitData hit = new HitData();
                                 hit.m_damage.m_lightning = shockPlayDmg;
                                 hit.m_point = player.transform.position;
                                 player.Damage(hit);
@@ -216,19 +219,20 @@ namespace WardMeBruh.Services
                                 Log.Debug($"[Ward Defense] Ward '{wardName}' ({wardZdo.m_uid}) repelling creature '{character.name}' - Pushback: {pushbackForce:F0}, Shock: {shockCreaDmg:F0}");
                             }
 
+                            HitData hit = new HitData();
                             // Apply Pushback
                             if (pushbackForce > 0f)
                             {
                                 Vector3 pushDir = character.transform.position - wardPos;
                                 pushDir.y = 0.2f;
                                 pushDir.Normalize();
-                                character.ApplyPushback(pushDir, pushbackForce);
+                                if (character.m_nview.IsOwner()) character.ApplyPushback(pushDir, pushbackForce);
+                                else { hit.m_pushForce = pushbackForce; hit.m_dir = pushDir; }
                             }
 
                             // Apply Shock
-                            if (shockCreaDmg > 0f)
+                            if (shockCreaDmg > 0f || hit.m_pushForce > 0f)
                             {
-                                HitData hit = new HitData();
                                 hit.m_damage.m_lightning = shockCreaDmg;
                                 hit.m_point = character.transform.position;
                                 character.Damage(hit);
