@@ -236,11 +236,25 @@ namespace WardMeBruh.Tests
                 StandInEngine.GamepadLeftStick = Vector2.zero;
                 StandInEngine.RunFrame();
                 Assert.Contains("Activate", Focused);
+                StandInEngine.GamepadLeftStick = new Vector2(0f, 1f); // and back up
+                StandInEngine.RunFrame();
+                StandInEngine.GamepadLeftStick = Vector2.zero;
+                StandInEngine.RunFrame();
+                Assert.Equal("Save", Focused);
                 Press(KeyCode.JoystickButton3); // Y
                 Assert.True(Hub.IsAttunementViewOpen);
                 Assert.False(Hub.TabBar.activeSelf);
                 Press(KeyCode.JoystickButton3);
                 Assert.False(Hub.IsAttunementViewOpen);
+                Unlocked(() =>
+                {
+                    Tab("Upkeep");
+                    var threshold = SliderOf("Repair threshold");
+                    threshold.value = 50f;
+                    EventSystem.current.SetSelectedGameObject(threshold.gameObject);
+                    Press(KeyCode.JoystickButton15); // d-pad right moves the 20-100 % slider by its step
+                    Assert.Equal(55f, threshold.value);
+                });
             });
         }
     }

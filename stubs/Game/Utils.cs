@@ -81,7 +81,8 @@ public partial class ZInput
     public static void ResetButtonStatus(string name) => s_reset[name] = Time.frameCount;
     public static bool IsGamepadActive() => Gamepad.current != null;
     public static float GetJoyLeftStickX(bool smooth = false) => Stick(true).x;
-    public static float GetJoyLeftStickY(bool smooth = false) => Stick(true).y;
+    /// <summary>In the game's convention: up is negative.</summary>
+    public static float GetJoyLeftStickY(bool smooth = false) => -Stick(true).y;
     public static Vector2 GetJoyRightStick(bool smooth = false) => Stick(false);
 
     /// <summary>The key a keyboard button is bound to ("E"); gamepad buttons show as glyphs, not text, so they have none.</summary>

@@ -515,11 +515,12 @@ namespace WardMeBruh.UI
                 if (_currentSelected != null)
                 {
                     // On a slider, left and right change its value and do not move focus. The step
-                    // is 1 for whole-number sliders and 5 otherwise, clamped to the slider's
-                    // range; a slider from 0 to 1 jumps straight to an end.
+                    // is 1 for whole-number sliders over a range of 50 or less and 5 otherwise (the
+                    // step WardUIFactory snaps a wider slider to), clamped to the slider's range;
+                    // a slider from 0 to 1 jumps straight to an end.
                     if (_currentSelected is Slider slider && slider.interactable)
                     {
-                        float step = slider.wholeNumbers ? 1f : 5f;
+                        float step = slider.wholeNumbers && slider.maxValue - slider.minValue <= 50f ? 1f : 5f;
                         float newVal = right ? slider.value + step : slider.value - step;
                         slider.value = Mathf.Clamp(newVal, slider.minValue, slider.maxValue);
                         return;
