@@ -183,10 +183,7 @@ public partial class WearNTear : MonoBehaviour
 
     /// <summary>Deconstructed (hammer): its owner destroys it, which drops the resources.</summary>
     public void Remove(bool repairMode = false) { if (m_nview != null && m_nview.IsValid()) m_nview.InvokeRPC("RPC_Remove"); }
-    public void RPC_Remove(long sender)
-    {
-        if (m_nview.IsValid() && m_nview.IsOwner()) Destroy();
-    }
+    public void RPC_Remove(long sender) { if (m_nview.IsValid() && m_nview.IsOwner()) Destroy(); }
 
     /// <summary>Broken: effects, resources dropped, object destroyed for everybody.</summary>
     public void Destroy(HitData hitData = null, bool blockDrop = false)
