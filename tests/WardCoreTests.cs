@@ -124,6 +124,13 @@ namespace WardMeBruh.Tests
             Assert.Contains(peer.ReceivedOf("FlashShield"), p => p.TargetZDO == Zdo(ward).m_uid);
             Assert.NotNull(Place<Door>("wood_door", new Vector3(40, 0, 0)));
 
+            // A manager on another machine switches the ward off: it protects nothing then.
+            SetRole(ward, 3003, WardRole.Manager);
+            peer.InvokeRoutedRPC(ZNet.GetUID(), Zdo(ward).m_uid, "ToggleEnabled", 3003L);
+            Assert.False(ward.IsEnabled());
+            Assert.NotNull(Place<Door>("wood_door", new Vector3(6, 0, 0)));
+            peer.InvokeRoutedRPC(ZNet.GetUID(), Zdo(ward).m_uid, "ToggleEnabled", 3003L);
+
             SetRole(ward, Me, WardRole.Resident);
             Assert.NotNull(Place<Door>("wood_door", new Vector3(5, 0, 0)));
         }

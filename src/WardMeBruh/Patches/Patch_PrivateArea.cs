@@ -606,8 +606,8 @@ namespace WardMeBruh.Patches
             }
             else
             {
-                // Normal access: if the point is inside any ward, one ward granting access is
-                // enough, even when others deny it.
+                // Normal access: if the point is inside any enabled ward, one ward granting access
+                // is enough, even when others deny it.
                 hasAccess = false;
                 bool isInsideAny = false;
                 if (PrivateArea.m_allAreas != null)
@@ -615,7 +615,7 @@ namespace WardMeBruh.Patches
                     for (int i = 0; i < PrivateArea.m_allAreas.Count; i++)
                     {
                         var area = PrivateArea.m_allAreas[i];
-                        if (area != null && area.IsInside(point, radius))
+                        if (area != null && area.IsEnabled() && area.IsInside(point, radius))
                         {
                             isInsideAny = true;
                             if (area.HaveLocalAccess())
@@ -629,7 +629,7 @@ namespace WardMeBruh.Patches
                         }
                     }
                 }
-                // A point that is inside no ward at all stays open.
+                // A point that is inside no enabled ward at all stays open.
                 if (!isInsideAny)
                 {
                     hasAccess = true;
@@ -645,8 +645,7 @@ namespace WardMeBruh.Patches
                     for (int i = 0; i < blockingAreas.Count; i++)
                     {
                         var area = blockingAreas[i];
-                        // Disabled wards are skipped when flashing. In the non-ward-check path
-                        // they can be in the list, since IsEnabled is not filtered there.
+                        // Disabled wards are skipped when flashing.
                         if (area != null && area.IsEnabled())
                         {
                             area.FlashShield(false);
