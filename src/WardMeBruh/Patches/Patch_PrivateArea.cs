@@ -720,10 +720,10 @@ namespace WardMeBruh.Patches
 
             if (authorized)
             {
-                bool newState = !__instance.IsEnabled();
+                bool newState = !zdo.GetBool(ZDOVars.s_enabled);
                 WardMeBruh.Log.Debug($"[Ward Power] Ward {zdo.m_uid} toggled power state to {(newState ? "ENABLED" : "DISABLED")}");
-                // The new state comes from the patched IsEnabled. For a sub-ward this combines
-                // parent and self, so toggling an off-parent child writes true.
+                // The new state flips the ward's own flag, not the patched IsEnabled, which for a
+                // sub-ward also holds its parent's state.
                 SetEnabledMethod?.Invoke(__instance, new object[] { newState });
 
                 // Actively propagate enable/disable reactive overrides to all active sub-wards
