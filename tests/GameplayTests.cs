@@ -331,6 +331,11 @@ namespace WardMeBruh.Tests
                 Assert.Equal(100f, inside.GetHealth());
                 Assert.True(outside.GetHealth() < 100f, "outside piece wears under " + c.biome + (c.lava ? " lava" : ""));
             }
+            // The snow shield switched off earlier, the piece inside wears in the cold again.
+            EnvMan.instance.m_currentEnv = new EnvSetup { m_isFreezing = true };
+            inside.RPC_Repair(0L);
+            StandInEngine.RunSeconds(2f);
+            Assert.True(inside.GetHealth() < 100f);
 
             SetFeature(ward, WardZdoKeys.WeatherRoof, true);
             StandInEngine.RunFrame();

@@ -51,6 +51,15 @@ namespace WardMeBruh.Patches
         {
             if (ConfigRegistry.Enabled is not null && !ConfigRegistry.Enabled.Value) return;
 
+            // Immunities start from the piece's own prefab values each time, so what a ward gave
+            // lasts only while a ward still shields the piece.
+            WearNTear own = __instance.m_nview != null && ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(__instance.m_nview.GetPrefabName())?.GetComponent<WearNTear>() : null;
+            if (own != null)
+            {
+                __instance.m_ashDamageImmune = own.m_ashDamageImmune;
+                __instance.m_snowDamageImmune = own.m_snowDamageImmune;
+            }
+
             ZDO coveringWardZdo = WardQueryService.GetCoveringWardZdo(__instance.transform.position);
             // A ward whose enabled flag is missing counts as enabled; a disabled ward gives no
             // shielding.
