@@ -417,6 +417,15 @@ namespace WardMeBruh.Tests
             own.GetComponent<WearNTear>().Remove();
             StandInEngine.RunFrame();
             Assert.Equal(new[] { other.transform.position }, WardPins().Select(p => p.m_pos));
+
+            // Logging out and back in: the world's save brings the ward back, the new minimap shows its pin.
+            var saved = Zdo(other);
+            HostBoot.LeaveWorld();
+            HostBoot.StartWorld(GetType().Name, "Tester", 1001);
+            ZDOMan.instance.m_objectsByID[saved.m_uid] = saved;
+            saved.SetOwner(ZDOMan.GetSessionID());
+            HostBoot.SpawnLocalPlayer(Vector3.zero);
+            Assert.Equal(new[] { saved.GetPosition() }, WardPins().Select(p => p.m_pos));
         }
 
         [Fact]

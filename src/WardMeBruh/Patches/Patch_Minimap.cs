@@ -20,10 +20,21 @@ namespace WardMeBruh.Patches
         /// </summary>
         private static readonly Dictionary<ZDOID, Minimap.PinData> s_wardPins = new Dictionary<ZDOID, Minimap.PinData>();
 
+        /// <summary>
+        /// The minimap the cached pins are on; the minimap of a new session starts with none cached.
+        /// </summary>
+        private static Minimap s_pinsMinimap;
+
         [HarmonyPatch("UpdatePins")]
         [HarmonyPostfix]
         private static void Postfix_UpdatePins(Minimap __instance)
         {
+            if (s_pinsMinimap != __instance)
+            {
+                s_wardPins.Clear();
+                s_pinsMinimap = __instance;
+            }
+
             if (ConfigRegistry.Enabled != null && !ConfigRegistry.Enabled.Value)
             {
                 // When the add-on is disabled, every pin it added is taken off the map once, then
