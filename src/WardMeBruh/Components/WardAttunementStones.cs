@@ -274,6 +274,8 @@ namespace WardMeBruh.Components
                 {
                     if (_stoneInstances[i] != null)
                     {
+                        // The stone's own materials (tint copies, rune and cube materials) go with it.
+                        foreach (var r in _stoneInstances[i].GetComponentsInChildren<Renderer>(true)) UnityEngine.Object.Destroy(r.sharedMaterial);
                         UnityEngine.Object.Destroy(_stoneInstances[i]);
                         _stoneInstances[i] = null;
                     }
@@ -383,6 +385,7 @@ namespace WardMeBruh.Components
             {
                 if (_stoneInstances[i] != null)
                 {
+                    foreach (var r in _stoneInstances[i].GetComponentsInChildren<Renderer>(true)) UnityEngine.Object.Destroy(r.sharedMaterial);
                     UnityEngine.Object.Destroy(_stoneInstances[i]);
                     _stoneInstances[i] = null;
                 }
