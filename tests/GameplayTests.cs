@@ -331,6 +331,11 @@ namespace WardMeBruh.Tests
                 Assert.Equal(100f, inside.GetHealth());
                 Assert.True(outside.GetHealth() < 100f, "outside piece wears under " + c.biome + (c.lava ? " lava" : ""));
             }
+            // The snow shield switched off earlier, the piece inside wears in the cold again.
+            EnvMan.instance.m_currentEnv = new EnvSetup { m_isFreezing = true };
+            inside.RPC_Repair(0L);
+            StandInEngine.RunSeconds(2f);
+            Assert.True(inside.GetHealth() < 100f);
 
             SetFeature(ward, WardZdoKeys.WeatherRoof, true);
             StandInEngine.RunFrame();
@@ -412,6 +417,15 @@ namespace WardMeBruh.Tests
             own.GetComponent<WearNTear>().Remove();
             StandInEngine.RunFrame();
             Assert.Equal(new[] { other.transform.position }, WardPins().Select(p => p.m_pos));
+
+            // Logging out and back in: the world's save brings the ward back, the new minimap shows its pin.
+            var saved = Zdo(other);
+            HostBoot.LeaveWorld();
+            HostBoot.StartWorld(GetType().Name, "Tester", 1001);
+            ZDOMan.instance.m_objectsByID[saved.m_uid] = saved;
+            saved.SetOwner(ZDOMan.GetSessionID());
+            HostBoot.SpawnLocalPlayer(Vector3.zero);
+            Assert.Equal(new[] { saved.GetPosition() }, WardPins().Select(p => p.m_pos));
         }
 
         [Fact]

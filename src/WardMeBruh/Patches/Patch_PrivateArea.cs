@@ -606,8 +606,8 @@ namespace WardMeBruh.Patches
             }
             else
             {
-                // Normal access: if the point is inside any ward, one ward granting access is
-                // enough, even when others deny it.
+                // Normal access: if the point is inside any enabled ward, one ward granting access
+                // is enough, even when others deny it.
                 hasAccess = false;
                 bool isInsideAny = false;
                 if (PrivateArea.m_allAreas != null)
@@ -615,7 +615,7 @@ namespace WardMeBruh.Patches
                     for (int i = 0; i < PrivateArea.m_allAreas.Count; i++)
                     {
                         var area = PrivateArea.m_allAreas[i];
-                        if (area != null && area.IsInside(point, radius))
+                        if (area != null && area.IsEnabled() && area.IsInside(point, radius))
                         {
                             isInsideAny = true;
                             if (area.HaveLocalAccess())
@@ -629,7 +629,7 @@ namespace WardMeBruh.Patches
                         }
                     }
                 }
-                // A point that is inside no ward at all stays open.
+                // A point that is inside no enabled ward at all stays open.
                 if (!isInsideAny)
                 {
                     hasAccess = true;
@@ -645,8 +645,7 @@ namespace WardMeBruh.Patches
                     for (int i = 0; i < blockingAreas.Count; i++)
                     {
                         var area = blockingAreas[i];
-                        // Disabled wards are skipped when flashing. In the non-ward-check path
-                        // they can be in the list, since IsEnabled is not filtered there.
+                        // Disabled wards are skipped when flashing.
                         if (area != null && area.IsEnabled())
                         {
                             area.FlashShield(false);
@@ -721,10 +720,10 @@ namespace WardMeBruh.Patches
 
             if (authorized)
             {
-                bool newState = !__instance.IsEnabled();
+                bool newState = !zdo.GetBool(ZDOVars.s_enabled);
                 WardMeBruh.Log.Debug($"[Ward Power] Ward {zdo.m_uid} toggled power state to {(newState ? "ENABLED" : "DISABLED")}");
-                // The new state comes from the patched IsEnabled. For a sub-ward this combines
-                // parent and self, so toggling an off-parent child writes true.
+                // The new state flips the ward's own flag, not the patched IsEnabled, which for a
+                // sub-ward also holds its parent's state.
                 SetEnabledMethod?.Invoke(__instance, new object[] { newState });
 
                 // Actively propagate enable/disable reactive overrides to all active sub-wards
