@@ -137,6 +137,10 @@ namespace WardMeBruh.Tests
             var dave = Find(tab, "Row_Dave (ID: 4004)");
             Assert.False(Button(dave, "[ Role: Manager ]").interactable);
             Assert.Null(Button(dave, "Remove"));
+            var field = tab.GetComponentInChildren<InputField>();
+            field.text = "4004"; // Dave by his ID, through the Add button
+            Click(field.transform.parent, "Add");
+            Assert.Contains("4004:2:Dave", Assignments());
         }
 
         [Fact]

@@ -20,6 +20,8 @@ namespace WardMeBruh.UI.Tabs
         private InputField _addPlayerInput;
         private readonly List<KeyValuePair<long, string>> _dropdownPlayers = new List<KeyValuePair<long, string>>();
         private readonly List<GameObject> _rosterCards = new List<GameObject>();
+        // Roster members whose row the caller may not change, as the last Refresh found them.
+        private readonly HashSet<long> _lockedRosterIds = new HashSet<long>();
 
         public GameObject Root => _root;
 
@@ -60,6 +62,7 @@ namespace WardMeBruh.UI.Tabs
             // Clear the list even when the ward is invalid and we return early, so a later Refresh
             // never destroys the same cards twice.
             _rosterCards.Clear();
+            _lockedRosterIds.Clear();
 
             if (_ward == null || _ward.m_nview == null || !_ward.m_nview.IsValid())
             {
@@ -342,6 +345,7 @@ namespace WardMeBruh.UI.Tabs
             // the current role.
             bool canCycle = canChange && assignableRoles.Count > 1;
             bool canRemove = canChange;
+            if (!canChange) _lockedRosterIds.Add(entry.PlayerId);
 
             // Interactive button displays actual role name translated from static catalog
             string roleDisplayName = "$wmb_role".Localize();
@@ -517,6 +521,8 @@ namespace WardMeBruh.UI.Tabs
                 Log.Warning($"[TabRoles] Cannot change role for ward owner {playerName} ({playerId}).");
                 return;
             }
+            // A typed name or ID can also name a member whose row is locked to this caller.
+            if (_lockedRosterIds.Contains(playerId)) return;
 
             WardRoleAssignments roleAssignments = WardRoleManager.GetRoleAssignments(ownerZdo);
             roleAssignments.SetRole(playerId, playerName, targetRoleId);
