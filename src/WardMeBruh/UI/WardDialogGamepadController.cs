@@ -344,8 +344,7 @@ namespace WardMeBruh.UI
             if (cards.Count == 0) return;
 
             // When focus is not inside any card the index stays at -1. RT then lands on card 0 and
-            // LT lands on the last card, because (-1 - 1 + n) % n is n - 2, wait, no: with lt it
-            // gives (−1 − 1 + n) % n = n − 2, which for 4 cards is card 2.
+            // LT lands on the last card.
             int currentCardIndex = -1;
             if (_currentSelected != null)
             {
@@ -361,7 +360,7 @@ namespace WardMeBruh.UI
 
             int nextCardIndex = currentCardIndex;
             if (rt) nextCardIndex = (currentCardIndex + 1) % cards.Count;
-            else if (lt) nextCardIndex = (currentCardIndex - 1 + cards.Count) % cards.Count;
+            else if (lt) nextCardIndex = currentCardIndex < 0 ? cards.Count - 1 : (currentCardIndex - 1 + cards.Count) % cards.Count;
 
             // Cards that hold no selectable are skipped in the same direction. Since the loop runs
             // at most once per card, a tab where no card has a selectable ends without a focus

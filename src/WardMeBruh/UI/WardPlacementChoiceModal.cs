@@ -110,9 +110,10 @@ namespace WardMeBruh.UI
                                 (ZInput.instance != null && (ZInput.GetButtonDown("JoyMenu") || ZInput.GetButtonDown("JoyRadialClose")));
             if (closePressed)
             {
-                // Cancel is treated as choosing sub-ward, so closing the dialog never leaves the
-                // new ward unconfigured.
-                OnSubWardClicked();
+                // Cancel is treated as choosing sub-ward, or extend where the sub-ward button is
+                // disabled, so closing the dialog never leaves the new ward unconfigured.
+                if (_subwardBtn != null && !_subwardBtn.interactable) OnExtendClicked();
+                else OnSubWardClicked();
                 return;
             }
 

@@ -473,7 +473,7 @@ namespace WardMeBruh.UI.Tabs
                 WardFeature.RegenBoost                    => "$wmb_defenses_regen_boost".Localize(),
                 WardFeature.WardExtensions                => "$wmb_perm_core_extend_ward_name".Localize(),
                 WardFeature.RaidSuppression               => "$wmb_defenses_raid_suppression".Localize(),
-                WardFeature.StaminaRegenBoost             => "$wmb_defenses_regen_boost".Localize(),
+                WardFeature.StaminaRegenBoost             => "$wmb_feature_stamina_regen".Localize(),
                 WardFeature.SpawnSuppression              => "$wmb_defenses_spawn_suppression".Localize(),
                 WardFeature.MaxComfort                    => "$wmb_defenses_max_comfort".Localize(),
                 WardFeature.EitrRegenBoost                => "$wmb_feature_eitr_regen".Localize(),

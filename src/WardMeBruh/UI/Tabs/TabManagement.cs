@@ -871,8 +871,9 @@ namespace WardMeBruh.UI.Tabs
 
             public void SetText(string text)
             {
-                // Empty input, such as cancelling, leaves the name unchanged and saves nothing.
-                if (!string.IsNullOrEmpty(text))
+                // Empty or blank input, such as cancelling, leaves the name unchanged and saves
+                // nothing.
+                if (!string.IsNullOrWhiteSpace(text))
                 {
                     _role.Name = text.Trim();
                     _tab.SaveAndBroadcast(_roles);
