@@ -232,11 +232,22 @@ namespace WardMeBruh.Tests
             var ext = PlaceChild(new Vector3(2, 0, 12), extension: true);
             var a = StandInNetwork.ConnectClient(2, "A", 2002, new Vector3(5, 0, 0));
             var b = StandInNetwork.ConnectClient(3, "B", 3003, new Vector3(6, 0, 0));
-            var pkg = new ZPackage();
-            pkg.Write(ext.m_nview.GetZDO().m_uid);
-            pkg.Write((int)WardRune.Fehu);
-            a.InvokeRoutedRPC(ZNet.GetUID(), "WMB_AttuneKeystone", pkg);
+            void Send(StandInNetwork.RemotePeer peer, int rune)
+            {
+                var pkg = new ZPackage();
+                pkg.Write(ext.m_nview.GetZDO().m_uid);
+                pkg.Write(rune);
+                peer.InvokeRoutedRPC(ZNet.GetUID(), "WMB_AttuneKeystone", pkg);
+            }
 
+            // Neither a player without the attune right nor a rune past the last one changes the ward.
+            Send(a, (int)WardRune.Fehu);
+            SetRole(ward, 2002, WardRole.Owner);
+            Send(a, 40);
+            Assert.Equal((0, 0), (Mask(ward), Level(ward)));
+            Assert.Empty(b.ReceivedOf("WMB_AttuneKeystone"));
+
+            Send(a, (int)WardRune.Fehu);
             Assert.Equal((1, 1), (Mask(ward), Level(ward)));
             Assert.Equal((1, 1), (Mask(ext), Level(ext)));
             var passed = b.ReceivedOf("WMB_AttuneKeystone").Single().Parameters.ReadPackage();
@@ -388,6 +399,19 @@ namespace WardMeBruh.Tests
 
             var sent = server.ReceivedOf("WMB_AttuneKeystone").Single().Parameters.ReadPackage();
             Assert.Equal((ward.m_nview.GetZDO().m_uid, (int)WardRune.Fehu), (sent.ReadZDOID(), sent.ReadInt()));
+
+            // The client takes an attunement the server passes on, and none from another peer.
+            void Attune(StandInNetwork.RemotePeer peer, WardRune rune)
+            {
+                var pkg = new ZPackage();
+                pkg.Write(ward.m_nview.GetZDO().m_uid);
+                pkg.Write((int)rune);
+                peer.InvokeRoutedRPC(ZNet.GetUID(), "WMB_AttuneKeystone", pkg);
+            }
+            Attune(StandInNetwork.ConnectClient(5, "Other", 5005, new Vector3(40, 0, 0)), WardRune.Uruz);
+            Assert.Equal(1, Mask(ward));
+            Attune(server, WardRune.Uruz);
+            Assert.Equal(3, Mask(ward));
         }
     }
 }

@@ -150,6 +150,11 @@ namespace WardMeBruh.Tests
                 _bob.InvokeRoutedRPC(ZRoutedRpc.instance.GetServerPeerID(), rpc, pkg);
             }
 
+            // Bob, holding no rank, cannot make himself an owner.
+            Send("WMB_SetRoleAssignments", "2002:3:Bob");
+            Assert.Equal("", Assignments());
+
+            Assign(BobId, "Bob", 2);
             Send("WMB_SetRoleAssignments", "2002:2:Bob;3003:1:Carl");
             Assert.Equal("2002:2:Bob;3003:1:Carl", Assignments());
             Assert.Equal("2002:Bob", _zdo.GetString(WardZdoKeys.RolesManagers));
@@ -159,6 +164,9 @@ namespace WardMeBruh.Tests
             var ranks = Ranks();
             Assert.False(Can(3003, "core.rename"));
             ranks.Single(r => r.Id == 1).AddPermission("core.rename");
+            Send("WMB_SetRoleDefinitions", WardRoleManager.SerializeRoles(ranks)); // a Manager holds no governance
+            Assert.False(Can(3003, "core.rename"));
+            Assign(BobId, "Bob", 3);
             Send("WMB_SetRoleDefinitions", WardRoleManager.SerializeRoles(ranks));
             Assert.Contains("core.rename", Ranks().Single(r => r.Id == 1).ExplicitPermissions);
             Assert.True(Can(3003, "core.rename"));

@@ -336,6 +336,13 @@ namespace WardMeBruh.Tests
             var names = SyncedPlayers(peer.ReceivedOf("WMB_SyncAllPlayers").Single());
             Assert.Contains((Me, "Tester"), names);
             Assert.Contains((3003L, "Peer"), names);
+
+            // A registry from a client is not taken, not even by the server.
+            var empty = new ZPackage();
+            empty.Write(0);
+            empty.Write(0);
+            peer.InvokeRoutedRPC(0L, "WMB_SyncRegistry", empty);
+            Assert.NotNull(WardRegistryManager.Instance.GetKnownWard(Zdo(ward).m_uid));
         }
         private static ZPackage Pkg(params object[] values)
         {
@@ -361,6 +368,10 @@ namespace WardMeBruh.Tests
             Assert.True(WardMeBruhAPI.IsInsideWard(spot));
             Assert.Contains(zdo.m_uid, Synced(peer));
 
+            var stranger = StandInNetwork.ConnectClient(78, "Stranger", 4004, new Vector3(0, 0, 12));
+            stranger.InvokeRoutedRPC(ZNet.GetUID(), "WMB_UnregisterWard", Pkg(zdo.m_uid));
+            Assert.True(WardMeBruhAPI.IsInsideWard(spot));
+
             peer.InvokeRoutedRPC(ZNet.GetUID(), "WMB_UnregisterWard", Pkg(zdo.m_uid));
             Assert.False(WardMeBruhAPI.IsInsideWard(spot));
             Assert.DoesNotContain(zdo.m_uid, Synced(peer));
@@ -377,6 +388,26 @@ namespace WardMeBruh.Tests
             ZDOID id = Zdo(ward).m_uid;
             void Send(string method, params object[] values) => peer.InvokeRoutedRPC(ZNet.GetUID(), method, Pkg(values));
 
+            // A peer with no rank in the ward changes nothing in it.
+            float radius = Zdo(ward).GetFloat(WardZdoKeys.Radius);
+            Send("WMB_SetEntityName", id, WardZdoKeys.CustomName, "Home");
+            Send("WMB_SetEntityName", Zdo(door).m_uid, WardZdoKeys.DoorName, "Gate");
+            Send("WMB_SetWardBool", id, WardZdoKeys.WeatherRoof, true);
+            Send("WMB_SetWardFloat", id, WardZdoKeys.Radius, 10f);
+            Send("WMB_SetFeatureRole", id, WardZdoKeys.FoodFreezeMinRole, 3);
+            Send("WMB_SetDoorRole", Zdo(door).m_uid, 2);
+            Send("WMB_SetContainerRole", Zdo(chest).m_uid, 3);
+            Send("WMB_SetPortalRole", Zdo(portal).m_uid, 1);
+            Assert.Equal("Ward Stone", WardMeBruhAPI.GetWardName(new Vector3(4, 0, 0)));
+            Assert.Equal("", Zdo(door).GetString(WardZdoKeys.DoorName));
+            Assert.False(Zdo(ward).GetBool(WardZdoKeys.WeatherRoof));
+            Assert.Equal(radius, Zdo(ward).GetFloat(WardZdoKeys.Radius));
+            Assert.Equal(0, Zdo(ward).GetInt(WardZdoKeys.FoodFreezeMinRole));
+            Assert.Equal(0, Zdo(door).GetInt(WardZdoKeys.DoorMinRole));
+            Assert.Equal(0, Zdo(chest).GetInt(WardZdoKeys.ContainerMinRole));
+            Assert.Equal(0, Zdo(portal).GetInt(WardZdoKeys.PortalMinRole));
+
+            SetRole(ward, 3003, WardRole.Manager);
             Send("WMB_SetEntityName", id, WardZdoKeys.CustomName, "Home");
             Assert.Equal("Home", WardMeBruhAPI.GetWardName(new Vector3(4, 0, 0)));
             Assert.Equal("Home", WardRegistryManager.Instance.GetKnownWard(id).Name);
@@ -393,6 +424,10 @@ namespace WardMeBruh.Tests
             Assert.Equal(2, Zdo(door).GetInt(WardZdoKeys.DoorMinRole));
             Assert.Equal(3, Zdo(chest).GetInt(WardZdoKeys.ContainerMinRole));
             Assert.Equal(1, Zdo(portal).GetInt(WardZdoKeys.PortalMinRole));
+            Send("WMB_SetEntityName", Zdo(door).m_uid, WardZdoKeys.DoorName, "Gate");
+            Send("WMB_SetFeatureRole", id, WardZdoKeys.FoodFreezeMinRole, 3);
+            Assert.Equal("Gate", Zdo(door).GetString(WardZdoKeys.DoorName));
+            Assert.Equal(3, Zdo(ward).GetInt(WardZdoKeys.FoodFreezeMinRole));
         }
 
         // ---- Public API ----
@@ -452,6 +487,14 @@ namespace WardMeBruh.Tests
             server.InvokeRoutedRPC(ZNet.GetUID(), "WMB_SyncRegistry", pkg);
             Assert.True(WardMeBruhAPI.IsInsideWard(spot + new Vector3(19, 0, 0)));
             Assert.Equal(20f, WardMeBruhAPI.GetWardRadius(spot));
+
+            // Another peer's registry (here an empty one) is not taken.
+            var other = StandInNetwork.ConnectClient(5, "Other", 5005, spot);
+            var empty = new ZPackage();
+            empty.Write(0);
+            empty.Write(0);
+            other.InvokeRoutedRPC(ZNet.GetUID(), "WMB_SyncRegistry", empty);
+            Assert.True(WardMeBruhAPI.IsInsideWard(spot));
         }
     }
 }

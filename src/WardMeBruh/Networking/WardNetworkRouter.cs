@@ -478,8 +478,25 @@ namespace WardMeBruh.Networking
 
         #region RPC Handlers
 
+        /// <summary>
+        /// True when the player behind the sending peer holds at least the given rank in the ward,
+        /// or the given permission there, as the hub and dialogs ask of a local player before they
+        /// send. The host's own peer maps to the local player; a null ward (a piece outside every
+        /// ward) asks for nothing.
+        /// </summary>
+        private static bool SenderMay(long sender, ZDO wardZdo, WardRole minimumRole, string permissionId = null)
+        {
+            long playerId = NetPeerUtility.GetPeerPlayerId(sender);
+            return WardPermissions.HasRequiredRole(wardZdo, playerId, minimumRole)
+                || (permissionId != null && WardRoleManager.CanPerform(wardZdo, playerId, permissionId));
+        }
+
         private static void RPC_SyncRegistry(long sender, ZPackage pkg)
         {
+            // Only the server's registry is taken (its own broadcast included).
+            if (sender != ZRoutedRpc.instance.GetServerPeerID())
+                return;
+
             WardMeBruh.Log.Debug($"[Network] Received ward registry sync package from peer {sender}");
             WardRegistryManager.Instance.Unpack(pkg);
         }
@@ -503,6 +520,12 @@ namespace WardMeBruh.Networking
 
             ZDOID wardId = pkg.ReadZDOID();
             WardMeBruh.Log.Debug($"[Network] Received unregister ward request for Ward {wardId} from peer {sender}");
+
+            // A ward still standing is dropped only at its owner's request; once its ZDO is gone,
+            // whoever reports it.
+            ZDO zdo = ZDOMan.instance != null ? ZDOMan.instance.GetZDO(wardId) : null;
+            if (zdo != null && !SenderMay(sender, zdo, WardRole.Owner))
+                return;
 
             WardRegistryManager.Instance.Unregister(wardId);
 
@@ -578,6 +601,13 @@ namespace WardMeBruh.Networking
                 return;
             }
 
+            // A door or chest name answers to the ward covering it, as in the dialog that renames
+            // them; any other key (the ward's name, its dome colour) to the ward itself.
+            bool isPieceName = keyHash == WardZdoKeys.DoorName || keyHash == WardZdoKeys.ContainerName;
+            ZDO wardZdo = isPieceName ? WardQueryService.GetCoveringWardZdo(zdo.GetPosition()) : zdo;
+            if (!SenderMay(sender, wardZdo, isPieceName ? WardRole.Resident : WardRole.Manager, keyHash == WardZdoKeys.DomeColor ? "defenses.combat" : "core.rename"))
+                return;
+
             zdo.Set(keyHash, newName ?? string.Empty);
             WardMeBruh.Log.Debug($"[ZDO] Set entity {entityId} name key {keyHash} to '{newName}'");
 
@@ -606,6 +636,9 @@ namespace WardMeBruh.Networking
                 return;
             }
 
+            if (!SenderMay(sender, WardQueryService.GetCoveringWardZdo(zdo.GetPosition()), WardRole.Manager, "access.doors"))
+                return;
+
             zdo.Set(WardZdoKeys.DoorMinRole, minRole);
             WardMeBruh.Log.Debug($"[ZDO] Set door {doorId} MinRole to {(WardRole)minRole}");
         }
@@ -626,6 +659,9 @@ namespace WardMeBruh.Networking
                 WardMeBruh.Log.Debug($"[Network] Container role change failed: Container ZDO {containerId} not found");
                 return;
             }
+
+            if (!SenderMay(sender, WardQueryService.GetCoveringWardZdo(zdo.GetPosition()), WardRole.Manager, "access.chests"))
+                return;
 
             zdo.Set(WardZdoKeys.ContainerMinRole, minRole);
             WardMeBruh.Log.Debug($"[ZDO] Set container {containerId} MinRole to {(WardRole)minRole}");
@@ -648,6 +684,9 @@ namespace WardMeBruh.Networking
                 return;
             }
 
+            if (!SenderMay(sender, WardQueryService.GetCoveringWardZdo(zdo.GetPosition()), WardRole.Manager, "access.chests"))
+                return;
+
             zdo.Set(WardZdoKeys.ContainerIsFuel, isFuelDepot);
             WardMeBruh.Log.Debug($"[ZDO] Set container {containerId} IsFuelDepot to {isFuelDepot}");
         }
@@ -668,6 +707,9 @@ namespace WardMeBruh.Networking
                 WardMeBruh.Log.Debug($"[Network] Portal role change failed: Portal ZDO {portalId} not found");
                 return;
             }
+
+            if (!SenderMay(sender, WardQueryService.GetCoveringWardZdo(zdo.GetPosition()), WardRole.Resident))
+                return;
 
             zdo.Set(WardZdoKeys.PortalMinRole, minRole);
             ZDOMan.instance.SetDirtyPortals();
@@ -691,6 +733,9 @@ namespace WardMeBruh.Networking
                 return;
             }
 
+            if (!SenderMay(sender, zdo, WardRole.Manager))
+                return;
+
             zdo.Set(WardZdoKeys.WardMinRole, minRole);
             WardMeBruh.Log.Debug($"[ZDO] Set ward {wardId} MinRole to {(WardRole)minRole}");
         }
@@ -712,6 +757,9 @@ namespace WardMeBruh.Networking
                 WardMeBruh.Log.Debug($"[Network] Feature role change failed: Ward ZDO {wardId} not found");
                 return;
             }
+
+            if (!SenderMay(sender, zdo, WardRole.Manager))
+                return;
 
             zdo.Set(featureRoleKey, minRole);
             WardMeBruh.Log.Debug($"[ZDO] Set ward {wardId} Key {featureRoleKey} MinRole to {(WardRole)minRole}");
@@ -735,6 +783,9 @@ namespace WardMeBruh.Networking
                 return;
             }
 
+            if (!SenderMay(sender, zdo, WardRole.Manager))
+                return;
+
             zdo.Set(keyHash, value);
             WardMeBruh.Log.Debug($"[ZDO] Set ward {wardId} key {keyHash} to {value}");
         }
@@ -756,6 +807,9 @@ namespace WardMeBruh.Networking
                 WardMeBruh.Log.Debug($"[Network] Ward float update failed: Ward ZDO {wardId} not found");
                 return;
             }
+
+            if (!SenderMay(sender, zdo, WardRole.Manager))
+                return;
 
             zdo.Set(keyHash, value);
             WardMeBruh.Log.Debug($"[ZDO] Set ward {wardId} key {keyHash} to {value}");
@@ -779,12 +833,22 @@ namespace WardMeBruh.Networking
 
             WardMeBruh.Log.Debug($"[Network] Received keystone attunement: Ward {wardId}, Rune {rune} from sender {sender}");
 
+            // Only the eight runes have a bit in the attunement mask.
+            if (rune < WardRune.Fehu || rune > WardRune.Hagalaz)
+                return;
+
             ZDO zdo = ZDOMan.instance.GetZDO(wardId);
             if (zdo == null)
                 return;
 
             ZDO effectiveZdo = WardQueryService.GetEffectiveWardZdo(zdo);
             if (effectiveZdo == null)
+                return;
+
+            // The server applies a request from a player allowed to attune the ward; a client
+            // takes an attunement only as the server passes it on.
+            bool isServer = ZNet.instance != null && ZNet.instance.IsServer();
+            if (isServer ? !SenderMay(sender, effectiveZdo, WardRole.Owner, "core.attune_ward") : sender != ZRoutedRpc.instance.GetServerPeerID())
                 return;
 
             int attunedRunes = effectiveZdo.GetInt(WardZdoKeys.AttunedRunes, 0);
@@ -883,6 +947,9 @@ namespace WardMeBruh.Networking
                 return;
             }
 
+            if (!SenderMay(sender, zdo, WardRole.Owner, "personnel.governance"))
+                return;
+
             zdo.Set(WardZdoKeys.RoleDefinitions, serializedRoles);
             WardMeBruh.Log.Debug($"[ZDO] Updated Ward {wardId} RoleDefinitions");
         }
@@ -932,6 +999,9 @@ namespace WardMeBruh.Networking
                 return;
             }
 
+            if (!SenderMay(sender, zdo, WardRole.Manager, "personnel.roster"))
+                return;
+
             zdo.Set(WardZdoKeys.RoleAssignments, serializedAssignments);
 
             // Keep legacy roles synced
@@ -974,7 +1044,7 @@ namespace WardMeBruh.Networking
 
         private static void RPC_SyncAllPlayers(long sender, ZPackage pkg)
         {
-            if (pkg == null) return;
+            if (pkg == null || sender != ZRoutedRpc.instance.GetServerPeerID()) return;
 
             int count = pkg.ReadInt();
             for (int i = 0; i < count; i++)
@@ -993,7 +1063,7 @@ namespace WardMeBruh.Networking
 
         private static void RPC_SyncSinglePlayer(long sender, ZPackage pkg)
         {
-            if (pkg == null) return;
+            if (pkg == null || sender != ZRoutedRpc.instance.GetServerPeerID()) return;
 
             long playerId = pkg.ReadLong();
             string playerName = pkg.ReadString();
