@@ -144,6 +144,22 @@ namespace WardMeBruh.Tests
             Assert.Equal(new[] { 4f, 1f, 1f }, new[] { Fuel(fire), Fuel(smelter), Fuel(cooking) });
             Assert.Equal(3, chest.GetInventory().CountItems("$item_wood"));
             Assert.Equal(4, chest.GetInventory().CountItems("$item_coal"));
+
+            // Astrid opens the depot, so her machine owns it during the next pass; then she leaves,
+            // and the player walks off and back: the chest holds what the world kept.
+            CloseHub();
+            var astrid = StandInNetwork.ConnectClient(77, "Astrid", 7100, new Vector3(8, 0, 1));
+            astrid.InvokeRoutedRPC(ZNet.GetUID(), Zdo(chest).m_uid, "RequestOpen", 7100L);
+            StandInEngine.RunSeconds(10f);
+            Assert.Equal(new[] { 5f, 2f, 2f }, new[] { Fuel(fire), Fuel(smelter), Fuel(cooking) });
+            StandInNetwork.Disconnect(astrid);
+            Player.transform.position = new Vector3(500, 0, 0);
+            StandInEngine.RunFrame();
+            Player.transform.position = Vector3.zero;
+            StandInEngine.RunFrame();
+            var reloaded = Object.FindObjectsByType<Container>(FindObjectsSortMode.None).Single(c => c.transform.position == new Vector3(8, 0, 0));
+            Assert.Equal(1, reloaded.GetInventory().CountItems("$item_wood"));
+            Assert.Equal(3, reloaded.GetInventory().CountItems("$item_coal"));
         }
 
         [Fact]

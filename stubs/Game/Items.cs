@@ -65,6 +65,7 @@ public partial class Inventory
     public Sprite m_bkg;
     public int m_width, m_height;
     public List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
+    public Action m_onChanged;
 
     public Inventory(string name, Sprite bkg, int w, int h) { m_name = name; m_bkg = bkg; m_width = w; m_height = h; }
 
@@ -89,6 +90,7 @@ public partial class Inventory
             m_inventory.Add(copy);
             left -= copy.m_stack;
         }
+        Changed();
         return left == 0;
     }
 
@@ -114,13 +116,49 @@ public partial class Inventory
             if (item.m_stack <= 0) m_inventory.Remove(item);
             if (amount <= 0) break;
         }
+        Changed();
     }
 
     public bool RemoveOneItem(ItemDrop.ItemData item)
     {
         if (!m_inventory.Contains(item)) return false;
         if (--item.m_stack <= 0) m_inventory.Remove(item);
+        Changed();
         return true;
+    }
+
+    public void Changed() => m_onChanged?.Invoke();
+
+    /// <summary>Each item as its prefab's name, stack, quality and variant.</summary>
+    public void Save(ZPackage pkg)
+    {
+        pkg.Write(m_inventory.Count);
+        foreach (var item in m_inventory)
+        {
+            pkg.Write(item.m_dropPrefab != null ? item.m_dropPrefab.name : "");
+            pkg.Write(item.m_stack);
+            pkg.Write(item.m_quality);
+            pkg.Write(item.m_variant);
+        }
+    }
+
+    /// <summary>Replaces the items with those saved; an item whose prefab is unknown is left out.</summary>
+    public void Load(ZPackage pkg)
+    {
+        m_inventory.Clear();
+        for (int n = pkg.ReadInt(); n > 0; n--)
+        {
+            var prefab = ObjectDB.instance?.GetItemPrefab(pkg.ReadString());
+            int stack = pkg.ReadInt(), quality = pkg.ReadInt(), variant = pkg.ReadInt();
+            if (prefab == null) continue;
+            var item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
+            item.m_dropPrefab = prefab;
+            item.m_stack = stack;
+            item.m_quality = quality;
+            item.m_variant = variant;
+            m_inventory.Add(item);
+        }
+        Changed();
     }
 
     public bool IsTeleportable() => m_inventory.All(i => i.m_shared.m_teleportable);

@@ -40,6 +40,7 @@ public static partial class ZDOVars
     public static readonly int s_tag = "tag".GetStableHashCode();
     public static readonly int s_user = "user".GetStableHashCode();
     public static readonly int s_permitted = "permitted".GetStableHashCode();
+    public static readonly int s_items = "items".GetStableHashCode();
 }
 
 public static partial class ZDOExtraData
@@ -180,6 +181,7 @@ public partial class ZPackage
 
     public ZPackage() { m_writer = new BinaryWriter(m_stream); m_reader = new BinaryReader(m_stream); }
     public ZPackage(byte[] data) : this() { m_stream.Write(data, 0, data.Length); m_stream.Position = 0; }
+    public ZPackage(string base64String) : this(Convert.FromBase64String(base64String)) { }
 
     public void Write(int data) => m_writer.Write(data);
     public void Write(long data) => m_writer.Write(data);
@@ -203,6 +205,7 @@ public partial class ZPackage
     public ZDOID ReadZDOID() => new ZDOID(ReadLong(), ReadUInt());
 
     public byte[] GetArray() { m_writer.Flush(); return m_stream.ToArray(); }
+    public string GetBase64() => Convert.ToBase64String(GetArray());
     public int GetPos() => (int)m_stream.Position;
     public void SetPos(int pos) => m_stream.Position = pos;
     public int Size() { m_writer.Flush(); return (int)m_stream.Length; }

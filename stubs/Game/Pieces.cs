@@ -379,7 +379,8 @@ public partial class Door : MonoBehaviour, Interactable, Hoverable
     public string GetHoverName() => m_name;
 }
 
-/// <summary>A chest: Use asks its owner to open it (RequestOpen) and the answer shows it in the InventoryGui.</summary>
+/// <summary>A chest: Use asks its owner to open it (RequestOpen) and the answer shows it in the InventoryGui;
+/// its items are kept in its ZDO.</summary>
 public partial class Container : MonoBehaviour, Interactable, Hoverable
 {
     public string m_name = "Container";
@@ -387,18 +388,38 @@ public partial class Container : MonoBehaviour, Interactable, Hoverable
     public bool m_checkGuardStone = true;
     public Inventory m_inventory;
     public ZNetView m_nview;
+    public bool m_loading;
 
     private void Awake()
     {
         m_nview = GetComponent<ZNetView>();
         m_inventory = new Inventory(m_name, null, m_width, m_height);
+        m_inventory.m_onChanged = OnContainerChanged;
         if (m_nview == null || !m_nview.IsValid()) return;
         m_nview.Register<long>("RequestOpen", RPC_RequestOpen);
         m_nview.Register<bool>("OpenRespons", RPC_OpenRespons);
+        Load();
     }
 
     public Inventory GetInventory() => m_inventory;
     public bool IsOwner() => m_nview != null && m_nview.IsOwner();
+
+    /// <summary>Only the owner's changes go into the ZDO, the items every peer loads.</summary>
+    public void OnContainerChanged() { if (!m_loading && IsOwner()) Save(); }
+    public void Save()
+    {
+        var pkg = new ZPackage();
+        m_inventory.Save(pkg);
+        m_nview.GetZDO().Set(ZDOVars.s_items, pkg.GetBase64());
+    }
+    public void Load()
+    {
+        string items = m_nview.GetZDO().GetString(ZDOVars.s_items);
+        if (items == "") return;
+        m_loading = true;
+        m_inventory.Load(new ZPackage(items));
+        m_loading = false;
+    }
 
     public bool Interact(Humanoid character, bool hold, bool alt)
     {

@@ -249,7 +249,9 @@ namespace WardMeBruh.Services
                             if (inv != null && inv.HaveItem(fuelName, true))
                             {
                                 // The item is taken from the container before the add-fuel RPC is
-                                // sent, so a failed send would lose that unit.
+                                // sent, so a failed send would lose that unit. Ownership is claimed
+                                // first, since only the owner's change is saved for every peer.
+                                c.m_nview.ClaimOwnership();
                                 inv.RemoveItem(fuelName, 1, -1, true);
                                 fire.m_nview.InvokeRPC("RPC_AddFuel", System.Array.Empty<object>());
 
@@ -317,6 +319,7 @@ namespace WardMeBruh.Services
                             Inventory inv = c.GetInventory();
                             if (inv != null && inv.HaveItem(fuelName, true))
                             {
+                                c.m_nview.ClaimOwnership();
                                 inv.RemoveItem(fuelName, 1, -1, true);
                                 smelter.m_nview.InvokeRPC("RPC_AddFuel", System.Array.Empty<object>());
 
@@ -382,6 +385,7 @@ namespace WardMeBruh.Services
                             Inventory inv = c.GetInventory();
                             if (inv != null && inv.HaveItem(fuelName, true))
                             {
+                                c.m_nview.ClaimOwnership();
                                 inv.RemoveItem(fuelName, 1, -1, true);
                                 cs.m_nview.InvokeRPC("RPC_AddFuel", System.Array.Empty<object>());
 
