@@ -159,9 +159,12 @@ namespace WardMeBruh.Tests
             var ranks = Ranks();
             Assert.False(Can(3003, "core.rename"));
             ranks.Single(r => r.Id == 1).AddPermission("core.rename");
+            ranks.Single(r => r.Id == 1).AddPermission("access.doors");
             Send("WMB_SetRoleDefinitions", WardRoleManager.SerializeRoles(ranks));
             Assert.Contains("core.rename", Ranks().Single(r => r.Id == 1).ExplicitPermissions);
             Assert.True(Can(3003, "core.rename"));
+            Assert.True(Can(3003, "access.doors"));
+            Assert.Contains("access.doors", Ranks().Single(r => r.Id == 1).ExplicitPermissions);
         }
 
         // ── Management tab ───────────────────────────────────────────────────

@@ -280,10 +280,10 @@ namespace WardMeBruh.Services
                     else if (deserialized[i].Id == 2) managerRole = deserialized[i];
                 }
 
-                if (residentRole != null && managerRole != null)
+                if (residentRole != null && managerRole != null && !wardZdo.GetBool(WardZdoKeys.RoleDefinitionsMigrated, false))
                 {
-                    // The move to Manager runs only when both Id 1 and Id 2 exist; with either
-                    // missing the Resident grant is left untouched.
+                    // The move to Manager runs only when both Id 1 and Id 2 exist and no save has
+                    // marked the roles migrated; otherwise the Resident grant is left untouched.
                     if (residentRole.HasExplicitPermission("access.doors"))
                     {
                         residentRole.RemovePermission("access.doors");
@@ -525,6 +525,7 @@ namespace WardMeBruh.Services
 
             string serialized = SerializeRoles(roles);
             wardZdo.Set(WardZdoKeys.RoleDefinitions, serialized);
+            wardZdo.Set(WardZdoKeys.RoleDefinitionsMigrated, true);
 
             // Update cache
             _cachedDefinitions[wardZdo.m_uid] = new CachedRoleDefinitions

@@ -90,6 +90,7 @@ namespace WardMeBruh.Configuration
         // Custom Role Definitions & Assignments
         public static readonly int RoleDefinitions = "wmb_role_definitions".GetStableHashCode();
         public static readonly int RoleAssignments = "wmb_role_assignments".GetStableHashCode();
+        public static readonly int RoleDefinitionsMigrated = "wmb_role_definitions_migrated".GetStableHashCode();
 
         // --- Sub-Wards (Nesting) Keys ---
         public static readonly KeyValuePair<int, int> ParentWard = ZDO.GetHashZDOID("wmb_parent_ward");
