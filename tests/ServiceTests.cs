@@ -335,8 +335,11 @@ namespace WardMeBruh.Tests
             Assert.Contains("{ \"id\": 7007, \"name\": \"Intruder\" }", File.ReadAllText(file));
             Assert.Contains((7007L, "Intruder"), SyncedPlayers(remote.ReceivedOf("WMB_SyncAllPlayers").Last()));
             PlaceWard(new Vector3(2, 0, 0));
+            // The intruder respawns: his new character's object has not reached the server yet.
+            remote.SendToGame("CharacterID", new ZDOID(77, 2));
             Hub("$wmb_tab_roster");
-            Assert.Contains("Intruder", WardMainWindow.Instance.GetComponentInChildren<Dropdown>().options.Select(o => o.text));
+            Assert.Single(WardMainWindow.Instance.GetComponentInChildren<Dropdown>().options, o => o.text == "Intruder");
+            Assert.DoesNotContain("\"id\": 77,", File.ReadAllText(file));
         }
 
         [Fact]

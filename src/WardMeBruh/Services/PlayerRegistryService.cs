@@ -299,11 +299,11 @@ namespace WardMeBruh.Services
                             }
                         }
 
-                        // If the character ZDO is not loaded, the id falls back to the UserID in
-                        // the character id.
+                        // If the character ZDO is not loaded, the player is skipped: the UserID in
+                        // the character id is the session's id, not a player id.
                         if (id == 0L)
                         {
-                            id = info.m_characterID.UserID;
+                            continue;
                         }
 
                         if (id != 0L && !string.IsNullOrEmpty(info.m_name))
