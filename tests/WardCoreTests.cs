@@ -57,6 +57,20 @@ namespace WardMeBruh.Tests
             var sub = PlaceChild(new Vector3(3, 0, 3), extension: false);
             Assert.Equal((int)WardType.SubWard, Zdo(sub).GetInt(WardZdoKeys.WardType));
             Assert.Equal(Zdo(main).m_uid, Zdo(sub).GetZDOID(WardZdoKeys.ParentWard));
+
+            // A base elsewhere: a sub-ward, then an extension, then a sub-ward in the extension
+            // only. The last one loses its link and the first grows over its centre; its Defenses
+            // tab links it to the base again, not to the other sub-ward.
+            var far = PlaceWard(new Vector3(100, 0, 0));
+            var first = PlaceChild(new Vector3(110, 0, 0), extension: false);
+            PlaceChild(new Vector3(100, 0, 12), extension: true);
+            var unlinked = PlaceChild(new Vector3(110, 0, 14), extension: false);
+            Assert.Equal(Zdo(far).m_uid, Zdo(unlinked).GetZDOID(WardZdoKeys.ParentWard));
+            Zdo(unlinked).Set(WardZdoKeys.ParentWard, ZDOID.None);
+            WardNetworkRouter.SendWardFloat(Zdo(first).m_uid, WardZdoKeys.Radius, 15f);
+            Player.transform.position = new Vector3(110, 0, 15);
+            OpenTab("Defenses");
+            Assert.Equal(Zdo(far).m_uid, Zdo(unlinked).GetZDOID(WardZdoKeys.ParentWard));
         }
 
         [Fact]

@@ -551,6 +551,8 @@ namespace WardMeBruh.Services
                     PrivateArea area = PrivateArea.m_allAreas[i];
                     if (area == null || !area.IsEnabled() || area.m_nview == null || !area.m_nview.IsValid()) continue;
                     if (subWardZdo != null && area.m_nview.GetZDO().m_uid == subWardZdo.m_uid) continue;
+                    // Another sub-ward is never a parent.
+                    if (area.m_nview.GetZDO().GetInt(WardZdoKeys.WardType, 0) == (int)WardType.SubWard) continue;
 
                     float areaRadius = WardQueryService.GetWardRadius(area);
                     if (Utils.DistanceXZ(subWardPos, area.transform.position) <= areaRadius)
@@ -568,7 +570,7 @@ namespace WardMeBruh.Services
                 for (int i = 0; i < wards.Count; i++)
                 {
                     var kw = wards[i];
-                    if (!kw.IsEnabled) continue;
+                    if (!kw.IsEnabled || kw.Type == WardType.SubWard) continue;
                     if (Utils.DistanceXZ(subWardPos, kw.Position) <= kw.Radius)
                     {
                         parentId = kw.Id;
