@@ -108,10 +108,10 @@ namespace WardMeBruh.Services
             while (true)
             {
                 // The door may have been destroyed or unloaded during the wait; Unity's null check
-                // covers destroyed objects.
+                // covers destroyed objects, while a destroyed door is still the key of its entry.
                 if (door == null || door.m_nview == null || !door.m_nview.IsValid())
                 {
-                    if (door != null)
+                    if ((object)door != null)
                     {
                         _activeCoroutines.Remove(door);
                     }

@@ -74,8 +74,8 @@ namespace WardMeBruh.Services
         }
 
         /// <summary>
-        /// Names are merged into the current map, not replacing it, so entries from a previously
-        /// loaded world remain.
+        /// The map starts empty for each world, so entries from a previously loaded world do not
+        /// remain.
         /// </summary>
         public static void LoadWorld(string worldName)
         {
@@ -84,6 +84,7 @@ namespace WardMeBruh.Services
                 worldName = "default";
             }
             _currentWorldName = worldName;
+            _knownPlayers.Clear();
 
             string filePath = GetStorageFilePath(worldName);
             if (!File.Exists(filePath))

@@ -317,12 +317,15 @@ namespace WardMeBruh.Services
             if (parentWardZdo == null || !parentWardZdo.IsValid())
                 return false;
 
+            // An unset radius reads as GetWardRadius's default: 15 with progression, else 30.
+            float unsetRadius = (ConfigRegistry.EnableProgressionSystem != null && ConfigRegistry.EnableProgressionSystem.Value) ? 15f : 30f;
+
             // If this IS a sub-ward, check its own radius only.
             // Treating a sub-ward as the effective parent would make it cover its own entire parent main ward.
             if (parentWardZdo.GetInt(WardZdoKeys.WardType, 0) == (int)WardType.SubWard)
             {
-                // Sub-ward radius is clamped to 0..100, with 30 when unset.
-                float subRadius = UnityEngine.Mathf.Clamp(parentWardZdo.GetFloat(WardZdoKeys.Radius, 30f), 0f, 100f);
+                // Sub-ward radius is clamped to 0..100.
+                float subRadius = UnityEngine.Mathf.Clamp(parentWardZdo.GetFloat(WardZdoKeys.Radius, unsetRadius), 0f, 100f);
                 return Utils.DistanceXZ(parentWardZdo.GetPosition(), point) <= subRadius;
             }
 
@@ -330,7 +333,7 @@ namespace WardMeBruh.Services
             if (effectiveParent == null || !effectiveParent.IsValid()) return false;
 
             // Check parent ward radius
-            float parentRadius = Mathf.Clamp(effectiveParent.GetFloat(WardZdoKeys.Radius, 30f), 0f, 100f);
+            float parentRadius = Mathf.Clamp(effectiveParent.GetFloat(WardZdoKeys.Radius, unsetRadius), 0f, 100f);
             if (Utils.DistanceXZ(effectiveParent.GetPosition(), point) <= parentRadius) return true;
 
             // Check attached extensions

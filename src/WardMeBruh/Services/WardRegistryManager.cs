@@ -254,6 +254,14 @@ namespace WardMeBruh.Services
                     toRemove.Add(ward.Id);
                 }
             }
+            foreach (KnownExtensionWard ext in _extensionWards.Values)
+            {
+                if (ZDOMan.instance.GetZDO(ext.Id) == null)
+                {
+                    if (toRemove == null) toRemove = new List<ZDOID>();
+                    toRemove.Add(ext.Id);
+                }
+            }
 
             if (toRemove != null)
             {
@@ -328,7 +336,8 @@ namespace WardMeBruh.Services
                     {
                         best = ward;
                     }
-                    else if (ward.Radius < best.Radius)
+                    // A smaller radius wins only when both or neither are sub-areas.
+                    else if ((ward.Type == WardType.SubWard) == (best.Type == WardType.SubWard) && ward.Radius < best.Radius)
                     {
                         best = ward;
                     }
