@@ -171,9 +171,12 @@ namespace WardMeBruh.Tests
             Send("WMB_SetRoleDefinitions", WardRoleManager.SerializeRoles(ranks)); // a Manager holds no governance
             Assert.False(Can(3003, "core.rename"));
             Assign(BobId, "Bob", 3);
+            ranks.Single(r => r.Id == 1).AddPermission("access.doors");
             Send("WMB_SetRoleDefinitions", WardRoleManager.SerializeRoles(ranks));
             Assert.Contains("core.rename", Ranks().Single(r => r.Id == 1).ExplicitPermissions);
             Assert.True(Can(3003, "core.rename"));
+            Assert.True(Can(3003, "access.doors"));
+            Assert.Contains("access.doors", Ranks().Single(r => r.Id == 1).ExplicitPermissions);
         }
 
         // ── Management tab ───────────────────────────────────────────────────
