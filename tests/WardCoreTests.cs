@@ -428,6 +428,12 @@ namespace WardMeBruh.Tests
             Assert.Equal(0, Zdo(chest).GetInt(WardZdoKeys.ContainerMinRole));
             Assert.Equal(0, Zdo(portal).GetInt(WardZdoKeys.PortalMinRole));
 
+            // A Resident the owner granted the setting's permission may change it.
+            SetRole(ward, 3003, WardRole.Resident);
+            Grant(ward, WardRole.Resident, "defenses.dome_size");
+            Send("WMB_SetWardFloat", id, WardZdoKeys.Radius, 12f);
+            Assert.Equal(12f, Zdo(ward).GetFloat(WardZdoKeys.Radius));
+
             SetRole(ward, 3003, WardRole.Manager);
             Send("WMB_SetEntityName", id, WardZdoKeys.CustomName, "Home");
             Assert.Equal("Home", WardMeBruhAPI.GetWardName(new Vector3(4, 0, 0)));

@@ -491,6 +491,22 @@ namespace WardMeBruh.Networking
                 || (permissionId != null && WardRoleManager.CanPerform(wardZdo, playerId, permissionId));
         }
 
+        /// <summary>
+        /// The permission the Defenses and Upkeep tabs ask of a player before they send each ward
+        /// setting.
+        /// </summary>
+        private static readonly Dictionary<int, string> s_settingPermissions = new Dictionary<int, string>
+        {
+            { WardZdoKeys.PushbackForce, "defenses.combat" }, { WardZdoKeys.ShockCreatureDmg, "defenses.combat" }, { WardZdoKeys.ShockPlayerDmg, "defenses.combat" },
+            { WardZdoKeys.ShowShieldDome, "defenses.combat" }, { WardZdoKeys.ShowPerimeterRing, "defenses.combat" }, { WardZdoKeys.Radius, "defenses.dome_size" },
+            { WardZdoKeys.GhostBase, "defenses.camouflage" }, { WardZdoKeys.RaidSuppress, "defenses.camouflage" }, { WardZdoKeys.SpawnSuppress, "defenses.camouflage" },
+            { WardZdoKeys.WeatherRoof, "defenses.biome" }, { WardZdoKeys.AshShield, "defenses.biome" }, { WardZdoKeys.LavaShield, "defenses.biome" }, { WardZdoKeys.SnowShield, "defenses.biome" },
+            { WardZdoKeys.WaterDrain, "upkeep.waterdrain" }, { WardZdoKeys.MaxComfort, "upkeep.perks" }, { WardZdoKeys.RegenBoost, "upkeep.perks" },
+            { WardZdoKeys.DeathSkillShield, "upkeep.perks" }, { WardZdoKeys.FoodFreeze, "upkeep.perks" }, { WardZdoKeys.RepairEnabled, "upkeep.repair" },
+            { WardZdoKeys.RepairThreshold, "upkeep.repair" }, { WardZdoKeys.AutoFuelEnabled, "upkeep.autofuel" }, { WardZdoKeys.AutoCloseDoors, "upkeep.autodoors" },
+            { WardZdoKeys.AutoCloseDelay, "upkeep.autodoors" },
+        };
+
         private static void RPC_SyncRegistry(long sender, ZPackage pkg)
         {
             // Only the server's registry is taken (its own broadcast included).
@@ -521,10 +537,10 @@ namespace WardMeBruh.Networking
             ZDOID wardId = pkg.ReadZDOID();
             WardMeBruh.Log.Debug($"[Network] Received unregister ward request for Ward {wardId} from peer {sender}");
 
-            // A ward still standing is dropped only at its owner's request; once its ZDO is gone,
-            // whoever reports it.
+            // A ward still standing is dropped only at the request of the peer holding its object,
+            // the one that destroys it, or of its owner; once its ZDO is gone, whoever reports it.
             ZDO zdo = ZDOMan.instance != null ? ZDOMan.instance.GetZDO(wardId) : null;
-            if (zdo != null && !SenderMay(sender, zdo, WardRole.Owner))
+            if (zdo != null && zdo.GetOwner() != sender && !SenderMay(sender, zdo, WardRole.Owner))
                 return;
 
             WardRegistryManager.Instance.Unregister(wardId);
@@ -708,7 +724,7 @@ namespace WardMeBruh.Networking
                 return;
             }
 
-            if (!SenderMay(sender, WardQueryService.GetCoveringWardZdo(zdo.GetPosition()), WardRole.Resident))
+            if (!SenderMay(sender, WardQueryService.GetCoveringWardZdo(zdo.GetPosition()), WardRole.Resident, "access.portals"))
                 return;
 
             zdo.Set(WardZdoKeys.PortalMinRole, minRole);
@@ -783,7 +799,7 @@ namespace WardMeBruh.Networking
                 return;
             }
 
-            if (!SenderMay(sender, zdo, WardRole.Manager))
+            if (!SenderMay(sender, zdo, WardRole.Manager, s_settingPermissions.GetValueOrDefault(keyHash)))
                 return;
 
             zdo.Set(keyHash, value);
@@ -808,7 +824,7 @@ namespace WardMeBruh.Networking
                 return;
             }
 
-            if (!SenderMay(sender, zdo, WardRole.Manager))
+            if (!SenderMay(sender, zdo, WardRole.Manager, s_settingPermissions.GetValueOrDefault(keyHash)))
                 return;
 
             zdo.Set(keyHash, value);
