@@ -727,7 +727,7 @@ namespace WardMeBruh.UI
             ZDO zdo = _activeWard.m_nview.GetZDO();
             // The extension type alone hides the footer button. Progression data is read from the
             // effective ward returned for this ZDO, not from this ZDO directly.
-            bool isSubWard = zdo.GetInt(WardZdoKeys.WardType, 0) == (int)WardType.Extension;
+            bool isExtension = zdo.GetInt(WardZdoKeys.WardType, 0) == (int)WardType.Extension;
             ZDO parentZdo = WardQueryService.GetEffectiveWardZdo(zdo);
 
             int attunedIdx = -1;
@@ -752,10 +752,10 @@ namespace WardMeBruh.UI
                 _footerStatusText.text = "<color=#" + hexOrange + ">⚡ ATTUNEMENT:</color> " + statusStr;
             }
 
-            // Footer button visibility: hidden for subwards, visible for parents
+            // Footer button visibility: hidden for extensions, visible for parents
             if (_footerAttunementBtn != null)
             {
-                if (isSubWard)
+                if (isExtension)
                 {
                     _footerAttunementBtn.gameObject.SetActive(false);
                     // Returning to the tabs here makes sure the attunement view never stays open

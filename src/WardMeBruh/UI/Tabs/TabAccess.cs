@@ -37,7 +37,7 @@ namespace WardMeBruh.UI.Tabs
             Refresh();
         }
 
-        private readonly List<GameObject> _entryRows = new List<GameObject>();
+        private readonly List<GameObject> _cardRoots = new List<GameObject>();
 
         /// <summary>
         /// Rebuilds the whole tab from scratch: previous cards are destroyed first, then
@@ -46,14 +46,14 @@ namespace WardMeBruh.UI.Tabs
         /// </summary>
         public void Refresh()
         {
-            for (int i = 0; i < _entryRows.Count; i++)
+            for (int i = 0; i < _cardRoots.Count; i++)
             {
-                if (_entryRows[i] != null)
+                if (_cardRoots[i] != null)
                 {
-                    GameObject.Destroy(_entryRows[i]);
+                    GameObject.Destroy(_cardRoots[i]);
                 }
             }
-            _entryRows.Clear();
+            _cardRoots.Clear();
 
             // With no bound ward or an invalid network view the tab stays empty after the old rows
             // have been cleared.
@@ -120,27 +120,26 @@ namespace WardMeBruh.UI.Tabs
             // The card returned is a content transform nested two levels below the card object;
             // that outer object is what must be tracked so the next Refresh destroys the whole
             // card.
-            _entryRows.Add(scannerCard.parent.parent.gameObject);
+            _cardRoots.Add(scannerCard.parent.parent.gameObject);
 
-            System.Action<string, Color> setStatus;
-            WardUIFactory.CreateBadgeRow(scannerCard, "$wmb_access_scanned_radius", Mathf.RoundToInt(radius) + WardLocalizationExtensions.Localize("$wmb_meters"), WardColorPalette.ValheimOrange, out setStatus);
-            WardUIFactory.CreateBadgeRow(scannerCard, "$wmb_access_containers_detected", coveredContainers.Count + " " + WardLocalizationExtensions.Localize("$wmb_access_chests_unit"), WardColorPalette.ValheimBeige, out setStatus);
-            WardUIFactory.CreateBadgeRow(scannerCard, "$wmb_access_doors_detected", coveredDoors.Count + " " + WardLocalizationExtensions.Localize("$wmb_access_doors_unit"), WardColorPalette.ValheimBeige, out setStatus);
+            WardUIFactory.CreateBadgeRow(scannerCard, "$wmb_access_scanned_radius", Mathf.RoundToInt(radius) + WardLocalizationExtensions.Localize("$wmb_meters"), WardColorPalette.ValheimOrange, out _);
+            WardUIFactory.CreateBadgeRow(scannerCard, "$wmb_access_containers_detected", coveredContainers.Count + " " + WardLocalizationExtensions.Localize("$wmb_access_chests_unit"), WardColorPalette.ValheimBeige, out _);
+            WardUIFactory.CreateBadgeRow(scannerCard, "$wmb_access_doors_detected", coveredDoors.Count + " " + WardLocalizationExtensions.Localize("$wmb_access_doors_unit"), WardColorPalette.ValheimBeige, out _);
             
             // The portal count and portal card appear only once the portal access feature is
             // unlocked for this ward and player.
             if (portalsUnlocked)
             {
-                WardUIFactory.CreateBadgeRow(scannerCard, "$wmb_access_portals_detected", coveredPortals.Count + " " + WardLocalizationExtensions.Localize("$wmb_access_portals_unit"), WardColorPalette.ValheimBeige, out setStatus);
+                WardUIFactory.CreateBadgeRow(scannerCard, "$wmb_access_portals_detected", coveredPortals.Count + " " + WardLocalizationExtensions.Localize("$wmb_access_portals_unit"), WardColorPalette.ValheimBeige, out _);
             }
 
             // 2. Chests & Containers Card
             Transform chestsCard = WardUIFactory.CreateCard(_listContainer, WardLocalizationExtensions.Localize("$wmb_access_card_containers") + " (" + coveredContainers.Count + ")");
-            _entryRows.Add(chestsCard.parent.parent.gameObject);
+            _cardRoots.Add(chestsCard.parent.parent.gameObject);
 
             if (coveredContainers.Count == 0)
             {
-                WardUIFactory.CreateBadgeRow(chestsCard, WardLocalizationExtensions.Localize("$wmb_access_no_containers"), "-", WardColorPalette.TextMuted, out setStatus);
+                WardUIFactory.CreateBadgeRow(chestsCard, WardLocalizationExtensions.Localize("$wmb_access_no_containers"), "-", WardColorPalette.TextMuted, out _);
             }
             else
             {
@@ -152,11 +151,11 @@ namespace WardMeBruh.UI.Tabs
 
             // 3. Doors & Locks Card
             Transform doorsCard = WardUIFactory.CreateCard(_listContainer, WardLocalizationExtensions.Localize("$wmb_access_card_doors") + " (" + coveredDoors.Count + ")");
-            _entryRows.Add(doorsCard.parent.parent.gameObject);
+            _cardRoots.Add(doorsCard.parent.parent.gameObject);
 
             if (coveredDoors.Count == 0)
             {
-                WardUIFactory.CreateBadgeRow(doorsCard, WardLocalizationExtensions.Localize("$wmb_access_no_doors"), "-", WardColorPalette.TextMuted, out setStatus);
+                WardUIFactory.CreateBadgeRow(doorsCard, WardLocalizationExtensions.Localize("$wmb_access_no_doors"), "-", WardColorPalette.TextMuted, out _);
             }
             else
             {
@@ -170,10 +169,9 @@ namespace WardMeBruh.UI.Tabs
             if (portalsUnlocked)
             {
                 Transform portalsCard = WardUIFactory.CreateCard(_listContainer, WardLocalizationExtensions.Localize("$wmb_access_card_portals") + " (" + coveredPortals.Count + ")");
-                _entryRows.Add(portalsCard.parent.parent.gameObject);
+                _cardRoots.Add(portalsCard.parent.parent.gameObject);
 
                 // Global portal enforcement toggle inside Portals card
-                System.Action<bool> setPortalToggle;
                 WardUIFactory.CreateToggleRow(portalsCard, "$wmb_access_enforce_portal", enforcePortals, (bool val) =>
                 {
                     // The toggle is shown to every viewer, but the change is only written when the
@@ -186,7 +184,7 @@ namespace WardMeBruh.UI.Tabs
                         // enforcement state.
                         Refresh();
                     }
-                }, out setPortalToggle);
+                }, out _);
 
                 // Per-portal role rows are listed only while enforcement is on; when it is off, a
                 // single explanatory row replaces them.
@@ -194,7 +192,7 @@ namespace WardMeBruh.UI.Tabs
                 {
                     if (coveredPortals.Count == 0)
                     {
-                        WardUIFactory.CreateBadgeRow(portalsCard, WardLocalizationExtensions.Localize("$wmb_access_no_portals"), "-", WardColorPalette.TextMuted, out setStatus);
+                        WardUIFactory.CreateBadgeRow(portalsCard, WardLocalizationExtensions.Localize("$wmb_access_no_portals"), "-", WardColorPalette.TextMuted, out _);
                     }
                     else
                     {
@@ -206,7 +204,7 @@ namespace WardMeBruh.UI.Tabs
                 }
                 else
                 {
-                    WardUIFactory.CreateBadgeRow(portalsCard, "$wmb_access_portal_disabled", WardLocalizationExtensions.Localize("$wmb_access_portal_disabled_desc"), WardColorPalette.TextMuted, out setStatus);
+                    WardUIFactory.CreateBadgeRow(portalsCard, "$wmb_access_portal_disabled", WardLocalizationExtensions.Localize("$wmb_access_portal_disabled_desc"), WardColorPalette.TextMuted, out _);
                 }
             }
 
@@ -228,10 +226,10 @@ namespace WardMeBruh.UI.Tabs
 
             ZDO wardZdo = _ward.m_nview.GetZDO();
             int type = wardZdo.GetInt(WardZdoKeys.WardType, 0);
-            // Ward type 2 skips the sub-ward prefix; for any other type, an entity sitting inside
+            // A sub-ward skips the sub-ward prefix; for any other type, an entity sitting inside
             // a different sub-ward gets that sub-ward's name in front, so entities from nested
             // wards can be told apart in one list.
-            if (type != 2)
+            if (type != (int)WardType.SubWard)
             {
                 KnownWard sub = WardRegistryManager.Instance.GetWardCoveringPoint(pos, false);
                 // The Id check keeps the prefix off entities covered by this same ward when it is
@@ -274,7 +272,7 @@ namespace WardMeBruh.UI.Tabs
 
             // Containers default to role 1 when no minimum role has been stored, while doors
             // default to 0, so an unset chest is stricter than an unset door.
-            int roleId = zdo.GetInt(WardZdoKeys.ContainerMinRole, 1);
+            int roleId = zdo.GetInt(WardZdoKeys.ContainerMinRole, (int)WardRole.Resident);
             string roleName = WardRoleManager.GetRoleDisplayName(governingWardZdo, roleId);
             Color roleColor = WardRoleManager.GetRoleColor(governingWardZdo, roleId);
 
@@ -365,7 +363,7 @@ namespace WardMeBruh.UI.Tabs
 
             // Doors default to role 0 when no minimum role is stored, unlike containers and
             // portals, which default to 1.
-            int roleId = zdo.GetInt(WardZdoKeys.DoorMinRole, 0);
+            int roleId = zdo.GetInt(WardZdoKeys.DoorMinRole, (int)WardRole.Guest);
             string roleName = WardRoleManager.GetRoleDisplayName(governingWardZdo, roleId);
             Color roleColor = WardRoleManager.GetRoleColor(governingWardZdo, roleId);
 
@@ -409,7 +407,7 @@ namespace WardMeBruh.UI.Tabs
             }
 
             // Portals default to role 1 when no minimum role is stored, matching containers.
-            int roleId = zdo.GetInt(WardZdoKeys.PortalMinRole, 1);
+            int roleId = zdo.GetInt(WardZdoKeys.PortalMinRole, (int)WardRole.Resident);
             string roleName = WardRoleManager.GetRoleDisplayName(governingWardZdo, roleId);
             Color roleColor = WardRoleManager.GetRoleColor(governingWardZdo, roleId);
 

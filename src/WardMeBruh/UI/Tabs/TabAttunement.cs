@@ -142,10 +142,9 @@ namespace WardMeBruh.UI.Tabs
                 ui.FeaturesPanelObj.SetActive(ui.IsFeaturesExpanded);
                 if (ui.ToggleButtonText != null)
                 {
-                    string expandedLabel = ui.IsFeaturesExpanded
+                    ui.ToggleButtonText.text = ui.IsFeaturesExpanded
                         ? "$wmb_attunement_hide_features".Localize()
                         : string.Format("$wmb_attunement_view_features".Localize(), ui.FeatureCount);
-                    ui.ToggleButtonText.text = expandedLabel;
                 }
                 // Applies the font size mode again after toggling, so the revealed feature rows
                 // use the chosen size.
@@ -346,17 +345,17 @@ namespace WardMeBruh.UI.Tabs
 
         public static Color GetRuneColor(WardRune rune)
         {
-            const float av = 1.0f;
+            const float alpha = 1.0f;
             return rune switch
             {
-                WardRune.Fehu      => new Color(1.0f, 0.15f, 0.15f, av), // Red - Bright & Vibrant
-                WardRune.Uruz      => new Color(1.0f, 0.52f, 0.05f, av), // Orange - Super Bright Tangerine
-                WardRune.Thurisaz  => new Color(1.0f, 0.85f, 0.10f, av), // Golden Yellow
-                WardRune.Isa       => new Color(0.20f, 0.95f, 0.25f, av), // Emerald Green - Neon
-                WardRune.Sowilo    => new Color(0.10f, 0.85f, 1.0f, av), // Cyan / Bright Sky Blue - Neon
-                WardRune.Laguz     => new Color(0.25f, 0.48f, 1.0f, av), // Ocean Blue - Vivid Royal Blue
-                WardRune.Dagaz     => new Color(0.68f, 0.25f, 1.0f, av), // Indigo - Neon Violet Purple
-                WardRune.Hagalaz   => new Color(1.0f, 0.22f, 0.75f, av), // Electric Pink - True Vibrant Fuchsia
+                WardRune.Fehu      => new Color(1.0f, 0.15f, 0.15f, alpha), // Red - Bright & Vibrant
+                WardRune.Uruz      => new Color(1.0f, 0.52f, 0.05f, alpha), // Orange - Super Bright Tangerine
+                WardRune.Thurisaz  => new Color(1.0f, 0.85f, 0.10f, alpha), // Golden Yellow
+                WardRune.Isa       => new Color(0.20f, 0.95f, 0.25f, alpha), // Emerald Green - Neon
+                WardRune.Sowilo    => new Color(0.10f, 0.85f, 1.0f, alpha), // Cyan / Bright Sky Blue - Neon
+                WardRune.Laguz     => new Color(0.25f, 0.48f, 1.0f, alpha), // Ocean Blue - Vivid Royal Blue
+                WardRune.Dagaz     => new Color(0.68f, 0.25f, 1.0f, alpha), // Indigo - Neon Violet Purple
+                WardRune.Hagalaz   => new Color(1.0f, 0.22f, 0.75f, alpha), // Electric Pink - True Vibrant Fuchsia
                 _                  => Color.white
             };
         }
@@ -582,8 +581,8 @@ namespace WardMeBruh.UI.Tabs
                         bool meetsReqs = WardProgressionService.CanAttuneRune(effectiveZdo, rune, Player.m_localPlayer, out string failMsgKey);
 
                         Color badgeColor = meetsReqs ? WardColorPalette.GoldAmber : WardColorPalette.TextMuted;
-                        string attunedText = meetsReqs ? "$wmb_status_ready_to_attune".Localize() : "$wmb_status_locked".Localize();
-                        cardUi.SetStatusBadge?.Invoke(attunedText, badgeColor);
+                        string statusText = meetsReqs ? "$wmb_status_ready_to_attune".Localize() : "$wmb_status_locked".Localize();
+                        cardUi.SetStatusBadge?.Invoke(statusText, badgeColor);
 
                         var unlockMode = ConfigRegistry.ActiveProgressionMode.Value;
                         bool showBoss = unlockMode == ProgressionMode.WorldBossKeys || unlockMode == ProgressionMode.Hybrid;
@@ -594,7 +593,7 @@ namespace WardMeBruh.UI.Tabs
                         string colorGold = ColorUtility.ToHtmlStringRGB(WardColorPalette.GoldAmber);
 
                         bool rankConditionMet = true;
-                        string? lockedByLineNameOrReason = null;
+                        string? requiredRankMessage = null;
                         // Every rank except the first needs the previous rank attuned. This relies
                         // on the rune enum values running 0 to 7 in rank order.
                         if (rune != WardRune.Fehu)
@@ -607,7 +606,7 @@ namespace WardMeBruh.UI.Tabs
                                 string prevRoman = romans[(int)prevRune];
                                 string prevNameKey = WardProgressionService.GetRuneNameLocalizationKey(prevRune);
                                 string prevLocName = prevNameKey.Localize();
-                                lockedByLineNameOrReason = string.Format("$wmb_attunement_requires_rank".Localize(), prevRoman, prevLocName);
+                                requiredRankMessage = string.Format("$wmb_attunement_requires_rank".Localize(), prevRoman, prevLocName);
                             }
                         }
 
@@ -719,9 +718,9 @@ namespace WardMeBruh.UI.Tabs
                                     // A missing previous rank takes priority over other failures
                                     // for the button text, which then names the required rank in
                                     // red.
-                                    if (!rankConditionMet && lockedByLineNameOrReason != null)
+                                    if (!rankConditionMet && requiredRankMessage != null)
                                     {
-                                        cardUi.AttuneButtonText.text = lockedByLineNameOrReason.ToUpperInvariant();
+                                        cardUi.AttuneButtonText.text = requiredRankMessage.ToUpperInvariant();
                                         cardUi.AttuneButtonText.color = WardColorPalette.DangerRed;
                                     }
                                     else

@@ -102,7 +102,7 @@ namespace WardMeBruh.UI.Tabs
             // OnRadiusChanged repeat this rule and must stay in step with it.
             if (ConfigRegistry.MaxWardRadius != null && ConfigRegistry.MaxWardRadius.Value > 10f)
             {
-                maxCap = Mathf.Min(100f, (float)ConfigRegistry.MaxWardRadius.Value);
+                maxCap = Mathf.Min(100f, ConfigRegistry.MaxWardRadius.Value);
             }
 
             Transform domainCard = WardUIFactory.CreateCard(scrollTransform, "$wmb_defenses_card_domain");
@@ -438,12 +438,12 @@ namespace WardMeBruh.UI.Tabs
                 // With no local player the id is 0, and permission and unlock checks are made for
                 // that id.
                 long localUserId = Player.m_localPlayer != null ? Player.m_localPlayer.GetPlayerID() : 0L;
-                bool isOwnerOrAdmin = WardRoleManager.CanPerform(zdo, localUserId, "defenses.dome_size");
+                bool canResizeDome = WardRoleManager.CanPerform(zdo, localUserId, "defenses.dome_size");
 
                 float maxRadius = 100f;
                 if (ConfigRegistry.MaxWardRadius != null && ConfigRegistry.MaxWardRadius.Value > 10f)
                 {
-                    maxRadius = Mathf.Min(100f, (float)ConfigRegistry.MaxWardRadius.Value);
+                    maxRadius = Mathf.Min(100f, ConfigRegistry.MaxWardRadius.Value);
                 }
 
                 // A missing type reads as 0 and is treated as whatever WardType value 0 is.
@@ -607,7 +607,7 @@ namespace WardMeBruh.UI.Tabs
                 // range.
                 _setRadiusSliderRange?.Invoke(minRadius, sliderMaxRadius, stepSize);
                 _setRadiusSlider?.Invoke(currentRadius);
-                _setRadiusSliderInteractable?.Invoke(isOwnerOrAdmin);
+                _setRadiusSliderInteractable?.Invoke(canResizeDome);
 
                 // Area of the circle, rounded to whole m² with thousands separators: a 40 m radius
                 // gives ~5,027 m².
@@ -890,7 +890,7 @@ namespace WardMeBruh.UI.Tabs
             float maxRadius = 100f;
             if (ConfigRegistry.MaxWardRadius != null && ConfigRegistry.MaxWardRadius.Value > 10f)
             {
-                maxRadius = Mathf.Min(100f, (float)ConfigRegistry.MaxWardRadius.Value);
+                maxRadius = Mathf.Min(100f, ConfigRegistry.MaxWardRadius.Value);
             }
 
             float minRadius = 0f;

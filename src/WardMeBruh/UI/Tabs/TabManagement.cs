@@ -27,10 +27,10 @@ namespace WardMeBruh.UI.Tabs
         /// <summary>
         /// Rank id to show first. If that id is not among the loaded ranks, Refresh replaces it.
         /// </summary>
-        private int _selectedRoleId = 2;
+        private int _selectedRoleId = (int)WardRole.Manager;
 
-        private readonly List<GameObject> _roleButtons = new List<GameObject>();
-        private readonly List<GameObject> _permRows = new List<GameObject>();
+        private readonly List<GameObject> _leftPanelCards = new List<GameObject>();
+        private readonly List<GameObject> _rightPanelCards = new List<GameObject>();
         private GameObject _hoverTooltip;
         private TextMeshProUGUI _tooltipTitle;
         private TextMeshProUGUI _tooltipDesc;
@@ -56,7 +56,7 @@ namespace WardMeBruh.UI.Tabs
             lpRt.pivot = new Vector2(0f, 0.5f);
             lpRt.offsetMin = new Vector2(0f, 0f);
             lpRt.offsetMax = new Vector2(230f, 0f);
-            GameObject leftScroll = WardUIFactory.CreateScrollArea(leftPanel.transform, out _leftContainer);
+            WardUIFactory.CreateScrollArea(leftPanel.transform, out _leftContainer);
 
             // Right panel: permission view
             GameObject rightPanel = new GameObject("RightPanel", typeof(RectTransform));
@@ -67,7 +67,7 @@ namespace WardMeBruh.UI.Tabs
             rpRt.pivot = new Vector2(1f, 0.5f);
             rpRt.offsetMin = new Vector2(240f, 0f);
             rpRt.offsetMax = new Vector2(0f, 0f);
-            GameObject rightScroll = WardUIFactory.CreateScrollArea(rightPanel.transform, out _rightContainer);
+            WardUIFactory.CreateScrollArea(rightPanel.transform, out _rightContainer);
 
             ScrollRect rightScrollRect = rightPanel.GetComponentInChildren<ScrollRect>(true);
             if (rightScrollRect != null)
@@ -158,7 +158,7 @@ namespace WardMeBruh.UI.Tabs
             Transform rolesCard = WardUIFactory.CreateCard(_leftContainer, "$wmb_mgmt_card_hierarchy");
             // The card's grandparent is the object CreateCard adds under the container. Tracking
             // it lets ClearLeft remove the whole card.
-            _roleButtons.Add(rolesCard.parent.parent.gameObject);
+            _leftPanelCards.Add(rolesCard.parent.parent.gameObject);
             VerticalLayoutGroup rolesVLG = rolesCard.GetComponent<VerticalLayoutGroup>();
             if (rolesVLG != null)
             {
@@ -222,7 +222,7 @@ namespace WardMeBruh.UI.Tabs
             if (canManageGovernance)
             {
                 Transform actionsCard = WardUIFactory.CreateCard(_leftContainer, "$wmb_mgmt_card_actions");
-                _roleButtons.Add(actionsCard.parent.parent.gameObject);
+                _leftPanelCards.Add(actionsCard.parent.parent.gameObject);
                 VerticalLayoutGroup actVLG = actionsCard.GetComponent<VerticalLayoutGroup>();
                 if (actVLG != null)
                 {
@@ -413,7 +413,7 @@ namespace WardMeBruh.UI.Tabs
                 if (unlockedPerms.Count == 0) continue;
 
                 Transform card = WardUIFactory.CreateCard(_rightContainer, catTitles[c]);
-                _permRows.Add(card.parent.parent.gameObject);
+                _rightPanelCards.Add(card.parent.parent.gameObject);
 
                 for (int i = 0; i < unlockedPerms.Count; i++)
                 {
@@ -432,7 +432,7 @@ namespace WardMeBruh.UI.Tabs
             bool isGranted = selectedRole.HasExplicitPermission(perm.Id);
 
             // Owner (ID 3) is treated as superadmin and has total autonomy.
-            bool isOwner = selectedRole.Id == 3;
+            bool isOwner = selectedRole.Id == (int)WardRole.Owner;
 
             // Parent Row Container
             GameObject row = new GameObject("Perm_" + perm.Id, typeof(RectTransform), typeof(Image), typeof(HorizontalLayoutGroup), typeof(LayoutElement));
@@ -677,21 +677,21 @@ namespace WardMeBruh.UI.Tabs
         private void EnsureHoverTooltip()
         {
             // Built once and reused. ClearRight only hides it, because it is not tracked in the
-            // row lists.
+            // card lists.
             if (_hoverTooltip != null) return;
 
-            Transform overlordParent = null;
+            Transform tooltipParent = null;
             // Parented to the canvas, not the scroll content, so the scroll mask does not clip it
             // and row rebuilds do not destroy it.
             if (_root != null && _root.GetComponentInParent<Canvas>() != null)
-                overlordParent = _root.GetComponentInParent<Canvas>().transform;
+                tooltipParent = _root.GetComponentInParent<Canvas>().transform;
             else if (_root != null)
-                overlordParent = _root.transform;
+                tooltipParent = _root.transform;
 
-            if (overlordParent == null) return;
+            if (tooltipParent == null) return;
 
             _hoverTooltip = new GameObject("PermHoverTooltip", typeof(RectTransform), typeof(CanvasGroup));
-            _hoverTooltip.transform.SetParent(overlordParent, false);
+            _hoverTooltip.transform.SetParent(tooltipParent, false);
             CanvasGroup cg = _hoverTooltip.GetComponent<CanvasGroup>();
             // The tooltip must not take pointer events. Otherwise it could cover the row and end
             // the hover that shows it.
@@ -943,7 +943,7 @@ namespace WardMeBruh.UI.Tabs
             SaveAndBroadcast(roles);
             // The selection moves to id 1. If no such rank exists, Refresh falls back to the last
             // stored rank.
-            _selectedRoleId = 1;
+            _selectedRoleId = (int)WardRole.Resident;
             Refresh();
         }
 
@@ -961,23 +961,23 @@ namespace WardMeBruh.UI.Tabs
 
         private void ClearLeft()
         {
-            for (int i = 0; i < _roleButtons.Count; i++)
+            for (int i = 0; i < _leftPanelCards.Count; i++)
             {
                 // Entries may already be destroyed by Unity, so null checks skip them. Destroy
                 // takes effect at the end of the frame.
-                if (_roleButtons[i] != null) UnityEngine.Object.Destroy(_roleButtons[i]);
+                if (_leftPanelCards[i] != null) UnityEngine.Object.Destroy(_leftPanelCards[i]);
             }
-            _roleButtons.Clear();
+            _leftPanelCards.Clear();
         }
 
         private void ClearRight()
         {
             HideHoverTooltip();
-            for (int i = 0; i < _permRows.Count; i++)
+            for (int i = 0; i < _rightPanelCards.Count; i++)
             {
-                if (_permRows[i] != null) UnityEngine.Object.Destroy(_permRows[i]);
+                if (_rightPanelCards[i] != null) UnityEngine.Object.Destroy(_rightPanelCards[i]);
             }
-            _permRows.Clear();
+            _rightPanelCards.Clear();
         }
     }
 }

@@ -68,11 +68,11 @@ namespace WardMeBruh.UI.Tabs
 
             WardUIFactory.CreateScrollArea(_root.transform, out Transform scrollContent);
             
-            var cardId = WardUIFactory.CreateCard(scrollContent, "$wmb_overview_card_identity");
-            WardUIFactory.CreateInputRow(cardId, "$wmb_overview_designation", "$wmb_default_ward_name".Localize(), "$wmb_save".Localize(), OnSaveNameClicked, out _setNameInput);
-            WardUIFactory.CreateBadgeRow(cardId, "$wmb_overview_owner", "-", WardColorPalette.ValheimBeige, out _setOwnerBadge);
-            WardUIFactory.CreateBadgeRow(cardId, "$wmb_overview_clearance", "-", WardColorPalette.GoldAmber, out _setRoleBadge);
-            WardUIFactory.CreatePowerRow(cardId, "$wmb_overview_power", "...", WardColorPalette.RunicGreen, "$wmb_toggle".Localize(), OnTogglePowerClicked, out _setPowerRow);
+            var identityCard = WardUIFactory.CreateCard(scrollContent, "$wmb_overview_card_identity");
+            WardUIFactory.CreateInputRow(identityCard, "$wmb_overview_designation", "$wmb_default_ward_name".Localize(), "$wmb_save".Localize(), OnSaveNameClicked, out _setNameInput);
+            WardUIFactory.CreateBadgeRow(identityCard, "$wmb_overview_owner", "-", WardColorPalette.ValheimBeige, out _setOwnerBadge);
+            WardUIFactory.CreateBadgeRow(identityCard, "$wmb_overview_clearance", "-", WardColorPalette.GoldAmber, out _setRoleBadge);
+            WardUIFactory.CreatePowerRow(identityCard, "$wmb_overview_power", "...", WardColorPalette.RunicGreen, "$wmb_toggle".Localize(), OnTogglePowerClicked, out _setPowerRow);
 
             Transform cardGranted = WardUIFactory.CreateCard(scrollContent, "$wmb_overview_card_granted");
             _grantedContainer = cardGranted;
@@ -242,8 +242,8 @@ namespace WardMeBruh.UI.Tabs
             if (comfortUnlocked)
             {
                 unlockedProtectionsCount++;
-                bool ComfortActiveStates = zdo.GetBool(WardZdoKeys.MaxComfort, false) && isEnabled;
-                if (ComfortActiveStates)
+                bool isComfortActive = zdo.GetBool(WardZdoKeys.MaxComfort, false) && isEnabled;
+                if (isComfortActive)
                 {
                     int level = WardComfortService.GetWardComfort(_ward);
                     _setComfortBadge?.Invoke($"✔  {"$wmb_overview_lvl".Localize()} {level}", WardColorPalette.RunicGreen);

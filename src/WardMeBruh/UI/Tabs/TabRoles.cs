@@ -69,22 +69,22 @@ namespace WardMeBruh.UI.Tabs
                 return;
             }
 
-            ZDO rawWard = _ward.m_nview.GetZDO();
+            ZDO wardZdo = _ward.m_nview.GetZDO();
             // Roles live on the effective ward ZDO when WardQueryService resolves one. Otherwise
             // this ward's own ZDO is used, and SetPlayerRole and RemovePlayerFromRoster resolve it
             // the same way.
-            ZDO ward = WardQueryService.GetEffectiveWardZdo(rawWard) ?? rawWard;
+            ZDO effectiveZdo = WardQueryService.GetEffectiveWardZdo(wardZdo) ?? wardZdo;
             // With no local player the ID is 0, and the permission and role lookups run against 0.
             long localId = Player.m_localPlayer != null ? Player.m_localPlayer.GetPlayerID() : 0L;
 
-            bool isLocalPlayerCreator = WardRoleManager.CanPerform(ward, localId, "personnel.roster");
-            int localPlayerRole = WardRoleManager.GetPlayerRoleId(ward, localId);
+            bool canManageRoster = WardRoleManager.CanPerform(effectiveZdo, localId, "personnel.roster");
+            int localPlayerRole = WardRoleManager.GetPlayerRoleId(effectiveZdo, localId);
             // Role id 3 or admin status makes the caller an owner. That bypasses every level
             // comparison below.
-            bool isOwner = localPlayerRole == 3 || WardPermissions.IsAdmin(localId);
+            bool isOwner = localPlayerRole == (int)WardRole.Owner || WardPermissions.IsAdmin(localId);
 
-            WardRoleAssignments roster = WardRoleManager.GetRoleAssignments(ward);
-            List<WardRoleDefinition> allRoles = WardRoleManager.GetRoleDefinitions(ward);
+            WardRoleAssignments roster = WardRoleManager.GetRoleAssignments(effectiveZdo);
+            List<WardRoleDefinition> allRoles = WardRoleManager.GetRoleDefinitions(effectiveZdo);
 
             WardRoleDefinition callerRoleDef = null;
             for (int i = 0; i < allRoles.Count; i++)
@@ -99,20 +99,20 @@ namespace WardMeBruh.UI.Tabs
             // role id has no definition gets level 0, so they outrank nothing.
             int callerLevel = isOwner ? int.MaxValue : (callerRoleDef != null ? callerRoleDef.Level : 0);
 
-            // Filter assignable roles: Personalizado and Operador only
+            // Filter assignable roles: every role but Guest and Owner
             List<WardRoleDefinition> rosterRoles = new List<WardRoleDefinition>();
             for (int i = 0; i < allRoles.Count; i++)
             {
                 var r = allRoles[i];
                 // Ids 0 and 3 are never offered as assignable or cycle targets. The filter works
                 // by id, whatever their level.
-                if (r.Id != 0 && r.Id != 3) // Filter out Visitante and Owner
+                if (r.Id != (int)WardRole.Guest && r.Id != (int)WardRole.Owner) // Filter out Guest and Owner
                 {
                     rosterRoles.Add(r);
                 }
             }
 
-            // Sort rosterRoles by level ascending so they cycle Personalizado -> Operador
+            // Sort rosterRoles by level ascending so they cycle from the lowest rank up
             rosterRoles.Sort((a, b) => {
                 // Equal levels are ordered by Id. This keeps the cycle order the same on every
                 // Refresh instead of depending on the order of the definition list.
@@ -122,7 +122,7 @@ namespace WardMeBruh.UI.Tabs
             });
 
             // Find actual creator/owner ID (Ward Owner)
-            long ownerId = ward.GetLong(ZDOVars.s_creator, 0);
+            long ownerId = effectiveZdo.GetLong(ZDOVars.s_creator, 0);
             // A creator of 0 in the ZDO means it was never set there, so fall back to the piece's
             // creator. SetPlayerRole repeats this lookup for its owner guard.
             if (ownerId == 0 && _ward.m_piece != null)
@@ -133,12 +133,12 @@ namespace WardMeBruh.UI.Tabs
             // ==============================================================
             // SECTION 1: ADD/SETUP PLAYER PANEL (ROSTER MANAGERS ONLY)
             // ==============================================================
-            if (isLocalPlayerCreator)
+            if (canManageRoster)
             {
-                Transform enrollChain = WardUIFactory.CreateCard(_listContainer, "$wmb_roles_card_enroll");
+                Transform enrollCard = WardUIFactory.CreateCard(_listContainer, "$wmb_roles_card_enroll");
                 // CreateCard returns an inner content transform. The card's root object sits two
                 // parents up, and that root is what Refresh must destroy.
-                _rosterCards.Add(enrollChain.parent.parent.gameObject);
+                _rosterCards.Add(enrollCard.parent.parent.gameObject);
 
                 var knownPlayers = PlayerRegistryService.GetKnownPlayers();
                 var filteredKnown = new List<KeyValuePair<long, string>>();
@@ -158,7 +158,7 @@ namespace WardMeBruh.UI.Tabs
                 _dropdownPlayers.Clear();
 
                 // Dropdown Row
-                WardUIFactory.CreateSettingRow(enrollChain, "$wmb_roles_known_characters", out Transform dropdownRow, 34f);
+                WardUIFactory.CreateSettingRow(enrollCard, "$wmb_roles_known_characters", out Transform dropdownRow, 34f);
 
                 GameObject dropObj = WardUIExtensions.CreateValheimDropdown(dropdownRow, 210f, 28f);
                 dropObj.GetComponent<RectTransform>().sizeDelta = new Vector2(210f, 28f);
@@ -181,7 +181,7 @@ namespace WardMeBruh.UI.Tabs
 
                 // Enrolling from the dropdown always assigns role id 1. Cycling afterwards picks
                 // other roles.
-                dropAddBtn.GetComponent<Button>().onClick.AddListener(() => AddDropdownPlayerToRole(1));
+                dropAddBtn.GetComponent<Button>().onClick.AddListener(() => AddDropdownPlayerToRole((int)WardRole.Resident));
 
                 if (filteredKnown.Count == 0)
                 {
@@ -244,7 +244,7 @@ namespace WardMeBruh.UI.Tabs
                 }
 
                 // Manual Row
-                WardUIFactory.CreateSettingRow(enrollChain, "$wmb_roles_manual_entry", out Transform manualRow, 34f);
+                WardUIFactory.CreateSettingRow(enrollCard, "$wmb_roles_manual_entry", out Transform manualRow, 34f);
 
                 GameObject inputObj = GUIManager.Instance.CreateInputField(
                     manualRow,
@@ -272,26 +272,26 @@ namespace WardMeBruh.UI.Tabs
                 manualAddBtn.GetComponent<RectTransform>().sizeDelta = new Vector2(85f, 28f);
                 WardUIExtensions.SetLayoutDimensions(manualAddBtn, preferredWidth: 85f, preferredHeight: 28f);
                 WardUIFactory.SetupButtonText(manualAddBtn, "$wmb_roles_add".Localize(), 11f, null, TextAlignmentOptions.Center);
-                manualAddBtn.GetComponent<Button>().onClick.AddListener(() => AddManualPlayerToRole(1));
+                manualAddBtn.GetComponent<Button>().onClick.AddListener(() => AddManualPlayerToRole((int)WardRole.Resident));
             }
 
             // ==============================================================
             // SECTION 2: PRIVILEGED MEMBERS LIST
             // ==============================================================
             int rosterCount = roster.Entries.Count;
-            Transform rosterChain = WardUIFactory.CreateCard(_listContainer, $"{"$wmb_roles_card_roster".Localize()} ({rosterCount} {"$wmb_roles_members_unit".Localize()})");
-            _rosterCards.Add(rosterChain.parent.parent.gameObject);
+            Transform rosterCard = WardUIFactory.CreateCard(_listContainer, $"{"$wmb_roles_card_roster".Localize()} ({rosterCount} {"$wmb_roles_members_unit".Localize()})");
+            _rosterCards.Add(rosterCard.parent.parent.gameObject);
 
             if (rosterCount == 0)
             {
-                WardUIFactory.CreateBadgeRow(rosterChain, "$wmb_roles_no_players".Localize(), "-", WardColorPalette.TextMuted, out _);
+                WardUIFactory.CreateBadgeRow(rosterCard, "$wmb_roles_no_players".Localize(), "-", WardColorPalette.TextMuted, out _);
             }
             else
             {
                 for (int i = 0; i < roster.Entries.Count; i++)
                 {
                     var entry = roster.Entries[i];
-                    CreateRosterRow(rosterChain, entry, rosterRoles, allRoles, isLocalPlayerCreator, isOwner, callerLevel);
+                    CreateRosterRow(rosterCard, entry, rosterRoles, allRoles, canManageRoster, isOwner, callerLevel);
                 }
             }
 
@@ -302,11 +302,11 @@ namespace WardMeBruh.UI.Tabs
             }
         }
 
-        private void CreateRosterRow(Transform parent, PlayerRoleAssignment entry, List<WardRoleDefinition> rosterRoles, List<WardRoleDefinition> allRoles, bool isLocalPlayerCreator, bool isOwner, int callerLevel)
+        private void CreateRosterRow(Transform parent, PlayerRoleAssignment entry, List<WardRoleDefinition> rosterRoles, List<WardRoleDefinition> allRoles, bool canManageRoster, bool isOwner, int callerLevel)
         {
             // The ID is shown beside the name so entries that share a name can be told apart.
             string characterNameLabel = $"{entry.PlayerName} (ID: {entry.PlayerId})";
-            WardUIFactory.CreateSettingRow(parent, characterNameLabel, out Transform rowChain, 34f);
+            WardUIFactory.CreateSettingRow(parent, characterNameLabel, out Transform row, 34f);
 
             // Find the actor's current role
             WardRoleDefinition currentRole = null;
@@ -333,14 +333,14 @@ namespace WardMeBruh.UI.Tabs
                 var r = rosterRoles[j];
                 // Strictly greater: a caller can never grant a role at their own level or above,
                 // unless they are an owner.
-                if (isOwner || (isLocalPlayerCreator && callerLevel > r.Level))
+                if (isOwner || (canManageRoster && callerLevel > r.Level))
                 {
                     assignableRoles.Add(r);
                 }
             }
 
             // Determine if actor's role can be swapped by the caller
-            bool canChange = isLocalPlayerCreator && (isOwner || callerLevel > currentRole.Level);
+            bool canChange = canManageRoster && (isOwner || callerLevel > currentRole.Level);
             // Cycling needs at least two choices. With one choice the button would only reassign
             // the current role.
             bool canCycle = canChange && assignableRoles.Count > 1;
@@ -348,14 +348,14 @@ namespace WardMeBruh.UI.Tabs
             if (!canChange) _lockedRosterIds.Add(entry.PlayerId);
 
             // Interactive button displays actual role name translated from static catalog
-            string roleDisplayName = "$wmb_role".Localize();
+            string roleCaption = "$wmb_role".Localize();
             string roleNameLoc = currentRole.Name.Localize();
-            string roleLabel = $"[ {roleDisplayName}: {roleNameLoc} ]";
+            string roleLabel = $"[ {roleCaption}: {roleNameLoc} ]";
 
             // Width grows with label length and is clamped to 135–200. A 20-character label gives
             // 20 × 8 + 25 = 185. A 10-character label gives 105, which is raised to 135.
             float roleBtnWidth = Mathf.Clamp(roleLabel.Length * 8f + 25f, 135f, 200f);
-            GameObject roleBtn = GUIManager.Instance.CreateButton(roleLabel, rowChain, new Vector2(0f, 0f), Vector2.zero, Vector2.zero, roleBtnWidth, 28f);
+            GameObject roleBtn = GUIManager.Instance.CreateButton(roleLabel, row, new Vector2(0f, 0f), Vector2.zero, Vector2.zero, roleBtnWidth, 28f);
             roleBtn.GetComponent<RectTransform>().sizeDelta = new Vector2(roleBtnWidth, 28f);
             WardUIExtensions.SetLayoutDimensions(roleBtn, preferredWidth: roleBtnWidth, preferredHeight: 28f);
 
@@ -384,7 +384,7 @@ namespace WardMeBruh.UI.Tabs
             // flag is what keeps it from firing.
             roleButtonComp.onClick.AddListener(() =>
             {
-                // Cycle Personalizado <-> Operador using local list
+                // Cycle through the assignable roles using local list
                 int currentIndex = -1;
                 for (int j = 0; j < assignableRoles.Count; j++)
                 {
@@ -419,7 +419,7 @@ namespace WardMeBruh.UI.Tabs
 
             if (canRemove)
             {
-                GameObject removeBtn = GUIManager.Instance.CreateButton("$wmb_roles_remove".Localize(), rowChain, new Vector2(0f, 0f), Vector2.zero, Vector2.zero, 75f, 28f);
+                GameObject removeBtn = GUIManager.Instance.CreateButton("$wmb_roles_remove".Localize(), row, new Vector2(0f, 0f), Vector2.zero, Vector2.zero, 75f, 28f);
                 removeBtn.GetComponent<RectTransform>().sizeDelta = new Vector2(75f, 28f);
                 WardUIExtensions.SetLayoutDimensions(removeBtn, preferredWidth: 75f, preferredHeight: 28f);
                 WardUIFactory.SetupButtonText(removeBtn, "$wmb_roles_remove".Localize(), 11f, WardColorPalette.DangerRed, TextAlignmentOptions.Center);

@@ -68,38 +68,38 @@ namespace WardMeBruh.UI.Tabs
             // ---------------------------------------------------------
             // STANDARD UPKEEP CARD: 1. Auto-Repair
             // ---------------------------------------------------------
-            var tableA = WardUIFactory.CreateCard(scrollContent, "$wmb_upkeep_card_repair");
-            _cardRepairObj = tableA.parent.parent.gameObject;
+            var repairTable = WardUIFactory.CreateCard(scrollContent, "$wmb_upkeep_card_repair");
+            _cardRepairObj = repairTable.parent.parent.gameObject;
             _standardUpkeepCards.Add(_cardRepairObj);
 
-            WardUIFactory.CreateToggleRow(tableA, "$wmb_upkeep_repair", false, v => SetZdoBool(WardZdoKeys.RepairEnabled, v, "upkeep.repair"), out _setRepair);
+            WardUIFactory.CreateToggleRow(repairTable, "$wmb_upkeep_repair", false, v => SetZdoBool(WardZdoKeys.RepairEnabled, v, "upkeep.repair"), out _setRepair);
             // Slider works in whole percent from 20 to 100 but the ward stores a 0–1 fraction,
             // e.g. 75 on the slider is saved as 0.75.
-            WardUIFactory.CreateSliderRow(tableA, "$wmb_upkeep_repair_threshold", 20, 100, 100, true, "%", v => SetZdoFloat(WardZdoKeys.RepairThreshold, v / 100f, "upkeep.repair"), out _setRepairThresholdSlider, 5f, true);
-            WardUIFactory.CreateBadgeRow(tableA, "$wmb_upkeep_repair_cost", "$wmb_upkeep_repair_cost_val".Localize(), WardColorPalette.ValheimBeige, out var setRepairCost);
+            WardUIFactory.CreateSliderRow(repairTable, "$wmb_upkeep_repair_threshold", 20, 100, 100, true, "%", v => SetZdoFloat(WardZdoKeys.RepairThreshold, v / 100f, "upkeep.repair"), out _setRepairThresholdSlider, 5f, true);
+            WardUIFactory.CreateBadgeRow(repairTable, "$wmb_upkeep_repair_cost", "$wmb_upkeep_repair_cost_val".Localize(), WardColorPalette.ValheimBeige, out _);
 
             // ---------------------------------------------------------
             // STANDARD UPKEEP CARD: 2. Auto-Fuel
             // ---------------------------------------------------------
-            var tableB = WardUIFactory.CreateCard(scrollContent, "$wmb_upkeep_card_fuel");
-            _cardFuelObj = tableB.parent.parent.gameObject;
+            var fuelTable = WardUIFactory.CreateCard(scrollContent, "$wmb_upkeep_card_fuel");
+            _cardFuelObj = fuelTable.parent.parent.gameObject;
             _standardUpkeepCards.Add(_cardFuelObj);
 
-            WardUIFactory.CreateToggleRow(tableB, "$wmb_upkeep_fuel", false, v => SetZdoBool(WardZdoKeys.AutoFuelEnabled, v, "upkeep.autofuel"), out _setAutoFuel);
-            WardUIFactory.CreateBadgeRow(tableB, "$wmb_upkeep_fuel_source", "$wmb_upkeep_fuel_source_val".Localize(), WardColorPalette.GoldAmber, out var setFuelSource);
-            WardUIFactory.CreateBadgeRow(tableB, "$wmb_upkeep_appliances", "$wmb_upkeep_appliances_val".Localize(), WardColorPalette.ValheimBeige, out var setFuelTypes);
+            WardUIFactory.CreateToggleRow(fuelTable, "$wmb_upkeep_fuel", false, v => SetZdoBool(WardZdoKeys.AutoFuelEnabled, v, "upkeep.autofuel"), out _setAutoFuel);
+            WardUIFactory.CreateBadgeRow(fuelTable, "$wmb_upkeep_fuel_source", "$wmb_upkeep_fuel_source_val".Localize(), WardColorPalette.GoldAmber, out _);
+            WardUIFactory.CreateBadgeRow(fuelTable, "$wmb_upkeep_appliances", "$wmb_upkeep_appliances_val".Localize(), WardColorPalette.ValheimBeige, out _);
 
             // ---------------------------------------------------------
             // STANDARD UPKEEP CARD: 3. Auto-Close
             // ---------------------------------------------------------
-            var tableC = WardUIFactory.CreateCard(scrollContent, "$wmb_upkeep_card_doors");
-            _cardDoorsObj = tableC.parent.parent.gameObject;
+            var doorsTable = WardUIFactory.CreateCard(scrollContent, "$wmb_upkeep_card_doors");
+            _cardDoorsObj = doorsTable.parent.parent.gameObject;
             _standardUpkeepCards.Add(_cardDoorsObj);
 
-            WardUIFactory.CreateToggleRow(tableC, "$wmb_upkeep_auto_close_doors", false, v => SetZdoBool(WardZdoKeys.AutoCloseDoors, v, "upkeep.autodoors"), out _setAutoClose);
+            WardUIFactory.CreateToggleRow(doorsTable, "$wmb_upkeep_auto_close_doors", false, v => SetZdoBool(WardZdoKeys.AutoCloseDoors, v, "upkeep.autodoors"), out _setAutoClose);
             // The delay is stored in seconds as shown, 5 to 30, with no scaling unlike the repair
             // threshold.
-            WardUIFactory.CreateSliderRow(tableC, "$wmb_upkeep_auto_close_delay", 5, 30, 5, true, "s", v => SetZdoFloat(WardZdoKeys.AutoCloseDelay, v, "upkeep.autodoors"), out _setAutoCloseSlider, 5f, true);
+            WardUIFactory.CreateSliderRow(doorsTable, "$wmb_upkeep_auto_close_delay", 5, 30, 5, true, "s", v => SetZdoFloat(WardZdoKeys.AutoCloseDelay, v, "upkeep.autodoors"), out _setAutoCloseSlider, 5f, true);
         }
 
         /// <summary>
@@ -163,17 +163,16 @@ namespace WardMeBruh.UI.Tabs
             // REFRESH STANDARD FIELDS
             // ---------------------------------------------------------
             _setRepair?.Invoke(zdo.GetBool(WardZdoKeys.RepairEnabled, false));
-            float th = zdo.GetFloat(WardZdoKeys.RepairThreshold, ConfigRegistry.AutoRepairThresholdDefault.Value);
+            float repairThreshold = zdo.GetFloat(WardZdoKeys.RepairThreshold, ConfigRegistry.AutoRepairThresholdDefault.Value);
             // Stored values above 1 are read as percent and scaled down, e.g. 80 becomes 0.8, so
             // both forms show as 80 on the slider.
-            if (th > 1f) th /= 100f;
-            _setRepairThresholdSlider?.Invoke(Mathf.Round(th * 100f));
+            if (repairThreshold > 1f) repairThreshold /= 100f;
+            _setRepairThresholdSlider?.Invoke(Mathf.Round(repairThreshold * 100f));
 
             _setAutoFuel?.Invoke(zdo.GetBool(WardZdoKeys.AutoFuelEnabled, false));
 
             _setAutoClose?.Invoke(zdo.GetBool(WardZdoKeys.AutoCloseDoors, false));
-            float cd = zdo.GetFloat(WardZdoKeys.AutoCloseDelay, ConfigRegistry.AutoCloseDelayDefault.Value);
-            _setAutoCloseSlider?.Invoke(cd);
+            _setAutoCloseSlider?.Invoke(zdo.GetFloat(WardZdoKeys.AutoCloseDelay, ConfigRegistry.AutoCloseDelayDefault.Value));
         }
 
         /// <summary>
