@@ -454,7 +454,7 @@ namespace WardMeBruh.UI
             roleRect.anchoredPosition = new Vector2(0f, -18f);
             roleRect.sizeDelta = new Vector2(160f, 34f);
 
-            int currentRoleId = doorZdo.GetInt(WardZdoKeys.DoorMinRole, 0);
+            int currentRoleId = doorZdo.GetInt(WardZdoKeys.DoorMinRole, (int)WardRole.Guest);
             UpdateRoleButton(currentRoleId);
 
             ApplyCurrentFontSize();
@@ -510,7 +510,7 @@ namespace WardMeBruh.UI
             roleRect.anchoredPosition = new Vector2(0f, 15f);
             roleRect.sizeDelta = new Vector2(200f, 38f);
 
-            int currentRoleId = portal.m_nview.GetZDO().GetInt(WardZdoKeys.PortalMinRole, 1);
+            int currentRoleId = portal.m_nview.GetZDO().GetInt(WardZdoKeys.PortalMinRole, (int)WardRole.Resident);
             UpdateRoleButton(currentRoleId);
 
             ApplyCurrentFontSize();
@@ -575,7 +575,7 @@ namespace WardMeBruh.UI
             depotRect.anchoredPosition = new Vector2(80f, -18f);
             depotRect.sizeDelta = new Vector2(140f, 34f);
 
-            int currentRoleId = zdo.GetInt(WardZdoKeys.ContainerMinRole, 1);
+            int currentRoleId = zdo.GetInt(WardZdoKeys.ContainerMinRole, (int)WardRole.Resident);
             UpdateRoleButton(currentRoleId);
 
             bool isFuel = zdo.GetBool(WardZdoKeys.ContainerIsFuel, false);
@@ -606,8 +606,8 @@ namespace WardMeBruh.UI
 
         private void ApplyCurrentFontSize()
         {
-            // Without the config entry, font mode 0 is used.
-            var mode = (WardFontSizeMode)(ConfigRegistry.GuiFontSize != null ? (int)ConfigRegistry.GuiFontSize.Value : 0);
+            // Without the config entry, the Small mode is used.
+            var mode = ConfigRegistry.GuiFontSize != null ? ConfigRegistry.GuiFontSize.Value : WardFontSizeMode.Small;
             ApplyFontSize(mode);
         }
 
@@ -652,10 +652,10 @@ namespace WardMeBruh.UI
 
             int currentRoleId = _entityType switch
             {
-                ConfigEntityType.Door => zdo.GetInt(WardZdoKeys.DoorMinRole, 0),
-                ConfigEntityType.Container => zdo.GetInt(WardZdoKeys.ContainerMinRole, 1),
-                ConfigEntityType.Portal => zdo.GetInt(WardZdoKeys.PortalMinRole, 1),
-                _ => 1
+                ConfigEntityType.Door => zdo.GetInt(WardZdoKeys.DoorMinRole, (int)WardRole.Guest),
+                ConfigEntityType.Container => zdo.GetInt(WardZdoKeys.ContainerMinRole, (int)WardRole.Resident),
+                ConfigEntityType.Portal => zdo.GetInt(WardZdoKeys.PortalMinRole, (int)WardRole.Resident),
+                _ => (int)WardRole.Resident
             };
 
             int nextRoleId = WardRoleManager.GetNextRoleId(ward, currentRoleId);

@@ -108,11 +108,11 @@ namespace WardMeBruh.UI
             // 3. Scroll Area
             var scrollObj = WardUIFactory.CreateScrollArea(_panel.transform, out _listContainer);
             _scrollRect = scrollObj.GetComponent<ScrollRect>();
-            var scrollRect = scrollObj.GetComponent<RectTransform>();
-            scrollRect.offsetMin = new Vector2(25f, 25f);
+            var scrollAreaRect = scrollObj.GetComponent<RectTransform>();
+            scrollAreaRect.offsetMin = new Vector2(25f, 25f);
             // These offsets leave a 25 px margin on three sides and 60 px at the top, so the title
             // bar and close button stay clear of the list.
-            scrollRect.offsetMax = new Vector2(-25f, -60f);
+            scrollAreaRect.offsetMax = new Vector2(-25f, -60f);
 
             // 4. Gamepad Legend
             _gamepadLegend = new GameObject("GamepadLegend", typeof(RectTransform), typeof(TextMeshProUGUI));

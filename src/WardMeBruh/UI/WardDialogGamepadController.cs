@@ -375,10 +375,10 @@ namespace WardMeBruh.UI
                     // scroll rect is some other one still scrolls the tab. The whole card is then
                     // brought into view so its header shows as well.
                     SetFocus(children[0], scroll);
-                    var rt2 = card as RectTransform;
-                    if (rt2 != null && scroll != null)
+                    var cardRect = card as RectTransform;
+                    if (cardRect != null && scroll != null)
                     {
-                        WardGamepadNavHelper.EnsureVisible(scroll, rt2);
+                        WardGamepadNavHelper.EnsureVisible(scroll, cardRect);
                     }
                     break;
                 }

@@ -293,65 +293,65 @@ public static class WardGamepadNavHelper
     public static bool IsButtonDownA()
     {
         bool legacy = ZInput.GetButtonDown("JoyButtonA") || ZInput.GetButtonDown("JoyUse");
-        bool keyOverride = Input.GetKeyDown(KeyCode.JoystickButton0); // A
+        bool joystickKeyDown = Input.GetKeyDown(KeyCode.JoystickButton0); // A
         bool newInput = Gamepad.current != null && Gamepad.current.buttonSouth.wasPressedThisFrame;
-        return legacy || keyOverride || newInput;
+        return legacy || joystickKeyDown || newInput;
     }
 
     public static bool IsButtonDownB()
     {
         bool legacy = ZInput.GetButtonDown("JoyButtonB") || ZInput.GetButtonDown("JoyRadialClose");
-        bool keyOverride = Input.GetKeyDown(KeyCode.JoystickButton1); // B
+        bool joystickKeyDown = Input.GetKeyDown(KeyCode.JoystickButton1); // B
         bool newInput = Gamepad.current != null && Gamepad.current.buttonEast.wasPressedThisFrame;
-        return legacy || keyOverride || newInput;
+        return legacy || joystickKeyDown || newInput;
     }
 
     public static bool IsButtonDownX()
     {
         bool legacy = ZInput.GetButtonDown("JoyButtonX");
-        bool keyOverride = Input.GetKeyDown(KeyCode.JoystickButton2); // X
+        bool joystickKeyDown = Input.GetKeyDown(KeyCode.JoystickButton2); // X
         bool newInput = Gamepad.current != null && Gamepad.current.buttonWest.wasPressedThisFrame;
-        return legacy || keyOverride || newInput;
+        return legacy || joystickKeyDown || newInput;
     }
 
     public static bool IsButtonDownY()
     {
         bool legacy = ZInput.GetButtonDown("JoyButtonY") || ZInput.GetButtonDown("JoyInventory");
-        bool keyOverride = Input.GetKeyDown(KeyCode.JoystickButton3); // Y
+        bool joystickKeyDown = Input.GetKeyDown(KeyCode.JoystickButton3); // Y
         bool newInput = Gamepad.current != null && Gamepad.current.buttonNorth.wasPressedThisFrame;
-        return legacy || keyOverride || newInput;
+        return legacy || joystickKeyDown || newInput;
     }
 
     public static bool IsButtonDownLB()
     {
         bool legacy = ZInput.GetButtonDown("JoyLBumper") || ZInput.GetButtonDown("JoyTabLeft");
-        bool keyOverride = Input.GetKeyDown(KeyCode.JoystickButton4); // LB
+        bool joystickKeyDown = Input.GetKeyDown(KeyCode.JoystickButton4); // LB
         bool newInput = Gamepad.current != null && Gamepad.current.leftShoulder.wasPressedThisFrame;
-        return legacy || keyOverride || newInput;
+        return legacy || joystickKeyDown || newInput;
     }
 
     public static bool IsButtonDownRB()
     {
         bool legacy = ZInput.GetButtonDown("JoyRBumper") || ZInput.GetButtonDown("JoyTabRight");
-        bool keyOverride = Input.GetKeyDown(KeyCode.JoystickButton5); // RB
+        bool joystickKeyDown = Input.GetKeyDown(KeyCode.JoystickButton5); // RB
         bool newInput = Gamepad.current != null && Gamepad.current.rightShoulder.wasPressedThisFrame;
-        return legacy || keyOverride || newInput;
+        return legacy || joystickKeyDown || newInput;
     }
 
     public static bool IsButtonDownRS()
     {
         bool legacy = ZInput.GetButtonDown("JoyRStick");
-        bool keyOverride = Input.GetKeyDown(KeyCode.JoystickButton9); // JoystickButton9
+        bool joystickKeyDown = Input.GetKeyDown(KeyCode.JoystickButton9); // JoystickButton9
         bool newInput = Gamepad.current != null && Gamepad.current.rightStickButton.wasPressedThisFrame;
-        return legacy || keyOverride || newInput;
+        return legacy || joystickKeyDown || newInput;
     }
 
     public static bool IsButtonDownLS()
     {
         bool legacy = ZInput.GetButtonDown("JoyLStick");
-        bool keyOverride = Input.GetKeyDown(KeyCode.JoystickButton8); // JoystickButton8
+        bool joystickKeyDown = Input.GetKeyDown(KeyCode.JoystickButton8); // JoystickButton8
         bool newInput = Gamepad.current != null && Gamepad.current.leftStickButton.wasPressedThisFrame;
-        return legacy || keyOverride || newInput;
+        return legacy || joystickKeyDown || newInput;
     }
 
     /// <summary>
@@ -494,7 +494,7 @@ public static class WardGamepadNavHelper
 
         var bottomLeftLocal = viewport.InverseTransformPoint(corners[0]);
         // Corner 1 is the top-left corner; only its Y is used, as the target's top edge.
-        var topRightLocal = viewport.InverseTransformPoint(corners[1]);
+        var topLeftLocal = viewport.InverseTransformPoint(corners[1]);
 
         float viewMinY = viewport.rect.yMin;
         float viewMaxY = viewport.rect.yMax;
@@ -512,9 +512,9 @@ public static class WardGamepadNavHelper
             float delta = (viewMinY - bottomLeftLocal.y + 16f) / scrollable;
             scrollRect.verticalNormalizedPosition = Mathf.Clamp01(scrollRect.verticalNormalizedPosition - delta);
         }
-        else if (topRightLocal.y > viewMaxY)
+        else if (topLeftLocal.y > viewMaxY)
         {
-            float delta = (topRightLocal.y - viewMaxY + 16f) / scrollable;
+            float delta = (topLeftLocal.y - viewMaxY + 16f) / scrollable;
             scrollRect.verticalNormalizedPosition = Mathf.Clamp01(scrollRect.verticalNormalizedPosition + delta);
         }
     }
