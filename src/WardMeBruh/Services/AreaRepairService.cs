@@ -147,11 +147,10 @@ namespace WardMeBruh.Services
 
                     if (repairedCount > 0)
                     {
-                        // The log names the effective ward, which for a sub-ward is its parent,
+                        // The log names the effective ward, which for an extension is its parent,
                         // not the ward the pieces stand in.
-                        var parentZdo = eff;
-                        string parentName = parentZdo.GetString(WardZdoKeys.CustomName, "Ward");
-                        Log.Info($"[AutoRepair] Ward '{parentName}' ({parentZdo.m_uid}) auto-repaired {repairedCount} damaged piece(s)");
+                        string wardName = eff.GetString(WardZdoKeys.CustomName, "Ward");
+                        Log.Info($"[AutoRepair] Ward '{wardName}' ({eff.m_uid}) auto-repaired {repairedCount} damaged piece(s)");
                     }
                 }
             }

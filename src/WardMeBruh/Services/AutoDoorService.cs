@@ -66,7 +66,7 @@ namespace WardMeBruh.Services
 
             // The delay is read from the ward whose upkeep governs this one (a sub-ward's parent),
             // falling back to the configured default; zero or negative values become 5 seconds.
-            float delaySeconds = WardQueryService.GetEffectiveDefenseWardZdo(coveringWard.m_nview.GetZDO()).GetFloat(WardZdoKeys.AutoCloseDelay, (float)ConfigRegistry.AutoCloseDelayDefault.Value);
+            float delaySeconds = WardQueryService.GetEffectiveDefenseWardZdo(coveringWard.m_nview.GetZDO()).GetFloat(WardZdoKeys.AutoCloseDelay, ConfigRegistry.AutoCloseDelayDefault.Value);
             if (delaySeconds <= 0f)
             {
                 delaySeconds = 5.0f;
@@ -75,9 +75,8 @@ namespace WardMeBruh.Services
             string doorName = door.m_nview.GetZDO().GetString(WardZdoKeys.DoorName, "Door");
             WardMeBruh.Log.Debug($"[AutoDoor] Queuing auto-close for Door '{doorName}' ({door.m_nview.GetZDO().m_uid}) in {delaySeconds:F1}s");
 
-            Coroutine coroutine = StartCoroutine(CloseDoorCoroutine(door, delaySeconds));
             // Indexer assignment replaces any entry, keeping one coroutine handle per door.
-            _activeCoroutines[door] = coroutine;
+            _activeCoroutines[door] = StartCoroutine(CloseDoorCoroutine(door, delaySeconds));
         }
 
         public void CancelDoorClose(Door door)

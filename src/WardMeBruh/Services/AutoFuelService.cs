@@ -2,6 +2,7 @@ using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 using WardMeBruh.Configuration;
+using WardMeBruh.Models;
 using WardMeBruh.Patches;
 
 namespace WardMeBruh.Services
@@ -133,10 +134,10 @@ namespace WardMeBruh.Services
                         continue;
                     }
 
-                    // Ward type 2 marks a sub-ward. A sub-ward serves only objects whose covering
+                    // A sub-ward serves only objects whose covering
                     // active sub-ward is itself, and a main ward serves only objects that no
                     // active sub-ward covers, so no object is fueled by two wards.
-                    bool isSubWard = wardZdo.GetInt(WardZdoKeys.WardType, 0) == 2;
+                    bool isSubWard = wardZdo.GetInt(WardZdoKeys.WardType, (int)WardType.Main) == (int)WardType.SubWard;
                     float radius = WardQueryService.GetWardRadius(ward);
                     Vector3 wardPos = ward.transform.position;
 
@@ -338,13 +339,13 @@ namespace WardMeBruh.Services
                             continue;
                         }
 
-                        Vector3 cPos = cs.transform.position;
-                        if (Utils.DistanceXZ(wardPos, cPos) > radius)
+                        Vector3 stationPos = cs.transform.position;
+                        if (Utils.DistanceXZ(wardPos, stationPos) > radius)
                         {
                             continue;
                         }
 
-                        PrivateArea coveringWard = WardQueryService.GetActiveSubWardCovering(cPos);
+                        PrivateArea coveringWard = WardQueryService.GetActiveSubWardCovering(stationPos);
                         if (isSubWard)
                         {
                             if (coveringWard != ward)

@@ -370,10 +370,10 @@ namespace WardMeBruh.Services
                     ZDO? wardZdo = ZDOMan.instance.GetZDO(w.Id);
                     if (wardZdo != null)
                     {
-                        WardRoleAssignments roles = WardRoleManager.GetRoleAssignments(wardZdo);
-                        for (int r = 0; r < roles.Entries.Count; r++)
+                        WardRoleAssignments assignments = WardRoleManager.GetRoleAssignments(wardZdo);
+                        for (int r = 0; r < assignments.Entries.Count; r++)
                         {
-                            PlayerRoleAssignment entry = roles.Entries[r];
+                            PlayerRoleAssignment entry = assignments.Entries[r];
                             if (entry.PlayerId != 0L && !string.IsNullOrEmpty(entry.PlayerName))
                             {
                                 if (!_knownPlayers.TryGetValue(entry.PlayerId, out string? existingName) || existingName != entry.PlayerName)

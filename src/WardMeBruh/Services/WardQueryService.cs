@@ -49,7 +49,7 @@ namespace WardMeBruh.Services
             if (currentType == (int)WardType.Extension && effective.m_uid == zdo.m_uid && effective.GetZDOID(WardZdoKeys.ParentWard) == ZDOID.None)
             {
                 Vector3 extPos = effective.GetPosition();
-                float extRadius = effective.GetFloat(WardZdoKeys.Radius, 15f);
+                float extRadius = effective.GetFloat(WardZdoKeys.Radius, WardProgressionService.BaselineRadius);
 
                 if (PrivateArea.m_allAreas != null)
                 {
@@ -318,11 +318,11 @@ namespace WardMeBruh.Services
                 return false;
 
             // An unset radius reads as GetWardRadius's default: 15 with progression, else 30.
-            float unsetRadius = (ConfigRegistry.EnableProgressionSystem != null && ConfigRegistry.EnableProgressionSystem.Value) ? 15f : 30f;
+            float unsetRadius = (ConfigRegistry.EnableProgressionSystem != null && ConfigRegistry.EnableProgressionSystem.Value) ? WardProgressionService.BaselineRadius : 30f;
 
             // If this IS a sub-ward, check its own radius only.
             // Treating a sub-ward as the effective parent would make it cover its own entire parent main ward.
-            if (parentWardZdo.GetInt(WardZdoKeys.WardType, 0) == (int)WardType.SubWard)
+            if (parentWardZdo.GetInt(WardZdoKeys.WardType, (int)WardType.Main) == (int)WardType.SubWard)
             {
                 // Sub-ward radius is clamped to 0..100.
                 float subRadius = UnityEngine.Mathf.Clamp(parentWardZdo.GetFloat(WardZdoKeys.Radius, unsetRadius), 0f, 100f);
@@ -379,9 +379,9 @@ namespace WardMeBruh.Services
             ZDO zdo = area.m_nview.GetZDO();
             if (zdo == null) return 32f;
 
-            float config = (ConfigRegistry.EnableProgressionSystem != null && ConfigRegistry.EnableProgressionSystem.Value) ? 15f : 30f;
+            float unsetRadius = (ConfigRegistry.EnableProgressionSystem != null && ConfigRegistry.EnableProgressionSystem.Value) ? WardProgressionService.BaselineRadius : 30f;
             float max = WardProgressionService.GetMaxAllowedRadius(zdo, null);
-            return Mathf.Clamp(zdo.GetFloat(WardZdoKeys.Radius, config), 0f, max);
+            return Mathf.Clamp(zdo.GetFloat(WardZdoKeys.Radius, unsetRadius), 0f, max);
         }
         /// <summary>
         /// FoodFreeze, RegenBoost and DeathSkillShield count as on when the ward has never stored
@@ -470,8 +470,8 @@ namespace WardMeBruh.Services
             }
             else
             {
-                bool isEnabled = WardQueryService.GetDefaultFeatureState(featureKey);
-                if (!anchorZdo.GetBool(featureKey, isEnabled))
+                bool enabledByDefault = WardQueryService.GetDefaultFeatureState(featureKey);
+                if (!anchorZdo.GetBool(featureKey, enabledByDefault))
                     return false;
             }
 
@@ -535,7 +535,7 @@ namespace WardMeBruh.Services
 
             // A configured max of 10 or less is ignored. Larger values are still capped at 100.
             if (ConfigRegistry.MaxWardRadius != null && ConfigRegistry.MaxWardRadius.Value > 10f)
-                absoluteMax = Mathf.Min(100f, (float)ConfigRegistry.MaxWardRadius.Value);
+                absoluteMax = Mathf.Min(100f, ConfigRegistry.MaxWardRadius.Value);
 
             ZDOID parentId = ZDOID.None;
             if (subWardZdo != null)
@@ -555,7 +555,7 @@ namespace WardMeBruh.Services
                     if (area == null || !area.IsEnabled() || area.m_nview == null || !area.m_nview.IsValid()) continue;
                     if (subWardZdo != null && area.m_nview.GetZDO().m_uid == subWardZdo.m_uid) continue;
                     // Another sub-ward is never a parent.
-                    if (area.m_nview.GetZDO().GetInt(WardZdoKeys.WardType, 0) == (int)WardType.SubWard) continue;
+                    if (area.m_nview.GetZDO().GetInt(WardZdoKeys.WardType, (int)WardType.Main) == (int)WardType.SubWard) continue;
 
                     float areaRadius = WardQueryService.GetWardRadius(area);
                     if (Utils.DistanceXZ(subWardPos, area.transform.position) <= areaRadius)
@@ -586,7 +586,7 @@ namespace WardMeBruh.Services
             // and tells the network, so later calls take the direct path. It writes only when the
             // ZDO has no parent yet.
             if (parentId != ZDOID.None && subWardZdo != null && subWardZdo.IsValid() &&
-                subWardZdo.GetInt(WardZdoKeys.WardType, 0) == (int)WardType.SubWard &&
+                subWardZdo.GetInt(WardZdoKeys.WardType, (int)WardType.Main) == (int)WardType.SubWard &&
                 subWardZdo.GetZDOID(WardZdoKeys.ParentWard) == ZDOID.None)
             {
                 subWardZdo.Set(WardZdoKeys.ParentWard, parentId);
@@ -606,7 +606,7 @@ namespace WardMeBruh.Services
 
                     ZDO aZdo = area.m_nview.GetZDO();
                     if (subWardZdo != null && aZdo.m_uid == subWardZdo.m_uid) continue;
-                    if (aZdo.GetInt(WardZdoKeys.WardType, 0) == (int)WardType.SubWard) continue;
+                    if (aZdo.GetInt(WardZdoKeys.WardType, (int)WardType.Main) == (int)WardType.SubWard) continue;
 
                     ZDO aEffective = GetEffectiveWardZdo(aZdo) ?? aZdo;
                     // A loaded ward counts as coverage when it is the parent itself, or when it
@@ -718,10 +718,10 @@ namespace WardMeBruh.Services
                     merged = false;
                     for (int i = 0; i < allowedIntervals.Count; i++)
                     {
-                        var int_i = allowedIntervals[i];
-                        if (int_i.Start <= curEnd + 0.05f && int_i.End > curEnd)
+                        var interval = allowedIntervals[i];
+                        if (interval.Start <= curEnd + 0.05f && interval.End > curEnd)
                         {
-                            curEnd = int_i.End;
+                            curEnd = interval.End;
                             merged = true;
                         }
                     }
@@ -741,7 +741,7 @@ namespace WardMeBruh.Services
                     if (area == null || !area.IsEnabled() || area.m_nview == null || !area.m_nview.IsValid()) continue;
                     ZDO aZdo = area.m_nview.GetZDO();
                     if (subWardUid != ZDOID.None && aZdo.m_uid == subWardUid) continue;
-                    if (aZdo.GetInt(WardZdoKeys.WardType, 0) != (int)WardType.SubWard) continue;
+                    if (aZdo.GetInt(WardZdoKeys.WardType, (int)WardType.Main) != (int)WardType.SubWard) continue;
 
                     foreignCircles.Add(aZdo.m_uid);
                     float fRadius = WardQueryService.GetWardRadius(area);

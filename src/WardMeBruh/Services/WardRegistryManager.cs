@@ -33,10 +33,10 @@ namespace WardMeBruh.Services
             Vector3 pos = zdo.GetPosition();
             long creatorId = zdo.GetLong(ZDOVars.s_creator, 0L);
             string creatorName = zdo.GetString(ZDOVars.s_creatorName, "Unknown");
-            float radius = Mathf.Clamp(zdo.GetFloat(WardZdoKeys.Radius, ConfigRegistry.EnableProgressionSystem != null && ConfigRegistry.EnableProgressionSystem.Value ? 15f : 30f), 1f, 100f);
+            float radius = Mathf.Clamp(zdo.GetFloat(WardZdoKeys.Radius, ConfigRegistry.EnableProgressionSystem != null && ConfigRegistry.EnableProgressionSystem.Value ? WardProgressionService.BaselineRadius : 30f), 1f, 100f);
             bool isEnabled = zdo.GetBool(ZDOVars.s_enabled, true);
             ZDOID parentId = zdo.GetZDOID(WardZdoKeys.ParentWard);
-            WardType type = (WardType)zdo.GetInt(WardZdoKeys.WardType, 0);
+            WardType type = (WardType)zdo.GetInt(WardZdoKeys.WardType, (int)WardType.Main);
 
             // Route Extension Wards properly
             if (type == WardType.Extension)
@@ -93,8 +93,7 @@ namespace WardMeBruh.Services
                         return false;
                     }
 
-                    KnownExtensionWard ext = new KnownExtensionWard(id, parentId, pos, radius, isEnabled);
-                    _extensionWards[id] = ext;
+                    _extensionWards[id] = new KnownExtensionWard(id, parentId, pos, radius, isEnabled);
 
                     // Immediately mirror the parent base's rune count to this extension's ZDO
                     if (ZDOMan.instance != null)
@@ -147,8 +146,7 @@ namespace WardMeBruh.Services
                 return false;
             }
 
-            KnownWard ward = new KnownWard(id, name, pos, creatorId, creatorName, radius, isEnabled, type, parentId);
-            _knownWards[id] = ward;
+            _knownWards[id] = new KnownWard(id, name, pos, creatorId, creatorName, radius, isEnabled, type, parentId);
 
             WardMeBruh.Log.Debug($"[Registry] Registered/Updated Ward {id} ('{name}', Type: {type}). Total Bases: {_knownWards.Count}");
             return true;
@@ -421,16 +419,16 @@ namespace WardMeBruh.Services
                         // Mirror parent attunement to extension
                         if (ZDOMan.instance != null)
                         {
-                            ZDO pZdo = ZDOMan.instance.GetZDO(covering.Id);
-                            ZDO eZdo = ZDOMan.instance.GetZDO(ward.Id);
-                            if (pZdo != null && pZdo.IsValid() && eZdo != null && eZdo.IsValid())
+                            ZDO parentZdo = ZDOMan.instance.GetZDO(covering.Id);
+                            ZDO extZdo = ZDOMan.instance.GetZDO(ward.Id);
+                            if (parentZdo != null && parentZdo.IsValid() && extZdo != null && extZdo.IsValid())
                             {
-                                int pr = pZdo.GetInt(WardZdoKeys.AttunedRunes, 0);
-                                int pl = pZdo.GetInt(WardZdoKeys.ProgressionLevel, 0);
+                                int parentRunes = parentZdo.GetInt(WardZdoKeys.AttunedRunes, 0);
+                                int parentLevel = parentZdo.GetInt(WardZdoKeys.ProgressionLevel, 0);
                                 // Unlike the mirror in RegisterOrUpdate, this copies the runes
                                 // even when they are zero.
-                                eZdo.Set(WardZdoKeys.AttunedRunes, pr, false);
-                                eZdo.Set(WardZdoKeys.ProgressionLevel, pl, false);
+                                extZdo.Set(WardZdoKeys.AttunedRunes, parentRunes, false);
+                                extZdo.Set(WardZdoKeys.ProgressionLevel, parentLevel, false);
                             }
                         }
 
@@ -498,16 +496,16 @@ namespace WardMeBruh.Services
 
                 if (ext.ParentId != ZDOID.None && ZDOMan.instance != null)
                 {
-                    ZDO pZdo = ZDOMan.instance.GetZDO(ext.ParentId);
-                    ZDO eZdo = ZDOMan.instance.GetZDO(ext.Id);
-                    if (pZdo != null && pZdo.IsValid() && eZdo != null && eZdo.IsValid())
+                    ZDO parentZdo = ZDOMan.instance.GetZDO(ext.ParentId);
+                    ZDO extZdo = ZDOMan.instance.GetZDO(ext.Id);
+                    if (parentZdo != null && parentZdo.IsValid() && extZdo != null && extZdo.IsValid())
                     {
-                        int pr = pZdo.GetInt(WardZdoKeys.AttunedRunes, 0);
-                        int pl = pZdo.GetInt(WardZdoKeys.ProgressionLevel, 0);
-                        if (pr != 0 && eZdo.GetInt(WardZdoKeys.AttunedRunes, 0) != pr)
+                        int parentRunes = parentZdo.GetInt(WardZdoKeys.AttunedRunes, 0);
+                        int parentLevel = parentZdo.GetInt(WardZdoKeys.ProgressionLevel, 0);
+                        if (parentRunes != 0 && extZdo.GetInt(WardZdoKeys.AttunedRunes, 0) != parentRunes)
                         {
-                            eZdo.Set(WardZdoKeys.AttunedRunes, pr, false);
-                            eZdo.Set(WardZdoKeys.ProgressionLevel, pl, false);
+                            extZdo.Set(WardZdoKeys.AttunedRunes, parentRunes, false);
+                            extZdo.Set(WardZdoKeys.ProgressionLevel, parentLevel, false);
                         }
                     }
                 }
@@ -854,8 +852,8 @@ namespace WardMeBruh.Services
 
                 if (ZDOMan.instance != null)
                 {
-                    ZDO offZdo = ZDOMan.instance.GetZDO(coveringWard.Id);
-                    if (offZdo != null && WardPermissions.CanManageWard(offZdo, playerId))
+                    ZDO coveringZdo = ZDOMan.instance.GetZDO(coveringWard.Id);
+                    if (coveringZdo != null && WardPermissions.CanManageWard(coveringZdo, playerId))
                     {
                         failureReason = string.Empty;
                         return true;

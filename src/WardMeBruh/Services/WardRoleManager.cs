@@ -241,7 +241,7 @@ namespace WardMeBruh.Services
                 // Synchronize: ensure Bound Warden (Id 3) has all registered permissions
                 for (int i = 0; i < deserialized.Count; i++)
                 {
-                    if (deserialized[i].Id == 3)
+                    if (deserialized[i].Id == (int)WardRole.Owner)
                     {
                         foreach (string permId in _registeredPermissions.Keys)
                         {
@@ -258,7 +258,7 @@ namespace WardMeBruh.Services
                 // One-time migration: update legacy Guest / Resident names to localization keys
                 for (int i = 0; i < deserialized.Count; i++)
                 {
-                    if (deserialized[i].Id == 0)
+                    if (deserialized[i].Id == (int)WardRole.Guest)
                     {
                         if (deserialized[i].Name == "Guest" || deserialized[i].Name == "$wmb_role_guest")
                         {
@@ -276,8 +276,8 @@ namespace WardMeBruh.Services
                 WardRoleDefinition managerRole = null;
                 for (int i = 0; i < deserialized.Count; i++)
                 {
-                    if (deserialized[i].Id == 1) residentRole = deserialized[i];
-                    else if (deserialized[i].Id == 2) managerRole = deserialized[i];
+                    if (deserialized[i].Id == (int)WardRole.Resident) residentRole = deserialized[i];
+                    else if (deserialized[i].Id == (int)WardRole.Manager) managerRole = deserialized[i];
                 }
 
                 if (residentRole != null && managerRole != null && !wardZdo.GetBool(WardZdoKeys.RoleDefinitionsMigrated, false))
@@ -310,7 +310,7 @@ namespace WardMeBruh.Services
                     WardRoleDefinition role = deserialized[i];
                     // Role Id 3 is skipped so it keeps the full explicit list the owner sync above
                     // gave it.
-                    if (role.Id == 3) continue; // skip Bound Warden (absolute authority)
+                    if (role.Id == (int)WardRole.Owner) continue; // skip Bound Warden (absolute authority)
 
                     List<string> redundantPerms = null;
                     // Removals are collected first and applied after the loop, since removing from
@@ -415,10 +415,10 @@ namespace WardMeBruh.Services
             WardRoleDefinition ownerRole = null;
             for (int i = 0; i < roles.Count; i++)
             {
-                if (roles[i].Id == 0) guestRole = roles[i];
-                else if (roles[i].Id == 1) residentRole = roles[i];
-                else if (roles[i].Id == 2) managerRole = roles[i];
-                else if (roles[i].Id == 3) ownerRole = roles[i];
+                if (roles[i].Id == (int)WardRole.Guest) guestRole = roles[i];
+                else if (roles[i].Id == (int)WardRole.Resident) residentRole = roles[i];
+                else if (roles[i].Id == (int)WardRole.Manager) managerRole = roles[i];
+                else if (roles[i].Id == (int)WardRole.Owner) ownerRole = roles[i];
             }
 
             bool progressionEnabled = ConfigRegistry.EnableProgressionSystem.Value;
@@ -491,7 +491,7 @@ namespace WardMeBruh.Services
                         // Strip explicitly granted permissions from roles if feature becomes locked
                         for (int i = 0; i < roles.Count; i++)
                         {
-                            if (roles[i].Id != 3 && roles[i].HasExplicitPermission(perm.Id))
+                            if (roles[i].Id != (int)WardRole.Owner && roles[i].HasExplicitPermission(perm.Id))
                             {
                                 roles[i].RemovePermission(perm.Id);
                                 changed = true;
@@ -640,7 +640,7 @@ namespace WardMeBruh.Services
 
             // Admins are reported as role Id 3 before the ward is resolved, so they hold owner
             // authority on every ward.
-            if (WardPermissions.IsAdmin(playerId)) return 3;
+            if (WardPermissions.IsAdmin(playerId)) return (int)WardRole.Owner;
 
             // Resolve root parent if this is a sub-ward
             wardZdo = WardQueryService.GetEffectiveWardZdo(wardZdo);
@@ -652,7 +652,7 @@ namespace WardMeBruh.Services
             // though player 0 already returned above.
             if (creatorId != 0L && creatorId == playerId)
             {
-                return 3;
+                return (int)WardRole.Owner;
             }
 
             WardRoleAssignments assignments = GetRoleAssignments(wardZdo);
@@ -678,7 +678,7 @@ namespace WardMeBruh.Services
                 return false;
 
             // 1. Bound Warden (Owner role e.g. Id 3, or highest level) has absolute authority
-            if (role.Id == 3 || role.Level >= roles.Count - 1)
+            if (role.Id == (int)WardRole.Owner || role.Level >= roles.Count - 1)
                 return true;
 
             // 2. Direct permission check
@@ -715,7 +715,7 @@ namespace WardMeBruh.Services
                 return false;
 
             // Bound Warden (Owner role) has absolute authority
-            if (role.Id == 3 || role.Level >= roles.Count - 1)
+            if (role.Id == (int)WardRole.Owner || role.Level >= roles.Count - 1)
             {
                 inheritedFromRoleName = "$wmb_mgmt_owner_authority";
                 return true;
@@ -752,11 +752,11 @@ namespace WardMeBruh.Services
                 return true;
 
             int roleId = GetPlayerRoleId(wardZdo, playerId);
-            if (roleId == 3)
+            if (roleId == (int)WardRole.Owner)
                 return true;
 
             // Parent authority override
-            int type = wardZdo.GetInt(WardZdoKeys.WardType, 0);
+            int type = wardZdo.GetInt(WardZdoKeys.WardType, (int)WardType.Main);
             if (type == (int)WardType.Extension)
             {
                 ZDOID parentId = wardZdo.GetZDOID(WardZdoKeys.ParentWard);
@@ -768,7 +768,7 @@ namespace WardMeBruh.Services
                     if (parentZdo != null && parentZdo.IsValid())
                     {
                         int parentRoleId = GetPlayerRoleId(parentZdo, playerId);
-                        if (parentRoleId == 3)
+                        if (parentRoleId == (int)WardRole.Owner)
                             return true;
                     }
                 }
@@ -888,10 +888,10 @@ namespace WardMeBruh.Services
             bool admin = WardPermissions.IsAdmin(playerId);
             int roleId = GetPlayerRoleId(wardZdo, playerId);
 
-            bool ownerAuthority = roleId == 3;
+            bool ownerAuthority = roleId == (int)WardRole.Owner;
             if (!ownerAuthority)
             {
-                int type = wardZdo.GetInt(WardZdoKeys.WardType, 0);
+                int type = wardZdo.GetInt(WardZdoKeys.WardType, (int)WardType.Main);
                 if (type == (int)WardType.Extension)
                 {
                     ZDOID parentId = wardZdo.GetZDOID(WardZdoKeys.ParentWard);
@@ -900,7 +900,7 @@ namespace WardMeBruh.Services
                         ZDO parentZdo = ZDOMan.instance != null ? ZDOMan.instance.GetZDO(parentId) : null;
                         if (parentZdo != null && parentZdo.IsValid())
                         {
-                            ownerAuthority = GetPlayerRoleId(parentZdo, playerId) == 3;
+                            ownerAuthority = GetPlayerRoleId(parentZdo, playerId) == (int)WardRole.Owner;
                         }
                     }
                 }
