@@ -571,13 +571,13 @@ namespace WardMeBruh.Networking
             }
 
             // Security validation: Verify the sender is the original creator or a Global Admin
-            long senderPeerId = NetPeerUtility.GetPeerPlayerId(sender);
+            long senderPlayerId = NetPeerUtility.GetPeerPlayerId(sender);
             long currentCreator = zdo.GetLong(ZDOVars.s_creator, 0L);
-            bool isAuthorized = WardPermissions.IsAdmin(senderPeerId) || (currentCreator != 0L && currentCreator == senderPeerId);
+            bool isAuthorized = WardPermissions.IsAdmin(senderPlayerId) || (currentCreator != 0L && currentCreator == senderPlayerId);
 
             if (!isAuthorized)
             {
-                WardMeBruh.Log.Debug($"[Network] Ownership transfer rejected: Sender {senderPeerId} is not authorized for Ward {wardId}");
+                WardMeBruh.Log.Debug($"[Network] Ownership transfer rejected: Sender {senderPlayerId} is not authorized for Ward {wardId}");
                 return;
             }
 
@@ -586,9 +586,9 @@ namespace WardMeBruh.Networking
             zdo.Set(ZDOVars.s_creator, newOwnerId);
             zdo.Set(ZDOVars.s_creatorName, newOwnerName);
 
-            // Set the old owner as an Admin on the ward if not already an owner/admin
+            // Set the old owner as a Manager on the ward if not already an owner/admin
             WardRoleAssignments assignments = WardRoleManager.GetRoleAssignments(zdo);
-            assignments.SetRole(currentCreator, oldOwnerName, 2);
+            assignments.SetRole(currentCreator, oldOwnerName, (int)WardRole.Manager);
             assignments.Remove(newOwnerId);
             WardRoleManager.SaveRoleAssignments(zdo, assignments);
 
@@ -989,9 +989,9 @@ namespace WardMeBruh.Networking
                 if (zdo != null)
                 {
                     zdo.Set(WardZdoKeys.RoleAssignments, serializedAssignments ?? string.Empty);
-                    WardRoleAssignments.Deserialize(serializedAssignments ?? string.Empty).SyncToLegacy(out WardRoster mgrs, out WardRoster rsds);
-                    zdo.Set(WardZdoKeys.RolesManagers, mgrs.Serialize());
-                    zdo.Set(WardZdoKeys.RolesResidents, rsds.Serialize());
+                    WardRoleAssignments.Deserialize(serializedAssignments ?? string.Empty).SyncToLegacy(out WardRoster managers, out WardRoster residents);
+                    zdo.Set(WardZdoKeys.RolesManagers, managers.Serialize());
+                    zdo.Set(WardZdoKeys.RolesResidents, residents.Serialize());
                 }
             }
         }
