@@ -42,10 +42,10 @@ namespace WardMeBruh.Patches
             global::WardMeBruh.Networking.WardNetworkRouter.Register();
 
             // Eagerly initialize the service singletons
-            var _repairSvc = AreaRepairService.Instance;
-            var _afSvc = AutoFuelService.Instance;
-            var _adSvc = AutoDoorService.Instance;
-            var _wrSvc = WardRepulsionService.Instance;
+            _ = AreaRepairService.Instance;
+            _ = AutoFuelService.Instance;
+            _ = AutoDoorService.Instance;
+            _ = WardRepulsionService.Instance;
 
             // Fonts and UI windows are only created when there is a display; a headless dedicated
             // server skips them.
@@ -56,8 +56,8 @@ namespace WardMeBruh.Patches
 
                 // Pre-instantiate the main UI window and rename dialog to avoid
                 // stutter when they are first opened.
-                var _uiWindow = WardMainWindow.Instance;
-                var _renameDlg = EntityRenameDialog.Instance;
+                _ = WardMainWindow.Instance;
+                _ = EntityRenameDialog.Instance;
             }
 
             // Only clients ask for a registry sync; the server holds the authoritative copy, so it

@@ -3,6 +3,7 @@ using System.Text;
 using HarmonyLib;
 using UnityEngine;
 using WardMeBruh.Configuration;
+using WardMeBruh.Models;
 using WardMeBruh.Services;
 
 namespace WardMeBruh.Patches
@@ -179,7 +180,7 @@ namespace WardMeBruh.Patches
                 int parentWardType = parentZdo.GetInt(WardZdoKeys.WardType, 0);
 
                 // Max cascading depth check
-                if (parentWardType == 2)
+                if (parentWardType == (int)WardType.SubWard)
                 {
                     var guardPiece = __instance.GetComponent<Piece>();
                     if (guardPiece != null)
@@ -311,7 +312,6 @@ namespace WardMeBruh.Patches
                 return true;
             }
 
-            int wardType = zdo.GetInt(WardZdoKeys.WardType, 0);
             var parentZdo = parentWardId != ZDOID.None && ZDOMan.instance != null ? ZDOMan.instance.GetZDO(parentWardId) : null;
             // If the parent ZDO is missing or invalid, the parent counts as enabled. An orphaned
             // sub-ward then follows only its own flag instead of locking off.
@@ -565,10 +565,10 @@ namespace WardMeBruh.Patches
                         float eRadius = WardQueryService.GetWardRadius(area);
                         float dist = Utils.DistanceXZ(point, area.transform.position);
 
-                        // A type-2 ward blocks ward placement inside its radius plus a 1 m margin,
+                        // A sub-ward blocks ward placement inside its radius plus a 1 m margin,
                         // whatever the player's roles. Example: with a radius of 10, a point 10.5
                         // m away is blocked.
-                        if (type == 2)
+                        if (type == (int)WardType.SubWard)
                         {
                             if (dist < (eRadius + 1.0f))
                             {
@@ -992,9 +992,9 @@ namespace WardMeBruh.Patches
             if (global::WardMeBruh.Services.WardRoleManager.CanPerform(effectiveZdo, localPlayerId, "core.power"))
             {
                 string actionStr = enabled ? "$piece_guardstone_deactivate" : "$piece_guardstone_activate";
-                string altBtgn = ZInput.IsGamepadActive() ? global::WardMeBruh.UI.WardGamepadNavHelper.GetGamepadGlyph("LT") : "$KEY_AltPlace";
+                string altBtn = ZInput.IsGamepadActive() ? global::WardMeBruh.UI.WardGamepadNavHelper.GetGamepadGlyph("LT") : "$KEY_AltPlace";
                 string useBtn = ZInput.IsGamepadActive() ? global::WardMeBruh.UI.WardGamepadNavHelper.GetGamepadGlyph("A") : "$KEY_Use";
-                sb.Append("\n[<color=yellow><b>" + altBtgn + " + " + useBtn + "</b></color>] " + global::WardMeBruh.UI.WardLocalizationExtensions.Localize(actionStr));
+                sb.Append("\n[<color=yellow><b>" + altBtn + " + " + useBtn + "</b></color>] " + global::WardMeBruh.UI.WardLocalizationExtensions.Localize(actionStr));
             }
 
             // Localization runs once over the whole text, so plain $ tokens and $KEY_ bindings are

@@ -62,14 +62,14 @@ namespace WardMeBruh.Patches
             if (WardForcefieldDome.SubWardGenerators.Count == 0)
                 return true;
 
-            var _shieldDomeData = _shieldDomeDataField?.GetValue(__instance) as Dictionary<ShieldGenerator, ShieldDomeImageEffect.ShieldDome>;
-            if (_shieldDomeData == null || _shieldDomeData.Count == 0)
+            var shieldDomes = _shieldDomeDataField?.GetValue(__instance) as Dictionary<ShieldGenerator, ShieldDomeImageEffect.ShieldDome>;
+            if (shieldDomes == null || shieldDomes.Count == 0)
                 return true;
 
             // First pass: count lengths to avoid heap allocations
             int mainCount = 0;
             int subCount = 0;
-            foreach (var kvp in _shieldDomeData)
+            foreach (var kvp in shieldDomes)
             {
                 if (WardForcefieldDome.SubWardGenerators.Contains(kvp.Key))
                     subCount++;
@@ -100,7 +100,7 @@ namespace WardMeBruh.Patches
             // pass.
             Dictionary<Color, List<ShieldDomeImageEffect.ShieldDome>> subGroups = new Dictionary<Color, List<ShieldDomeImageEffect.ShieldDome>>();
 
-            foreach (var kvp in _shieldDomeData)
+            foreach (var kvp in shieldDomes)
             {
                 if (WardForcefieldDome.SubWardGenerators.Contains(kvp.Key))
                 {
@@ -140,8 +140,8 @@ namespace WardMeBruh.Patches
             mat.SetFloat(_CurlNoiseStrength, __instance.m_curlStrength);
             // LOD 0 gives 32 steps, each LOD level adds 32 more; without a settings manager it is
             // 64.
-            int LOD_step = 32 + (GraphicsSettingsManager.Instance != null ? GraphicsSettingsManager.Instance.ActiveSettings.m_lod * 32 : 32);
-            mat.SetInt(_MaxSteps, LOD_step);
+            int maxSteps = 32 + (GraphicsSettingsManager.Instance != null ? GraphicsSettingsManager.Instance.ActiveSettings.m_lod * 32 : 32);
+            mat.SetInt(_MaxSteps, maxSteps);
             mat.SetFloat(_SurfaceDistance, __instance.m_surfaceDistance);
             mat.SetFloat(_NormalBias, __instance.m_normalBias);
             mat.SetFloat(_RefractStrength, __instance.m_refractStrength);

@@ -126,7 +126,7 @@ namespace WardMeBruh.Patches
 
             ZDO portalZdo = __instance.m_nview.GetZDO();
             // A portal with no stored minimum role is treated as role 1.
-            int currentMinRole = portalZdo.GetInt(WardZdoKeys.PortalMinRole, 1);
+            int currentMinRole = portalZdo.GetInt(WardZdoKeys.PortalMinRole, (int)WardRole.Resident);
 
             // Cache hit check
             if (portalZdo.m_uid == _cachedPortalId &&
@@ -148,7 +148,7 @@ namespace WardMeBruh.Patches
             bool hasProperClearance = false;
             long localPlayerId = Player.m_localPlayer != null ? Player.m_localPlayer.GetPlayerID() : 0;
 
-            string rangeText = string.Empty;
+            string clearanceText = string.Empty;
             if (ward != null && ward.m_nview != null && ward.m_nview.IsValid())
             {
                 ZDO wardZdo = ward.m_nview.GetZDO();
@@ -161,7 +161,7 @@ namespace WardMeBruh.Patches
 
                     string color = canTeleport ? "#a3e635" : "#f87171"; // green or red
                     string roleName = WardRoleManager.GetRoleDisplayName(wardZdo, currentMinRole);
-                    rangeText = $"<color={color}>[{roleName} {"$wmb_clearance".Localize()}]</color>";
+                    clearanceText = $"<color={color}>[{roleName} {"$wmb_clearance".Localize()}]</color>";
 
                     hasProperClearance = WardPermissions.HasRequiredRole(wardZdo, localPlayerId, WardRole.Resident);
                 }
@@ -173,20 +173,20 @@ namespace WardMeBruh.Patches
                 hasProperClearance = piece != null && (piece.IsCreator() || piece.GetCreator() == localPlayerId || piece.GetCreator() == 0L);
             }
 
-            // 2. Cleanly inject range text right after first line
-            rangeText = rangeText.TrimEnd([]);
-            if (!string.IsNullOrEmpty(rangeText))
+            // 2. Cleanly inject clearance text right after first line
+            clearanceText = clearanceText.TrimEnd([]);
+            if (!string.IsNullOrEmpty(clearanceText))
             {
                 // The clearance line goes after the portal name; for "Name\n[E] Use" the result is
                 // "Name\n<clearance>\n[E] Use".
                 int firstNewline = __result.IndexOf('\n');
                 if (firstNewline >= 0)
                 {
-                    __result = __result.Substring(0, firstNewline) + "\n" + rangeText + __result.Substring(firstNewline);
+                    __result = __result.Substring(0, firstNewline) + "\n" + clearanceText + __result.Substring(firstNewline);
                 }
                 else
                 {
-                    __result = __result + "\n" + rangeText;
+                    __result = __result + "\n" + clearanceText;
                 }
             }
 
@@ -230,8 +230,7 @@ namespace WardMeBruh.Patches
                 ZDO wardZdo = originWard.m_nview.GetZDO();
                 if (wardZdo != null && WardQueryService.HasFeatureEnabled(wardZdo, WardZdoKeys.PortalAccess, playerId))
                 {
-                    // Here a missing minimum role defaults to Resident, unlike the hover text,
-                    // which defaults to 1.
+                    // Here, as in the hover text, a missing minimum role defaults to Resident.
                     WardRole minRole = (WardRole)__instance.m_nview.GetZDO().GetInt(WardZdoKeys.PortalMinRole, (int)WardRole.Resident);
                     if (!WardPermissions.HasRequiredRole(wardZdo, playerId, minRole))
                     {

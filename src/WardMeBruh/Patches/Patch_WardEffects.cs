@@ -156,11 +156,11 @@ namespace WardMeBruh.Patches
             {
                 for (int i = 0; i < PrivateArea.m_allAreas.Count; i++)
                 {
-                    var aw = PrivateArea.m_allAreas[i];
-                    if (aw == null || aw.m_nview == null || !aw.m_nview.IsValid())
+                    var area = PrivateArea.m_allAreas[i];
+                    if (area == null || area.m_nview == null || !area.m_nview.IsValid())
                         continue;
 
-                    ZDO zdo = aw.m_nview.GetZDO();
+                    ZDO zdo = area.m_nview.GetZDO();
                     WardType type = (WardType)zdo.GetInt(WardZdoKeys.WardType, 0);
                     // Loaded extensions are found by parent ID; the registry pass below also
                     // covers extensions whose instance is not loaded.
@@ -168,7 +168,7 @@ namespace WardMeBruh.Patches
 
                     if (type == WardType.Extension && parentId == mainWardId)
                     {
-                        WearNTear wnt = aw.GetComponent<WearNTear>();
+                        WearNTear wnt = area.GetComponent<WearNTear>();
                         if (wnt != null && !toDestroy.Contains(wnt))
                         {
                             toDestroy.Add(wnt);

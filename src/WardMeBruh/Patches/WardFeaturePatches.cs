@@ -220,7 +220,7 @@ namespace WardMeBruh.Patches
 
                 // A container without a stored rank defaults to role value 1, while doors default
                 // to 0.
-                WardRole minRole = (WardRole)containerZdo.GetInt(WardZdoKeys.ContainerMinRole, 1);
+                WardRole minRole = (WardRole)containerZdo.GetInt(WardZdoKeys.ContainerMinRole, (int)WardRole.Resident);
                 WardRole playerRole = WardPermissions.GetPlayerRole(wardZdo, playerId);
                 string customName = containerZdo.GetString(WardZdoKeys.ContainerName, "Chest");
                 string wardName = wardZdo.GetString(WardZdoKeys.CustomName, "Ward");
@@ -268,7 +268,7 @@ namespace WardMeBruh.Patches
 
             ZDO zdo = __instance.m_nview.GetZDO();
             string customName = zdo.GetString(WardZdoKeys.ContainerName, string.Empty);
-            int minRole = zdo.GetInt(WardZdoKeys.ContainerMinRole, 1);
+            int minRole = zdo.GetInt(WardZdoKeys.ContainerMinRole, (int)WardRole.Resident);
             bool isFuel = zdo.GetBool(WardZdoKeys.ContainerIsFuel, false);
 
             string baseText = __result;
@@ -325,19 +325,19 @@ namespace WardMeBruh.Patches
                 }
             }
             // 4. Check ward access and role requirements
-            PrivateArea ward2 = WardQueryService.GetCoveringWard(__instance.transform.position, 0f);
+            PrivateArea ward = WardQueryService.GetCoveringWard(__instance.transform.position, 0f);
             // Id 0 is used when there is no local player, as on a headless server.
             long playerId = Player.m_localPlayer != null ? Player.m_localPlayer.GetPlayerID() : 0;
             bool hasResidentRole;
             string roleSuffix = string.Empty;
 
-            if (ward2 != null)
+            if (ward != null)
             {
-                ZDO wardZdo = ward2.m_nview.GetZDO();
+                ZDO wardZdo = ward.m_nview.GetZDO();
 
-                // The clearance badge appears only when the rank differs from the default of 1,
+                // The clearance badge appears only when the rank differs from the default, Resident,
                 // and it is green when the local player can open the container and red otherwise.
-                if (minRole != 1)
+                if (minRole != (int)WardRole.Resident)
                 {
                     string lockColorHex = WardPermissions.CanAccessContainer(zdo, wardZdo, playerId) ? "#a3e635" : "#f87171";
                     string lockText = WardRoleManager.GetRoleDisplayName(wardZdo, minRole);
@@ -562,7 +562,7 @@ namespace WardMeBruh.Patches
 
                 // Doors default to role 0 when no rank is stored, so the ward decides whether an
                 // unconfigured door opens.
-                WardRole minRole = (WardRole)doorZdo.GetInt(WardZdoKeys.DoorMinRole, 0);
+                WardRole minRole = (WardRole)doorZdo.GetInt(WardZdoKeys.DoorMinRole, (int)WardRole.Guest);
                 WardRole playerRole = WardPermissions.GetPlayerRole(wardZdo, playerId);
                 string customName = doorZdo.GetString(WardZdoKeys.DoorName, "Door");
                 string wardName = wardZdo.GetString(WardZdoKeys.CustomName, "Ward");
@@ -704,7 +704,7 @@ namespace WardMeBruh.Patches
 
             ZDO zdo = __instance.m_nview.GetZDO();
             string customName = zdo.GetString(WardZdoKeys.DoorName, string.Empty);
-            int minRole = zdo.GetInt(WardZdoKeys.DoorMinRole, 0);
+            int minRole = zdo.GetInt(WardZdoKeys.DoorMinRole, (int)WardRole.Guest);
             // Unlike the container cache, this one does not include a fuel flag; the entry is
             // keyed on door, vanilla text, name and rank.
             if (zdo.m_uid == _cachedDoorId && 
@@ -750,17 +750,17 @@ namespace WardMeBruh.Patches
                 }
             }
             // 4. Check ward access and role requirements
-            PrivateArea ward2 = WardQueryService.GetCoveringWard(__instance.transform.position, 0f);
+            PrivateArea ward = WardQueryService.GetCoveringWard(__instance.transform.position, 0f);
             long playerId = Player.m_localPlayer != null ? Player.m_localPlayer.GetPlayerID() : 0;
             bool hasResidentRole;
             string roleSuffix = string.Empty;
 
-            if (ward2 != null)
+            if (ward != null)
             {
-                ZDO wardZdo = ward2.m_nview.GetZDO();
+                ZDO wardZdo = ward.m_nview.GetZDO();
 
-                // The badge appears only for doors with a non-zero rank.
-                if (minRole != 0)
+                // The badge appears only for doors with a rank above Guest.
+                if (minRole != (int)WardRole.Guest)
                 {
                     string lockColorHex = WardPermissions.CanOpenDoor(zdo, wardZdo, playerId) ? "#a3e635" : "#f87171";
                     string lockText = WardRoleManager.GetRoleDisplayName(wardZdo, minRole);
