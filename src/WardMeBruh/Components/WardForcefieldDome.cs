@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using Jotunn.Managers;
 using UnityEngine;
 using WardMeBruh.Configuration;
+using WardMeBruh.Models;
 using WardMeBruh.Services;
 using WardMeBruh.UI;
 
@@ -107,7 +108,7 @@ namespace WardMeBruh.Components
                 int wardType = zdo.GetInt(WardZdoKeys.WardType, 0);
                 // Only ward type 2 has a configurable colour; every other type, including a
                 // missing key that reads as 0, is amber.
-                if (wardType != 2) // Not a Soul Ward
+                if (wardType != (int)WardType.SubWard) // Not a Soul Ward
                 {
                     return WardColorPalette.GoldAmber;
                 }
@@ -264,7 +265,7 @@ namespace WardMeBruh.Components
 
                 // The Soul Ward set is kept in step with the current type, so a ward whose type
                 // changes is added or removed on the next frame.
-                if (wardType == 2) // Soul Ward
+                if (wardType == (int)WardType.SubWard) // Soul Ward
                 {
                     SubWardGenerators.Add(_proxyGenerator);
                 }
@@ -354,8 +355,8 @@ namespace WardMeBruh.Components
 
             // Non-Soul wards use fixed amber colours with a bright emission regardless of any
             // stored custom colour.
-            Color activeColor = wardType == 2 ? CurrentDomeColor : WardColorPalette.GoldAmber;
-            Color emissionColor = wardType == 2
+            Color activeColor = wardType == (int)WardType.SubWard ? CurrentDomeColor : WardColorPalette.GoldAmber;
+            Color emissionColor = wardType == (int)WardType.SubWard
                 ? activeColor * 1.5f
                 : new Color(1.2f, 0.85f, 0.2f, 1.0f);
 
