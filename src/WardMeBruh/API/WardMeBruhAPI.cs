@@ -255,8 +255,7 @@ namespace WardMeBruh.API
                 if (r.Id == roleId) return r.Name;
             }
 
-            WardRole level = WardPermissions.GetPlayerRole(zdo, playerId);
-            return level.ToString();
+            return WardPermissions.GetPlayerRole(zdo, playerId).ToString();
         }
 
         /// <summary>
@@ -282,8 +281,7 @@ namespace WardMeBruh.API
                 if (r.Id == roleId) return r.Name;
             }
 
-            WardRole level = WardPermissions.GetPlayerRole(zdo, playerId);
-            return level.ToString();
+            return WardPermissions.GetPlayerRole(zdo, playerId).ToString();
         }
 
         /// <summary>

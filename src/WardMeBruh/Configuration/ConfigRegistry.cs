@@ -238,14 +238,14 @@ namespace WardMeBruh.Configuration
             if (def is null || def.FeaturesConfig is null) return;
             // Clear first so repeated calls from the change handler do not pile up duplicates.
             def.ParsedFeatures.Clear();
-            var featString = def.FeaturesConfig.Value;
+            var enabledFeatures = def.FeaturesConfig.Value;
 
             foreach (WardFeature f in Enum.GetValues(typeof(WardFeature)))
             {
                 // Skipping zero matters because every value ANDed with zero equals zero, so a
                 // None-style member would always be listed. Combined members are also matched when
                 // all their bits are set, so a composite flag can appear next to its parts.
-                if (f != 0 && (featString & f) == f)
+                if (f != 0 && (enabledFeatures & f) == f)
                 {
                     def.ParsedFeatures.Add(f);
                 }

@@ -308,8 +308,8 @@ namespace WardMeBruh.Items
                     var c = pixels[i];
                     // Each pixel takes the brightness of its strongest channel. For example, (1,
                     // 0.2, 0.6) becomes (1, 1, 1) and alpha is kept.
-                    float val = Mathf.Max(c.r, Mathf.Max(c.g, c.b));
-                    pixels[i] = new Color(val, val, val, c.a);
+                    float brightness = Mathf.Max(c.r, Mathf.Max(c.g, c.b));
+                    pixels[i] = new Color(brightness, brightness, brightness, c.a);
                 }
                 readable.SetPixels(pixels);
                 // Passing true makes the texture non-readable and frees its CPU-side copy after
@@ -451,10 +451,10 @@ namespace WardMeBruh.Items
             float weight = ConfigRegistry.KeystoneWeight.Value;
             foreach (var kvp in _customKeystones)
             {
-                var prefab = kvp.Value.ItemDrop;
-                if (prefab != null && prefab.m_itemData != null && prefab.m_itemData.m_shared != null)
+                var itemDrop = kvp.Value.ItemDrop;
+                if (itemDrop != null && itemDrop.m_itemData != null && itemDrop.m_itemData.m_shared != null)
                 {
-                    prefab.m_itemData.m_shared.m_weight = weight;
+                    itemDrop.m_itemData.m_shared.m_weight = weight;
                 }
             }
         }
@@ -485,8 +485,7 @@ namespace WardMeBruh.Items
                 recipe.m_minStationLevel = def.StationLevelConfig.Value;
 
                 // A null result means no station is needed.
-                var station = ResolveCraftingStation(def.StationConfig.Value);
-                recipe.m_craftingStation = station;
+                recipe.m_craftingStation = ResolveCraftingStation(def.StationConfig.Value);
 
                 recipe.m_resources = ParseToPieceRequirements(def.RecipeConfig.Value);
             }

@@ -169,7 +169,7 @@ namespace WardMeBruh.Models
             // Without a matching definition, the player's level comes from GetPlayerRole, which
             // reads the effective ward instead.
             WardRole playerLevel = playerDef != null ? (WardRole)playerDef.Level : GetPlayerRole(wardZdo, playerId);
-            int requiredLevel = requiredDef != null ? (int)(WardRole)requiredDef.Level : (int)minimumRequiredRole;
+            int requiredLevel = requiredDef != null ? requiredDef.Level : (int)minimumRequiredRole;
 
             // Levels are compared as numbers, so a custom level above Owner passes every
             // requirement.

@@ -183,7 +183,7 @@ namespace WardMeBruh.Models
                 for (int index = 0; index < managers.Entries.Count; index++)
                 {
                     RosterEntry entry = managers.Entries[index];
-                    SetRole(entry.PlayerId, entry.PlayerName, 2);
+                    SetRole(entry.PlayerId, entry.PlayerName, (int)WardRole.Manager);
                 }
             }
 
@@ -195,7 +195,7 @@ namespace WardMeBruh.Models
                     // Only add as resident if not already a manager
                     if (!Contains(entry.PlayerId))
                     {
-                        SetRole(entry.PlayerId, entry.PlayerName, 1);
+                        SetRole(entry.PlayerId, entry.PlayerName, (int)WardRole.Resident);
                     }
                 }
             }
@@ -214,11 +214,11 @@ namespace WardMeBruh.Models
             for (int index = 0; index < _entries.Count; index++)
             {
                 PlayerRoleAssignment assignment = _entries[index];
-                if (assignment.RoleId == 2)
+                if (assignment.RoleId == (int)WardRole.Manager)
                 {
                     managers.AddOrUpdate(assignment.PlayerId, assignment.PlayerName);
                 }
-                else if (assignment.RoleId == 1)
+                else if (assignment.RoleId == (int)WardRole.Resident)
                 {
                     residents.AddOrUpdate(assignment.PlayerId, assignment.PlayerName);
                 }
