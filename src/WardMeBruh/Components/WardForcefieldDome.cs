@@ -105,7 +105,7 @@ namespace WardMeBruh.Components
                 ZDO zdo = _area.m_nview.GetZDO();
                 if (zdo == null) return WardColorPalette.AetherIce;
 
-                int wardType = zdo.GetInt(WardZdoKeys.WardType, 0);
+                int wardType = zdo.GetInt(WardZdoKeys.WardType, (int)WardType.Main);
                 // Only ward type 2 has a configurable colour; every other type, including a
                 // missing key that reads as 0, is amber.
                 if (wardType != (int)WardType.SubWard) // Not a Soul Ward
@@ -261,7 +261,7 @@ namespace WardMeBruh.Components
             if (active)
             {
                 ZDO zdo = _area.m_nview != null && _area.m_nview.IsValid() ? _area.m_nview.GetZDO() : null;
-                int wardType = zdo != null ? zdo.GetInt(WardZdoKeys.WardType, 0) : 0;
+                int wardType = zdo != null ? zdo.GetInt(WardZdoKeys.WardType, (int)WardType.Main) : 0;
 
                 // The Soul Ward set is kept in step with the current type, so a ward whose type
                 // changes is added or removed on the next frame.
@@ -351,7 +351,7 @@ namespace WardMeBruh.Components
             if (renderers.Length == 0) return;
 
             ZDO zdo = _area.m_nview != null && _area.m_nview.IsValid() ? _area.m_nview.GetZDO() : null;
-            int wardType = zdo != null ? zdo.GetInt(WardZdoKeys.WardType, 0) : 0;
+            int wardType = zdo != null ? zdo.GetInt(WardZdoKeys.WardType, (int)WardType.Main) : 0;
 
             // Non-Soul wards use fixed amber colours with a bright emission regardless of any
             // stored custom colour.

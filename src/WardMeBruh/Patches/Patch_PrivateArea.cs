@@ -177,7 +177,7 @@ namespace WardMeBruh.Patches
                 var parentZdo = parentWard.m_nview.GetZDO();
                 // The ward type is read from the parent itself, not from its effective ward. This
                 // is what the depth limit below checks.
-                int parentWardType = parentZdo.GetInt(WardZdoKeys.WardType, 0);
+                int parentWardType = parentZdo.GetInt(WardZdoKeys.WardType, (int)WardType.Main);
 
                 // Max cascading depth check
                 if (parentWardType == (int)WardType.SubWard)
@@ -561,7 +561,7 @@ namespace WardMeBruh.Patches
                             continue;
                         }
 
-                        int type = areaZdo.GetInt(WardZdoKeys.WardType, 0);
+                        int type = areaZdo.GetInt(WardZdoKeys.WardType, (int)WardType.Main);
                         float eRadius = WardQueryService.GetWardRadius(area);
                         float dist = Utils.DistanceXZ(point, area.transform.position);
 

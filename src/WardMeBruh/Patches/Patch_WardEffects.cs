@@ -116,7 +116,7 @@ namespace WardMeBruh.Patches
                 {
                     // Only a main ward takes its extensions with it; destroying an extension does
                     // not touch its parent.
-                    if (zdo.GetInt(WardZdoKeys.WardType, 0) == (int)WardType.Main)
+                    if (zdo.GetInt(WardZdoKeys.WardType, (int)WardType.Main) == (int)WardType.Main)
                     {
                         DestroyConnectedExtensionWards(wardId);
                     }
@@ -161,7 +161,7 @@ namespace WardMeBruh.Patches
                         continue;
 
                     ZDO zdo = area.m_nview.GetZDO();
-                    WardType type = (WardType)zdo.GetInt(WardZdoKeys.WardType, 0);
+                    WardType type = (WardType)zdo.GetInt(WardZdoKeys.WardType, (int)WardType.Main);
                     // Loaded extensions are found by parent ID; the registry pass below also
                     // covers extensions whose instance is not loaded.
                     ZDOID parentId = zdo.GetZDOID(WardZdoKeys.ParentWard);

@@ -477,7 +477,7 @@ namespace WardMeBruh.UI
             // The return value is discarded.
             WardPermissions.GetPlayerRole(zdo, playerId);
             string wardName = zdo.GetString(WardZdoKeys.CustomName, "$wmb_default_ward_name".Localize());
-            var type = (WardType)zdo.GetInt(WardZdoKeys.WardType, 0);
+            var type = (WardType)zdo.GetInt(WardZdoKeys.WardType, (int)WardType.Main);
             string suffix = string.Empty;
             // A type suffix is added only if the name does not already mention the type, so
             // "Extension" never appears twice.
@@ -727,7 +727,7 @@ namespace WardMeBruh.UI
             ZDO zdo = _activeWard.m_nview.GetZDO();
             // The extension type alone hides the footer button. Progression data is read from the
             // effective ward returned for this ZDO, not from this ZDO directly.
-            bool isExtension = zdo.GetInt(WardZdoKeys.WardType, 0) == (int)WardType.Extension;
+            bool isExtension = zdo.GetInt(WardZdoKeys.WardType, (int)WardType.Main) == (int)WardType.Extension;
             ZDO parentZdo = WardQueryService.GetEffectiveWardZdo(zdo);
 
             int attunedIdx = -1;

@@ -225,7 +225,7 @@ namespace WardMeBruh.UI.Tabs
             }
 
             ZDO wardZdo = _ward.m_nview.GetZDO();
-            int type = wardZdo.GetInt(WardZdoKeys.WardType, 0);
+            int type = wardZdo.GetInt(WardZdoKeys.WardType, (int)WardType.Main);
             // A sub-ward skips the sub-ward prefix; for any other type, an entity sitting inside
             // a different sub-ward gets that sub-ward's name in front, so entities from nested
             // wards can be told apart in one list.

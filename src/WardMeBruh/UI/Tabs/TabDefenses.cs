@@ -447,7 +447,7 @@ namespace WardMeBruh.UI.Tabs
                 }
 
                 // A missing type reads as 0 and is treated as whatever WardType value 0 is.
-                WardType type = (WardType)zdo.GetInt(WardZdoKeys.WardType, 0);
+                WardType type = (WardType)zdo.GetInt(WardZdoKeys.WardType, (int)WardType.Main);
                 float minRadius = 0f;
                 float sliderMaxRadius = maxRadius;
                 float stepSize = 1f;
@@ -894,7 +894,7 @@ namespace WardMeBruh.UI.Tabs
             }
 
             float minRadius = 0f;
-            WardType type = (WardType)zdo.GetInt(WardZdoKeys.WardType, 0);
+            WardType type = (WardType)zdo.GetInt(WardZdoKeys.WardType, (int)WardType.Main);
             
             if (type == WardType.SubWard)
             {

@@ -125,7 +125,7 @@ namespace WardMeBruh.UI.Tabs
             long localPlayerId = Player.m_localPlayer != null ? Player.m_localPlayer.GetPlayerID() : 0L;
 
             // Read Ward Hierarchy Status
-            var wardType = (WardType)zdo.GetInt(WardZdoKeys.WardType, 0);
+            var wardType = (WardType)zdo.GetInt(WardZdoKeys.WardType, (int)WardType.Main);
             var parentWardId = zdo.GetZDOID(WardZdoKeys.ParentWard);
             string parentName = "Parent Ward";
             // Falls back to the default label when the parent id is unset or its ZDO is not loaded
